@@ -28,6 +28,8 @@ namespace SeldeTor
         public string lastName { get; set; }
         [Indexed()]
         public string query { get; set; }
+        [Ignore]
+        public ProgressLinePt[] PtList { get; set; }
 
         public ProgressLine ()
         {

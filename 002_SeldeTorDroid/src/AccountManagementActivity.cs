@@ -10,7 +10,6 @@ using Android.Text;
 using Android.Views;
 using Android.Views.InputMethods;
 using Android.Widget;
-using SeldeTor.Droid.Utils;
 using Newtonsoft.Json.Linq;
 using Object = Java.Lang.Object;
 using System.Security.Cryptography;

@@ -24,7 +24,6 @@ using Android.Widget;
 using Firebase.Iid;
 using Java.Util;
 using Newtonsoft.Json.Linq;
-using SeldeTor.Droid.Helpers;
 
 namespace SeldeTor.Droid
 {

@@ -19,7 +19,7 @@ namespace SeldeTor.Droid
         /// Pads single digits to two characters, e.g. 7 becomes "07" and 12 stays "12"; negative
         /// values are padded too, so -3 becomes "0-3".
         /// </summary>
-        public static string FormatTime(int time)
+        public static string FormatTime(this int time)
         {
             if (time < 10)
                 return "0" + time;

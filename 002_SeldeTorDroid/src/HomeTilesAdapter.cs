@@ -5,7 +5,6 @@ using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Views.InputMethods;
 using Android.Widget;
-using SeldeTor.Shared;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -198,11 +197,11 @@ namespace SeldeTor.Droid
                         if (nbFavsInView > 10)
                             return;
 
-                        List<Shared.Point> mPoints = DroidServiceProvider.Instance.Database.GetPoints(activity.Evt.EvtId, mRunner.Doss).ToList();
+                        List<SeldeTor.Point> mPoints = DroidServiceProvider.Instance.Database.GetPoints(activity.Evt.EvtId, mRunner.Doss).ToList();
 
                         // The last point that has a time and is not marked isPrev is treated as
                         // the runner's latest checkpoint.
-                        Shared.Point lastPoint = mPoints.LastOrDefault(el => el.isPrev == false && el.Tps != null);
+                        SeldeTor.Point lastPoint = mPoints.LastOrDefault(el => el.isPrev == false && el.Tps != null);
 
                         LinearLayout controllerInfosLLM = new LinearLayout(activity)
                         {

@@ -4,21 +4,15 @@ using Android.Support.V7.App;
 using Android.Content;
 using System.Threading;
 using System;
-using SeldeTor.Droid.Threads;
 using System.Linq;
 using Android.Support.V4.App;
-using SeldeTor.Droid.Http;
 using Android.Widget;
-using SeldeTor.Core;
-using SeldeTor.Core.Http;
 using Android.Graphics;
 using Android.Provider;
 using Android.Media;
 using Android.Preferences;
 using Android.Runtime;
 using Newtonsoft.Json;
-using SeldeTor.Core.Lang;
-using SeldeTor.Core.Log;
 using Android.Util;
 using Android.Views.Animations;
 using static Android.Views.Animations.Animation;
@@ -26,12 +20,9 @@ using Com.Sothree.Slidinguppanel;
 using static Com.Sothree.Slidinguppanel.SlidingUpPanelLayout;
 using Android.Graphics.Drawables;
 using Android.Views;
-using UniversalImageLoader.Core;
 using Android.Support.Design.BottomSheet;
 using Android.Support.Design.Widget;
 using Plugin.Connectivity;
-using SeldeTor.Droid.Managers;
-using SeldeTor.Droid.Fragment;
 
 namespace SeldeTor.Droid
 {

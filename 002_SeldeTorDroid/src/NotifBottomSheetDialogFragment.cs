@@ -5,7 +5,6 @@ using Android.OS;
 using Android.Support.Design.Widget;
 using Android.Views;
 using Android.Widget;
-using SeldeTor.Shared;
 
 namespace SeldeTor.Droid
 {

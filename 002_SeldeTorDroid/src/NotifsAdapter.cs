@@ -7,7 +7,6 @@ using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Widget;
 using Java.Util;
-using SeldeTor.Shared;
 
 namespace SeldeTor.Droid
 {

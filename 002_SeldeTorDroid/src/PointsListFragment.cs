@@ -14,7 +14,6 @@ using Android.Support.V7.App;
 using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Widget;
-using SeldeTor.Droid.Utilities;
 using Plugin.Connectivity;
 
 namespace SeldeTor.Droid
@@ -266,11 +265,11 @@ namespace SeldeTor.Droid
         {
             // Local favourites are loaded first, then replaced by the server list when a
             // connection is available.
-            favs = await FavoritesHelper.GetMyFavorites(activity.Evt, activity.User, activity, onlyLocal: true);
+            favs = await FavoritesHelper.GetMyFavorites(activity.Evt, activity.User, activity, localDb: true);
 
             if (CrossConnectivity.Current.IsConnected)
             {
-                favs = await FavoritesHelper.GetMyFavorites(activity.Evt, activity.User, activity, onlyLocal: false);
+                favs = await FavoritesHelper.GetMyFavorites(activity.Evt, activity.User, activity, localDb: false);
             }
 
             return true;

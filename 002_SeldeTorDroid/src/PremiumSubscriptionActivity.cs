@@ -11,7 +11,6 @@ using Android.Support.V7.App;
 using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Widget;
-using SeldeTor.Shared;
 using Plugin.InAppBilling;
 using Plugin.InAppBilling.Abstractions;
 

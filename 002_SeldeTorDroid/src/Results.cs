@@ -14,13 +14,9 @@ using Android.Preferences;
 using System.Linq;
 using Android.Support.V7.Widget;
 using Android.Support.V4.Widget;
-using SeldeTor.Dependency_Inversion;
-using ImageBlurLibrary;
-using UniversalImageLoader.Core;
 using Android.Runtime;
 using System.Collections.Generic;
 using System.Threading;
-using UniversalImageLoader.Core.Assist;
 
 namespace SeldeTor.Droid
 {

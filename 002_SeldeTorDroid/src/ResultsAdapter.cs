@@ -4,7 +4,6 @@ using Android.Views;
 using Android.Widget;
 using Android.Content;
 using Android.Graphics;
-using ImageBlurLibrary;
 using Android.Preferences;
 
 namespace SeldeTor.Droid

@@ -16,7 +16,6 @@ using Android.Text.Style;
 using Android.Views;
 using Android.Views.InputMethods;
 using Android.Widget;
-using SeldeTor.Shared;
 
 namespace SeldeTor.Droid
 {

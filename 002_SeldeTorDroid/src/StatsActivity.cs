@@ -10,8 +10,6 @@ using Android.Support.V7.App;
 using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Widget;
-using SeldeTor.Droid.Adapters;
-using SeldeTor.Droid.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -21,7 +21,6 @@ using Android.Support.V7.Widget;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
-using SeldeTorServices;
 
 namespace SeldeTor.Droid
 {

@@ -7,7 +7,6 @@ using Android.Content;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
-using SeldeTor.Droid.Utilities;
 using Plugin.Connectivity;
 
 namespace SeldeTor.Droid

@@ -9,8 +9,6 @@ using Android.Support.V4.Widget;
 using Android.Views;
 using Android.Webkit;
 using Android.Widget;
-using SeldeTor.EvtManager;
-using SeldeTor.Models;
 using Plugin.Connectivity;
 
 namespace SeldeTor.Droid
