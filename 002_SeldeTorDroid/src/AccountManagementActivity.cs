@@ -290,7 +290,7 @@ namespace SeldeTor.Droid
 
                                     RunOnUiThread(() =>
                                     {
-                                        FindViewById<TextView>(Resource.Id.textView17).Text = firstName + " " + lastName;
+                                        FindViewById<Header>(Resource.Id.header).Text = firstName + " " + lastName;
                                         FindViewById<TextView>(Resource.Id.infosBirthdateTextView).Text = birthdate.ToShortDateString();
                                         FindViewById<TextView>(Resource.Id.telNumTextView).Text = telNum;
 

@@ -423,11 +423,6 @@ namespace SeldeTor.Droid
                 favsAdapter.AddRunnerClick += RemoveFriend;
                 followedFavsRecyclerView.SetLayoutManager(new LinearLayoutManager(Context, LinearLayoutManager.Horizontal, false));
                 followedFavsRecyclerView.SetAdapter(favsAdapter);
-
-                // This overrides the empty or non-empty choice just made above, so the list is
-                // always shown and the empty-list text always hidden after loading.
-                followedFavsRecyclerView.Visibility = ViewStates.Visible;
-                noFollowedFavsTextView.Visibility = ViewStates.Gone;
             });
         }
 

@@ -134,15 +134,11 @@ namespace SeldeTor.Droid
                     noFollowedFavsTextView.Visibility = ViewStates.Gone;
                     followedFavsRecyclerView.Visibility = ViewStates.Visible;
                 }
-                // The list is always shown here in the end, overriding the empty-state choice made
-                // above.
                 followedFavsRecyclerView.HasFixedSize = true;
                 favsAdapter = new FavsChipAdapter(favs);
                 favsAdapter.AddRunnerClick += RemoveFriend;
                 followedFavsRecyclerView.SetLayoutManager(new LinearLayoutManager(this, LinearLayoutManager.Horizontal, false));
                 followedFavsRecyclerView.SetAdapter(favsAdapter);
-                followedFavsRecyclerView.Visibility = ViewStates.Visible;
-                noFollowedFavsTextView.Visibility = ViewStates.Gone;
             });
         }
 

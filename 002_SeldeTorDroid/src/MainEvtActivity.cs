@@ -90,6 +90,7 @@ namespace SeldeTor.Droid
             InitMenu();
             GetEvtPoints();
             GetEvtHasVideos(Evt);
+            RegisterReceiver(new NotifsBroadcastReceiver(this), new IntentFilter("net.seldetor.seldetor"));
         }
 
         protected override void OnResume()

@@ -148,7 +148,7 @@ namespace SeldeTor.Droid
 
             // GetChildAt takes an index among attached child views, not an adapter position, so
             // this matches the previous row only while all rows are on screen without scrolling.
-            RadioButton button = productsRecyclerView.GetChildAt(selectedProductPosition).FindViewById<RadioButton>(Resource.Id.radiobuttonProduct);
+            RadioButton button = productsRecyclerView.GetChildAt(selectedProductPosition).FindViewById<RadioButton>(Resource.Id.premium_radio_button_id);
             button.Checked = false;
             this.selectedProductPosition = productPosition;
         }

@@ -422,9 +422,7 @@ namespace SeldeTor.Droid
                     string lastUpdateResults;
 
                     if(!string.IsNullOrEmpty(race) && !string.IsNullOrEmpty(category) && !string.IsNullOrEmpty(country)){
-                        // For given values this reads the "lastUpdateLeaders" prefix, so it does
-                        // not find the "lastUpdateResults" key written above.
-                        lastUpdateResults = prefs.GetString("lastUpdateLeaders" + category + race + country + activity.Evt.EvtId, "");
+                        lastUpdateResults = prefs.GetString("lastUpdateResults" + category + race + country + activity.Evt.EvtId, "");
                     }
                     else if (noCountries)
                     {

@@ -147,11 +147,8 @@ namespace SeldeTor.Droid
             }
             else
             {
-                // The catA chart's emptiness hides the card named for countries, and the country
-                // chart below hides the one named for age; the card ids and charts do not match by
-                // name.
-                CardView cvResultsByCountry = (CardView)view.FindViewById(Resource.Id.cvResultsByCountry);
-                cvResultsByCountry.Visibility = ViewStates.Gone;
+                CardView cvResultsByAge = (CardView)view.FindViewById(Resource.Id.cvResultsByAge);
+                cvResultsByAge.Visibility = ViewStates.Gone;
             }
             if (sdpA.Length > 0)
             {
@@ -170,8 +167,8 @@ namespace SeldeTor.Droid
             }
             else
             {
-                CardView cvResultsByAge = (CardView)view.FindViewById(Resource.Id.cvResultsByAge);
-                cvResultsByAge.Visibility = ViewStates.Gone;
+                CardView cvResultsByCountry = (CardView)view.FindViewById(Resource.Id.cvResultsByCountry);
+                cvResultsByCountry.Visibility = ViewStates.Gone;
             }
         }
     }

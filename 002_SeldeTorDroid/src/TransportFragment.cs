@@ -234,7 +234,7 @@ namespace SeldeTor.Droid
                 })
                 .SetPositiveButton(Resources.GetString(Resource.String.ok), (senderAlert, args) =>
                 {
-					this.startET.Text = stopListDep[selectedPt];                })
+					this.SelectStartDialog_ItemClick(this, stopListDep[selectedPt]);                })
                 .SetNegativeButton(Resources.GetString(Resource.String.cancel), (senderAlert, args) =>
 				{
 				})
@@ -253,7 +253,7 @@ namespace SeldeTor.Droid
 			    })
 			    .SetPositiveButton(Resources.GetString(Resource.String.ok), (senderAlert, args) =>
 			    {
-					this.stopET.Text = stopListArr[selectedPt];
+					this.SelectStopDialog_ItemClick(this, stopListArr[selectedPt]);
 				})
 			    .SetNegativeButton(Resources.GetString(Resource.String.cancel), (senderAlert, args) =>
 			    {
