@@ -170,7 +170,7 @@ namespace SeldeTor.Droid
         {
             // Swaps the event fragment for the full favourites screen; the back-stack entry lets
             // Back return to this home view.
-            activity.SupportFragmentManager.BeginTransaction().Replace(Resource.Id.eventFragmentLayout, new FavFragment()).AddToBackStack("Home").Commit();
+            activity.SupportFragmentManager.BeginTransaction().Replace(Resource.Id.main_fl, new FavFragment()).AddToBackStack("Home").Commit();
         }
 
         internal View GetView()

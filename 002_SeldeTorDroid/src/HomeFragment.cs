@@ -386,7 +386,7 @@ namespace SeldeTor.Droid
 
         private void MoreFavs(object sender, object e)
         {
-            activity.SupportFragmentManager.BeginTransaction().Replace(Resource.Id.container, new FavFragment()).AddToBackStack("Home").Commit();
+            activity.SupportFragmentManager.BeginTransaction().Replace(Resource.Id.content_frame, new FavFragment()).AddToBackStack("Home").Commit();
         }
 
         private void MoreRunner(object sender, string bib)
@@ -439,7 +439,7 @@ namespace SeldeTor.Droid
 
             var ft = activity.SupportFragmentManager.BeginTransaction();
             RoutesFragment routesFragment = new RoutesFragment(activity,null, raceTile.RaceId, -1);
-            ft.Replace(Resource.Id.container, routesFragment).AddToBackStack("Home").Commit();
+            ft.Replace(Resource.Id.content_frame, routesFragment).AddToBackStack("Home").Commit();
         }
 
         private void MoreAdAction(object sender, object e)

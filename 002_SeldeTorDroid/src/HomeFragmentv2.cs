@@ -488,7 +488,7 @@ namespace SeldeTor.Droid
             FragmentTransaction fragmentTransaction = activity.SupportFragmentManager.BeginTransaction();
             var tmp = new SearchRunnerFragment(activity, query);
             activity.presentedFragment = tmp;
-            fragmentTransaction.Replace(Resource.Id.searchFragContainer, tmp).AddToBackStack("Home").Commit();
+            fragmentTransaction.Replace(Resource.Id.main_fl, tmp).AddToBackStack("Home").Commit();
         }
 
         void MoreAdAction(object sender, object e)

@@ -192,7 +192,7 @@ namespace SeldeTor.Droid
                 FragmentTransaction fragmentTransaction = mainEvtActivity.SupportFragmentManager.BeginTransaction();
                 RoutesFragment fragment = new RoutesFragment(mainEvtActivity, null, race.Id, -1);
                 mainEvtActivity.presentedFragment = fragment;
-                fragmentTransaction.Replace(Resource.Id.fragment_content, fragment).AddToBackStack("Home").Commit();
+                fragmentTransaction.Replace(Resource.Id.main_fl, fragment).AddToBackStack("Home").Commit();
 			}
             catch (Exception ex)
 			{
