@@ -426,13 +426,13 @@ namespace SeldeTor
 
 							foreach (var h in ft.Descendants("identite"))
 							{
-								Leader leader = new Leader(race.Id, evt.EvtId, int.Parse(h.Attribute("doss").Value), int.Parse(h.Attribute("rk").Value), h.Attribute("prenom").Value, h.Attribute("nom").Value, "ALL");
+								Leader leader = new Leader(race.Id, evt.EvtId, int.Parse(h.Attribute("doss").Value), int.Parse(h.Attribute("rk").Value), h.Attribute("nom").Value, h.Attribute("prenom").Value, "ALL");
 								mi.Add(leader);
 							}
 
 							foreach (var h in ft.Descendants("identitef"))
 							{
-								Leader leader = new Leader(race.Id, evt.EvtId, int.Parse(h.Attribute("doss").Value), int.Parse(h.Attribute("rk").Value), h.Attribute("prenom").Value, h.Attribute("nom").Value, "F");
+								Leader leader = new Leader(race.Id, evt.EvtId, int.Parse(h.Attribute("doss").Value), int.Parse(h.Attribute("rk").Value), h.Attribute("nom").Value, h.Attribute("prenom").Value, "F");
 								mi.Add(leader);
 							}
 						}

@@ -220,7 +220,7 @@ namespace SeldeTor
             var query = database.Table<ResultLt>().Where(r => r.type == category && r.race == race && r.evt == evtId);
             if (country != "all")
                 query = query.Where(r => r.country == country);
-            return query.OrderBy(r => r.clt).ThenBy(r => r.id).ToArray();
+            return query.ToArray().OrderBy(r => r.clt < 0).ThenBy(r => r.clt).ToArray();
         }
 
         public void UpdateResults(string category, ResultLt[] results)
