@@ -379,6 +379,49 @@ namespace SeldeTor.Droid
             }).Start();
         }
 
+        /// <summary>
+        /// Runs on the tile thread. Each Build* method queues its view on the UI thread, so the
+        /// views are added in this order: search bar, tiles, partner images.
+        /// </summary>
+        void BuildUI(List<HomeTile> homeTiles, List<ResultJson2> results, List<Runner> favs, List<Race> races)
+        {
+            activity.RunOnUiThread(() => mainLL.RemoveAllViews());
+            BuildSearchBar();
+
+            // Users who are not premium get the premium banner after every third race tile.
+            bool isPremium = activity.User != null && activity.User.IsPremium();
+            int raceTiles = 0;
+            foreach (var tile in homeTiles)
+            {
+                switch (tile.Type)
+                {
+                    case "race":
+                        BuildRaceTile((RaceTile)tile);
+                        if (++raceTiles % 3 == 0 && !isPremium)
+                        {
+                            BuildAdView();
+                        }
+                        break;
+                    case "ranking":
+                        BuildRankingTile((RankingTile)tile, results);
+                        break;
+                    case "fav":
+                        if (((FavTile)tile).Bib == "all")
+                        {
+                            BuildFavsOverviewTile(favs);
+                        }
+                        else
+                        {
+                            BuildFavRunnerTile((FavTile)tile, favs);
+                        }
+                        break;
+                }
+            }
+
+            BuildPartnerImages();
+            activity.RunOnUiThread(() => HideErrorView());
+        }
+
         void BuildSearchBar()
         {
             activity.RunOnUiThread(() =>

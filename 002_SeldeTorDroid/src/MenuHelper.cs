@@ -1,3 +1,4 @@
+using Android.Content;
 using Android.OS;
 using Android.Util;
 using Android.Views;

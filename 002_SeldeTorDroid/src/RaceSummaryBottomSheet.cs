@@ -119,6 +119,40 @@ namespace SeldeTor.Droid
             }
         }
 
+        private void InitOverallLeadersView(IEnumerable<Leader> leaders)
+        {
+            FillLeaders(overallLeadersLL, overallDataLL, leaders);
+        }
+
+        private void InitWomenLeaders(IEnumerable<Leader> leaders)
+        {
+            FillLeaders(womenLeadersLL, womenDataLL, leaders);
+        }
+
+        /// <summary>
+        /// One row per leader, rank then name and bib as on the ranking tile. A section with no
+        /// leaders is hidden.
+        /// </summary>
+        private void FillLeaders(LinearLayout sectionLL, LinearLayout dataLL, IEnumerable<Leader> leaders)
+        {
+            dataLL.RemoveAllViews();
+            foreach (var leader in leaders)
+            {
+                LinearLayout rowLL = new LinearLayout(activity) { Orientation = Orientation.Horizontal };
+                TextView tvPosition = new TextView(activity) { Text = string.Format("{0}°  ", leader.Clt) };
+                TextView tvName = new TextView(activity)
+                {
+                    Text = !string.IsNullOrEmpty(leader.TeamName)
+                        ? string.Format("{0} - {1}", leader.TeamName, leader.Doss)
+                        : string.Format("{0} {1} - {2}", leader.FirstName, leader.LastName, leader.Doss)
+                };
+                rowLL.AddView(tvPosition);
+                rowLL.AddView(tvName);
+                dataLL.AddView(rowLL);
+            }
+            sectionLL.Visibility = leaders.Any() ? ViewStates.Visible : ViewStates.Gone;
+        }
+
         private void InitTimer()
         {
             // StartTime is local to the race; TimeZone is the offset in hours, for example 2 turns

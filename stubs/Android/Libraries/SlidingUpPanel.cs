@@ -1,0 +1,54 @@
+// Stand-in for Com.Sothree.Slidinguppanel (Xamarin binding of AndroidSlidingUpPanel): a panel that keeps its state and tells its listeners.
+using System.Collections.Generic;
+using Android.Content;
+using Android.Util;
+using Android.Views;
+
+namespace Com.Sothree.Slidinguppanel
+{
+    public class SlidingUpPanelLayout : ViewGroup
+    {
+        readonly List<IPanelSlideListener> listeners = new List<IPanelSlideListener>();
+        PanelState state = PanelState.Collapsed;
+
+        public SlidingUpPanelLayout(Context context) : base(context)
+        {
+        }
+
+        public SlidingUpPanelLayout(Context context, IAttributeSet attrs) : base(context, attrs)
+        {
+        }
+
+        internal PanelState State { get { return state; } }
+
+        public void AddPanelSlideListener(IPanelSlideListener listener)
+        {
+            listeners.Add(listener);
+        }
+
+        public void SetPanelState(PanelState newState)
+        {
+            if (newState == state)
+                return;
+            PanelState previous = state;
+            state = newState;
+            foreach (IPanelSlideListener listener in listeners.ToArray())
+            {
+                listener.OnPanelSlide(this, newState == PanelState.Expanded ? 1f : 0f);
+                listener.OnPanelStateChanged(this, previous, newState);
+            }
+        }
+
+        public enum PanelState
+        {
+            Expanded,
+            Collapsed
+        }
+
+        public interface IPanelSlideListener : Android.Runtime.IJavaObject
+        {
+            void OnPanelSlide(View panel, float slideOffset);
+            void OnPanelStateChanged(View panel, PanelState previousState, PanelState newState);
+        }
+    }
+}
