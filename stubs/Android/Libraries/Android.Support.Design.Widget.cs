@@ -117,8 +117,6 @@ namespace Android.Support.Design.Widget
 
     public class BottomSheetBehavior : CoordinatorLayout.Behavior
     {
-        public const int StateDragging = 1;
-        public const int StateSettling = 2;
         public const int StateExpanded = 3;
         public const int StateCollapsed = 4;
         public const int StateHidden = 5;

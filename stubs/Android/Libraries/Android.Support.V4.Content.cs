@@ -20,7 +20,7 @@ namespace Android.Support.V4.Content
 
         public static ColorStateList GetColorStateList(Context context, int id)
         {
-            return new ColorStateList(context.Resources.GetColor(id));
+            return context.Resources.GetColorStateList(id);
         }
 
         public static Drawable GetDrawable(Context context, int id)

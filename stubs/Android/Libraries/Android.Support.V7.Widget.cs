@@ -233,10 +233,6 @@ namespace Android.Support.V7.Widget
             public virtual void OnScrolled(RecyclerView recyclerView, int dx, int dy)
             {
             }
-
-            public virtual void OnScrollStateChanged(RecyclerView recyclerView, int newState)
-            {
-            }
         }
 
         public abstract class ItemDecoration : Java.Lang.Object
@@ -281,9 +277,6 @@ namespace Android.Support.V7.Widget
 
     public class DividerItemDecoration : RecyclerView.ItemDecoration
     {
-        public const int Horizontal = 0;
-        public const int Vertical = 1;
-
         public DividerItemDecoration(Context context, int orientation)
         {
             Orientation = orientation;
@@ -451,12 +444,9 @@ namespace Android.Support.V7.Widget.Helper
     {
         public const int Up = 1;
         public const int Down = 2;
-        public const int Left = 4;
-        public const int Right = 8;
         public const int Start = 16;
         public const int End = 32;
         public const int ActionStateIdle = 0;
-        public const int ActionStateSwipe = 1;
         public const int ActionStateDrag = 2;
 
         readonly Callback callback;

@@ -48,7 +48,7 @@ namespace Firebase.Iid
 
         internal static string Folder
         {
-            get { return Environment.GetFolderPath(Environment.SpecialFolder.Personal); }
+            get { return Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify); }
         }
 
         // Raised with a newly made token, for the app's messaging service to hear of it.
