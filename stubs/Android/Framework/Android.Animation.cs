@@ -66,7 +66,7 @@ namespace Android.Views.Animations
             if (listener == null)
                 return;
             listener.OnAnimationStart(this);
-            Android.OS.MainThread.Post(() => listener.OnAnimationEnd(this));
+            Android.OS.MainThread.Later(() => listener.OnAnimationEnd(this));
         }
 
         public interface IAnimationListener : Android.Runtime.IJavaObject

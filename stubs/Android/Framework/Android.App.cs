@@ -1,6 +1,8 @@
 // Stand-in for Android.App (Xamarin.Android binding): application, activities, services, dialogs, notifications, manifest attributes.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
@@ -82,8 +84,16 @@ namespace Android.App
 
     public class Activity : ContextThemeWrapper
     {
+        // The task's activities, the root first; changed on the UI thread.
+        internal static readonly List<Activity> Stack = new List<Activity>();
+
+        readonly int session = MainThread.Session;
         View contentView;
         Window window;
+        Activity caller;
+        int requestCode = -1;
+        bool started;
+        bool resumed;
 
         public Activity()
         {
@@ -103,7 +113,41 @@ namespace Android.App
 
         public bool IsDestroyed { get; internal set; }
 
-        public bool IsTaskRoot { get; internal set; }
+        public bool IsTaskRoot
+        {
+            get { lock (Stack) return Stack.Count > 0 && Stack[0] == this; }
+        }
+
+        internal static Activity Top
+        {
+            get { lock (Stack) return Stack.Count == 0 ? null : Stack[Stack.Count - 1]; }
+        }
+
+        // An intent no activity of the app answers (a store page, a map, a share): another app is in front until
+        // the user comes back or an activity of this one starts.
+        internal static Intent External { get; private set; }
+
+        // Back from the other app: the top activity starts and resumes again.
+        internal static void ReturnFromExternal()
+        {
+            External = null;
+            Activity top = Top;
+            if (top != null && !top.resumed)
+                top.Restart();
+        }
+
+        void Restart()
+        {
+            if (!started)
+            {
+                started = true;
+                OnStart();
+            }
+            resumed = true;
+            OnResume();
+        }
+
+        internal Menu OptionsMenu { get; private set; }
 
         public DefaultKey DefaultKeyMode { get; private set; }
 
@@ -156,7 +200,9 @@ namespace Android.App
 
         public virtual void SetContentView(int layoutResID)
         {
-            SetContentView(LayoutInflater.Inflate(layoutResID, null));
+            FrameLayout content = new FrameLayout(this) { Id = Android.Resource.Id.Content };
+            LayoutInflater.Inflate(layoutResID, content, true);
+            contentView = content;
         }
 
         public virtual void SetContentView(View view)
@@ -178,7 +224,8 @@ namespace Android.App
 
         public void RunOnUiThread(Action action)
         {
-            MainThread.Post(action);
+            if (session == MainThread.Session)
+                MainThread.Post(action);
         }
 
         public void SetDefaultKeyMode(DefaultKey mode)
@@ -212,9 +259,133 @@ namespace Android.App
             StartActivity(intent, options);
         }
 
+        // Leaves the stack once the current work is done: the one below comes back, with the result if it asked for one.
         public virtual void Finish()
         {
+            if (IsFinishing)
+                return;
             IsFinishing = true;
+            MainThread.Later(() => Remove(this));
+        }
+
+        // What StartActivity does, in order after the current work: the intent's flags clear the task or the
+        // activities above an earlier instance, the top one pauses, the new one is created, started, resumed and
+        // given its options menu, then the one below stops (or finishes, with NoHistory) and the cleared ones end.
+        internal static void Start(Context from, Intent intent)
+        {
+            Activity source = from as Activity;
+            if (source != null && source.session != MainThread.Session)
+                return;
+            MainThread.Later(() => Launch(source, intent));
+        }
+
+        static void Launch(Activity source, Intent intent)
+        {
+            Type type = intent.Component;
+            if (type == null)
+            {
+                // Another app comes to the front; this one stops until the user comes back.
+                Activity top = Top;
+                if (top != null && top.resumed)
+                    top.PerformPause();
+                if (top != null && top.started)
+                    top.PerformStop();
+                External = intent;
+                return;
+            }
+            List<Activity> cleared = new List<Activity>();
+            lock (Stack)
+            {
+                if ((intent.Flags & ActivityFlags.NewTask) != 0 && (intent.Flags & ActivityFlags.ClearTask) != 0)
+                    cleared.AddRange(Stack);
+                else if ((intent.Flags & ActivityFlags.ClearTop) != 0)
+                {
+                    int index = Stack.FindLastIndex(a => a.GetType() == type);
+                    if (index >= 0)
+                        cleared.AddRange(Stack.GetRange(index, Stack.Count - index));
+                }
+            }
+            Activity below = Top;
+            if (below != null && below.resumed)
+                below.PerformPause();
+            Activity activity = (Activity)Activator.CreateInstance(type);
+            activity.Intent = intent;
+            if (intent.RequestCode >= 0)
+            {
+                activity.caller = source;
+                activity.requestCode = intent.RequestCode;
+            }
+            External = null;
+            lock (Stack)
+            {
+                Stack.RemoveAll(cleared.Contains);
+                Stack.Add(activity);
+            }
+            activity.OnCreate(null);
+            if (!activity.IsFinishing)
+            {
+                activity.started = true;
+                activity.OnStart();
+                activity.resumed = true;
+                activity.OnResume();
+                Menu menu = new Menu();
+                if (activity.OnCreateOptionsMenu(menu))
+                    activity.OptionsMenu = menu;
+            }
+            if (below != null && !cleared.Contains(below) && below.started)
+            {
+                below.PerformStop();
+                ActivityAttribute attribute = below.GetType().GetCustomAttribute<ActivityAttribute>();
+                if (attribute != null && attribute.NoHistory)
+                    below.Finish();
+            }
+            foreach (Activity gone in cleared)
+                gone.PerformDestroy();
+        }
+
+        static void Remove(Activity activity)
+        {
+            bool top = activity == Top;
+            lock (Stack)
+                if (!Stack.Remove(activity))
+                    return;
+            if (activity.resumed)
+                activity.PerformPause();
+            if (activity.caller != null && Stack.Contains(activity.caller))
+                activity.caller.OnActivityResult(activity.requestCode, activity.ResultCode, activity.ResultData);
+            Activity next = Top;
+            if (top && next != null && !next.resumed && External == null)
+                next.Restart();
+            activity.PerformDestroy();
+        }
+
+        void PerformPause()
+        {
+            resumed = false;
+            OnPause();
+        }
+
+        void PerformStop()
+        {
+            started = false;
+            OnStop();
+        }
+
+        // Ends the activity and closes the dialogs it shows.
+        internal void PerformDestroy()
+        {
+            if (resumed)
+                PerformPause();
+            if (started)
+                PerformStop();
+            IsFinishing = true;
+            IsDestroyed = true;
+            OnDestroy();
+            Dialog[] shown;
+            lock (Dialog.Showing)
+                shown = Dialog.Showing.Where(d => d.Context == this).ToArray();
+            foreach (Dialog dialog in shown)
+                dialog.Dismiss();
         }
 
         public void FinishAndRemoveTask()
@@ -705,6 +876,9 @@ namespace Android.App
         public PendingIntent ContentIntent { get; set; }
 
         public Bundle Extras { get; set; } = new Bundle();
+
+        // Taken away when tapped.
+        internal bool AutoCancel { get; set; }
     }
 
     public class NotificationManager : Java.Lang.Object

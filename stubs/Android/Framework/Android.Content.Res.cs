@@ -21,6 +21,7 @@ namespace Android.Content.Res
         static Dictionary<string, string[]> arrays;
         static Dictionary<string, string> colors;
         static XElement manifest;
+        static Dictionary<int, XElement> files;
 
         internal static Type ResourceClass
         {
@@ -109,6 +110,48 @@ namespace Android.Content.Res
             Type nested = ResourceClass?.GetNestedTypes().FirstOrDefault(t => string.Equals(t.Name, kind, StringComparison.OrdinalIgnoreCase));
             FieldInfo field = nested?.GetField(name, BindingFlags.Public | BindingFlags.Static);
             return field != null && field.FieldType == typeof(int) ? (int)field.GetValue(null) : 0;
+        }
+
+        // The parsed XML of a layout or menu resource.
+        internal static XElement Xml(int id)
+        {
+            KeyValuePair<string, string> name = Name(id);
+            lock (sync)
+            {
+                XElement xml;
+                if (files == null)
+                    files = new Dictionary<int, XElement>();
+                if (files.TryGetValue(id, out xml))
+                    return xml;
+                string folder = "Resources/" + name.Key;
+                string path = List(folder).FirstOrDefault(f => System.IO.Path.GetFileName(f).Split('.')[0].Replace('-', '_') == name.Value);
+                if (path == null)
+                    throw new Resources.NotFoundException("Resource ID #0x" + id.ToString("x") + " (" + name.Key + "/" + name.Value + ")");
+                using (Stream stream = Open(path))
+                    xml = XElement.Load(stream);
+                files[id] = xml;
+                return xml;
+            }
+        }
+
+        // The id a resource reference in XML stands for: @+id/x, @id/x, @layout/x, @android:id/x ...
+        internal static int Reference(string value)
+        {
+            Match m = Regex.Match(value ?? "", @"^@\+?(android:)?(\w+)/(.+)$");
+            if (!m.Success)
+                return 0;
+            string field = m.Groups[3].Value.Replace('.', '_').Replace('-', '_');
+            if (!m.Groups[1].Success)
+                return Id(m.Groups[2].Value, field);
+            Type kind = typeof(Android.Resource).GetNestedTypes().FirstOrDefault(t => string.Equals(t.Name, m.Groups[2].Value, StringComparison.OrdinalIgnoreCase));
+            FieldInfo constant = kind?.GetFields().FirstOrDefault(f => string.Equals(f.Name, field.Replace("_", ""), StringComparison.OrdinalIgnoreCase));
+            return constant == null ? 0 : (int)constant.GetValue(null);
+        }
+
+        // A text attribute: a @string/ reference or the literal text.
+        internal static string Text(string value)
+        {
+            return value != null && value.StartsWith("@string/") ? String(value.Substring(8)) : value;
         }
 
         static void LoadValues()

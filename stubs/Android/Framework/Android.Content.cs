@@ -27,6 +27,15 @@ namespace Android.Content
         {
         }
 
+        // Drops the system services and registered receivers, as after the app restarts.
+        internal static void Forget()
+        {
+            lock (services)
+                services.Clear();
+            lock (receivers)
+                receivers.Clear();
+        }
+
         public virtual AssetManager Assets { get { return AssetManager.Instance; } }
 
         public virtual Resources Resources { get { return Resources.Instance; } }
@@ -75,6 +84,7 @@ namespace Android.Content
 
         public virtual void StartActivity(Intent intent, Bundle options)
         {
+            Android.App.Activity.Start(this, intent);
         }
 
         public void StartActivity(Type type)

@@ -1,5 +1,8 @@
-// Stand-in for Android.OS (Xamarin.Android binding): Bundle, AsyncTask, Build and the window token type.
+// Stand-in for Android.OS (Xamarin.Android binding): Bundle, AsyncTask, Build, the window token type and the UI thread.
+using System;
 using System.Collections.Generic;
+using System.Runtime.ExceptionServices;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Android.OS
@@ -77,7 +80,7 @@ namespace Android.OS
         public AsyncTask Execute(params Java.Lang.Object[] @params)
         {
             OnPreExecute();
-            Task.Run(() =>
+            MainThread.Background(() =>
             {
                 Java.Lang.Object result = DoInBackground(@params);
                 MainThread.Post(() => OnPostExecute(result));
@@ -102,7 +105,7 @@ namespace Android.OS
         public AsyncTask<TParams, TProgress, TResult> Execute(params TParams[] @params)
         {
             OnPreExecute();
-            Task.Run(() =>
+            MainThread.Background(() =>
             {
                 TResult result = RunInBackground(@params);
                 MainThread.Post(() => OnPostExecute(result));
@@ -114,12 +117,223 @@ namespace Android.OS
 
 namespace Android.OS
 {
-    // The app's UI thread: work posted from anywhere runs here, one item at a time.
+    // The app's UI thread: one thread running posted work in order, with a synchronization context so that an await
+    // in UI code continues there. Before the host starts it, work runs where it is posted; once stopped, posts of
+    // the ended run are dropped.
     internal static class MainThread
     {
-        internal static void Post(System.Action action)
+        static readonly object sync = new object();
+        static readonly Queue<Action> queue = new Queue<Action>();
+        static Thread thread;
+        static bool stopped;
+        static bool running;
+        static UiContext context;
+        static int background;
+
+        // Counts each run; a run's activities keep the count they were made in.
+        internal static int Session { get; private set; }
+
+        internal static long Done { get; private set; }
+
+        internal static Exception Crash { get; set; }
+
+        internal static bool IsCurrent { get { return Thread.CurrentThread == thread; } }
+
+        internal static bool IsIdle
         {
+            get { lock (sync) return queue.Count == 0 && !running && (context == null || context.Operations == 0) && background == 0; }
+        }
+
+        // Runs work off the UI thread, as an AsyncTask does; it counts as the app's work until it ends.
+        internal static void Background(Action work)
+        {
+            int session;
+            lock (sync)
+            {
+                session = Session;
+                background++;
+            }
+            Task.Run(() =>
+            {
+                try
+                {
+                    work();
+                }
+                finally
+                {
+                    lock (sync)
+                        if (session == Session)
+                            background--;
+                }
+            });
+        }
+
+        internal static void Start()
+        {
+            lock (sync)
+            {
+                queue.Clear();
+                stopped = false;
+                Session++;
+                Crash = null;
+                UiContext ui = context = new UiContext(Session);
+                background = 0;
+                thread = new Thread(() => Loop(ui)) { Name = "main", IsBackground = true };
+            }
+            thread.Start();
+        }
+
+        internal static void Stop()
+        {
+            Thread ended;
+            lock (sync)
+            {
+                ended = thread;
+                stopped = true;
+                thread = null;
+                queue.Clear();
+                Monitor.PulseAll(sync);
+            }
+            if (ended != null && ended != Thread.CurrentThread)
+                ended.Join();
+        }
+
+        // Runs the action now when on the UI thread, else queues it.
+        internal static void Post(Action action)
+        {
+            if (IsCurrent || (thread == null && !stopped))
+                action();
+            else
+                Later(action);
+        }
+
+        // Queues the action behind the work already posted, even from the UI thread.
+        internal static void Later(Action action)
+        {
+            lock (sync)
+            {
+                if (thread == null)
+                {
+                    if (stopped)
+                        return;
+                }
+                else
+                {
+                    queue.Enqueue(action);
+                    Monitor.PulseAll(sync);
+                    return;
+                }
+            }
             action();
+        }
+
+        // Runs the action on the UI thread and waits for it; what it throws is thrown here.
+        internal static void Send(Action action)
+        {
+            if (IsCurrent || thread == null)
+            {
+                action();
+                return;
+            }
+            Exception error = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                Later(() =>
+                {
+                    try
+                    {
+                        action();
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                    done.Set();
+                });
+                while (!done.Wait(100))
+                    lock (sync)
+                        if (thread == null)
+                            return;
+            }
+            if (error != null)
+                ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        static void Loop(UiContext ui)
+        {
+            SynchronizationContext.SetSynchronizationContext(ui);
+            Thread self = Thread.CurrentThread;
+            while (true)
+            {
+                Action action;
+                lock (sync)
+                {
+                    while (queue.Count == 0 && thread == self)
+                        Monitor.Wait(sync);
+                    if (thread != self)
+                        return;
+                    action = queue.Dequeue();
+                    running = true;
+                }
+                try
+                {
+                    action();
+                }
+                catch (Exception e)
+                {
+                    // On a phone an exception escaping to the UI loop ends the app; here it is kept for the screen.
+                    if (Crash == null)
+                        Crash = e;
+                    Console.Error.WriteLine("E/AndroidRuntime: " + e);
+                }
+                lock (sync)
+                {
+                    running = false;
+                    Done++;
+                }
+            }
+        }
+
+        // A run's UI context: what is posted to it after the run ended is dropped.
+        class UiContext : SynchronizationContext
+        {
+            readonly int session;
+
+            internal UiContext(int session)
+            {
+                this.session = session;
+            }
+
+            internal int Operations { get; private set; }
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                if (session == Session)
+                    Later(() => d(state));
+            }
+
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                MainThread.Send(() => d(state));
+            }
+
+            public override SynchronizationContext CreateCopy()
+            {
+                return this;
+            }
+
+            // An async void method started on the UI thread counts as work until it ends.
+            public override void OperationStarted()
+            {
+                lock (sync)
+                    Operations++;
+            }
+
+            public override void OperationCompleted()
+            {
+                lock (sync)
+                    Operations--;
+            }
         }
     }
 }

@@ -12,6 +12,13 @@ namespace Android.Preferences
     {
         static readonly Dictionary<string, SharedPreferences> opened = new Dictionary<string, SharedPreferences>();
 
+        // Drops the preferences read so far, so the next read comes from the file, as after the app restarts.
+        internal static void Forget()
+        {
+            lock (opened)
+                opened.Clear();
+        }
+
         public static ISharedPreferences GetDefaultSharedPreferences(Context context)
         {
             string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify), context.PackageName + "_preferences.xml");

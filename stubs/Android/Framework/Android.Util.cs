@@ -1,5 +1,8 @@
 // Stand-in for Android.Util (Xamarin.Android binding): attribute sets, display metrics, logging, dimensions.
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
 
 namespace Android.Util
 {
@@ -9,6 +12,38 @@ namespace Android.Util
         string GetAttributeName(int index);
         string GetAttributeValue(int index);
         string GetAttributeValue(string namespaceUri, string name);
+    }
+
+    // The attributes of one element of a layout or menu file, as the views built from it read them.
+    internal class XmlAttributeSet : Java.Lang.Object, IAttributeSet
+    {
+        internal const string AndroidNamespace = "http://schemas.android.com/apk/res/android";
+        internal const string AppNamespace = "http://schemas.android.com/apk/res-auto";
+
+        readonly List<XAttribute> attributes;
+
+        internal XmlAttributeSet(XElement element)
+        {
+            attributes = element.Attributes().Where(a => !a.IsNamespaceDeclaration).ToList();
+        }
+
+        public int AttributeCount { get { return attributes.Count; } }
+
+        public string GetAttributeName(int index)
+        {
+            return attributes[index].Name.LocalName;
+        }
+
+        public string GetAttributeValue(int index)
+        {
+            return attributes[index].Value;
+        }
+
+        public string GetAttributeValue(string namespaceUri, string name)
+        {
+            XAttribute found = attributes.FirstOrDefault(a => a.Name == XName.Get(name, namespaceUri ?? ""));
+            return found == null ? null : found.Value;
+        }
     }
 
     public class DisplayMetrics : Java.Lang.Object

@@ -1,7 +1,11 @@
 // Stand-in for Android.Views (Xamarin.Android binding): views, view groups, inflaters, menus, gestures, windows.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Xml.Linq;
 using Android.Content;
+using Android.Content.Res;
 using Android.Graphics;
 using Android.OS;
 using Android.Util;
@@ -70,6 +74,22 @@ namespace Android.Views
 
         public View(Context context, IAttributeSet attrs) : this(context)
         {
+            if (attrs != null)
+                ReadAttributes(attrs);
+        }
+
+        // Reads the attributes every view takes from its layout element (or from an include naming it).
+        internal void ReadAttributes(IAttributeSet attrs)
+        {
+            string id = attrs.GetAttributeValue(XmlAttributeSet.AndroidNamespace, "id");
+            if (id != null)
+                Id = Package.Reference(id);
+            switch (attrs.GetAttributeValue(XmlAttributeSet.AndroidNamespace, "visibility"))
+            {
+                case "invisible": Visibility = ViewStates.Invisible; break;
+                case "gone": Visibility = ViewStates.Gone; break;
+                case "visible": Visibility = ViewStates.Visible; break;
+            }
         }
 
         public View(Context context, IAttributeSet attrs, int defStyleAttr) : this(context, attrs)
@@ -495,6 +515,8 @@ namespace Android.Views
 
     public class LayoutInflater : Java.Lang.Object
     {
+        static readonly Dictionary<string, Type> classes = new Dictionary<string, Type>();
+
         internal LayoutInflater(Context context)
         {
             Context = context;
@@ -512,15 +534,85 @@ namespace Android.Views
             return Inflate(resource, root, root != null);
         }
 
+        // Builds the views the layout file names; with attachToRoot they join root and root is returned.
         public View Inflate(int resource, ViewGroup root, bool attachToRoot)
         {
-            View view = new Android.Widget.FrameLayout(Context);
-            if (root != null && attachToRoot)
+            XElement layout = Package.Xml(resource);
+            if (layout.Name.LocalName == "merge")
             {
-                root.AddView(view);
+                if (root == null || !attachToRoot)
+                    throw new Java.Lang.RuntimeException("<merge /> can be used only with a valid ViewGroup root and attachToRoot=true");
+                AddChildren(layout, root);
                 return root;
             }
+            View view = Create(layout);
+            if (root == null || !attachToRoot)
+                return view;
+            root.AddView(view);
+            return root;
+        }
+
+        View Create(XElement element)
+        {
+            Type type = ClassType(element.Name.LocalName);
+            View view;
+            try
+            {
+                view = (View)Activator.CreateInstance(type, Context, new XmlAttributeSet(element));
+            }
+            catch (System.Reflection.TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+            ViewGroup group = view as ViewGroup;
+            if (group != null)
+                AddChildren(element, group);
             return view;
+        }
+
+        void AddChildren(XElement element, ViewGroup group)
+        {
+            foreach (XElement child in element.Elements())
+            {
+                if (child.Name.LocalName != "include")
+                {
+                    group.AddView(Create(child));
+                    continue;
+                }
+                XmlAttributeSet attrs = new XmlAttributeSet(child);
+                int layout = Package.Reference(attrs.GetAttributeValue(null, "layout"));
+                if (Package.Xml(layout).Name.LocalName == "merge")
+                {
+                    Inflate(layout, group, true);
+                    continue;
+                }
+                View included = Inflate(layout, group, false);
+                included.ReadAttributes(attrs);
+                group.AddView(included);
+            }
+        }
+
+        // The C# type of a class named in XML: framework names live in Android.Widget, Android.Views or
+        // Android.Webkit; a dotted Java name maps to the same PascalCased namespace; the app's views keep their name.
+        internal static Type ClassType(string name)
+        {
+            lock (classes)
+            {
+                Type type;
+                if (classes.TryGetValue(name, out type))
+                    return type;
+                string[] candidates = name.Contains(".")
+                    ? new[] { string.Join(".", name.Split('.').Select(p => char.ToUpperInvariant(p[0]) + p.Substring(1))) }
+                    : new[] { "Android.Widget." + name, "Android.Views." + name, "Android.Webkit." + name };
+                Type app = Package.ResourceClass;
+                System.Reflection.Assembly[] assemblies = app == null ? new[] { typeof(View).Assembly } : new[] { typeof(View).Assembly, app.Assembly };
+                type = candidates.SelectMany(c => assemblies.Select(a => a.GetType(c))).FirstOrDefault(t => t != null);
+                if (type == null)
+                    throw new Java.Lang.RuntimeException("Error inflating class " + name);
+                classes[name] = type;
+                return type;
+            }
         }
     }
 
@@ -533,8 +625,22 @@ namespace Android.Views
 
         public Context Context { get; }
 
+        // Adds the items of the menu file, with the action view or provider each names.
         public void Inflate(int menuRes, IMenu menu)
         {
+            foreach (XElement element in Package.Xml(menuRes).Descendants().Where(e => e.Name.LocalName == "item"))
+            {
+                XmlAttributeSet attrs = new XmlAttributeSet(element);
+                MenuItem item = new MenuItem(Package.Reference(attrs.GetAttributeValue(XmlAttributeSet.AndroidNamespace, "id")),
+                                             Package.Text(attrs.GetAttributeValue(XmlAttributeSet.AndroidNamespace, "title")));
+                string view = attrs.GetAttributeValue(XmlAttributeSet.AppNamespace, "actionViewClass");
+                if (view != null)
+                    item.SetActionView((View)Activator.CreateInstance(LayoutInflater.ClassType(view), Context));
+                string provider = attrs.GetAttributeValue(XmlAttributeSet.AppNamespace, "actionProviderClass");
+                if (provider != null)
+                    Android.Support.V4.View.MenuItemCompat.SetActionProvider(item, (ActionProvider)Activator.CreateInstance(LayoutInflater.ClassType(provider), Context));
+                ((Menu)menu).Items.Add(item);
+            }
         }
     }
 

@@ -165,7 +165,7 @@ namespace Android.Webkit
 
         void Load(string url)
         {
-            Android.OS.MainThread.Post(() =>
+            Android.OS.MainThread.Later(() =>
             {
                 if (IsDestroyed || Url != url)
                     return;

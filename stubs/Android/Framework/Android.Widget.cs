@@ -35,10 +35,20 @@ namespace Android.Widget
 
         public TextView(Context context, IAttributeSet attrs) : base(context, attrs)
         {
+            ReadText(attrs);
         }
 
         public TextView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
         {
+            ReadText(attrs);
+        }
+
+        void ReadText(IAttributeSet attrs)
+        {
+            if (attrs == null)
+                return;
+            text = Android.Content.Res.Package.Text(attrs.GetAttributeValue(XmlAttributeSet.AndroidNamespace, "text")) ?? "";
+            Hint = Android.Content.Res.Package.Text(attrs.GetAttributeValue(XmlAttributeSet.AndroidNamespace, "hint"));
         }
 
         protected TextView(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer)

@@ -83,6 +83,14 @@ namespace Android.Support.Design.Widget
                 Current = null;
         }
 
+        // The user acts again: a snackbar shown for a set length has had its time by then.
+        internal static void Expire()
+        {
+            Snackbar current = Current;
+            if (current != null && current.Duration != LengthIndefinite)
+                current.Dismiss();
+        }
+
         internal void PerformAction()
         {
             Action<View> handler = action;
@@ -250,8 +258,6 @@ namespace Android.Support.Design.Widget
 
         public int SelectedTabPosition { get; private set; } = -1;
 
-        internal int TabCount { get { return tabs.Count; } }
-
         public event EventHandler<TabSelectedEventArgs> TabSelected;
 
         public Tab GetTabAt(int index)
@@ -259,12 +265,14 @@ namespace Android.Support.Design.Widget
             return index >= 0 && index < tabs.Count ? tabs[index] : null;
         }
 
+        // One tab per page, titled by the adapter; each tab is a child view a tap selects.
         public void SetupWithViewPager(ViewPager viewPager)
         {
             if (this.viewPager != null)
                 this.viewPager.CurrentItemChanged -= OnPageChanged;
             this.viewPager = viewPager;
             tabs.Clear();
+            RemoveAllViews();
             SelectedTabPosition = -1;
             if (viewPager == null)
                 return;
@@ -274,7 +282,11 @@ namespace Android.Support.Design.Widget
             for (int i = 0; i < count; i++)
             {
                 Java.Lang.ICharSequence title = adapter.GetPageTitleFormatted(i);
-                tabs.Add(new Tab(this, i, title == null ? null : title.ToString()));
+                Tab tab = new Tab(this, i);
+                TextView view = new TextView(Context) { Text = title == null ? null : title.ToString() };
+                view.Click += (sender, e) => tab.Select();
+                tabs.Add(tab);
+                AddView(view);
             }
             if (count > 0)
                 SelectedTabPosition = viewPager.CurrentItem;
@@ -301,16 +313,13 @@ namespace Android.Support.Design.Widget
         {
             readonly TabLayout parent;
 
-            internal Tab(TabLayout parent, int position, string text)
+            internal Tab(TabLayout parent, int position)
             {
                 this.parent = parent;
                 Position = position;
-                Text = text;
             }
 
             public int Position { get; }
-
-            internal string Text { get; }
 
             public Java.Lang.Object Tag { get; private set; }
 

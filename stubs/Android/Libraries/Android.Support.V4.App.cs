@@ -14,6 +14,13 @@ namespace Android.Support.V4.App
 
     public class Fragment : Java.Lang.Object
     {
+        // The steps of the lifecycle: a fragment climbs them as far as its host allows and comes down them when it goes.
+        internal const int Initializing = 0;
+        internal const int Created = 1;
+        internal const int ActivityCreated = 2;
+        internal const int Started = 3;
+        internal const int Resumed = 4;
+
         public FragmentActivity Activity { get; internal set; }
 
         public Context Context { get { return Activity; } }
@@ -30,7 +37,17 @@ namespace Android.Support.V4.App
 
         internal FragmentManager Manager { get; set; }
 
+        internal int State { get; set; }
+
         internal int ContainerId { get; set; }
+
+        internal ViewGroup Container { get; set; }
+
+        // Taken off its page but kept, as a pager does with the pages it leaves.
+        internal bool Detached { get; set; }
+
+        // How many back stack entries name it; while any does, taking it away keeps it created.
+        internal int BackStackNesting { get; set; }
 
         public string GetString(int resId)
         {
@@ -40,6 +57,10 @@ namespace Android.Support.V4.App
         public void StartActivity(Intent intent)
         {
             Activity.StartActivity(intent);
+        }
+
+        public virtual void OnAttach(Context context)
+        {
         }
 
         public virtual void OnCreate(Bundle savedInstanceState)
@@ -59,6 +80,10 @@ namespace Android.Support.V4.App
         {
         }
 
+        public virtual void OnStart()
+        {
+        }
+
         public virtual void OnResume()
         {
         }
@@ -71,12 +96,41 @@ namespace Android.Support.V4.App
         {
         }
 
+        public virtual void OnDestroyView()
+        {
+        }
+
         public virtual void OnDestroy()
+        {
+        }
+
+        public virtual void OnDetach()
         {
         }
 
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
         {
+        }
+
+        // The step to ActivityCreated: the view is made, put into the container, then the fragment hears it is ready.
+        internal virtual void CreateView()
+        {
+            View = OnCreateView(LayoutInflater, Container, null);
+            if (View != null)
+            {
+                if (Container != null)
+                    Container.AddView(View);
+                OnViewCreated(View, null);
+            }
+            OnActivityCreated(null);
+        }
+
+        internal virtual void DestroyView()
+        {
+            OnDestroyView();
+            if (View != null && View.Parent is ViewGroup)
+                ((ViewGroup)View.Parent).RemoveView(View);
+            View = null;
         }
     }
 
@@ -84,17 +138,28 @@ namespace Android.Support.V4.App
     {
         public const int StyleNormal = 0;
 
+        bool dismissed;
+        bool viewDestroyed;
+
         public Dialog Dialog { get; private set; }
 
-        internal int Style { get; set; } = StyleNormal;
-
-        // Builds the dialog as showing the fragment does: OnCreateDialog, then SetupDialog.
-        internal Dialog CreateDialog()
+        // The dialog is made before the view, as showing the fragment does: OnCreateDialog, then SetupDialog.
+        internal override void CreateView()
         {
+            dismissed = false;
+            viewDestroyed = false;
             Dialog = OnCreateDialog(null);
-            Dialog.SetOnDismissListener(this);
-            SetupDialog(Dialog, Style);
-            return Dialog;
+            SetupDialog(Dialog, StyleNormal);
+            base.CreateView();
+        }
+
+        internal override void DestroyView()
+        {
+            viewDestroyed = true;
+            base.DestroyView();
+            if (Dialog != null)
+                Dialog.Dismiss();
+            Dialog = null;
         }
 
         public virtual Dialog OnCreateDialog(Bundle savedInstanceState)
@@ -106,42 +171,112 @@ namespace Android.Support.V4.App
         {
         }
 
+        public override void OnActivityCreated(Bundle savedInstanceState)
+        {
+            base.OnActivityCreated(savedInstanceState);
+            if (View != null)
+                Dialog.SetContentView(View);
+            Dialog.SetOnDismissListener(this);
+        }
+
+        public override void OnStart()
+        {
+            base.OnStart();
+            Dialog.Show();
+        }
+
+        public override void OnStop()
+        {
+            base.OnStop();
+            Dialog.Hide();
+        }
+
         public void Show(FragmentManager manager, string tag)
         {
+            dismissed = false;
             manager.BeginTransaction().Add(this, tag).Commit();
         }
 
         public void Dismiss()
         {
-            if (Dialog != null && Dialog.IsShowing)
+            if (dismissed)
+                return;
+            dismissed = true;
+            if (Dialog != null)
                 Dialog.Dismiss();
-            else
-                OnDismiss(Dialog);
+            viewDestroyed = true;
+            if (Manager != null)
+                Manager.BeginTransaction().Remove(this).Commit();
         }
 
         public virtual void OnCancel(IDialogInterface dialog)
         {
         }
 
+        // The user closed the dialog: the fragment goes with it.
         public virtual void OnDismiss(IDialogInterface dialog)
         {
-            if (Manager != null && Manager.Contains(this))
-                Manager.BeginTransaction().Remove(this).Commit();
+            if (!viewDestroyed)
+                Dismiss();
         }
     }
 
     public class FragmentActivity : Activity
     {
         FragmentManager supportFragmentManager;
+        bool resumed;
 
         public FragmentManager SupportFragmentManager
         {
             get { return supportFragmentManager ?? (supportFragmentManager = new FragmentManager(this)); }
         }
 
+        protected override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            SupportFragmentManager.Dispatch(Fragment.Created);
+        }
+
+        protected override void OnStart()
+        {
+            base.OnStart();
+            SupportFragmentManager.Dispatch(Fragment.Started);
+        }
+
+        // The fragments resume once the activity's own OnResume has run.
+        protected override void OnResume()
+        {
+            base.OnResume();
+            resumed = true;
+            MainThread.Later(() =>
+            {
+                if (resumed)
+                    SupportFragmentManager.Dispatch(Fragment.Resumed);
+            });
+        }
+
+        protected override void OnPause()
+        {
+            base.OnPause();
+            resumed = false;
+            SupportFragmentManager.Dispatch(Fragment.Started);
+        }
+
+        protected override void OnStop()
+        {
+            base.OnStop();
+            SupportFragmentManager.Dispatch(Fragment.ActivityCreated);
+        }
+
+        protected override void OnDestroy()
+        {
+            base.OnDestroy();
+            SupportFragmentManager.Dispatch(Fragment.Initializing);
+        }
+
         public override void OnBackPressed()
         {
-            if (supportFragmentManager == null || !supportFragmentManager.PopBackStackImmediate())
+            if (!SupportFragmentManager.PopBackStackImmediate())
                 base.OnBackPressed();
         }
     }
@@ -149,8 +284,10 @@ namespace Android.Support.V4.App
     public class FragmentManager : Java.Lang.Object
     {
         readonly List<Fragment> added = new List<Fragment>();
+        readonly List<Fragment> active = new List<Fragment>();
         readonly List<FragmentTransaction> backStack = new List<FragmentTransaction>();
         readonly Queue<FragmentTransaction> pending = new Queue<FragmentTransaction>();
+        int hostState;
 
         internal FragmentManager(FragmentActivity host)
         {
@@ -159,6 +296,7 @@ namespace Android.Support.V4.App
 
         internal FragmentActivity Host { get; }
 
+        // The fragments shown, in the order they were added.
         public IList<Fragment> Fragments
         {
             get { lock (added) return added.ToArray(); }
@@ -166,13 +304,8 @@ namespace Android.Support.V4.App
 
         internal int BackStackCount
         {
-            get { lock (backStack) return backStack.Count; }
+            get { return backStack.Count; }
         }
-
-        // Raised as each fragment joins or leaves; the lifecycle is driven from here.
-        internal event Action<Fragment> FragmentAdded;
-
-        internal event Action<Fragment> FragmentRemoved;
 
         public FragmentTransaction BeginTransaction()
         {
@@ -185,19 +318,22 @@ namespace Android.Support.V4.App
                 return added.Contains(fragment);
         }
 
+        // A committed transaction runs on the UI thread after the work already queued there.
         internal int Enqueue(FragmentTransaction transaction)
         {
             lock (pending)
                 pending.Enqueue(transaction);
-            return transaction.AddToBackStackRequested ? BackStackCount : -1;
+            MainThread.Later(ExecutePendingTransactions);
+            return transaction.AddToBackStackRequested ? backStack.Count : -1;
         }
 
-        internal bool HasPending
+        // The host reached a step of its lifecycle: the fragments follow it there.
+        internal void Dispatch(int state)
         {
-            get { lock (pending) return pending.Count > 0; }
+            hostState = state;
+            ExecutePendingTransactions();
         }
 
-        // Applies the committed transactions in order.
         internal void ExecutePendingTransactions()
         {
             while (true)
@@ -206,49 +342,66 @@ namespace Android.Support.V4.App
                 lock (pending)
                 {
                     if (pending.Count == 0)
-                        return;
+                        break;
                     transaction = pending.Dequeue();
                 }
                 foreach (FragmentTransaction.Op op in transaction.Ops)
-                    Apply(op);
+                    Apply(op, transaction.AddToBackStackRequested ? 1 : 0);
                 if (transaction.AddToBackStackRequested)
-                    lock (backStack)
-                        backStack.Add(transaction);
+                    backStack.Add(transaction);
             }
+            foreach (Fragment fragment in active.ToArray())
+                MoveTo(fragment, Target(fragment));
         }
 
         internal bool PopBackStackImmediate()
         {
             ExecutePendingTransactions();
-            FragmentTransaction last;
-            lock (backStack)
-            {
-                if (backStack.Count == 0)
-                    return false;
-                last = backStack[backStack.Count - 1];
-                backStack.RemoveAt(backStack.Count - 1);
-            }
+            if (backStack.Count == 0)
+                return false;
+            FragmentTransaction last = backStack[backStack.Count - 1];
+            backStack.RemoveAt(backStack.Count - 1);
             for (int i = last.Ops.Count - 1; i >= 0; i--)
             {
                 FragmentTransaction.Op op = last.Ops[i];
+                op.Fragment.BackStackNesting--;
                 if (op.Command == FragmentTransaction.Command.Remove)
                 {
-                    AddFragment(op.Fragment, op.ContainerId, op.Fragment.Tag);
+                    AddFragment(op.Fragment, op.ContainerId, null, null);
                     continue;
                 }
                 RemoveFragment(op.Fragment);
                 foreach (Fragment f in op.Removed)
-                    AddFragment(f, op.ContainerId, f.Tag);
+                {
+                    f.BackStackNesting--;
+                    AddFragment(f, op.ContainerId, null, null);
+                }
             }
             return true;
         }
 
-        void Apply(FragmentTransaction.Op op)
+        // A pager's page: shown in the pager now, as a pager commits its pages at once.
+        internal void Attach(Fragment fragment, ViewGroup container, string tag)
+        {
+            AddFragment(fragment, container.Id, container, tag);
+        }
+
+        internal void Detach(Fragment fragment)
+        {
+            lock (added)
+                if (!added.Remove(fragment))
+                    return;
+            fragment.Detached = true;
+            MoveTo(fragment, Target(fragment));
+        }
+
+        void Apply(FragmentTransaction.Op op, int nesting)
         {
             switch (op.Command)
             {
                 case FragmentTransaction.Command.Add:
-                    AddFragment(op.Fragment, op.ContainerId, op.Tag);
+                    op.Fragment.BackStackNesting += nesting;
+                    AddFragment(op.Fragment, op.ContainerId, null, op.Tag);
                     break;
                 case FragmentTransaction.Command.Replace:
                     op.Removed.Clear();
@@ -256,17 +409,20 @@ namespace Android.Support.V4.App
                         if (f.ContainerId == op.ContainerId && f != op.Fragment)
                         {
                             op.Removed.Add(f);
+                            f.BackStackNesting += nesting;
                             RemoveFragment(f);
                         }
-                    AddFragment(op.Fragment, op.ContainerId, op.Tag);
+                    op.Fragment.BackStackNesting += nesting;
+                    AddFragment(op.Fragment, op.ContainerId, null, op.Tag);
                     break;
                 case FragmentTransaction.Command.Remove:
+                    op.Fragment.BackStackNesting += nesting;
                     RemoveFragment(op.Fragment);
                     break;
             }
         }
 
-        void AddFragment(Fragment fragment, int containerId, string tag)
+        void AddFragment(Fragment fragment, int containerId, ViewGroup container, string tag)
         {
             lock (added)
             {
@@ -274,12 +430,15 @@ namespace Android.Support.V4.App
                     return;
                 added.Add(fragment);
             }
+            if (!active.Contains(fragment))
+                active.Add(fragment);
             fragment.Manager = this;
-            fragment.Activity = Host;
+            fragment.Detached = false;
             fragment.ContainerId = containerId;
+            fragment.Container = container;
             if (tag != null)
                 fragment.Tag = tag;
-            FragmentAdded?.Invoke(fragment);
+            MoveTo(fragment, Target(fragment));
         }
 
         void RemoveFragment(Fragment fragment)
@@ -287,7 +446,68 @@ namespace Android.Support.V4.App
             lock (added)
                 if (!added.Remove(fragment))
                     return;
-            FragmentRemoved?.Invoke(fragment);
+            MoveTo(fragment, Target(fragment));
+        }
+
+        int Target(Fragment fragment)
+        {
+            if (Contains(fragment))
+                return hostState;
+            if (fragment.Detached || fragment.BackStackNesting > 0)
+                return Math.Min(hostState, Fragment.Created);
+            return Fragment.Initializing;
+        }
+
+        void MoveTo(Fragment f, int target)
+        {
+            while (f.State < target)
+            {
+                f.State++;
+                switch (f.State)
+                {
+                    case Fragment.Created:
+                        f.Activity = Host;
+                        f.OnAttach(Host);
+                        f.OnCreate(null);
+                        break;
+                    case Fragment.ActivityCreated:
+                        if (f.Container == null && f.ContainerId != 0)
+                        {
+                            f.Container = Host.FindViewById(f.ContainerId) as ViewGroup;
+                            if (f.Container == null)
+                                throw new Java.Lang.IllegalArgumentException("No view found for id 0x" + f.ContainerId.ToString("x") + " for fragment " + f.GetType().Name);
+                        }
+                        f.CreateView();
+                        break;
+                    case Fragment.Started:
+                        f.OnStart();
+                        break;
+                    case Fragment.Resumed:
+                        f.OnResume();
+                        break;
+                }
+            }
+            while (f.State > target)
+            {
+                switch (f.State)
+                {
+                    case Fragment.Resumed:
+                        f.OnPause();
+                        break;
+                    case Fragment.Started:
+                        f.OnStop();
+                        break;
+                    case Fragment.ActivityCreated:
+                        f.DestroyView();
+                        break;
+                    case Fragment.Created:
+                        f.OnDestroy();
+                        f.OnDetach();
+                        active.Remove(f);
+                        break;
+                }
+                f.State--;
+            }
         }
     }
 
@@ -384,16 +604,13 @@ namespace Android.Support.V4.App
         public override Java.Lang.Object InstantiateItem(ViewGroup container, int position)
         {
             Fragment fragment = GetItem(position);
-            if (!manager.Contains(fragment))
-                manager.BeginTransaction().Add(container.Id, fragment, "page:" + container.Id + ":" + position).Commit();
+            manager.Attach(fragment, container, "android:switcher:" + container.Id + ":" + position);
             return fragment;
         }
 
         public override void DestroyItem(ViewGroup container, int position, Java.Lang.Object objectValue)
         {
-            Fragment fragment = (Fragment)objectValue;
-            if (manager.Contains(fragment))
-                manager.BeginTransaction().Remove(fragment).Commit();
+            manager.Detach((Fragment)objectValue);
         }
 
         public override bool IsViewFromObject(View view, Java.Lang.Object objectValue)

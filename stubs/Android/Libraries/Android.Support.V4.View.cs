@@ -1,6 +1,5 @@
 // Stand-in for Android.Support.V4.View (Xamarin.Android.Support.Core.UI/Compat bindings): view pager, pager adapter, menu item compat.
 using System;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Android.Content;
 using Android.Util;
@@ -29,10 +28,12 @@ namespace Android.Support.V4.View
         }
     }
 
+    // Shows one page at a time: the current page is its child; the page it leaves goes back to the adapter.
     public class ViewPager : ViewGroup
     {
-        readonly Dictionary<int, Java.Lang.Object> pages = new Dictionary<int, Java.Lang.Object>();
         PagerAdapter adapter;
+        Java.Lang.Object page;
+        int pagePosition;
 
         public ViewPager(Context context) : base(context)
         {
@@ -51,22 +52,12 @@ namespace Android.Support.V4.View
             get { return adapter; }
             set
             {
-                if (adapter != null)
-                    foreach (KeyValuePair<int, Java.Lang.Object> page in pages)
-                        adapter.DestroyItem(this, page.Key, page.Value);
-                pages.Clear();
+                if (adapter != null && page != null)
+                    adapter.DestroyItem(this, pagePosition, page);
+                page = null;
                 adapter = value;
                 CurrentItem = 0;
-                ShowCurrent();
-            }
-        }
-
-        internal Java.Lang.Object CurrentPage
-        {
-            get
-            {
-                Java.Lang.Object page;
-                return pages.TryGetValue(CurrentItem, out page) ? page : null;
+                Populate();
             }
         }
 
@@ -78,15 +69,22 @@ namespace Android.Support.V4.View
             if (item == CurrentItem)
                 return;
             CurrentItem = item;
-            ShowCurrent();
+            Populate();
             CurrentItemChanged?.Invoke(item);
         }
 
-        void ShowCurrent()
+        void Populate()
         {
-            if (adapter == null || adapter.Count == 0 || pages.ContainsKey(CurrentItem))
-                return;
-            pages[CurrentItem] = adapter.InstantiateItem(this, CurrentItem);
+            if (page != null && pagePosition != CurrentItem)
+            {
+                adapter.DestroyItem(this, pagePosition, page);
+                page = null;
+            }
+            if (page == null && adapter != null && adapter.Count > 0)
+            {
+                pagePosition = CurrentItem;
+                page = adapter.InstantiateItem(this, CurrentItem);
+            }
         }
     }
 

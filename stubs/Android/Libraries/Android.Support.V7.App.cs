@@ -1,5 +1,6 @@
 // Stand-in for Android.Support.V7.App (Xamarin.Android.Support.v7.AppCompat binding): AppCompat activity, action bar, drawer toggle, alert dialog.
 using System;
+using System.Reflection;
 using Android.Content;
 using Android.Support.V4.App;
 using Android.Support.V4.Widget;
@@ -18,9 +19,12 @@ namespace Android.Support.V7.App
             get { return supportActionBar ?? (supportActionBar = new ActionBar(null)); }
         }
 
+        // The toolbar becomes the action bar; until the app titles it, it shows the activity's label.
         public void SetSupportActionBar(Android.Support.V7.Widget.Toolbar toolbar)
         {
             supportActionBar = new ActionBar(toolbar);
+            if (toolbar != null && toolbar.Title == null)
+                toolbar.Title = Title ?? GetType().GetCustomAttribute<Android.App.ActivityAttribute>()?.Label;
         }
     }
 

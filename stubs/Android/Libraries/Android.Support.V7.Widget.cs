@@ -95,8 +95,13 @@ namespace Android.Support.V7.Widget
                 listener.OnScrolled(this, 0, dy);
         }
 
-        // One holder per item, created and bound in order; the old holders are handed back first.
+        // One holder per item, created and bound in order on the UI thread; the old holders are handed back first.
         internal void Rebind()
+        {
+            Android.OS.MainThread.Post(Bind);
+        }
+
+        void Bind()
         {
             ViewHolder[] old;
             lock (holders)

@@ -112,8 +112,8 @@ namespace Firebase.Messaging
             get { return Path.Combine(Firebase.Iid.FirebaseInstanceId.Folder, "firebase_topics"); }
         }
 
-        // The topics this install is subscribed to, kept beside the instance token.
-        internal static IList<string> Topics
+        // The topics this install is subscribed to, kept beside the instance token; tests read them here.
+        public static IReadOnlyList<string> Topics
         {
             get
             {
@@ -139,7 +139,7 @@ namespace Firebase.Messaging
         {
             lock (sync)
             {
-                IList<string> topics = Topics;
+                List<string> topics = Topics.ToList();
                 if (topics.Remove(topic))
                     File.WriteAllLines(TopicsPath, topics);
             }

@@ -13,10 +13,18 @@ namespace Com.Sothree.Slidinguppanel
 
         public SlidingUpPanelLayout(Context context) : base(context)
         {
+            Click += Toggle;
         }
 
         public SlidingUpPanelLayout(Context context, IAttributeSet attrs) : base(context, attrs)
         {
+            Click += Toggle;
+        }
+
+        // A tap on the panel's handle opens it, or closes it when open.
+        void Toggle(object sender, System.EventArgs e)
+        {
+            SetPanelState(state == PanelState.Expanded ? PanelState.Collapsed : PanelState.Expanded);
         }
 
         internal PanelState State { get { return state; } }

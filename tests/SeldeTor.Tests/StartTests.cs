@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using Android.Host;
+using SeldeTor.Droid;
+using SeldeTor.Server;
+using Xunit;
+
+namespace SeldeTor.Tests
+{
+    // Starting the app and choosing an event, through the app's own screens on the Android stand-in, against the web
+    // services' stand-in.
+    [Collection("Server")]
+    public class StartTests : IDisposable
+    {
+        readonly AppHost app;
+
+        public StartTests(ServerFixture fixture)
+        {
+            app = new AppHost(fixture);
+        }
+
+        public void Dispose()
+        {
+            app.Dispose();
+        }
+
+        Data Data => app.Server.Data;
+
+        Event Live => Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
+
+        // The password as the app keeps it and sends it: the SHA-1 hex of what the user typed.
+        static string Hashed(string password)
+        {
+            return Convert.ToHexString(SHA1.HashData(Encoding.ASCII.GetBytes(password))).ToLowerInvariant();
+        }
+
+        // Runs the steps with the server's data changed, then puts the data back.
+        void WithData(Action change, Action steps)
+        {
+            List<Event> events;
+            Dictionary<string, string> versions;
+            lock (Data.Lock)
+            {
+                events = Data.Events.ToList();
+                versions = new Dictionary<string, string>(Data.Versions);
+                change();
+            }
+            try
+            {
+                steps();
+            }
+            finally
+            {
+                lock (Data.Lock)
+                {
+                    Data.Events.Clear();
+                    Data.Events.AddRange(events);
+                    Data.Versions = versions;
+                }
+            }
+        }
+
+        [Fact]
+        public async Task StartLogsTheSavedUserInAgainAndReopensTheRememberedEvent()
+        {
+            string mail = "user" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org", password = Hashed("Secret-1");
+            await new LoginManager().Register(mail, password, "Zoe", "Ray", "1990-05-06", "en", "+33600000000");
+            app.Start();
+            Device.Item("rvEvts", 0);
+            Device.Stop();
+            app.Prefs.Edit().PutBoolean("isLogged", true).PutString("login", mail).PutString("password", password).Commit();
+
+            app.Start();
+
+            Assert.IsType<MainEvtActivity>(Device.Current);
+            Assert.Equal(Live.Name, ((Android.Widget.TextView)Device.Find("evt_name_tv")).Text);
+            Assert.Equal(mail, TestStore.Database.GetUser().Email);
+            Assert.NotNull(Device.Find("account_iv"));
+            Assert.Null(Device.Find("signin_iv"));
+            Assert.True(app.Prefs.GetBoolean("isLogged", false));
+        }
+
+        [Fact]
+        public void StartForgetsALoginTheServerRefusesAndOpensTheEventList()
+        {
+            app.Prefs.Edit().PutBoolean("isLogged", true).PutString("login", "anna.martin@example.org").PutString("password", Hashed("wrong")).Commit();
+
+            app.Start();
+
+            Assert.IsType<EvtChoice>(Device.Current);
+            Assert.False(app.Prefs.GetBoolean("isLogged", true));
+            Assert.Equal("null", app.Prefs.GetString("login", ""));
+        }
+
+        [Fact]
+        public void StartOpensTheEventListWhenTheRememberedEventIsNoLongerLive()
+        {
+            app.Start();
+            Device.Item("rvEvts", 0);
+            Device.Stop();
+            WithData(() => Data.Events.Remove(Live), () =>
+            {
+                app.Start();
+
+                Assert.IsType<EvtChoice>(Device.Current);
+            });
+        }
+
+        [Fact]
+        public void ChoosingALiveEventRemembersItSubscribesItsTopicAndOpensItsHome()
+        {
+            app.Start();
+            string screen = Device.Screen();
+            Assert.StartsWith("EvtChoice\n", screen);
+            Assert.Contains("evtsListLogo TextView \"" + Live.Name + "\"", screen);
+            Assert.Contains("evtsListDescr TextView \"" + Live.Url + "\"", screen);
+            Assert.DoesNotContain("Demo", screen);
+
+            Device.Item("rvEvts", 0);
+
+            MainEvtActivity main = Assert.IsType<MainEvtActivity>(Device.Current);
+            Assert.IsType<HomeFragmentv2>(main.presentedFragment);
+            Assert.Equal(("alpitrail", Live.Date, true), (app.Prefs.GetString("evt", ""), app.Prefs.GetString("evtDate", ""), app.Prefs.GetBoolean("rememberEvt", false)));
+            Assert.Equal("droid_alpitrail_" + Live.Year + "_en", app.Prefs.GetString("alpitrail_topic_" + Live.Year, ""));
+        }
+
+        [Fact]
+        public void PullingTheListOffLineShowsTheLastUpdateAndOnLineHidesIt()
+        {
+            app.Start();
+            string updated = app.Prefs.GetString("lastUpdateEvts", "");
+
+            Device.Online = false;
+            Device.Pull("refresh_evt_choice");
+
+            Assert.Equal("Last update : " + updated, ((Android.Widget.TextView)Device.Find("connectBannerText")).Text);
+            Assert.NotNull(Device.Find("evtsListLogo"));
+
+            Device.Online = true;
+            Device.Pull("refresh_evt_choice");
+
+            Assert.Null(Device.Find("connectBanner"));
+            Assert.NotNull(Device.Find("evtsListLogo"));
+        }
+
+        // Off line with nothing stored the list cannot load; on line with no live event it is empty.
+        [Theory]
+        [InlineData(false, "No connection", "Check your connection")]
+        [InlineData(true, "Nothing to show yet", "No event available")]
+        public void AnEventListThatCannotLoadShowsTheErrorViewAndRetryLoadsIt(bool online, string title, string subtitle)
+        {
+            WithData(() => Data.Events.RemoveAll(e => !e.Histo), () =>
+            {
+                Device.Online = online;
+                app.Start();
+                Assert.Equal(title, ((Android.Widget.TextView)Device.Find("error_view_title")).Text);
+                Assert.StartsWith(subtitle, ((Android.Widget.TextView)Device.Find("error_view_subtitle")).Text);
+                Assert.Null(Device.Find("evtsLayout"));
+            });
+            Device.Online = true;
+
+            Device.Tap("error_view_button_action");
+
+            Assert.Null(Device.Find("errorViewEvtChoice"));
+            Assert.Equal(Live.Name, ((Android.Widget.TextView)Device.Find("evtsListLogo")).Text);
+        }
+
+        [Fact]
+        public void ChoosingAPastEditionByNameOpensThatYear()
+        {
+            Event past = Data.Events.Single(e => e.Histo);
+            app.Start();
+            Device.Tap("evtChoiceHistoButton");
+            Assert.IsType<EvtChoiceHisto>(Device.Current);
+            Assert.Equal(past.Name, ((Android.Widget.TextView)Device.Find("evtsListLogo")).Text);
+
+            Device.Menu("action_search");
+            Device.Type("action_search", "Ultra");
+            Assert.Null(Device.Find("evtsListLogo"));
+            Device.Type("action_search", past.Name.Substring(2, 6));
+            Device.Item("rvEvts", 0);
+            Assert.Contains("dialog AlertDialog \"" + past.Name + "\"\n  [0] \"" + past.Year + "\" [x]", Device.Screen());
+            Device.Dialog("positive");
+
+            Assert.IsType<MainEvtActivity>(Device.Current);
+            Assert.Equal(("alpitrail", past.Year + "-00-00", false), (app.Prefs.GetString("evt", ""), app.Prefs.GetString("evtDate", ""), app.Prefs.GetBoolean("rememberEvt", true)));
+            Assert.Equal(past.Name, ((Android.Widget.TextView)Device.Find("evt_name_tv")).Text);
+        }
+
+        // A newer major, or a newer minor of the same major, than the manifest's 4.0 asks for an update.
+        [Theory]
+        [InlineData("4.1", true)]
+        [InlineData("5.0", true)]
+        [InlineData("4.0.9", false)]
+        [InlineData("3.9", false)]
+        public void ANewerVersionOnTheServerAsksForAnUpdate(string latest, bool asked)
+        {
+            WithData(() => Data.Versions["DROID"] = latest, () =>
+            {
+                app.Start();
+
+                Assert.Equal(asked, Device.Current is AppNeedUpdate);
+            });
+        }
+    }
+}
