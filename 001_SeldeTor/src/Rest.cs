@@ -125,6 +125,32 @@ namespace SeldeTor.Classes
         }
 
         /// <summary>
+        /// The progress table of a race in a category, bibs from..to. The screen reads it back from
+        /// the database by race title and category name, and each line's passages row by row, so
+        /// online the lines and their passages are stored here under those names.
+        /// </summary>
+        public static async Task<ProgressLine[]> RetrieveProgress(bool isOnline, Evt evt, Race race, Cat cat, string fromBib, string toBib)
+        {
+            if (isOnline)
+            {
+                ProgressLine[] lines = await Get<ProgressLine[]>(evt, "LTFFGetProgress" + Filter(race.Id, cat.IdCat));
+                foreach (ProgressLine line in lines)
+                {
+                    line.race = race.Title;
+                    line.cat = cat.Name;
+                    foreach (ProgressLinePt pt in line.PtList)
+                    {
+                        pt.evt = line.evt;
+                        pt.race = race.Title;
+                        pt.doss = line.doss;
+                    }
+                }
+                Database.UpdateProgress(lines);
+            }
+            return Database.GetProgress(evt.EvtId, race.Title, cat.Name, fromBib, toBib);
+        }
+
+        /// <summary>
         /// Online, RunnersManager.GetRunner also stores the runner's points and past results. A
         /// runner not found comes back empty (State null).
         /// </summary>
@@ -182,7 +208,15 @@ namespace SeldeTor.Classes
         /// </summary>
         public static async Task<List<string>> GetSupportedLanguages(Evt evt)
         {
-            return await Get<List<string>>(evt, "LTFFGetSupportedLanguages");
+            try
+            {
+                return await Get<List<string>>(evt, "LTFFGetSupportedLanguages");
+            }
+            catch (Exception)
+            {
+                // Unknown while off line: the callers fall back to English.
+                return new List<string>();
+            }
         }
 
         /// <summary>

@@ -381,6 +381,22 @@ namespace SeldeTor
             return database.Table<ProgressLinePt>().Where(p => p.evt == evt && p.race == race && p.doss == doss).OrderBy(p => p.idPt).ToArray();
         }
 
+        /// <summary>
+        /// Replaces the lines of the same event, race and category, and the passages of their runners.
+        /// </summary>
+        public void UpdateProgress(ProgressLine[] lines)
+        {
+            InTransaction(() =>
+            {
+                foreach (var key in lines.Select(l => new { l.evt, l.race, l.cat }).Distinct())
+                    database.Table<ProgressLine>().Delete(l => l.evt == key.evt && l.race == key.race && l.cat == key.cat);
+                foreach (ProgressLine line in lines)
+                    database.Table<ProgressLinePt>().Delete(p => p.evt == line.evt && p.race == line.race && p.doss == line.doss);
+                database.InsertAll(lines);
+                database.InsertAll(lines.SelectMany(l => l.PtList));
+            });
+        }
+
         // Favourites: a guest's rows have a null IdUser
 
         public List<Favorite> GetFavs(string evtId, string year, string idUser)

@@ -254,10 +254,10 @@ namespace SeldeTor.Droid
                     penaInfoWithTitleView.Visibility = ViewStates.Visible;
                 }
 
-                // Sunday first, so a Point.Day of 1 maps to index 0; Day values outside 1 to 7
+                // Monday first, so a Point.Day of 1 maps to index 0; Day values outside 1 to 7
                 // throw.
                 string[] dayNames = new string[]
-                { Context.GetString(Resource.String.day_name_sun), Context.GetString(Resource.String.day_name_mon), Context.GetString(Resource.String.day_name_tue), Context.GetString(Resource.String.day_name_wed), Context.GetString(Resource.String.day_name_thu), Context.GetString(Resource.String.day_name_fri), Context.GetString(Resource.String.day_name_sat) };
+                { Context.GetString(Resource.String.day_name_mon), Context.GetString(Resource.String.day_name_tue), Context.GetString(Resource.String.day_name_wed), Context.GetString(Resource.String.day_name_thu), Context.GetString(Resource.String.day_name_fri), Context.GetString(Resource.String.day_name_sat), Context.GetString(Resource.String.day_name_sun) };
 
                 // set distanceView
                 InitDistanceView(points);

@@ -33,7 +33,7 @@ namespace SeldeTor.Droid
         public EventHandler<string> GoToRoutes { get; set; }
         public EventHandler MoreAdAction { get; set; }
 
-        private MainEvtActivity activity;
+        private Main activity;
 
         private readonly List<HomeTile> tiles;
         private readonly List<Race> races;
@@ -55,7 +55,7 @@ namespace SeldeTor.Droid
         private ImageLoader imageLoader;
         private DisplayImageOptions optionsUIL;
 
-        public HomeAdapter(MainEvtActivity pActivity, List<HomeTile> pTiles, List<Race> pRaces, List<Runner> pFavs, List<ResultJson> pResults)
+        public HomeAdapter(Main pActivity, List<HomeTile> pTiles, List<Race> pRaces, List<Runner> pFavs, List<ResultJson> pResults)
         {
             activity = pActivity;
 

@@ -25,7 +25,7 @@ namespace SeldeTor.Droid
 
         private Android.Views.View view;
         
-        private MainEvtActivity activity;
+        private Main activity;
 
         private List<Race> races;
 
@@ -50,7 +50,7 @@ namespace SeldeTor.Droid
             base.OnActivityCreated(savedInstanceState);
 
             Console.WriteLine(Activity.GetType());
-            activity = (MainEvtActivity) Activity;
+            activity = (Main) Activity;
             prefs = PreferenceManager.GetDefaultSharedPreferences(Context);
 
             homeRecyclerView = view.FindViewById<RecyclerView>(Resource.Id.homeRecyclerView);
@@ -437,9 +437,9 @@ namespace SeldeTor.Droid
         {
             RaceTile raceTile = JsonConvert.DeserializeObject<RaceTile>(raceTileJson);
 
-            var ft = activity.SupportFragmentManager.BeginTransaction();
-            RoutesFragment routesFragment = new RoutesFragment(activity,null, raceTile.RaceId, -1);
-            ft.Replace(Resource.Id.content_frame, routesFragment).AddToBackStack("Home").Commit();
+            Intent intent = new Intent(activity, typeof(Routes));
+            intent.PutExtra("race", raceTile.RaceId);
+            StartActivity(intent);
         }
 
         private void MoreAdAction(object sender, object e)

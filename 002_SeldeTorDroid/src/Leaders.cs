@@ -777,9 +777,8 @@ namespace SeldeTor.Droid
 
         void OnClick(int position)
         {
-            // Header rows also raise this event. Their Doss value reaches OnClickRunner and is
-            // parsed there.
-            ItemClick?.Invoke(this, mLeaders[position].Doss.ToString());
+            if (mLeaders[position].Type != "header")
+                ItemClick?.Invoke(this, mLeaders[position].Doss.ToString());
         }
 
     }

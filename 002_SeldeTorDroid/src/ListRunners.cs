@@ -213,12 +213,12 @@ namespace SeldeTor.Droid
                     }
                     if (cat.IdCat.Equals("scratchH"))
                     {
-                        cat.name = GetString(Resource.String.filter_cat_woman);
+                        cat.name = GetString(Resource.String.filter_cat_man);
                         cat.idCat = "onlyH";
                     }
                     else if (cat.IdCat.Equals("scratchF"))
                     {
-                        cat.name = GetString(Resource.String.filter_cat_man);
+                        cat.name = GetString(Resource.String.filter_cat_woman);
                         cat.idCat = "onlyF";
                     }
                     else if (cat.IdCat.Equals("scratchMx"))

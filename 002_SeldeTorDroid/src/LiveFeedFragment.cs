@@ -106,8 +106,10 @@ namespace SeldeTor.Droid
                     {
                         // LeadersAdapter shows a Leader of type "header" as a title holding FirstName.
                         feed.Add(new Leader("header", race.Title));
-                        // LastDay is the weekday (1 = Monday) and LastTime reads "HH:mm:ss".
-                        feed.AddRange(leaders.OrderByDescending(l => l.LastDay).ThenByDescending(l => l.LastTime));
+                        // LastDay is the weekday (1 = Monday), counted from the race's start day so
+                        // that a race running past Sunday keeps its order; LastTime reads "HH:mm".
+                        int startDay = ((int)race.StartTime.DayOfWeek + 6) % 7 + 1;
+                        feed.AddRange(leaders.OrderByDescending(l => (l.LastDay - startDay + 7) % 7).ThenByDescending(l => l.LastTime));
                     }
                 }
 

@@ -254,8 +254,8 @@ namespace SeldeTor.Droid
                 // Reloaded each time because the account screen may have changed the stored user
                 // while this activity was paused.
                 User = DroidServiceProvider.Instance.Database.GetUser();
-                headerView.FindViewById<LinearLayout>(Resource.Id.notLoggedPanelView).Visibility = ViewStates.Visible;
-                headerView.FindViewById<LinearLayout>(Resource.Id.loggedPanel).Visibility = ViewStates.Gone;
+                headerView.FindViewById<LinearLayout>(Resource.Id.loggedPanel).Visibility = ViewStates.Visible;
+                headerView.FindViewById<LinearLayout>(Resource.Id.notLoggedPanelView).Visibility = ViewStates.Gone;
                 headerView.FindViewById<TextView>(Resource.Id.textViewUserName).Text = User.FirstName + " " + User.LastName;
                 if(User.IsPremium())
                 {

@@ -316,6 +316,9 @@ namespace SeldeTor.Droid
                 case "Livefeed":
                     newFrag = new LiveFeedFragment(this);
                     break;
+                case "Main":
+                    StartActivity(typeof(Main));
+                    return;
                 case "BackToEvt":
                     newFrag = null;
                     break;

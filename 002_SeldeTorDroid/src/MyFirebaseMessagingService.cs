@@ -32,10 +32,8 @@ namespace SeldeTor.Droid
         void SendRegistrationToServer(string token)
         {
             ISharedPreferences prefs = PreferenceManager.GetDefaultSharedPreferences(this);
-            // Once "isLogged" is set the token is not sent here, and the channels are not created
-            // on this path either.
             bool loggedAlready = prefs.GetBoolean("isLogged", false);
-            if (loggedAlready)
+            if (!loggedAlready)
                 return;
 
             createChannels();

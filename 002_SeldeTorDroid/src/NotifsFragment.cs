@@ -23,7 +23,7 @@ namespace SeldeTor.Droid
         private Android.Views.View view;
 
         private Evt evt;
-        private MainEvtActivity activity;
+        private AppCompatActivity activity;
         private ISharedPreferences prefs;
         private User user;
 
@@ -54,11 +54,13 @@ namespace SeldeTor.Droid
         {
             base.OnActivityCreated(savedInstanceState);
 
-            activity = (MainEvtActivity)this.Activity;
+            activity = (AppCompatActivity)this.Activity;
             prefs = PreferenceManager.GetDefaultSharedPreferences(Context);
 
-            evt = activity.Evt;
-            user = activity.User;
+            // Both Main and MainEvtActivity host this screen, so the event and the user come from
+            // the preferences and the database, not from the activity.
+            evt = DroidServiceProvider.Instance.Database.GetEvt(prefs.GetString("evt", ""), prefs.GetString("evtDate", ""));
+            user = DroidServiceProvider.Instance.Database.GetUser();
             notifsRecyclerView = view.FindViewById<RecyclerView>(Resource.Id.notifRecyclerView);
             notifsLinearLayout = view.FindViewById<LinearLayout>(Resource.Id.notifLinearLayout);
             filterBtn = view.FindViewById<ImageView>(Resource.Id.filterBtn);        
@@ -142,7 +144,14 @@ namespace SeldeTor.Droid
                 if (notifs.Count == 0)
                 {
                     NotifsManager notifsManager = new NotifsManager();
-                    notifs = await notifsManager.GetUserNotifs(user.IdUser, evt);
+                    try
+                    {
+                        notifs = await notifsManager.GetUserNotifs(user.IdUser, evt);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine(e);
+                    }
 
                     DroidServiceProvider.Instance.Database.InsertNotifs(notifs);
                 }
@@ -175,7 +184,8 @@ namespace SeldeTor.Droid
                             errorView.Subtitle = GetString(Resource.String.text_card_prompt_undone_notifs);
                             errorView.ButtonTitle = GetString(Resource.String.text_card_action_all_specific_notifs);
                             errorView.ButtonClick += (sender, e) => {
-                                ((MainEvtActivity)Activity).StartFavsFragment();
+                                (Activity as Main)?.StartFavsFragment();
+                                (Activity as MainEvtActivity)?.StartFavsFragment();
                             };
                         }
                         else

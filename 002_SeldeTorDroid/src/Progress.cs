@@ -285,7 +285,17 @@ namespace SeldeTor.Droid
             // This runs off the UI thread but reads the spinners and text fields directly. The
             // selected category is passed by its display name, which may be one of the localized
             // scratch names set above.
-            ProgressLine[] lines = DroidServiceProvider.Instance.Database.GetProgress(selectedEvt.EvtId, races[raceSpinner.SelectedItemPosition].Title, cats[catSpinner.SelectedItemPosition].Name, tvFrom.Text, tvTo.Text);
+            ProgressLine[] lines;
+            try
+            {
+                lines = await Rest.RetrieveProgress(isOnline, selectedEvt, races[raceSpinner.SelectedItemPosition], cats[catSpinner.SelectedItemPosition], tvFrom.Text, tvTo.Text);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e);
+                isOnline = false;
+                lines = await Rest.RetrieveProgress(isOnline, selectedEvt, races[raceSpinner.SelectedItemPosition], cats[catSpinner.SelectedItemPosition], tvFrom.Text, tvTo.Text);
+            }
             if (lines.Any())
             {
                 //Display table heather

@@ -130,7 +130,7 @@ namespace SeldeTor.Droid
 				if (preTimeSpan.Days != 0)
 					preTimeString += String.Format("{0} {1} ", preTimeSpan.Days, preTimeSpan.Days == 1 ? context.Resources.GetString(Resource.String.day) : context.Resources.GetString(Resource.String.days));
 				if (preTimeSpan.Hours != 0)
-					preTimeString += String.Format("{0} {1}", preTimeSpan.Hours, preTimeSpan.Hours == 1 ? context.Resources.GetString(Resource.String.hour) : context.Resources.GetString(Resource.String.hours));
+					preTimeString += String.Format("{0} {1} ", preTimeSpan.Hours, preTimeSpan.Hours == 1 ? context.Resources.GetString(Resource.String.hour) : context.Resources.GetString(Resource.String.hours));
 				if (preTimeSpan.Hours != 0 && preTimeSpan.Minutes != 0)
 					preTimeString += context.Resources.GetString(Resource.String.and) + " ";
 				if (preTimeSpan.Minutes != 0)

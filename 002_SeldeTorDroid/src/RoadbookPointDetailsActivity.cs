@@ -429,11 +429,11 @@ namespace SeldeTor.Droid
         void ShowArriveDatePicker(object sender, EventArgs e)
         {
             DateTime dateTime;
-            if (string.IsNullOrEmpty(arriveTV.Text) && evt.Date != null)
+            if ((string.IsNullOrEmpty(arriveTV.Text) || arriveTV.Text == GetString(Resource.String.legend_empty)) && evt.Date != null)
             {
-                // With no time entered yet, the picker starts at the later of the event date and
-                // now. Once text exists, it is parsed back, so it must stay in a format
-                // DateTime.Parse accepts.
+                // With no time entered yet (or the empty legend when no estimate gave one), the
+                // picker starts at the later of the event date and now. Once a time exists, it is
+                // parsed back, so it must stay in a format DateTime.Parse accepts.
                 dateTime = DateTime.Parse(evt.Date) < DateTime.Now ? DateTime.Now : DateTime.Parse(evt.Date);
             }
             else
@@ -460,7 +460,7 @@ namespace SeldeTor.Droid
         void ShowLeaveDatePicker(object sender, EventArgs e)
         {
             DateTime dateTime;
-            if (string.IsNullOrEmpty(leaveTV.Text) && evt.Date != null)
+            if ((string.IsNullOrEmpty(leaveTV.Text) || leaveTV.Text == GetString(Resource.String.legend_empty)) && evt.Date != null)
             {
                 // Same default as the arrival picker: the later of the event date and now.
                 dateTime = DateTime.Parse(evt.Date) < DateTime.Now ? DateTime.Now : DateTime.Parse(evt.Date);

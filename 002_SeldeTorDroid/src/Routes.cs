@@ -506,28 +506,29 @@ namespace SeldeTor.Droid
         {
             base.OnActivityCreated(savedInstanceState);
             activity = Activity as MainEvtActivity;
-            // presentedFragment must be a RoutesFragment; otherwise routes is null and the Browser
-            // lookup below fails.
-            routes = activity.presentedFragment as RoutesFragment;
+            // In MainEvtActivity the map is the presented RoutesFragment's; in the Routes activity it
+            // is the activity's own.
+            routes = activity?.presentedFragment as RoutesFragment;
+            Routes host = Activity as Routes;
             var idRace = Arguments.GetString("idRace");
-            var imgProfil = "https://" + activity.Evt.Url + "/images/profil_" + idRace + ".png";
+            var imgProfil = "https://" + (activity?.Evt ?? host.Evt).Url + "/images/profil_" + idRace + ".png";
             var points = JsonConvert.DeserializeObject<List<PointJson>>(Arguments.GetString("points"));
             var ivProfil = view.FindViewById<ImageView>(Resource.Id.ivProfil);
             // ImageSize(0, 0) is passed as the target size for the loaded profile image.
-            imageLoader.LoadImage(imgProfil, new ImageSize(0, 0), optionsUIL, new ProfilImageLoadingListener(activity, idRace, points, ivProfil, routes.Browser, routes.IvRelative));
+            imageLoader.LoadImage(imgProfil, new ImageSize(0, 0), optionsUIL, new ProfilImageLoadingListener(Activity, idRace, points, ivProfil, routes?.Browser ?? host.Browser, routes?.IvRelative ?? host.IvRelative));
         }
     }
 
     public class ProfilImageLoadingListener : Java.Lang.Object, IImageLoadingListener
     {
-        MainEvtActivity context;
+        Context context;
         string idRace;
         List<PointJson> points;
         ImageView imageView;
         WebView browser;
         ImageView ivRelative;
 
-        public ProfilImageLoadingListener(MainEvtActivity pContext, string pIdRace, List<PointJson> pPoints, ImageView pImageView, WebView pBrowser, ImageView pIvRelative)
+        public ProfilImageLoadingListener(Context pContext, string pIdRace, List<PointJson> pPoints, ImageView pImageView, WebView pBrowser, ImageView pIvRelative)
         {
             context = pContext;
             idRace = pIdRace;

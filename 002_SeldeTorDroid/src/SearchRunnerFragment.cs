@@ -67,6 +67,7 @@ namespace SeldeTor.Droid
 
             view.FindViewById<Button>(Resource.Id.searchView_validSearchButton).Click += delegate
             {
+                query = searchBar.Text.Trim();
                 new System.Threading.Thread(DisplayRunners).Start();
             };
 

@@ -21,7 +21,6 @@ namespace SeldeTor.Droid
     {
         View view;
         Stats stats;
-        MainEvtActivity activity;
 
         public static StatsFragmentBis NewInstance(Stats pStats)
         {
@@ -40,15 +39,12 @@ namespace SeldeTor.Droid
         {
             base.OnActivityCreated(savedInstanceState);
             stats = JsonConvert.DeserializeObject<Stats>(Arguments.GetString("stats"));
-            // The host activity must be a MainEvtActivity, since its Evt supplies the event id for
-            // the detail queries.
-            activity = (MainEvtActivity)this.Activity;
 
             // Detail rows per category ("catP", "catA") and per country ("ptA") come from the
             // local database, not from the fetched Stats.
-            StatsDetails[] sdcP = DroidServiceProvider.Instance.Database.GetStatsDetails(activity.Evt.EvtId, stats.Race, "catP");
-            StatsDetails[] sdcA = DroidServiceProvider.Instance.Database.GetStatsDetails(activity.Evt.EvtId, stats.Race, "catA");
-            StatsDetails[] sdpA = DroidServiceProvider.Instance.Database.GetStatsDetails(activity.Evt.EvtId, stats.Race, "ptA");
+            StatsDetails[] sdcP = DroidServiceProvider.Instance.Database.GetStatsDetails(stats.Evt, stats.Race, "catP");
+            StatsDetails[] sdcA = DroidServiceProvider.Instance.Database.GetStatsDetails(stats.Evt, stats.Race, "catA");
+            StatsDetails[] sdpA = DroidServiceProvider.Instance.Database.GetStatsDetails(stats.Evt, stats.Race, "ptA");
             BarChartView barChartViewCategoriesP = (BarChartView)view.FindViewById(Resource.Id.barChartCategoriesP);
             BarChartView barChartViewCountry = (BarChartView)view.FindViewById(Resource.Id.barChartCountry);
             BarChartView barChartViewCategoriesA = (BarChartView)view.FindViewById(Resource.Id.barChartCategoriesA);

@@ -179,7 +179,7 @@ namespace SeldeTor.Droid
                         // Each non-ad entry must hold "vid", "img" and "ptname", or the indexer
                         // throws KeyNotFoundException.
                         var videoLayout = LayoutInflater.Inflate(Resource.Layout.runner_infos_videos_point_layout, null, false);
-                        var titleTextView = videoLayout.FindViewById<Header>(Resource.Id.title_textview);
+                        var titleTextView = videoLayout.FindViewById<Header>(Resource.Id.video_title_header);
 
                         var webView = videoLayout.FindViewById<WebView>(Resource.Id.webView);
                         webView.SetWebChromeClient(new WebcamWebChromeClient(url, Context));

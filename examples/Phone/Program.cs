@@ -49,7 +49,18 @@ namespace SeldeTor.Phone
                 case "longtap": Device.LongTap(arg); break;
                 case "type": Device.Type(arg, words.Length > 2 ? words[2] : ""); break;
                 case "pull": Device.Pull(arg); break;
-                case "item": Device.Item(arg, int.Parse(words[2])); break;
+                case "enter": Device.Enter(arg); break;
+                case "item":
+                    string[] at = words[2].Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+                    if (at.Length > 1)
+                        Device.Item(arg, int.Parse(at[0]), at[1]);
+                    else
+                        Device.Item(arg, int.Parse(at[0]));
+                    break;
+                case "drag":
+                    string[] positions = words[2].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    Device.Drag(arg, int.Parse(positions[0]), int.Parse(positions[1]));
+                    break;
                 case "menu": Device.Menu(arg); break;
                 case "dialog": Device.Dialog(arg); break;
                 case "back": Device.Back(); break;

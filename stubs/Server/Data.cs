@@ -67,6 +67,7 @@ namespace SeldeTor.Server
     {
         public string Id { get; set; }
         public string Email { get; set; }
+        // As the app sends it: the SHA-1 hex of the password typed.
         public string Password { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }

@@ -43,7 +43,7 @@ namespace SeldeTor.Server
                     : req.Host.EndsWith(".seldetor.example") ? RunnerVideos(req, data)
                     : req.Evt != null ? EventSite(req, req.Evt, data)
                     : null;
-                return res ?? RestModes.Answer(req, data);
+                return res ?? RestModes.Answer(req, data) ?? Pages.Answer(req, data);
             }
         }
 
@@ -357,7 +357,7 @@ namespace SeldeTor.Server
                 case "LTFRResetPassword":
                     return Ok(data.AccountByMail(req.Param("email")) != null);
                 case "LTFRTestEmail":
-                    return Ok(IsMail(req.Param("email")) && data.AccountByMail(req.Param("email")) == null);
+                    return Ok(data.AccountByMail(req.Param("email")) == null);
                 case "LTFREditAccountInfos":
                     return EditAccount(account, req, data);
                 case "LTFREditPassword":

@@ -9,8 +9,8 @@ using System.Text.Json;
 namespace SeldeTor.Server
 {
     // Event site, GET ws_api.php?mode=: LTFFGetRaces, LTFFGetCats, LTFFGetCountries, LTFFGetLeaders, LTFFGetResults,
-    // LTFFGetItraFavs (&course=<race>&cat=<id>[&pays=<id>]), LTFFSearchRunners (&rech=<bib or name>), LTFFGetListRunners
-    // (&course=<race or T>&cat=<id>[&pays=<id>]), LTFFGetStats, LTFFGetHasVideos, LTFFGetSupportedLanguages.
+    // LTFFGetItraFavs and LTFFGetProgress (&course=<race>&cat=<id>[&pays=<id>]), LTFFSearchRunners (&rech=<bib or name>),
+    // LTFFGetListRunners (&course=<race or T>&cat=<id>[&pays=<id>]), LTFFGetStats, LTFFGetHasVideos, LTFFGetSupportedLanguages.
     // seldetor.example, POST ws_api.php?mode=: LTFFGetEvts, LTFFGetHisto, LTFFGetAppLatestVersion (platform),
     // LTFFGetProductsId (evt). Answers are JSON with the app's model field names.
     public static class RestModes
@@ -42,6 +42,8 @@ namespace SeldeTor.Server
                 case "LTFFGetResults":
                     return Modes.Json(race == null ? new object[0] : race.Ranking(filter).Where(r => r.State == "f")
                         .Concat(race.Runners.Where(r => r.State == "r" && filter(r))).Select((r, i) => Result(req.Param("cat"), r, r.State == "f" ? i + 1 : -1)));
+                case "LTFFGetProgress":
+                    return Modes.Json(race == null ? new object[0] : race.Runners.Where(filter).OrderBy(r => r.Bib).Select(Progress));
                 case "LTFFGetItraFavs":
                     return Modes.Json(race == null ? new object[0] : race.Runners.Where(r => r.Palm?.Cote != null && filter(r)).OrderByDescending(r => r.Palm.Cote)
                         .Select(r => ItraFav(req.Param("cat"), r)));
@@ -135,6 +137,15 @@ namespace SeldeTor.Server
         {
             evt = r.Evt.Id, race = r.Race, type = cat, doss = r.Bib, clt = r.Rank(), cote = r.Palm.Cote, state = r.State, firstName = r.First,
             lastName = r.Last, country = r.Country, cat = r.Cat, tps = Tps(r), lastPt = r.LastPt?.N ?? "",
+        };
+
+        // Each point of the race in course order: the day (Saturday 1 .. Friday 7) and time of the passage, or day 0 and
+        // no time.
+        static object Progress(Runner r) => new
+        {
+            evt = r.Evt.Id, doss = r.Bib, firstName = r.First, lastName = r.Last,
+            PtList = r.RaceData.Pts.Select(p => r.PassTime(p) is DateTime t ? new { idPt = p.Id, day = ((int)t.DayOfWeek + 1) % 7 + 1, time = t.ToString("HH:mm") }
+                                                                              : new { idPt = p.Id, day = 0, time = "" }),
         };
 
         static object RunnerJson(Runner r) => new

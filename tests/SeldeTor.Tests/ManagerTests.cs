@@ -13,7 +13,7 @@ namespace SeldeTor.Tests
     public class ManagerTests
     {
         const string Live = "live.alpitrail.example", Past = "live.alpitrail.example/2025", Demo = "demo.alpitrail.example";
-        const string BenMail = "ben.okoro@example.org", BenPassword = "Ridge-42";
+        const string BenMail = "ben.okoro@example.org", BenPassword = "d2fbe459d47be27ad878358f04f0508d0ef7cee7"; // the SHA-1 hex the app sends for "Ridge-42"
         static SeldeTorDatabase Db => TestStore.Database;
         readonly ServerFixture fixture;
 

@@ -198,8 +198,8 @@ namespace SeldeTor.Tests
         }
 
         // The app's flow: online fails (a host the service does not serve, or the proxy refusing for the backend), the
-        // caller retries offline and gets an empty result from an empty store, never null. The two members without an
-        // offline side answer "no videos" and "no newer version" instead of throwing into their callers.
+        // caller retries offline and gets an empty result from an empty store, never null. The three members without an
+        // offline side answer "no videos", "no newer version" and no language instead of throwing into their callers.
         [Theory]
         [InlineData("RetrieveEvts")]
         [InlineData("RetrieveHisto")]
@@ -226,6 +226,8 @@ namespace SeldeTor.Tests
             {
                 if (member is "GetEvtHasVideos" or "GetAppLatestVersion")
                     Assert.Equal(member == "GetEvtHasVideos" ? "false" : "0.0", await Call(member, true, unknown));
+                else if (member == "GetSupportedLanguages")
+                    Assert.Empty((IEnumerable)await Call(member, true, unknown));
                 else
                     await Assert.ThrowsAnyAsync<Exception>(() => Call(member, true, unknown));
             }

@@ -163,9 +163,14 @@ namespace Android.App
 
         public virtual MenuInflater MenuInflater { get { return new MenuInflater(this); } }
 
+        // A focused view of the content, or of an action view shown in the tool bar, or else the first field.
         public View CurrentFocus
         {
-            get { return contentView == null ? null : FindFocus(contentView) ?? FirstEditText(contentView); }
+            get
+            {
+                return contentView == null ? null : FindFocus(contentView)
+                    ?? OptionsMenu?.Items.Select(i => i.ActionView).FirstOrDefault(v => v != null && v.HasFocus) ?? FirstEditText(contentView);
+            }
         }
 
         static View FindFocus(View view)

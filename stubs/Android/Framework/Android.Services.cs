@@ -77,7 +77,8 @@ namespace Android.Locations
         public const string GpsProvider = "gps";
         public const string NetworkProvider = "network";
 
-        internal readonly HashSet<string> EnabledProviders = new HashSet<string>();
+        // The phone's location is on; the listeners get no position unless one is given.
+        internal readonly HashSet<string> EnabledProviders = new HashSet<string> { GpsProvider, NetworkProvider };
         internal readonly List<KeyValuePair<string, ILocationListener>> Listeners = new List<KeyValuePair<string, ILocationListener>>();
 
         public bool IsProviderEnabled(string provider)

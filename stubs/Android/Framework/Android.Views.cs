@@ -714,6 +714,9 @@ namespace Android.Views
                 return false;
             if (expandListener != null && !expandListener.OnMenuItemActionExpand(this))
                 return false;
+            // The toolbar lays the expanded view out with its own default parameters.
+            if (ActionView != null && ActionView.LayoutParameters == null)
+                ActionView.LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
             IsActionViewExpanded = true;
             return true;
         }

@@ -1,5 +1,6 @@
-// Stand-in for Android.Webkit (Xamarin.Android binding): a WebView that keeps what it is asked to load and reports the page lifecycle; nothing is rendered.
+// Stand-in for Android.Webkit (Xamarin.Android binding): a WebView that keeps what it is asked to load and reports the page lifecycle (fetching a page that calls back into the app, and making its calls); nothing is rendered.
 using System;
+using System.Linq;
 using Android.Content;
 using Android.Graphics;
 using Android.Util;
@@ -108,10 +109,27 @@ namespace Android.Webkit
 
         public WebView(Context context) : base(context)
         {
+            Click += Tapped;
         }
 
         public WebView(Context context, IAttributeSet attrs) : base(context, attrs)
         {
+            Click += Tapped;
+        }
+
+        // A tap on a page whose frame may go full screen presses its player's full-screen button: the page asks the
+        // chrome client to show it full screen.
+        void Tapped(object sender, EventArgs e)
+        {
+            if (!IsDestroyed && Data != null && (Data.Contains("allow=\"fullscreen\"") || Data.Contains("allowfullscreen")))
+                chromeClient.OnShowCustomView(new View(Context), new CustomViewCallback());
+        }
+
+        class CustomViewCallback : Java.Lang.Object, WebChromeClient.ICustomViewCallback
+        {
+            public void OnCustomViewHidden()
+            {
+            }
         }
 
         public WebSettings Settings { get; } = new WebSettings();
@@ -165,6 +183,36 @@ namespace Android.Webkit
 
         void Load(string url)
         {
+            // A page that may call back into the app (JavaScript on, an interface added) is fetched; once it has
+            // loaded, its script's calls to that interface run on a worker thread, as page script calls come.
+            if (Settings.JavaScriptEnabled && JavascriptInterface != null && url.StartsWith("https://"))
+            {
+                System.Threading.Tasks.Task.Run(async () =>
+                {
+                    string page = null;
+                    try
+                    {
+                        page = await new System.Net.Http.HttpClient().GetStringAsync(url);
+                    }
+                    catch (Exception e) when (e is System.Net.Http.HttpRequestException || e is System.Threading.Tasks.TaskCanceledException)
+                    {
+                    }
+                    Android.OS.MainThread.Later(() =>
+                    {
+                        if (IsDestroyed || Url != url)
+                            return;
+                        client.OnPageStarted(this, url, null);
+                        if (page == null)
+                            client.OnReceivedError(this, null, new WebResourceError(ClientError.HostLookup, "net::ERR_NAME_NOT_RESOLVED"));
+                        else
+                            chromeClient.OnProgressChanged(this, 100);
+                        client.OnPageFinished(this, url);
+                        if (page != null)
+                            new System.Threading.Thread(() => RunScript(page)).Start();
+                    });
+                });
+                return;
+            }
             Android.OS.MainThread.Later(() =>
             {
                 if (IsDestroyed || Url != url)
@@ -173,6 +221,32 @@ namespace Android.Webkit
                 chromeClient.OnProgressChanged(this, 100);
                 client.OnPageFinished(this, url);
             });
+        }
+
+        // The page's calls to the app's interface with text arguments, e.g. Android.SetTabs('[...]'), in order.
+        void RunScript(string page)
+        {
+            string call = System.Text.RegularExpressions.Regex.Escape(JavascriptInterfaceName) + @"\.(\w+)\(\s*((?:'(?:[^'\\]|\\.)*'\s*,?\s*)*)\)";
+            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(page, call))
+            {
+                object[] args = System.Text.RegularExpressions.Regex.Matches(m.Groups[2].Value, @"'((?:[^'\\]|\\.)*)'")
+                    .Select(a => (object)System.Text.RegularExpressions.Regex.Replace(a.Groups[1].Value, @"\\(.)", "$1")).ToArray();
+                System.Reflection.MethodInfo method = JavascriptInterface.GetType().GetMethod(m.Groups[1].Value);
+                if (method == null || method.GetCustomAttributes(typeof(JavascriptInterfaceAttribute), true).Length == 0 || method.GetParameters().Length != args.Length)
+                    continue;
+                try
+                {
+                    method.Invoke(JavascriptInterface, args);
+                }
+                catch (System.Reflection.TargetInvocationException e)
+                {
+                    // What the app's method throws ends the app, as on a phone.
+                    if (Android.OS.MainThread.Crash == null)
+                        Android.OS.MainThread.Crash = e.InnerException;
+                    Console.Error.WriteLine("E/AndroidRuntime: " + e.InnerException);
+                    return;
+                }
+            }
         }
 
         public void StopLoading()

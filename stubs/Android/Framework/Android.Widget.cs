@@ -49,6 +49,8 @@ namespace Android.Widget
                 return;
             text = Android.Content.Res.Package.Text(attrs.GetAttributeValue(XmlAttributeSet.AndroidNamespace, "text")) ?? "";
             Hint = Android.Content.Res.Package.Text(attrs.GetAttributeValue(XmlAttributeSet.AndroidNamespace, "hint"));
+            if (attrs.GetAttributeValue(XmlAttributeSet.AndroidNamespace, "drawableRight") != null)
+                compoundDrawables[2] = new Drawable();
         }
 
         protected TextView(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer)
@@ -355,6 +357,14 @@ namespace Android.Widget
         }
 
         public int CheckedRadioButtonId { get; private set; } = -1;
+
+        // A button added already checked becomes the group's choice.
+        public override void AddView(View child, int index)
+        {
+            base.AddView(child, index);
+            if ((child as CompoundButton)?.Checked == true)
+                OnChildChecked((CompoundButton)child);
+        }
 
         internal void OnChildChecked(CompoundButton button)
         {

@@ -81,6 +81,8 @@ namespace Android.Host
                     : (Application)Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { IntPtr.Zero, JniHandleOwnership.DoNotTransfer }, null);
                 Application.Current = application;
                 application.OnCreate();
+                // Firebase makes the install's token at the first start.
+                string token = Firebase.Iid.FirebaseInstanceId.Instance.Token;
                 ClassType launcher = app.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
                 application.StartActivity(new Intent(application, launcher) { Action = "android.intent.action.MAIN" });
             });
@@ -173,7 +175,10 @@ namespace Android.Host
                 CompoundButton button = view as CompoundButton;
                 if (button != null)
                     button.Checked = button is RadioButton || !button.Checked;
-                view.PerformClick();
+                // A finger down and up on the view: a touch handler that takes them leaves no click.
+                bool touched = view.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, view.Width / 2f, view.Height / 2f, 0));
+                if (!(view.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Up, view.Width / 2f, view.Height / 2f, 0)) || touched))
+                    view.PerformClick();
             });
         }
 
@@ -208,7 +213,10 @@ namespace Android.Host
                 Android.Support.V7.Widget.SearchView search = view as Android.Support.V7.Widget.SearchView;
                 TextView field = view as TextView;
                 if (search != null)
-                    search.SetQuery(text, false);
+                {
+                    search.RequestFocus();
+                    search.SetQuery(text, true);
+                }
                 else if (field != null)
                 {
                     field.RequestFocus();
@@ -216,6 +224,18 @@ namespace Android.Host
                 }
                 else
                     throw new ArgumentException(id + " takes no text");
+            });
+        }
+
+        // Presses the keyboard's search key in a field (typing into a search view submits it already).
+        public static void Enter(string id)
+        {
+            Act(() =>
+            {
+                TextView field = Require(id) as TextView;
+                if (field == null)
+                    throw new ArgumentException(id + " takes no key");
+                field.OnEditorAction(Android.Views.InputMethods.ImeAction.Search);
             });
         }
 
@@ -266,16 +286,56 @@ namespace Android.Host
                 View item = (list as ViewGroup)?.GetChildAt(position);
                 if (item == null)
                     throw new ArgumentException("no item " + position + " in " + listId);
+                if (item is CompoundButton)
+                    ((CompoundButton)item).Checked = item is RadioButton || !((CompoundButton)item).Checked;
                 item.PerformClick();
             });
         }
 
-        // Taps an item of the options menu (or of a visible navigation drawer); "home" is the up button.
+        // Taps the view with this id in the item at the position of a list (a button of one row).
+        public static void Item(string listId, int position, string id)
+        {
+            Act(() =>
+            {
+                View item = (Require(listId) as ViewGroup)?.GetChildAt(position);
+                View view = item == null ? null : All(item).FirstOrDefault(v => v.Id == IdOf(id));
+                if (view == null)
+                    throw new ArgumentException("no visible view " + id + " in item " + position + " of " + listId);
+                if (view is CompoundButton)
+                    ((CompoundButton)view).Checked = view is RadioButton || !((CompoundButton)view).Checked;
+                view.PerformClick();
+            });
+        }
+
+        // Drags the item at a position of a list by its handle (the view of the item whose touch starts a drag) and
+        // drops it over the item at another position.
+        public static void Drag(string listId, int from, int to)
+        {
+            Act(() =>
+            {
+                RecyclerView list = Require(listId) as RecyclerView;
+                Android.Support.V7.Widget.Helper.ItemTouchHelper helper = list?.Decorations.OfType<Android.Support.V7.Widget.Helper.ItemTouchHelper>().FirstOrDefault();
+                View item = list?.GetChildAt(from);
+                if (helper == null || item == null)
+                    throw new ArgumentException("no item " + from + " to drag in " + listId);
+                foreach (View view in All(item).ToList())
+                    if (helper.Dragged == null)
+                        view.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, 0, 0, 0));
+                if (helper.Dragged == null)
+                    throw new ArgumentException("item " + from + " of " + listId + " has no handle");
+                helper.MoveDragged(to);
+            });
+        }
+
+        // Taps an item of the options menu (or of a visible navigation drawer, or an entry of a sliding panel's menu by
+        // its text); "home" is the up button.
         public static void Menu(string itemId)
         {
             Act(() =>
             {
                 Activity activity = Require();
+                if (PanelEntry(activity, itemId))
+                    return;
                 int id = IdOf(itemId);
                 IMenuItem item = activity.OptionsMenu?.FindItem(id);
                 if (item == null && id == Android.Resource.Id.Home)
@@ -290,9 +350,37 @@ namespace Android.Host
                 }
                 if (!item.IsVisible || !item.IsEnabled)
                     throw new ArgumentException("menu item " + itemId + " is not shown");
-                if (!activity.OnOptionsItemSelected(item) && item.ActionView != null)
+                // A share item sends its intent to the app the user picks.
+                ShareActionProvider share = Android.Support.V4.View.MenuItemCompat.GetActionProvider(item) as ShareActionProvider;
+                if (share?.ShareIntent != null)
+                    activity.StartActivity(share.ShareIntent);
+                else if (!activity.OnOptionsItemSelected(item) && item.ActionView != null)
                     item.ExpandActionView();
             });
+        }
+
+        // Opens the sliding panel (as a tap on its handle does) and taps its entry holding this text, shown or kept
+        // hidden in the entry (as a destination).
+        static bool PanelEntry(Activity activity, string text)
+        {
+            Com.Sothree.Slidinguppanel.SlidingUpPanelLayout layout = All(activity.ContentView).OfType<Com.Sothree.Slidinguppanel.SlidingUpPanelLayout>().FirstOrDefault();
+            List<View> entries = layout == null || layout.ChildCount < 2 ? new List<View>() : Tree(layout.GetChildAt(1))
+                .Where(v => v.Visibility == ViewStates.Visible && Tree(v).OfType<TextView>().Any(t => t.Text == text)).ToList();
+            if (entries.Count == 0)
+                return false;
+            layout.SetPanelState(Com.Sothree.Slidinguppanel.SlidingUpPanelLayout.PanelState.Expanded);
+            if (!entries.Any(v => v.PerformClick()))
+                throw new ArgumentException("menu item " + text + " takes no tap");
+            return true;
+        }
+
+        static IEnumerable<View> Tree(View view)
+        {
+            yield return view;
+            ViewGroup group = view as ViewGroup;
+            for (int i = 0; group != null && i < group.ChildCount; i++)
+                foreach (View child in Tree(group.GetChildAt(i)))
+                    yield return child;
         }
 
         // Presses a button of the open dialog: positive, negative or neutral.
@@ -355,7 +443,8 @@ namespace Android.Host
             {
                 Intent external = Activity.External;
                 if (external != null)
-                    sb.Append("opened ").Append(external.Action).Append(external.Data == null ? "" : " " + external.Data).Append('\n');
+                    sb.Append("opened ").Append(external.Action).Append(external.Data == null ? "" : " " + external.Data)
+                      .Append(external.GetStringExtra(Intent.ExtraText) == null ? "" : Quote(external.GetStringExtra(Intent.ExtraText))).Append('\n');
                 Activity activity = Activity.Top;
                 sb.Append(activity == null ? "no activity" : activity.GetType().Name).Append('\n');
                 FragmentActivity host = activity as FragmentActivity;
@@ -414,7 +503,7 @@ namespace Android.Host
 
         static void Dump(StringBuilder sb, View view, int depth)
         {
-            if (view.Visibility != ViewStates.Visible)
+            if (view.Visibility != ViewStates.Visible || OffScreen(view))
                 return;
             string text = Text(view);
             if (view.Id != -1 || text != null)
@@ -441,7 +530,8 @@ namespace Android.Host
             }
         }
 
-        // What a view shows as text: its text (or hint), a toolbar's title, a page's address, a spinner's choice.
+        // What a view shows as text: its text (or hint), a toolbar's title, a page's address, a spinner's choice, a bar
+        // chart's bars (legend value, ...).
         static string Text(View view)
         {
             TextView field = view as TextView;
@@ -460,6 +550,9 @@ namespace Android.Host
             AbsSpinner spinner = view as AbsSpinner;
             if (spinner != null && spinner.Adapter != null && spinner.SelectedItemPosition >= 0)
                 return Quote(spinner.Adapter.GetItem(spinner.SelectedItemPosition)?.ToString());
+            BarChart.BarChartView chart = view as BarChart.BarChartView;
+            if (chart != null && chart.ItemsSource != null)
+                return Quote(string.Join(", ", chart.ItemsSource.Select(b => b.Legend + " " + b.Value.ToString(System.Globalization.CultureInfo.InvariantCulture))));
             return null;
         }
 
@@ -496,7 +589,7 @@ namespace Android.Host
         // A host action: run on the UI thread, then wait until the app is idle.
         static void Act(Action action)
         {
-            MainThread.Send(action);
+            MainThread.Send(() => { Snackbar.Expire(); action(); });
             WaitIdle();
         }
 
@@ -532,13 +625,19 @@ namespace Android.Host
         // The visible views of a tree, parents first.
         static IEnumerable<View> All(View view)
         {
-            if (view == null || view.Visibility != ViewStates.Visible)
+            if (view == null || view.Visibility != ViewStates.Visible || OffScreen(view))
                 yield break;
             yield return view;
             ViewGroup group = view as ViewGroup;
             for (int i = 0; group != null && i < group.ChildCount; i++)
                 foreach (View child in All(group.GetChildAt(i)))
                     yield return child;
+        }
+
+        static bool OffScreen(View view)
+        {
+            Com.Sothree.Slidinguppanel.SlidingUpPanelLayout layout = (view.Parent as View)?.Parent as Com.Sothree.Slidinguppanel.SlidingUpPanelLayout;
+            return layout != null && layout.OffScreen(view);
         }
 
         static AppDialog TopDialog()

@@ -367,9 +367,47 @@ namespace Android.Support.Design.Widget
         {
         }
 
-        public string Error { get; set; }
+        string error;
+        bool errorEnabled;
+        TextView errorView;
 
-        public bool ErrorEnabled { get; set; }
+        // A text shows below the field (enabling the error); none, or the error disabled, hides it.
+        public string Error
+        {
+            get { return error; }
+            set
+            {
+                error = value;
+                if (!string.IsNullOrEmpty(value))
+                    errorEnabled = true;
+                ShowError();
+            }
+        }
+
+        public bool ErrorEnabled
+        {
+            get { return errorEnabled; }
+            set
+            {
+                errorEnabled = value;
+                if (!value)
+                    error = null;
+                ShowError();
+            }
+        }
+
+        void ShowError()
+        {
+            if (errorView == null && string.IsNullOrEmpty(error))
+                return;
+            if (errorView == null)
+            {
+                errorView = new TextView(Context);
+                AddView(errorView);
+            }
+            errorView.Text = error ?? "";
+            errorView.Visibility = errorEnabled && !string.IsNullOrEmpty(error) ? ViewStates.Visible : ViewStates.Gone;
+        }
     }
 }
 

@@ -712,7 +712,8 @@ namespace Android.Support.V4.App
                     ChannelId = notification.ChannelId,
                     Title = notification.Title,
                     Text = notification.Text,
-                    ContentIntent = notification.ContentIntent
+                    ContentIntent = notification.ContentIntent,
+                    AutoCancel = AutoCancel
                 };
                 if (Style != null)
                     Style.Apply(built.Extras);

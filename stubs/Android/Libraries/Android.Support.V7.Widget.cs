@@ -72,6 +72,8 @@ namespace Android.Support.V7.Widget
             decorations.Add(decor);
         }
 
+        internal IEnumerable<ItemDecoration> Decorations { get { return decorations; } }
+
         public void AddOnScrollListener(OnScrollListener listener)
         {
             scrollListeners.Add(listener);
@@ -95,10 +97,11 @@ namespace Android.Support.V7.Widget
                 listener.OnScrolled(this, 0, dy);
         }
 
-        // One holder per item, created and bound in order on the UI thread; the old holders are handed back first.
+        // One holder per item, created and bound in order on the UI thread at its next layout pass (after the work
+        // already queued, as a layout request waits for the next frame); the old holders are handed back first.
         internal void Rebind()
         {
-            Android.OS.MainThread.Post(Bind);
+            Android.OS.MainThread.Later(Bind);
         }
 
         void Bind()

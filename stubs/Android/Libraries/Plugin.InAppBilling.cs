@@ -71,8 +71,9 @@ namespace Plugin.InAppBilling
         public static IInAppBilling Current { get { return current; } }
     }
 
-    // The store knows no product and owns no purchase: a purchase never goes through. Only a test may put a
-    // product in the catalogue or a purchase among the owned ones, through AddProduct and AddPurchase.
+    // The store knows each product asked for by its id alone and owns no purchase: a purchase never goes through.
+    // Only a test may give a product its name and price or put a purchase among the owned ones, through AddProduct
+    // and AddPurchase.
     public class InAppBillingImplementation : IInAppBilling
     {
         static readonly List<InAppBillingProduct> products = new List<InAppBillingProduct>();
@@ -107,7 +108,8 @@ namespace Plugin.InAppBilling
         public Task<IEnumerable<InAppBillingProduct>> GetProductInfoAsync(ItemType itemType, params string[] productIds)
         {
             lock (products)
-                return Task.FromResult<IEnumerable<InAppBillingProduct>>(products.Where(p => productIds.Contains(p.ProductId)).ToList());
+                return Task.FromResult<IEnumerable<InAppBillingProduct>>(productIds.Select(id => products.FirstOrDefault(p => p.ProductId == id)
+                    ?? new InAppBillingProduct { ProductId = id, Name = id, LocalizedPrice = "" }).ToList());
         }
 
         public Task<IEnumerable<InAppBillingPurchase>> GetPurchasesAsync(ItemType itemType)

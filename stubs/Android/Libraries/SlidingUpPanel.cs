@@ -29,6 +29,13 @@ namespace Com.Sothree.Slidinguppanel
 
         internal PanelState State { get { return state; } }
 
+        // While collapsed only the panel's handle (its first child) shows: the rest of the panel lies below the screen.
+        internal bool OffScreen(View view)
+        {
+            ViewGroup panel = ChildCount > 1 ? GetChildAt(1) as ViewGroup : null;
+            return state == PanelState.Collapsed && panel != null && view.Parent == panel && view != panel.GetChildAt(0);
+        }
+
         public void AddPanelSlideListener(IPanelSlideListener listener)
         {
             listeners.Add(listener);

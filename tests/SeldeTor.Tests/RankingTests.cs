@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Android.Host;
+using Android.Widget;
+using SeldeTor.Droid;
+using SeldeTor.Server;
+using Xunit;
+
+namespace SeldeTor.Tests
+{
+    // Leaders (live ranking) and results of a race: from a race tile (Leaders, Results) and from the event menu
+    // (ResultsFragment), filtered by category and country, on line and from the store.
+    [Collection("Server")]
+    public class RankingTests : IDisposable
+    {
+        readonly AppHost app;
+
+        public RankingTests(ServerFixture fixture)
+        {
+            app = new AppHost(fixture);
+        }
+
+        public void Dispose()
+        {
+            Device.Online = true;
+            app.Dispose();
+        }
+
+        Event Live => app.Server.Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
+
+        Event Past => app.Server.Data.Events.Single(e => e.Id == "alpitrail" && e.Histo);
+
+        // The texts shown by the visible views with this id, in screen order.
+        static List<string> Shown(string id)
+        {
+            return Regex.Matches(Device.Screen(), "^ *" + id + " \\S+ \"(.*)\"$", RegexOptions.Multiline).Select(m => m.Groups[1].Value).ToList();
+        }
+
+        // Selects the spinner's choice showing this text.
+        static void Choose(string spinnerId, string text)
+        {
+            ISpinnerAdapter choices = ((Spinner)Device.Find(spinnerId)).Adapter;
+            Device.Item(spinnerId, Enumerable.Range(0, choices.Count).Single(i => choices.GetItem(i).ToString() == text));
+        }
+
+        static List<string> Names(IEnumerable<Server.Runner> runners)
+        {
+            return runners.Select(r => r.First + " " + r.Last + " - " + r.Bib).ToList();
+        }
+
+        // A race's results: its finishers in order, then those who withdrew.
+        static List<Server.Runner> Results(Server.Race race, Func<Server.Runner, bool> filter)
+        {
+            return race.Ranking(filter).Concat(race.Runners.Where(r => r.State == "r" && filter(r))).ToList();
+        }
+
+        static int Doss()
+        {
+            return Assert.IsType<RunnerInfos>(Device.Current).Intent.GetIntExtra("doss", 0);
+        }
+
+        void OpenPastEdition()
+        {
+            Device.Tap("evtChoiceHistoButton");
+            Device.Item("rvEvts", 0);
+            Device.Dialog("positive");
+        }
+
+        [Fact]
+        public void LeadersOfARaceByCategoryAndCountryOpenTheRunner()
+        {
+            app.Start();
+            Device.Item("rvEvts", 0);
+
+            Device.Tap("rankButton");
+
+            Assert.IsType<Leaders>(Device.Current);
+            Assert.Equal(Names(Live.Races[0].Ranking()), Shown("nameRun"));
+            Device.Menu("filtre");
+            Choose("RaceSpinner", Live.Races[1].Title);
+            Choose("CatsSpinner", "Scratch women");
+            Choose("CountrySpinner", "France");
+            Device.Tap("btnSubmit");
+            List<Server.Runner> shown = Live.Races[1].Ranking(r => r.Sex == "F" && r.Country == "FRA");
+            Assert.Equal(Names(shown), Shown("nameRun"));
+            Device.Item("rvLeaders", 0); // a group's header
+            Assert.IsType<Leaders>(Device.Current);
+            Device.Item("rvLeaders", 1);
+            Assert.Equal(shown[0].Bib, Doss());
+        }
+
+        [Fact]
+        public void WithoutCountriesLeadersAreFilteredByCategoryOnly()
+        {
+            List<Named> countries = Live.Countries.ToList();
+            lock (app.Server.Data.Lock)
+                Live.Countries.Clear();
+            try
+            {
+                app.Start();
+                Device.Item("rvEvts", 0);
+                Device.Tap("rankButton");
+                Device.Menu("filtre");
+
+                Assert.Null(Device.Find("CountrySpinner"));
+                Choose("CatsSpinner", "Scratch women");
+                Device.Tap("btnSubmit");
+                Assert.Equal(Names(Live.Races[0].Ranking(r => r.Sex == "F")), Shown("nameRun"));
+            }
+            finally
+            {
+                lock (app.Server.Data.Lock)
+                    Live.Countries.AddRange(countries);
+            }
+        }
+
+        [Fact]
+        public void ResultsOfARaceByCategoryAndCountryOpenTheRunner()
+        {
+            app.Start();
+            OpenPastEdition();
+
+            Device.Tap("rankButton");
+
+            Assert.IsType<Results>(Device.Current);
+            Assert.Equal(Names(Results(Past.Races[0], r => true)), Shown("tvRunnerNameResultsListItem"));
+            Device.Menu("action_filters_results");
+            Choose("spCatResults", "Scratch women");
+            Choose("spCountryResults", "France");
+            Device.Tap("button_update_results");
+            List<Server.Runner> shown = Results(Past.Races[0], r => r.Sex == "F" && r.Country == "FRA");
+            Assert.Equal(Names(shown), Shown("tvRunnerNameResultsListItem"));
+            Device.Item("rvResults", 0);
+            Assert.Equal(shown[0].Bib, Doss());
+        }
+
+        [Fact]
+        public void ResultsFromTheMenuShowTheChosenRaceAndGoBackToTheFilters()
+        {
+            app.Start();
+            Device.Item("rvEvts", 0);
+            Device.Stop();
+            app.Start(); // the menu offers results once a stored race has a finisher
+
+            Device.Menu("Results");
+            Choose("raceSpinner", Live.Races[1].Title);
+            Choose("countrySpinner", "France");
+            Device.Tap("buttonSearchResults");
+
+            Assert.IsType<ResultsFragment>(((MainEvtActivity)Device.Current).presentedFragment);
+            List<Server.Runner> shown = Results(Live.Races[1], r => r.Country == "FRA");
+            Assert.Equal(Names(shown), Shown("tvRunnerNameResultsListItem"));
+            Assert.Null(Device.Find("llFilters"));
+            Device.Item("rvResults", 0);
+            Assert.Equal(shown[0].Bib, Doss());
+            Device.Back();
+            Device.Tap("backToResultsLL");
+            Assert.Null(Device.Find("llResults"));
+            Assert.NotNull(Device.Find("buttonSearchResults"));
+        }
+
+        // A race tile opens the leaders of a running race or the results of a finished one; off line it shows the last
+        // ranking stored for it, with the time of that update.
+        [Theory]
+        [InlineData(false, "nameRun", "tvLastUpdate", "lastUpdateLeadersscratchULTRAalpitrail")]
+        [InlineData(true, "tvRunnerNameResultsListItem", "tv_last_update_results", "lastUpdateResultsscratchULTRAallalpitrail")]
+        public void OffLineARaceTileShowsTheLastStoredRankingWithItsTime(bool past, string names, string banner, string key)
+        {
+            app.Start();
+            if (past)
+                OpenPastEdition();
+            else
+                Device.Item("rvEvts", 0);
+            Device.Tap("rankButton");
+            List<string> online = Shown(names);
+            Assert.Null(Device.Find(banner));
+            Device.Back();
+            Device.Online = false;
+
+            Device.Tap("rankButton");
+
+            Assert.Equal(online, Shown(names));
+            Assert.Equal("Last update : " + app.Prefs.GetString(key, "none"), ((TextView)Device.Find(banner)).Text);
+        }
+
+        // On line a choice with no runner has no result; off line with nothing stored the ranking cannot load.
+        [Theory]
+        [InlineData(true, "llErrorNoResults")]
+        [InlineData(false, "llLoadingError")]
+        public void ARankingWithNoRowSaysWhy(bool online, string shown)
+        {
+            app.Start();
+            Device.Item("rvEvts", 0);
+            Device.Tap("rankButton");
+            Device.Menu("filtre");
+            Device.Online = online;
+
+            Choose("CatsSpinner", Live.Cats.First(c => !Live.Races[0].Runners.Any(r => r.Cat == c.Id)).Name);
+            Device.Tap("btnSubmit");
+
+            Assert.NotNull(Device.Find(shown));
+            Assert.Null(Device.Find("llLeaders"));
+        }
+    }
+}
