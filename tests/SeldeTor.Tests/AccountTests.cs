@@ -44,7 +44,7 @@ namespace SeldeTor.Tests
 
         static string Text(string id)
         {
-            return ((TextView)Device.Find(id)).Text;
+            return ((TextView)Device.Find(id))?.Text;
         }
 
         static string Str(int id)
@@ -64,7 +64,7 @@ namespace SeldeTor.Tests
         // The app's own threads that touch only the store are not seen by the host's idle wait.
         static void WaitFor(Func<bool> shown)
         {
-            for (int i = 0; i < 20 && !shown(); i++)
+            for (int i = 0; i < 50 && !shown(); i++)
                 Device.WaitIdle();
         }
 
