@@ -188,7 +188,7 @@ namespace SeldeTor.Server
         [JsonIgnore] public DateTime StartTime => Evt.StartTime.AddHours(StartAfter);
         [JsonIgnore] public List<Runner> Runners => Evt.Runners.Where(r => r.RaceData == this).ToList();
         [JsonIgnore] public bool Launched => StartTime <= Evt.Now;
-        [JsonIgnore] public bool Finished => Evt.Histo || (Launched && Runners.All(r => r.State != "a" && r.State != "np"));
+        [JsonIgnore] public bool Finished => Evt.Histo || (Launched && Runners.All(r => r.State != "r" && r.State != "np"));
         [JsonIgnore] public bool HasFinisher => Runners.Any(r => r.State == "f");
 
         public Pt Pt(int id) => Pts.FirstOrDefault(p => p.Id == id);
@@ -199,7 +199,7 @@ namespace SeldeTor.Server
 
         // Ranking of the race: classified runners (not out, at least one passage) by furthest point, then time there.
         public List<Runner> Ranking(Func<Runner, bool> filter = null) =>
-            Runners.Where(r => r.LastPt != null && r.State != "r" && (filter == null || filter(r)))
+            Runners.Where(r => r.LastPt != null && r.State != "s" && (filter == null || filter(r)))
                    .OrderByDescending(r => Pts.IndexOf(r.LastPt)).ThenBy(r => r.Elapsed(r.LastPt).Value).ThenBy(r => r.Bib).ToList();
     }
 
@@ -240,7 +240,7 @@ namespace SeldeTor.Server
         // Relay: the team name and its members (First, Last, Palm).
         public string Team { get; set; }
         public List<Runner> Members { get; set; }
-        // Set only for a runner out of the race ("r"); otherwise computed, see State.
+        // Set only for a runner out of the race ("s"); otherwise computed, see State.
         public string Out { get; set; }
         public int Pena { get; set; }
         // Point id -> elapsed time since the race start, "H:mm:ss".
@@ -259,8 +259,8 @@ namespace SeldeTor.Server
         // The last point passed, or null.
         [JsonIgnore] public Pt LastPt => RaceData.Pts.LastOrDefault(p => Elapsed(p) != null);
 
-        // f finished, a running, r out, np not started.
-        [JsonIgnore] public string State => Out ?? (LastPt == null ? "np" : LastPt == RaceData.Pts.Last() ? "f" : RaceData.Evt.Histo ? "r" : "a");
+        // f finished, r running, s out, np not started.
+        [JsonIgnore] public string State => Out ?? (LastPt == null ? "np" : LastPt == RaceData.Pts.Last() ? "f" : RaceData.Evt.Histo ? "s" : "r");
 
         public int Rank(Func<Runner, bool> filter = null) => RaceData.Ranking(filter).IndexOf(this) + 1;
         public int RankAt(Pt pt, Func<Runner, bool> filter = null) => RaceData.PassedAt(pt, filter).IndexOf(this) + 1;
@@ -270,7 +270,7 @@ namespace SeldeTor.Server
         public Dictionary<Pt, TimeSpan> Expected()
         {
             Dictionary<Pt, TimeSpan> res = new Dictionary<Pt, TimeSpan>();
-            if (State != "a" && State != "np")
+            if (State != "r" && State != "np")
                 return res;
             Pt last = LastPt;
             double minPerKm = last != null && last.Km > 0 ? Elapsed(last).Value.TotalMinutes / last.Km : RaceData.Pace;

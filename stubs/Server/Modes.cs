@@ -8,9 +8,9 @@
 // for a live one), Languages, Products (id -> days of premium), menu, widgets, WebTv and Webcams, Transport,
 // Cats and Countries ({id, name}), Races (Id, Title, ..., StartAfter hours, Pace, Pts: course points with km,
 // altitude, climb, profile x/y, services, access) and Runners (Bib, First, Last, Sex, Cat, Country, Club, Town,
-// Race, Team/Members for relays, Out = "r" when out, Pass: point id -> elapsed "H:mm:ss", Palm, Videos).
+// Race, Team/Members for relays, Out = "s" when out, Pass: point id -> elapsed "H:mm:ss", Palm, Videos).
 // Computed: Event.Date (Data.DateText), Race.StartTime/Launched/Finished, Race.Ranking(filter) and PassedAt(pt),
-// Runner.State (f, a, r, np), Rank(filter), RankAt(pt), LastPt, Elapsed(pt), PassTime(pt), Expected().
+// Runner.State (f, r, s, np), Rank(filter), RankAt(pt), LastPt, Elapsed(pt), PassTime(pt), Expected().
 // Answer tries the modes below, then RestModes.Answer (null: not its mode; 404 if no one answers), holding data.Lock.
 using System;
 using System.Collections.Generic;
@@ -309,7 +309,7 @@ namespace SeldeTor.Server
                 {
                     TimeSpan elapsed = r.Elapsed(pt).Value;
                     points[pt.Id.ToString()] = Runner.ElapsedText(elapsed);
-                    bool withdraw = r.State == "r" && pt == r.LastPt;
+                    bool withdraw = r.State == "s" && pt == r.LastPt;
                     res.Add(new
                     {
                         withdraw, bib = r.Bib, name = r.Team ?? r.First + " " + r.Last, evt = evt.Id, race = r.Race, pointId = pt.Id, pointName = pt.N,

@@ -41,7 +41,7 @@ namespace SeldeTor.Server
                     return Modes.Json(race == null ? new object[0] : race.Ranking(filter).Select((r, i) => Leader(req.Param("cat"), r, i + 1)));
                 case "LTFFGetResults":
                     return Modes.Json(race == null ? new object[0] : race.Ranking(filter).Where(r => r.State == "f")
-                        .Concat(race.Runners.Where(r => r.State == "r" && filter(r))).Select((r, i) => Result(req.Param("cat"), r, r.State == "f" ? i + 1 : -1)));
+                        .Concat(race.Runners.Where(r => r.State == "s" && filter(r))).Select((r, i) => Result(req.Param("cat"), r, r.State == "f" ? i + 1 : -1)));
                 case "LTFFGetProgress":
                     return Modes.Json(race == null ? new object[0] : race.Runners.Where(filter).OrderBy(r => r.Bib).Select(Progress));
                 case "LTFFGetItraFavs":
@@ -135,9 +135,12 @@ namespace SeldeTor.Server
 
         static object ItraFav(string cat, Runner r) => new
         {
-            evt = r.Evt.Id, race = r.Race, type = cat, doss = r.Bib, clt = r.Rank(), cote = r.Palm.Cote, state = r.State, firstName = r.First,
+            evt = r.Evt.Id, race = r.Race, type = cat, doss = r.Bib, clt = r.Rank(), cote = r.Palm.Cote, state = ItraState(r.State), firstName = r.First,
             lastName = r.Last, country = r.Country, cat = r.Cat, tps = Tps(r), lastPt = r.LastPt?.N ?? "",
         };
+
+        // The ITRA favourites' own codes: a still on course (shown with the last point), r out.
+        static string ItraState(string state) => state == "r" ? "a" : state == "s" ? "r" : state;
 
         // Each point of the race in course order: the day (Saturday 1 .. Friday 7) and time of the passage, or day 0 and
         // no time.
@@ -170,7 +173,7 @@ namespace SeldeTor.Server
         static object Stats(Event evt, string race, string name, List<Runner> runners) => new
         {
             evt = evt.Id, race, raceName = name, nbp = runners.Count(r => r.State != "np"), nbpf = runners.Count(r => r.State != "np" && r.Sex == "F"),
-            nbf = runners.Count(r => r.State == "f"), nbff = runners.Count(r => r.State == "f" && r.Sex == "F"), nba = runners.Count(r => r.State == "r"),
+            nbf = runners.Count(r => r.State == "f"), nbff = runners.Count(r => r.State == "f" && r.Sex == "F"), nba = runners.Count(r => r.State == "s"),
             nbi = runners.Count(r => r.State == "np"),
         };
 

@@ -222,7 +222,7 @@ namespace SeldeTor.Tests
             Assert.False(app.Prefs.GetBoolean("isLogged", false));
         }
 
-        [Fact(Skip = "Passes alone; after the whole suite the details edit does not go through yet")]
+        [Fact]
         public async Task TheAccountsDetailsAndPasswordAreEditedThenTheUserLogsOut()
         {
             string mail = await Registered("Secret-1");
@@ -232,19 +232,19 @@ namespace SeldeTor.Tests
             Assert.Equal("Zoe Ray", Text("title_textview"));
 
             Device.Tap("editInfosButton");
-            Device.Type("editFirstnameTextField", "zoé");
-            Device.Type("editLastnameTextField", "rey");
+            Device.Type("editFirstnameTextField", "chloé");
+            Device.Type("editLastnameTextField", "dubois");
             Device.Tap("editBirthdateTextField");
             Device.Type("dialog", "1991-02-03");
             Device.Dialog("positive");
             Device.Type("editTelNumTextField", "+33611111111");
             Device.Tap("editModeAction");
-            WaitFor(() => Device.Find("accountDetailsLinearLayout") != null && Text("title_textview") == "Zoé REY");
+            WaitFor(() => Device.Find("accountDetailsLinearLayout") != null && Text("title_textview") == "Chloé DUBOIS");
 
-            Assert.Equal(("Zoé REY", new DateTime(1991, 2, 3).ToShortDateString(), "+33611111111"), (Text("title_textview"), Text("infosBirthdateTextView"), Text("telNumTextView")));
+            Assert.Equal(("Chloé DUBOIS", new DateTime(1991, 2, 3).ToShortDateString(), "+33611111111"), (Text("title_textview"), Text("infosBirthdateTextView"), Text("telNumTextView")));
             Account account = Account(mail);
-            Assert.Equal(("Zoé", "REY", "1991-02-03", "+33611111111"), (account.FirstName, account.LastName, account.Birthdate, account.TelNum));
-            Assert.Equal(("Zoé", new DateTime(1991, 2, 3)), (TestStore.Database.GetUser().FirstName, TestStore.Database.GetUser().BirthDate));
+            Assert.Equal(("Chloé", "DUBOIS", "1991-02-03", "+33611111111"), (account.FirstName, account.LastName, account.Birthdate, account.TelNum));
+            Assert.Equal(("Chloé", new DateTime(1991, 2, 3)), (TestStore.Database.GetUser().FirstName, TestStore.Database.GetUser().BirthDate));
 
             Device.Tap("editPasswordButton");
             Device.Type("oldPasswordTextField", "Wrong-1");

@@ -162,7 +162,7 @@ namespace SeldeTor.Tests
         {
             Runner runner = await new RunnersManager().GetRunner(Edition(Live), 101);
 
-            Assert.Equal(("Bernard", "Lucas", "Ultra 110 km", "ULTRA", "a", 1, true), (runner.LastName, runner.FirstName, runner.Race, runner.RaceId, runner.State, runner.Clt, runner.hasVideos));
+            Assert.Equal(("Bernard", "Lucas", "Ultra 110 km", "ULTRA", "r", 1, true), (runner.LastName, runner.FirstName, runner.Race, runner.RaceId, runner.State, runner.Clt, runner.hasVideos));
             Point[] points = Db.GetPoints("alpitrail", 101);
             Assert.Equal(new[] { "1", "2", "3", "4", "5", "6" }, points.Select(p => p.IdPt));
             Assert.Equal(("Crête Blanche", 85.3, "09:20:12", false), (points[4].Name, points[4].Km, points[4].Tps, points[4].isPrev));

@@ -53,7 +53,7 @@ namespace SeldeTor.Tests
         // A race's results: its finishers in order, then those who withdrew.
         static List<Server.Runner> Results(Server.Race race, Func<Server.Runner, bool> filter)
         {
-            return race.Ranking(filter).Concat(race.Runners.Where(r => r.State == "r" && filter(r))).ToList();
+            return race.Ranking(filter).Concat(race.Runners.Where(r => r.State == "s" && filter(r))).ToList();
         }
 
         static int Doss()

@@ -91,7 +91,7 @@ namespace SeldeTor.Tests
             List<Server.Runner> women = LiveData.Runners.Where(r => r.Race == "TRAIL" && r.Sex == "F").ToList();
             string arrival = LiveData.Races.First(x => x.Id == "TRAIL").Pts.Last().Id.ToString();
             Assert.Equal(women.Count(r => r.Out == null && r.Pass.ContainsKey(arrival)), online.Count(r => r.Clt > 0));
-            Assert.Equal(women.Where(r => r.Out == "r").Select(r => r.Bib), online.Where(r => r.Clt == -1).Select(r => r.Doss));
+            Assert.Equal(women.Where(r => r.Out == "s").Select(r => r.Bib), online.Where(r => r.Clt == -1).Select(r => r.Doss));
             Assert.Equal(online.Where(r => r.Clt > 0).Select(r => r.Tps).OrderBy(t => t), online.Where(r => r.Clt > 0).Select(r => r.Tps));
 
             Database.UpdateResults("scratchF", online);
@@ -177,7 +177,7 @@ namespace SeldeTor.Tests
             Stats[] online = await Rest.RetrieveStats(true, Live);
             Assert.Equal(new[] { "T" }.Concat(LiveData.Races.Select(r => r.Id)), online.Select(s => s.Race));
             Stats trail = online.First(s => s.Race == "TRAIL");
-            Assert.Equal(LiveData.Runners.Count(r => r.Race == "TRAIL" && r.Out == "r"), trail.Nba);
+            Assert.Equal(LiveData.Runners.Count(r => r.Race == "TRAIL" && r.Out == "s"), trail.Nba);
             Assert.Equal(trail.Nbf, Database.GetStatsDetails(Live.EvtId, "TRAIL", "catA").Sum(d => d.Nb));
             Assert.Equal(trail.Nbp, Database.GetStatsDetails(Live.EvtId, "TRAIL", "catP").Sum(d => d.Nb));
             Assert.Equal(online.First().Nbf, Database.GetStatsDetails(Live.EvtId, "T", "ptA").Sum(d => d.Nb));

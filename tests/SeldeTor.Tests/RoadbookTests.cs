@@ -136,6 +136,8 @@ namespace SeldeTor.Tests
 
             RoutesFragment routes = Assert.IsType<RoutesFragment>(Main.presentedFragment);
             Assert.Equal("setTimeout(selectPt('ULTRA', '" + r.LastPt.Id + "'), 30000);", routes.Browser.LastScript);
+            // On course, the profile marks the runner's predicted km (in tenths).
+            Assert.EndsWith("&km=" + (int)((float)r.Expected().Keys.First().Km * 10) + "&rc=ULTRA", routes.Browser.Url);
         }
 
         // The drawer's course map, an activity of its own, gets the same profile tabs from its page.
@@ -214,6 +216,11 @@ namespace SeldeTor.Tests
             Assert.Equal(new[] { "105 - " + r.First + " " + r.Last }, Texts("favTV"));
             RunnerEstimate estimate = TestStore.Database.GetRunnerEstimates(Live.Id, "ULTRA", pt.Id).Single(e => e.Bib == "105");
             Assert.Equal(Data.TimeText(r.RaceData.StartTime + r.Expected()[pt]), estimate.Time);
+            Assert.Equal(new[] { estimate.Time }, Texts("etaTV"));
+            // The presence window is proposed around the estimates of the favourites on course.
+            Device.Tap("presence_SW");
+            DateTime eta = DateTime.Parse(estimate.Time);
+            Assert.Equal((Shown(eta.AddMinutes(-15)), Shown(eta.AddMinutes(15))), (Text("arrive_TV"), Text("leave_TV")));
 
             Device.Tap("see_on_map_BTN");
             Assert.StartsWith("opened android.intent.action.VIEW geo:45.874,6.951", Device.Screen());

@@ -115,9 +115,12 @@ namespace SeldeTor.Tests
             Search(r.Last);
 
             Assert.Contains("toolbar Toolbar \"" + r.First + " " + r.Last + "\"", Device.Screen());
-            Assert.Equal("Active", Text("runnerStatusTextView"));
+            Assert.Equal("Racing", Text("runnerStatusTextView"));
             Assert.Equal(r.Rank() + "°", Info("rankingInfoWithTitleView"));
-            Assert.Equal(Server.Runner.ElapsedText(r.Elapsed(last).Value), Info("runningTimeInfoWithTitleView"));
+            // A runner on course: the running time is counted from the start up to the phone's clock, taken to be in
+            // the event's time zone.
+            int[] shown = Info("runningTimeInfoWithTitleView").Split(':').Select(int.Parse).ToArray();
+            Assert.InRange((new TimeSpan(shown[0], shown[1], shown[2]) - (DateTime.Now - r.RaceData.StartTime)).TotalSeconds, -60, 60);
             Assert.Equal((last.N, r.PassTime(last).Value.ToString("ddd HH:mm:ss", CultureInfo.InvariantCulture)), (Text("lastPointTextView"), Text("lastTimeTextView")));
             Assert.Equal((next.N, (r.RaceData.StartTime + r.Expected()[next]).ToString("ddd HH:mm", CultureInfo.InvariantCulture)), (Text("nextPointTextView"), Text("nextTimeTextView")));
 
@@ -206,7 +209,7 @@ namespace SeldeTor.Tests
             Device.Tap("btnLoadError");
 
             Assert.Null(Device.Find("btnLoadError"));
-            Assert.Equal("Active", Text("runnerStatusTextView"));
+            Assert.Equal("Racing", Text("runnerStatusTextView"));
         }
 
         // A guest's favourite is kept on the phone only; a logged-in user's also on the server.

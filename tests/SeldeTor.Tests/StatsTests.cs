@@ -57,7 +57,7 @@ namespace SeldeTor.Tests
         static void AssertShows(IEnumerable<Server.Runner> runners)
         {
             List<Server.Runner> started = runners.Where(r => r.State != "np").ToList(), finished = runners.Where(r => r.State == "f").ToList();
-            Assert.Equal((started.Count + "", started.Count(r => r.Sex == "F") + "", runners.Count(r => r.State == "r") + "", finished.Count + ""),
+            Assert.Equal((started.Count + "", started.Count(r => r.Sex == "F") + "", runners.Count(r => r.State == "s") + "", finished.Count + ""),
                          (Text("tvStatsBnbp"), Text("tvStatsBnbf"), Text("tvStatsBnba"), Text("tvStatsPa_abs")));
             Assert.Equal(Bars(started, r => r.Cat), Chart("barChartCategoriesP"));
             Assert.Equal(Bars(finished, r => r.Cat), Chart("barChartCategoriesA"));
