@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using Android.Host;
 using Android.Support.Design.Widget;
@@ -15,36 +13,12 @@ namespace SeldeTor.Tests
     // Logging in, creating an account, managing it and the event's settings, through the app's own screens on the
     // Android stand-in, against the web services' stand-in.
     [Collection("Server")]
-    public class AccountTests : IDisposable
+    public class AccountTests : AppTest
     {
         const string BenMail = "ben.okoro@example.org", BenPassword = "Ridge-42";
 
-        readonly AppHost app;
-
-        public AccountTests(ServerFixture fixture)
+        public AccountTests(ServerFixture fixture) : base(fixture)
         {
-            app = new AppHost(fixture);
-        }
-
-        public void Dispose()
-        {
-            app.Dispose();
-        }
-
-        // The password as the app sends it: the SHA-1 hex of what the user typed.
-        static string Hashed(string password)
-        {
-            return Convert.ToHexString(SHA1.HashData(Encoding.ASCII.GetBytes(password))).ToLowerInvariant();
-        }
-
-        static string NewMail()
-        {
-            return "user" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org";
-        }
-
-        static string Text(string id)
-        {
-            return ((TextView)Device.Find(id))?.Text;
         }
 
         static string Str(int id)
@@ -68,12 +42,6 @@ namespace SeldeTor.Tests
                 Device.WaitIdle();
         }
 
-        Account Account(string mail)
-        {
-            lock (app.Server.Data.Lock)
-                return app.Server.Data.AccountByMail(mail);
-        }
-
         (bool, string, string) SavedLogin => (app.Prefs.GetBoolean("isLogged", false), app.Prefs.GetString("login", ""), app.Prefs.GetString("password", ""));
 
         // Opens the live event's home, then the login screen from its top bar.
@@ -89,13 +57,6 @@ namespace SeldeTor.Tests
             Device.Type("emailEditText", mail);
             Device.Type("passwordEditText", password);
             Device.Tap("signInButton");
-        }
-
-        async Task<string> Registered(string password)
-        {
-            string mail = NewMail();
-            await new LoginManager().Register(mail, Hashed(password), "Zoe", "Ray", "1990-05-06", "en", "+33600000000");
-            return mail;
         }
 
         [Fact]

@@ -1,10 +1,17 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.Host;
 using Android.Preferences;
+using Android.Widget;
+using Plugin.InAppBilling;
+using Plugin.InAppBilling.Abstractions;
 using SeldeTor.Droid;
 using SeldeTor.Server;
 
@@ -59,6 +66,75 @@ namespace SeldeTor.Tests
             catch (IOException)
             {
             }
+        }
+    }
+
+    // What the test classes that run the app share: an AppHost per test (the device back on line after it), the
+    // server's data and its live event, and the accounts they register.
+    public abstract class AppTest : IDisposable
+    {
+        protected readonly AppHost app;
+
+        protected AppTest(ServerFixture fixture)
+        {
+            app = new AppHost(fixture);
+        }
+
+        public void Dispose()
+        {
+            Device.Online = true;
+            app.Dispose();
+        }
+
+        protected Data Data => app.Server.Data;
+
+        protected Event Live => Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
+
+        protected static string Text(string id)
+        {
+            return ((TextView)Device.Find(id))?.Text;
+        }
+
+        // The password as the app keeps it and sends it: the SHA-1 hex of what the user typed.
+        protected static string Hashed(string password)
+        {
+            return Convert.ToHexString(SHA1.HashData(Encoding.ASCII.GetBytes(password))).ToLowerInvariant();
+        }
+
+        protected static string NewMail()
+        {
+            return "user" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org";
+        }
+
+        // A new account, Zoe Ray, with that password: its mail.
+        protected static async Task<string> Registered(string password)
+        {
+            string mail = NewMail();
+            await new LoginManager().Register(mail, Hashed(password), "Zoe", "Ray", "1990-05-06", "en", "+33600000000");
+            return mail;
+        }
+
+        // The login the app keeps, as a login saves it, for its next start.
+        protected void SaveLogin(string mail, string password)
+        {
+            app.Prefs.Edit().PutBoolean("isLogged", true).PutString("login", mail).PutString("password", Hashed(password)).Commit();
+        }
+
+        // Registers an account and leaves the app logged in to it, as a login does; premium through a purchase the
+        // store hands over at the next start.
+        protected async Task<Account> LogIn(bool premium = false)
+        {
+            string mail = await Registered("Secret-1");
+            SaveLogin(mail, "Secret-1");
+            if (premium)
+                InAppBillingImplementation.AddPurchase(new InAppBillingPurchase { Id = "GPA.9", ProductId = "premium_alpitrail", PurchaseToken = Guid.NewGuid().ToString("N"), TransactionDateUtc = DateTime.UtcNow, State = PurchaseState.Purchased });
+            return Data.AccountByMail(mail);
+        }
+
+        protected Account Account(string mail)
+        {
+            lock (Data.Lock)
+                return Data.AccountByMail(mail);
         }
     }
 }

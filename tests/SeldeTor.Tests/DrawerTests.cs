@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Android.Host;
@@ -18,30 +16,13 @@ namespace SeldeTor.Tests
     // ITRA ranking of favourites and the race progress, through the app's own screens on the Android stand-in, against
     // the web services' stand-in.
     [Collection("Server")]
-    public class DrawerTests : IDisposable
+    public class DrawerTests : AppTest
     {
-        readonly AppHost app;
-
-        public DrawerTests(ServerFixture fixture)
+        public DrawerTests(ServerFixture fixture) : base(fixture)
         {
-            app = new AppHost(fixture);
         }
-
-        public void Dispose()
-        {
-            app.Dispose();
-        }
-
-        Data Data => app.Server.Data;
-
-        Event Live => Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
 
         Server.Race Ultra => Live.Races.Single(r => r.Id == "ULTRA");
-
-        static string Text(string id)
-        {
-            return ((TextView)Device.Find(id)).Text;
-        }
 
         // The texts of the views with this id on the screen (one per item of a list), in order.
         static List<string> Column(string id)
@@ -97,12 +78,10 @@ namespace SeldeTor.Tests
         [Fact]
         public async Task SignedInTheDrawerShowsTheUserInsteadOfTheLogin()
         {
-            string mail = "user" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org";
-            string password = Convert.ToHexString(SHA1.HashData(Encoding.ASCII.GetBytes("Secret-1"))).ToLowerInvariant();
-            await new LoginManager().Register(mail, password, "Zoe", "Ray", "1990-05-06", "en", "+33600000000");
+            string mail = await Registered("Secret-1");
             OpenDrawer();
             Device.Stop();
-            app.Prefs.Edit().PutBoolean("isLogged", true).PutString("login", mail).PutString("password", password).Commit();
+            SaveLogin(mail, "Secret-1");
             app.Start();
 
             Device.Menu("Main");

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Android.Host;
@@ -19,27 +17,10 @@ namespace SeldeTor.Tests
     // The event screen (MainEvtActivity): its home tiles, the race summary, the sliding-panel menu and the way back to
     // the event list, through the app's own screens on the Android stand-in, against the web services' stand-in.
     [Collection("Server")]
-    public class EventScreenTests : IDisposable
+    public class EventScreenTests : AppTest
     {
-        readonly AppHost app;
-
-        public EventScreenTests(ServerFixture fixture)
+        public EventScreenTests(ServerFixture fixture) : base(fixture)
         {
-            app = new AppHost(fixture);
-        }
-
-        public void Dispose()
-        {
-            app.Dispose();
-        }
-
-        Data Data => app.Server.Data;
-
-        Event Live => Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
-
-        static string Text(string id)
-        {
-            return ((TextView)Device.Find(id)).Text;
         }
 
         // The live event's home, chosen in the event list.
@@ -71,12 +52,10 @@ namespace SeldeTor.Tests
         // A registered user the next start logs in again; with a purchase the start restores it and the user is premium.
         async Task<Account> SignedIn(bool premium)
         {
-            string mail = "user" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org";
-            string password = Convert.ToHexString(SHA1.HashData(Encoding.ASCII.GetBytes("Secret-1"))).ToLowerInvariant();
-            await new LoginManager().Register(mail, password, "Zoe", "Ray", "1990-05-06", "en", "+33600000000");
+            string mail = await Registered("Secret-1");
             OpenLive();
             Device.Stop();
-            app.Prefs.Edit().PutBoolean("isLogged", true).PutString("login", mail).PutString("password", password).Commit();
+            SaveLogin(mail, "Secret-1");
             if (premium)
                 InAppBillingImplementation.AddPurchase(new InAppBillingPurchase { Id = "GPA.1", ProductId = "premium_alpitrail", PurchaseToken = Guid.NewGuid().ToString("N"), TransactionDateUtc = DateTime.UtcNow });
             return Data.AccountByMail(mail);

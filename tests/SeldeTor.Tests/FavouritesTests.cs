@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using Android.Host;
 using Android.Views;
@@ -16,25 +14,11 @@ namespace SeldeTor.Tests
     // The favourites screen, adding favourites by search, and following them, through the app's own screens on the
     // Android stand-in, against the web services' stand-in.
     [Collection("Server")]
-    public class FavouritesTests : IDisposable
+    public class FavouritesTests : AppTest
     {
-        readonly AppHost app;
-
-        public FavouritesTests(ServerFixture fixture)
+        public FavouritesTests(ServerFixture fixture) : base(fixture)
         {
-            app = new AppHost(fixture);
         }
-
-        public void Dispose()
-        {
-            app.Dispose();
-        }
-
-        Data Data => app.Server.Data;
-
-        Event Live => Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
-
-        static string Text(string id) => ((TextView)Device.Find(id)).Text;
 
         // Favourites kept on the phone, as a guest's are.
         void Stored(params int[] bibs)
@@ -95,7 +79,7 @@ namespace SeldeTor.Tests
         [InlineData(true)]
         public async Task FavouritesAreAddedBySearchAndRemovedFromTheirChips(bool logged)
         {
-            Account account = logged ? await RunnerTests.LogIn(app) : null;
+            Account account = logged ? await LogIn() : null;
             app.Start();
             Device.Item("rvEvts", 0);
             Device.Menu("Favs");
@@ -138,8 +122,7 @@ namespace SeldeTor.Tests
         [Fact]
         public async Task AtLoginTheGuestsFavouritesJoinTheAccountsOnBothSides()
         {
-            string mail = "fan" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org";
-            await new LoginManager().Register(mail, Convert.ToHexString(SHA1.HashData(Encoding.ASCII.GetBytes("Secret-1"))).ToLowerInvariant(), "Zoe", "Ray", "1990-05-06", "en", "+33600000000");
+            string mail = await Registered("Secret-1");
             Account account = Data.AccountByMail(mail);
             lock (Data.Lock)
                 account.FavsOf(Live).Add(206);

@@ -13,27 +13,10 @@ namespace SeldeTor.Tests
     // The organiser's information and the live feed, menu entries of the event screen, through the app's own screens
     // on the Android stand-in, against the web services' stand-in.
     [Collection("Server")]
-    public class InformationTests : IDisposable
+    public class InformationTests : AppTest
     {
-        readonly AppHost app;
-
-        public InformationTests(ServerFixture fixture)
+        public InformationTests(ServerFixture fixture) : base(fixture)
         {
-            app = new AppHost(fixture);
-        }
-
-        public void Dispose()
-        {
-            app.Dispose();
-        }
-
-        Data Data => app.Server.Data;
-
-        Event Live => Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
-
-        static string Text(string id)
-        {
-            return ((TextView)Device.Find(id)).Text;
         }
 
         void OpenLive()

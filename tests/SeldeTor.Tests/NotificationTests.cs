@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using Android.Host;
 using Android.Support.V7.Widget;
@@ -20,30 +18,13 @@ namespace SeldeTor.Tests
     // Notifications about favourites and pushes (runner passages, announcements, a new token), through the app's own
     // screens and messaging service on the Android stand-in, against the web services' stand-in.
     [Collection("Server")]
-    public class NotificationTests : IDisposable
+    public class NotificationTests : AppTest
     {
-        readonly AppHost app;
-
-        public NotificationTests(ServerFixture fixture)
+        public NotificationTests(ServerFixture fixture) : base(fixture)
         {
-            app = new AppHost(fixture);
         }
-
-        public void Dispose()
-        {
-            app.Dispose();
-        }
-
-        Data Data => app.Server.Data;
-
-        Event Live => Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
 
         Server.Runner Lucas => Live.Runner(101);
-
-        static string Text(string id)
-        {
-            return ((TextView)Device.Find(id)).Text;
-        }
 
         // The notifications list's rows: the runner's name and the point line.
         static List<string[]> Rows()
@@ -60,28 +41,26 @@ namespace SeldeTor.Tests
         }
 
         // A registered account with alerts on these bibs of the live event.
-        async Task<(Account, string)> Registered(params int[] favs)
+        async Task<Account> RegisteredWithAlerts(params int[] favs)
         {
-            string mail = "user" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org";
-            string password = Convert.ToHexString(SHA1.HashData(Encoding.ASCII.GetBytes("Secret-1"))).ToLowerInvariant();
-            await new LoginManager().Register(mail, password, "Zoe", "Ray", "1990-05-06", "en", "+33600000000");
+            string mail = await Registered("Secret-1");
             lock (Data.Lock)
             {
                 Account account = Data.AccountByMail(mail);
                 account.FavsOf(Live).AddRange(favs);
                 account.NotifiedOf(Live).AddRange(favs);
-                return (account, password);
+                return account;
             }
         }
 
         // The live event chosen by a user the start logs in again; with a purchase the start restores it.
         async Task SignedIn(bool premium, params int[] favs)
         {
-            (Account account, string password) = await Registered(favs);
+            Account account = await RegisteredWithAlerts(favs);
             app.Start();
             Device.Item("rvEvts", 0);
             Device.Stop();
-            app.Prefs.Edit().PutBoolean("isLogged", true).PutString("login", account.Email).PutString("password", password).Commit();
+            SaveLogin(account.Email, "Secret-1");
             if (premium)
                 InAppBillingImplementation.AddPurchase(new InAppBillingPurchase { Id = "GPA.13", ProductId = "premium_alpitrail", PurchaseToken = Guid.NewGuid().ToString("N"), TransactionDateUtc = DateTime.UtcNow });
             app.Start();
@@ -230,8 +209,8 @@ namespace SeldeTor.Tests
         [Fact]
         public async Task ANewTokenGoesToTheServerWithTheSavedUsersLogin()
         {
-            (Account account, string password) = await Registered();
-            app.Prefs.Edit().PutBoolean("isLogged", true).PutString("login", account.Email).PutString("password", password).Commit();
+            Account account = await RegisteredWithAlerts();
+            SaveLogin(account.Email, "Secret-1");
 
             app.Start();
 

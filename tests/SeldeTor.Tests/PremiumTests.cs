@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using Android.Host;
 using Android.Widget;
@@ -16,40 +14,20 @@ namespace SeldeTor.Tests
     // The premium subscription and the home editor it opens, through the app's own screens on the Android stand-in,
     // against the web services' stand-in. Only a test's own call to the billing stand-in sets a purchase.
     [Collection("Server")]
-    public class PremiumTests : IDisposable
+    public class PremiumTests : AppTest
     {
-        readonly AppHost app;
-
-        public PremiumTests(ServerFixture fixture)
+        public PremiumTests(ServerFixture fixture) : base(fixture)
         {
-            app = new AppHost(fixture);
-        }
-
-        public void Dispose()
-        {
-            app.Dispose();
-        }
-
-        static string Hashed(string password)
-        {
-            return Convert.ToHexString(SHA1.HashData(Encoding.ASCII.GetBytes(password))).ToLowerInvariant();
-        }
-
-        Account Account(string mail)
-        {
-            lock (app.Server.Data.Lock)
-                return app.Server.Data.AccountByMail(mail);
         }
 
         // A new account, logged in on a phone that remembers the live event: the next start logs it in again.
         async Task<string> LoggedIn()
         {
-            string mail = "user" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org";
-            await new LoginManager().Register(mail, Hashed("Secret-1"), "Zoe", "Ray", "1990-05-06", "en", "");
+            string mail = await Registered("Secret-1");
             app.Start();
             Device.Item("rvEvts", 0);
             Device.Stop();
-            app.Prefs.Edit().PutBoolean("isLogged", true).PutString("login", mail).PutString("password", Hashed("Secret-1")).Commit();
+            SaveLogin(mail, "Secret-1");
             return mail;
         }
 

@@ -13,22 +13,11 @@ namespace SeldeTor.Tests
     // Leaders (live ranking) and results of a race: from a race tile (Leaders, Results) and from the event menu
     // (ResultsFragment), filtered by category and country, on line and from the store.
     [Collection("Server")]
-    public class RankingTests : IDisposable
+    public class RankingTests : AppTest
     {
-        readonly AppHost app;
-
-        public RankingTests(ServerFixture fixture)
+        public RankingTests(ServerFixture fixture) : base(fixture)
         {
-            app = new AppHost(fixture);
         }
-
-        public void Dispose()
-        {
-            Device.Online = true;
-            app.Dispose();
-        }
-
-        Event Live => app.Server.Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
 
         Event Past => app.Server.Data.Events.Single(e => e.Id == "alpitrail" && e.Histo);
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using Android.Host;
 using Android.Support.V4.View;
@@ -20,25 +18,11 @@ namespace SeldeTor.Tests
     // The course map and profiles, the supporters' roadbook and the transport search, through the app's own screens on
     // the Android stand-in, against the web services' stand-in.
     [Collection("Server")]
-    public class RoadbookTests : IDisposable
+    public class RoadbookTests : AppTest
     {
-        readonly AppHost app;
-
-        public RoadbookTests(ServerFixture fixture)
+        public RoadbookTests(ServerFixture fixture) : base(fixture)
         {
-            app = new AppHost(fixture);
         }
-
-        public void Dispose()
-        {
-            app.Dispose();
-        }
-
-        Data Data => app.Server.Data;
-
-        Event Live => Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
-
-        static string Text(string id) => ((TextView)Device.Find(id)).Text;
 
         static MainEvtActivity Main => Assert.IsType<MainEvtActivity>(Device.Current);
 
@@ -234,14 +218,12 @@ namespace SeldeTor.Tests
         public async Task APresenceMarkedAtAPointIsKeptAndAPremiumUsersRoadbookListsIt(bool premium)
         {
             DateTime arrive = DayAfterStart(18).AddMinutes(30), leave = DayAfterStart(20);
-            string mail = "user" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org";
-            string password = Convert.ToHexString(SHA1.HashData(Encoding.ASCII.GetBytes("Secret-1"))).ToLowerInvariant();
-            await new LoginManager().Register(mail, password, "Zoe", "Ray", "1990-05-06", "en", "+33600000000");
+            string mail = await Registered("Secret-1");
             lock (Data.Lock)
                 Data.AccountByMail(mail).FavsOf(Live).Add(105);
             OpenLive(() =>
             {
-                app.Prefs.Edit().PutBoolean("isLogged", true).PutString("login", mail).PutString("password", password).Commit();
+                SaveLogin(mail, "Secret-1");
                 if (premium)
                     InAppBillingImplementation.AddPurchase(new InAppBillingPurchase { Id = "GPA.1", ProductId = "premium_alpitrail", PurchaseToken = Guid.NewGuid().ToString("N"), TransactionDateUtc = DateTime.UtcNow });
             });

@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using Android.Host;
 using Android.Views;
 using Android.Widget;
-using Plugin.InAppBilling;
-using Plugin.InAppBilling.Abstractions;
 using SeldeTor.Droid;
 using SeldeTor.Server;
 using Xunit;
@@ -19,41 +15,13 @@ namespace SeldeTor.Tests
     // Searching a runner, the runner's sheet and its favourite menu, through the app's own screens on the Android
     // stand-in, against the web services' stand-in.
     [Collection("Server")]
-    public class RunnerTests : IDisposable
+    public class RunnerTests : AppTest
     {
-        readonly AppHost app;
-
-        public RunnerTests(ServerFixture fixture)
+        public RunnerTests(ServerFixture fixture) : base(fixture)
         {
-            app = new AppHost(fixture);
         }
-
-        public void Dispose()
-        {
-            Device.Online = true;
-            app.Dispose();
-        }
-
-        Data Data => app.Server.Data;
-
-        Event Live => Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
-
-        static string Text(string id) => ((TextView)Device.Find(id)).Text;
 
         static string Info(string id) => ((InfoWithTitleView)Device.Find(id)).Info;
-
-        // Registers an account and leaves the app logged in to it, as a login does; premium through a purchase the
-        // store hands over at the next start.
-        internal static async Task<Account> LogIn(AppHost app, bool premium = false)
-        {
-            string mail = "fan" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org";
-            string password = Convert.ToHexString(SHA1.HashData(Encoding.ASCII.GetBytes("Secret-1"))).ToLowerInvariant();
-            await new LoginManager().Register(mail, password, "Zoe", "Ray", "1990-05-06", "en", "+33600000000");
-            app.Prefs.Edit().PutBoolean("isLogged", true).PutString("login", mail).PutString("password", password).Commit();
-            if (premium)
-                InAppBillingImplementation.AddPurchase(new InAppBillingPurchase { Id = "GPA.9", ProductId = "premium_alpitrail", PurchaseToken = Guid.NewGuid().ToString("N"), TransactionDateUtc = DateTime.UtcNow, State = PurchaseState.Purchased });
-            return app.Server.Data.AccountByMail(mail);
-        }
 
         // Starts the app on the live event and searches from the menu's search screen.
         void Search(string query)
@@ -218,7 +186,7 @@ namespace SeldeTor.Tests
         [InlineData(true)]
         public async Task TheSheetsMenuAddsAndRemovesAFavourite(bool logged)
         {
-            Account account = logged ? await LogIn(app) : null;
+            Account account = logged ? await LogIn() : null;
             Search("Bernard");
 
             Device.Menu("menu_addFav");
@@ -243,7 +211,7 @@ namespace SeldeTor.Tests
         [InlineData(true, true)]
         public async Task TheFavouriteLimitRefusesAnEleventhUnlessPremium(bool logged, bool premium)
         {
-            Account account = logged ? await LogIn(app, premium) : null;
+            Account account = logged ? await LogIn(premium) : null;
             foreach (int bib in Live.Runners.Select(r => r.Bib).Where(b => b != 101).Take(10))
                 TestStore.Database.InsertFav(new Favorite(account?.Id, Live.Id, Live.Year, bib));
             Search("Bernard");

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using Android.Host;
 using SeldeTor.Droid;
@@ -14,28 +12,10 @@ namespace SeldeTor.Tests
     // Starting the app and choosing an event, through the app's own screens on the Android stand-in, against the web
     // services' stand-in.
     [Collection("Server")]
-    public class StartTests : IDisposable
+    public class StartTests : AppTest
     {
-        readonly AppHost app;
-
-        public StartTests(ServerFixture fixture)
+        public StartTests(ServerFixture fixture) : base(fixture)
         {
-            app = new AppHost(fixture);
-        }
-
-        public void Dispose()
-        {
-            app.Dispose();
-        }
-
-        Data Data => app.Server.Data;
-
-        Event Live => Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
-
-        // The password as the app keeps it and sends it: the SHA-1 hex of what the user typed.
-        static string Hashed(string password)
-        {
-            return Convert.ToHexString(SHA1.HashData(Encoding.ASCII.GetBytes(password))).ToLowerInvariant();
         }
 
         // Runs the steps with the server's data changed, then puts the data back.
@@ -67,12 +47,11 @@ namespace SeldeTor.Tests
         [Fact]
         public async Task StartLogsTheSavedUserInAgainAndReopensTheRememberedEvent()
         {
-            string mail = "user" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.org", password = Hashed("Secret-1");
-            await new LoginManager().Register(mail, password, "Zoe", "Ray", "1990-05-06", "en", "+33600000000");
+            string mail = await Registered("Secret-1");
             app.Start();
             Device.Item("rvEvts", 0);
             Device.Stop();
-            app.Prefs.Edit().PutBoolean("isLogged", true).PutString("login", mail).PutString("password", password).Commit();
+            SaveLogin(mail, "Secret-1");
 
             app.Start();
 
@@ -87,7 +66,7 @@ namespace SeldeTor.Tests
         [Fact]
         public void StartForgetsALoginTheServerRefusesAndOpensTheEventList()
         {
-            app.Prefs.Edit().PutBoolean("isLogged", true).PutString("login", "anna.martin@example.org").PutString("password", Hashed("wrong")).Commit();
+            SaveLogin("anna.martin@example.org", "wrong");
 
             app.Start();
 

@@ -12,26 +12,10 @@ namespace SeldeTor.Tests
     // The event's statistics per race, from the event menu (StatsFragment) and from the drawer (StatsActivity), on line
     // and from the store.
     [Collection("Server")]
-    public class StatsTests : IDisposable
+    public class StatsTests : AppTest
     {
-        readonly AppHost app;
-
-        public StatsTests(ServerFixture fixture)
+        public StatsTests(ServerFixture fixture) : base(fixture)
         {
-            app = new AppHost(fixture);
-        }
-
-        public void Dispose()
-        {
-            Device.Online = true;
-            app.Dispose();
-        }
-
-        Event Live => app.Server.Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
-
-        static string Text(string id)
-        {
-            return ((TextView)Device.Find(id)).Text;
         }
 
         static List<string> Tabs(string id)

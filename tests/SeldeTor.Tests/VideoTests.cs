@@ -14,27 +14,10 @@ namespace SeldeTor.Tests
     // The event's webcams and web TV, through the app's own screens on the Android stand-in, against the web services'
     // stand-in (and its video service's on-air check).
     [Collection("Server")]
-    public class VideoTests : IDisposable
+    public class VideoTests : AppTest
     {
-        readonly AppHost app;
-
-        public VideoTests(ServerFixture fixture)
+        public VideoTests(ServerFixture fixture) : base(fixture)
         {
-            app = new AppHost(fixture);
-        }
-
-        public void Dispose()
-        {
-            app.Dispose();
-        }
-
-        Data Data => app.Server.Data;
-
-        Event Live => Data.Events.Single(e => e.Id == "alpitrail" && !e.Histo);
-
-        static string Text(string id)
-        {
-            return ((TextView)Device.Find(id)).Text;
         }
 
         static string Page(string id)
