@@ -38,11 +38,6 @@ namespace Android.Widget
             ReadText(attrs);
         }
 
-        public TextView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
-        {
-            ReadText(attrs);
-        }
-
         void ReadText(IAttributeSet attrs)
         {
             if (attrs == null)
@@ -147,10 +142,6 @@ namespace Android.Widget
         public EditText(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
-
-        public EditText(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
-        {
-        }
     }
 
     public class Button : TextView
@@ -160,10 +151,6 @@ namespace Android.Widget
         }
 
         public Button(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public Button(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
         {
         }
     }
@@ -238,10 +225,6 @@ namespace Android.Widget
         {
         }
 
-        public ImageView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
-        {
-        }
-
         protected ImageView(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer)
         {
         }
@@ -296,7 +279,7 @@ namespace Android.Widget
         {
         }
 
-        public ProgressBar(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
+        public ProgressBar(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs)
         {
         }
 
@@ -312,10 +295,6 @@ namespace Android.Widget
         }
 
         public LinearLayout(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public LinearLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
         {
         }
 
@@ -393,10 +372,6 @@ namespace Android.Widget
         public RelativeLayout(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
-
-        public RelativeLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
-        {
-        }
     }
 
     public class FrameLayout : ViewGroup
@@ -406,10 +381,6 @@ namespace Android.Widget
         }
 
         public FrameLayout(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public FrameLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
         {
         }
 
@@ -436,10 +407,6 @@ namespace Android.Widget
         }
 
         public HorizontalScrollView(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public HorizontalScrollView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
         {
         }
     }

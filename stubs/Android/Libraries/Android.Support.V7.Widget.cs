@@ -24,10 +24,6 @@ namespace Android.Support.V7.Widget
         {
         }
 
-        public RecyclerView(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs, defStyle)
-        {
-        }
-
         public bool HasFixedSize { get; set; }
 
         internal Adapter CurrentAdapter { get; private set; }
@@ -302,10 +298,6 @@ namespace Android.Support.V7.Widget
         public CardView(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
-
-        public CardView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
-        {
-        }
     }
 
     public class Toolbar : ViewGroup
@@ -315,10 +307,6 @@ namespace Android.Support.V7.Widget
         }
 
         public Toolbar(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public Toolbar(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
         {
         }
 
@@ -339,10 +327,6 @@ namespace Android.Support.V7.Widget
         }
 
         public LinearLayoutCompat(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public LinearLayoutCompat(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
         {
         }
     }
@@ -410,10 +394,6 @@ namespace Android.Support.V7.Widget
         public AppCompatButton(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
-
-        public AppCompatButton(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
-        {
-        }
     }
 
     public class AppCompatEditText : EditText
@@ -423,10 +403,6 @@ namespace Android.Support.V7.Widget
         }
 
         public AppCompatEditText(Context context, IAttributeSet attrs) : base(context, attrs)
-        {
-        }
-
-        public AppCompatEditText(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
         {
         }
     }
