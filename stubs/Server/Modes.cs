@@ -41,6 +41,7 @@ namespace SeldeTor.Server
                 string res = req.Host == "api.dailymotion.com" ? Dailymotion(req, data)
                     : req.Host == "seldetor.example" ? (req.Path == "ws_api.php" ? Backend(req, data) : null)
                     : req.Host.EndsWith(".seldetor.example") ? RunnerVideos(req, data)
+                    : req.Host == "race-tracking.example" ? RaceTracking(req, data)
                     : req.Evt != null ? EventSite(req, req.Evt, data)
                     : null;
                 return res ?? RestModes.Answer(req, data) ?? Pages.Answer(req, data);
@@ -142,7 +143,7 @@ namespace SeldeTor.Server
             switch (req.Mode)
             {
                 case "LTFFGetLiveVideos":
-                    return Json(new { ok = evt.Webcams.Count > 0, values = evt.Webcams.Select(w => new { stream = w.Id, idpt = w.Pt }) });
+                    return LiveVideos(evt);
                 case "LTFFGetEvtPoints":
                     return Json(new { pts = evt.Races.SelectMany(r => r.Pts).Select(EvtPoint) });
                 case "LTFFGetWebTVStreams":
@@ -167,6 +168,16 @@ namespace SeldeTor.Server
                     return Prevision(evt, req.Param("bib"), req.Param("race"));
             }
             return null;
+        }
+
+        static string LiveVideos(Event evt) => Json(new { ok = evt.Webcams.Count > 0, values = evt.Webcams.Select(w => new { stream = w.Id, idpt = w.Pt }) });
+
+        // race-tracking.example/live/{evtId}/ws_api.php?mode=LTFFGetLiveVideos: the live videos of the current edition.
+        static string RaceTracking(Request req, Data data)
+        {
+            string[] path = req.Path.Split('/');
+            Event evt = path.Length == 3 && path[0] == "live" && path[2] == "ws_api.php" ? data.Events.FirstOrDefault(e => e.Id == path[1] && !e.Histo) : null;
+            return evt != null && req.Mode == "LTFFGetLiveVideos" ? LiveVideos(evt) : null;
         }
 
         static object EvtPoint(Pt p)
@@ -260,8 +271,11 @@ namespace SeldeTor.Server
             fiche.Add(new XElement("infopub", new XAttribute("pena", r.Pena)));
             fiche.Add(new XElement("pts", race.Pts.Select(p => new XElement("pt", new XAttribute("idpt", p.Id), new XAttribute("n", p.N), new XAttribute("x", p.X),
                 new XAttribute("y", p.Y), new XAttribute("km", p.Km), new XAttribute("a", p.A)))));
-            fiche.Add(new XElement("pass", race.Pts.Where(p => r.Elapsed(p) != null).Select((p, i) => new XElement("e", new XAttribute("idpt", p.Id),
-                new XAttribute("hd", r.PassTime(p).Value.ToString("HH:mm:ss")), new XAttribute("tn", i + 1), new XAttribute("tnp", 1),
+            // tn: hours from the start to the passage; tnp: hours since the previous passage (the first: since the start).
+            List<Pt> passed = race.Pts.Where(p => r.Elapsed(p) != null).ToList();
+            fiche.Add(new XElement("pass", passed.Select((p, i) => new XElement("e", new XAttribute("idpt", p.Id),
+                new XAttribute("hd", r.PassTime(p).Value.ToString("HH:mm:ss")), new XAttribute("tn", r.Elapsed(p).Value.TotalHours),
+                new XAttribute("tnp", (r.Elapsed(p).Value - (i > 0 ? r.Elapsed(passed[i - 1]).Value : TimeSpan.Zero)).TotalHours),
                 new XAttribute("jd", Weekday(r.PassTime(p).Value)), new XAttribute("tps", Runner.ElapsedText(r.Elapsed(p).Value)), new XAttribute("clt", r.RankAt(p))))));
             fiche.Add(new XElement("prev", r.Expected().Select(kv => new XElement("e", new XAttribute("idpt", kv.Key.Id),
                 new XAttribute("j", Weekday(race.StartTime + kv.Value)), new XAttribute("h", (race.StartTime + kv.Value).ToString("HH:mm")), new XAttribute("km", kv.Key.Km)))));

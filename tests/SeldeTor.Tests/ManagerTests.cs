@@ -91,6 +91,13 @@ namespace SeldeTor.Tests
         }
 
         [Fact]
+        public async Task AnEventHasWebcamsWhenItsServiceListsLiveVideos()
+        {
+            Assert.True(await new EvtManager().GetEvtWebcams("alpitrail"));
+            Assert.False(await new EvtManager().GetEvtWebcams("demo"));
+        }
+
+        [Fact]
         public async Task GeneralInformationWidgetsAreRead()
         {
             List<GeneralInformation> widgets = await new EvtManager().GetGeneralInformationWidgets(Edition(Live), "fr");

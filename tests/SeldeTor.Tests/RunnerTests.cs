@@ -89,6 +89,9 @@ namespace SeldeTor.Tests
             // the event's time zone.
             int[] shown = Info("runningTimeInfoWithTitleView").Split(':').Select(int.Parse).ToArray();
             Assert.InRange((new TimeSpan(shown[0], shown[1], shown[2]) - (DateTime.Now - r.RaceData.StartTime)).TotalSeconds, -60, 60);
+            // The race shows paces: the last point's km over the time there (85.3 km in 9:20:12, about 6'34"/km).
+            string[] pace = Info("speedInfoWithTitleView").Split('\'', '"');
+            Assert.InRange(int.Parse(pace[0]) * 60 + int.Parse(pace[1]) - r.Elapsed(last).Value.TotalSeconds / last.Km, -2, 2);
             Assert.Equal((last.N, r.PassTime(last).Value.ToString("ddd HH:mm:ss", CultureInfo.InvariantCulture)), (Text("lastPointTextView"), Text("lastTimeTextView")));
             Assert.Equal((next.N, (r.RaceData.StartTime + r.Expected()[next]).ToString("ddd HH:mm", CultureInfo.InvariantCulture)), (Text("nextPointTextView"), Text("nextTimeTextView")));
 

@@ -139,6 +139,7 @@ namespace SeldeTor.Tests
                 Assert.Equal(title, ((Android.Widget.TextView)Device.Find("error_view_title")).Text);
                 Assert.StartsWith(subtitle, ((Android.Widget.TextView)Device.Find("error_view_subtitle")).Text);
                 Assert.Null(Device.Find("evtsLayout"));
+                Assert.NotNull(Device.Find("evtChoiceHistoButton"));
             });
             Device.Online = true;
 
