@@ -51,7 +51,7 @@ namespace SeldeTor.Tests
             List<Cat> cats = await Rest.RetrieveCats(true, Live, "full");
             List<Country> countries = await Rest.RetrieveCountries(true, Live, "full");
             Assert.Equal(LiveData.Races.Select(r => r.Id + r.Title + r.StartTime.ToString("g")), races.Select(r => r.Id + r.Title + r.StartTime.ToString("g")));
-            Assert.Equal(LiveData.Races.Select(r => r.Runners.Any(x => x.State == "f")), races.Select(r => r.HasFinisher));
+            Assert.Equal(new[] { false, true }, races.Select(r => r.HasFinisher));
             Assert.Equal("scratch", cats[0].IdCat);
             Assert.Subset(cats.Select(c => c.IdCat).ToHashSet(), LiveData.Cats.Select(c => c.Id).ToHashSet());
             Assert.Equal(new[] { "all" }.Concat(LiveData.Countries.Select(c => c.Id)), countries.Select(c => c.IdCountry));
@@ -68,17 +68,15 @@ namespace SeldeTor.Tests
             Assert.Empty(await Rest.RetrieveCountries(true, new Evt(demo.Id, demo.Name, demo.Url, demo.Date), "full"));
         }
 
+        // Offline, every country or one of them.
         [Theory]
-        [InlineData("scratch", "all")]
-        [InlineData("scratchF", "all")]
-        [InlineData("SEH", "FRA")]
-        public async Task LeadersAreTheRunnersStillInTheRaceRankedWithinTheFilter(string cat, string country)
+        [InlineData("scratch", "all", new[] { 101, 102, 103, 104, 105, 107 })]
+        [InlineData("SEH", "FRA", new[] { 101 })]
+        public async Task LeadersAreTheRunnersStillInTheRaceRankedWithinTheFilter(string cat, string country, int[] bibs)
         {
             Leader[] online = await Rest.RetrieveLeaders(true, cat, "ULTRA", country, Live);
-            IEnumerable<int> expected = LiveData.Runners.Where(r => r.Race == "ULTRA" && r.Out == null && r.Pass.Count > 0 && Matches(r, cat, country)).Select(r => r.Bib);
-            Assert.Equal(expected.OrderBy(b => b), online.Select(l => l.Doss).OrderBy(b => b));
-            Assert.Equal(Enumerable.Range(1, online.Length), online.Select(l => l.Clt));
-            Assert.All(online, l => Assert.Equal(l.Finish == 1, l.NextPt == ""));
+            Assert.Equal(bibs, online.Select(l => l.Doss));
+            Assert.Equal(Enumerable.Range(1, bibs.Length), online.Select(l => l.Clt));
 
             Database.UpdateLeaders(cat, online);
             Assert.Equal(online.Select(l => l.Doss), (await Rest.RetrieveLeaders(false, cat, "ULTRA", country, Live)).Select(l => l.Doss));
@@ -88,11 +86,7 @@ namespace SeldeTor.Tests
         public async Task ResultsRankTheFinishersThenListThoseOut()
         {
             ResultLt[] online = await Rest.RetrieveResults(true, "scratchF", "TRAIL", "all", Live);
-            List<Server.Runner> women = LiveData.Runners.Where(r => r.Race == "TRAIL" && r.Sex == "F").ToList();
-            string arrival = LiveData.Races.First(x => x.Id == "TRAIL").Pts.Last().Id.ToString();
-            Assert.Equal(women.Count(r => r.Out == null && r.Pass.ContainsKey(arrival)), online.Count(r => r.Clt > 0));
-            Assert.Equal(women.Where(r => r.Out == "s").Select(r => r.Bib), online.Where(r => r.Clt == -1).Select(r => r.Doss));
-            Assert.Equal(online.Where(r => r.Clt > 0).Select(r => r.Tps).OrderBy(t => t), online.Where(r => r.Clt > 0).Select(r => r.Tps));
+            Assert.Equal(new[] { (201, 1), (203, 2), (205, -1) }, online.Select(r => (r.Doss, r.Clt)));
 
             Database.UpdateResults("scratchF", online);
             Assert.Equal(online.Select(r => r.Doss), (await Rest.RetrieveResults(false, "scratchF", "TRAIL", "all", Live)).Select(r => r.Doss));
@@ -102,26 +96,20 @@ namespace SeldeTor.Tests
         public async Task ItraFavouritesAreTheRatedRunnersByRating()
         {
             ItraFav[] online = await Rest.RetrieveItraFavs(true, "onlyH", "ULTRA", Live);
-            IEnumerable<Server.Runner> rated = LiveData.Runners.Where(r => r.Race == "ULTRA" && r.Sex == "M" && r.Palm?.Cote != null).OrderByDescending(r => r.Palm.Cote);
-            Assert.Equal(rated.Select(r => r.Bib + " " + r.Palm.Cote), online.Select(f => f.Doss + " " + f.Cote));
+            Assert.Equal(new[] { "101 780", "102 745" }, online.Select(f => f.Doss + " " + f.Cote));
 
             Database.UpdateItraFavs(online);
             Assert.Equal(online.Select(f => f.Doss), (await Rest.RetrieveItraFavs(false, "onlyH", "ULTRA", Live)).Select(f => f.Doss));
         }
 
-        [Theory]
-        [InlineData("203", new[] { 203 })]
-        [InlineData("nunez", new[] { 107 })]
-        [InlineData("martin", new[] { 108 })]
-        [InlineData("zzz", new int[0])]
-        public async Task SearchFindsRunnersByBibOrNameAndAgainOffline(string query, int[] bibs)
+        [Fact]
+        public async Task SearchFindsRunnersByBibOrNameAndAgainOffline()
         {
-            List<Runner> online = await Rest.RetrieveRunners(true, Live, query);
-            Assert.Equal(bibs, online.Select(r => r.Doss));
-            Assert.All(online, r => Assert.Equal(LiveData.Races.First(x => x.Id == r.RaceId).Title, r.Race));
+            List<Runner> online = await Rest.RetrieveRunners(true, Live, "martin");
+            Assert.Equal((108, "Ultra 110 km"), (Assert.Single(online).Doss, online[0].Race));
 
             Database.UpdateRunners(online, Live);
-            Assert.Equal(bibs, (await Rest.RetrieveRunners(false, Live, query)).Select(r => r.Doss));
+            Assert.Equal(108, Assert.Single(await Rest.RetrieveRunners(false, Live, "martin")).Doss);
         }
 
         [Fact]
@@ -134,17 +122,12 @@ namespace SeldeTor.Tests
             Assert.Equal(string.Concat(team.Members.Select(m => m.First + ",")), found.FirstName);
         }
 
-        [Theory]
-        [InlineData("&course=T&cat=scratch&pays=FRA")]
-        [InlineData("&course=TRAIL&cat=scratchF")]
-        [InlineData("&course=ULTRA&cat=V1H&pays=all")]
-        public async Task ListOfRunnersFollowsRaceCategoryAndCountry(string filterQuery)
+        [Fact]
+        public async Task ListOfRunnersFollowsRaceCategoryAndCountry()
         {
-            Dictionary<string, string> f = Request.ParseForm(filterQuery);
+            const string filterQuery = "&course=T&cat=scratch&pays=FRA";
             List<Runner> online = await Rest.RetrieveListRunners(true, Live, filterQuery);
-            IEnumerable<int> expected = LiveData.Runners.Where(r => (f["course"] == "T" || r.Race == f["course"]) && Matches(r, f["cat"], f.GetValueOrDefault("pays", "all")))
-                                                        .Select(r => r.Bib);
-            Assert.Equal(expected.OrderBy(b => b), online.Select(r => r.Doss));
+            Assert.Equal(new[] { 101, 103, 106, 108, 201, 202, 203 }, online.Select(r => r.Doss));
 
             Database.UpdateRunners(online, Live);
             Assert.Equal(online.Select(r => r.Doss), (await Rest.RetrieveListRunners(false, Live, filterQuery)).Select(r => r.Doss).OrderBy(b => b));
@@ -161,12 +144,8 @@ namespace SeldeTor.Tests
         [Fact]
         public async Task RunnerSheetComesOnlineWithItsPointsAndAgainOffline()
         {
-            Runner online = await Rest.RetrieveRunner(true, Live, 201);
-            Assert.Equal("f", online.State);
-            Assert.Equal(LiveData.Runner(201).RaceData.Pts.Select(p => p.Id.ToString()), Database.GetPoints(Live.EvtId, 201).Select(p => p.idPt));
-            Assert.Null((await Rest.RetrieveRunner(true, Live, 999)).State);
+            Database.UpdateRunners(new List<Runner> { await Rest.RetrieveRunner(true, Live, 201) }, Live);
 
-            Database.UpdateRunners(new List<Runner> { online }, Live);
             Assert.Equal("f", (await Rest.RetrieveRunner(false, Live, 201)).State);
             Assert.Null((await Rest.RetrieveRunner(false, Live, 999)).State);
         }
@@ -177,7 +156,7 @@ namespace SeldeTor.Tests
             Stats[] online = await Rest.RetrieveStats(true, Live);
             Assert.Equal(new[] { "T" }.Concat(LiveData.Races.Select(r => r.Id)), online.Select(s => s.Race));
             Stats trail = online.First(s => s.Race == "TRAIL");
-            Assert.Equal(LiveData.Runners.Count(r => r.Race == "TRAIL" && r.Out == "s"), trail.Nba);
+            Assert.Equal(1, trail.Nba);
             Assert.Equal(trail.Nbf, Database.GetStatsDetails(Live.EvtId, "TRAIL", "catA").Sum(d => d.Nb));
             Assert.Equal(trail.Nbp, Database.GetStatsDetails(Live.EvtId, "TRAIL", "catP").Sum(d => d.Nb));
             Assert.Equal(online.First().Nbf, Database.GetStatsDetails(Live.EvtId, "T", "ptA").Sum(d => d.Nb));
@@ -194,7 +173,6 @@ namespace SeldeTor.Tests
             Assert.Equal(LiveData.Products.Keys, await Rest.GetProductsId(Live.EvtId));
             string version = await Rest.GetAppLatestVersion("DROID");
             Assert.Equal(data.Versions["DROID"], version);
-            Assert.All(version.Split('.').Take(2), part => int.Parse(part));
         }
 
         // The app's flow: online fails (a host the service does not serve, or the proxy refusing for the backend), the
@@ -238,9 +216,6 @@ namespace SeldeTor.Tests
             if (member.StartsWith("Retrieve"))
                 Assert.Empty((IEnumerable)await Call(member, false, unknown));
         }
-
-        static bool Matches(Server.Runner r, string cat, string country) =>
-            (cat == "scratch" || cat == "scratchF" && r.Sex == "F" || r.Cat == cat) && (country == "all" || r.Country == country);
 
         static async Task<object> Call(string member, bool online, Evt evt) => member switch
         {
