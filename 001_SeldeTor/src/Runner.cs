@@ -6,18 +6,19 @@ using SQLite;
 namespace SeldeTor
 {
     /// <summary>
-    /// Table "Runner3" keyed by doss alone, so two events with the same bib number share one row
-    /// and the later write replaces the earlier one.
+    /// Table "Runner4" keyed by evt and doss together, so each event keeps its own runner for a
+    /// bib number and a later write replaces only that event's row.
     /// </summary>
-    [Table("Runner3")]
+    [Table("Runner4")]
     public class Runner
     {
         /// <summary>
         /// query is stored with the runner but not indexed.
         /// </summary>
         public string query { get; set; }
+        [Indexed(Name = "RunnerEvtDoss", Order = 1, Unique = true)]
         public string evt { get; set; }
-        [PrimaryKey]
+        [Indexed(Name = "RunnerEvtDoss", Order = 2, Unique = true)]
         public int doss { get; set; }
         public string race { get; set; }
         public string raceId { get; set; }

@@ -46,11 +46,11 @@ namespace SeldeTor
                         new KeyValuePair<string, string>("race", runner.RaceId)
                     });
 
-                var result = await client.PostAsync("ws_api.php?mode=LTFFGetRunnerPrevision", postData);
-                String json = result.Content.ReadAsStringAsync().Result;
-
                 try
                 {
+                    var result = await client.PostAsync("ws_api.php?mode=LTFFGetRunnerPrevision", postData);
+                    String json = result.Content.ReadAsStringAsync().Result;
+
                     JObject jsonObj = JObject.Parse(json);
 
                     if (!(bool)jsonObj["ok"])
@@ -81,8 +81,8 @@ namespace SeldeTor
                     else
                     {
                         // Other sources give minutes per point, added cumulatively from race
-                        // start: 30 then 45 from 08:00 gives 08:30 then 09:15.
-                        var sortedDict = JsonConvert.DeserializeObject<Dictionary<String, Double>>(jsonObj["estimations"].ToString()).OrderBy(v => v.Key);
+                        // start in point order: 30 then 45 from 08:00 gives 08:30 then 09:15.
+                        var sortedDict = JsonConvert.DeserializeObject<Dictionary<String, Double>>(jsonObj["estimations"].ToString()).OrderBy(v => int.Parse(v.Key));
 
                         foreach (KeyValuePair<String, Double> kvp in sortedDict)
                         {

@@ -233,14 +233,14 @@ namespace SeldeTor
                         string palmRaceName = null;
 
                         raceArray = raceInfos[0].Trim().ToCharArray();
-                        // An empty race name makes this index throw, which aborts the whole
-                        // lookup.
-                        raceArray[0] = char.ToUpper(raceArray[0]);
+                        // An empty race name stays empty.
+                        if (raceArray.Length > 0)
+                            raceArray[0] = char.ToUpper(raceArray[0]);
                         palmRaceName = new string(raceArray);
 
 
                         string raceCountry;
-                        if (raceInfos.Length > 1)
+                        if (raceInfos.Length > 1 && raceInfos[1].Trim() != "")
                         {
 
                             char[] countryArray = raceInfos[1].Trim().ToCharArray();

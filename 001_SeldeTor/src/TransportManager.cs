@@ -135,12 +135,12 @@ namespace SeldeTor
 					continue;
 				}
 
-				// Changing vehicle allows the next departure to be up to 5 minutes before the
-				// previous arrival, e.g. arriving 10:03 still permits a 9:59 departure.
+				// Changing vehicle needs at least 5 minutes between the previous arrival and the
+				// next departure, e.g. arriving 10:03 permits a 10:08 departure at the earliest.
 				if (acc.Count > 0 && iti.IdTrajet != acc.Last().IdTrajet)
 				{
 					// Pour garantir un temps minimum entre deux trajets
-					if(iti.DateDep.AddMinutes(5) < acc.Last().DateArr)
+					if(iti.DateDep < acc.Last().DateArr.AddMinutes(5))
 					{
 						continue;
 					}

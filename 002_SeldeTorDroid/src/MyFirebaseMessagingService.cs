@@ -156,10 +156,10 @@ namespace SeldeTor.Droid
                 intentToAddNew.PutExtra("notif_bib_number", bib);
                 intentToAddNew.AddFlags(ActivityFlags.ClearTop);
 
-                // Request code 0 with OneShot: the pending intent can fire once, and a later
-                // runner push reuses the same code.
+                // Request code 2, as the notification id, with OneShot: the pending intent can
+                // fire once, and a later runner push reuses the same code with its own extras.
                 PendingIntent pendIntentToAddNew = PendingIntent.GetActivity(
-                    this, 0, intentToAddNew, PendingIntentFlags.OneShot);
+                    this, 2, intentToAddNew, PendingIntentFlags.OneShot | PendingIntentFlags.UpdateCurrent);
 
                 // Called before the notification is built so that MainEvtActivity, when opened
                 // from the tap, reads "evt" and "evtDate" already pointing at this event.
@@ -252,7 +252,7 @@ namespace SeldeTor.Droid
                 intentToAddNew.AddFlags(ActivityFlags.ClearTop);
 
                 PendingIntent pendIntentToAddNew = PendingIntent.GetActivity(
-                    this, 0, intentToAddNew, PendingIntentFlags.OneShot);
+                    this, 2, intentToAddNew, PendingIntentFlags.OneShot | PendingIntentFlags.UpdateCurrent);
                 PreparePrefsToShowRightEvent(evt);
 
                 NotificationCompat.InboxStyle style = new NotificationCompat.InboxStyle();

@@ -176,10 +176,10 @@ namespace SeldeTor.Droid
             if (presenceSwitch.Checked)
             {
                 // Both texts were written with ToShortDateString and ToShortTimeString in the
-                // current culture. They parse back only under that culture, and the legend_empty
-                // text would throw here.
-                DateTime arrive = DateTime.Parse(arriveTV.Text);
-                DateTime leave = DateTime.Parse(leaveTV.Text);
+                // current culture. They parse back only under that culture; while either still
+                // shows the legend_empty text, nothing is saved until a time is picked.
+                if (!DateTime.TryParse(arriveTV.Text, out DateTime arrive) || !DateTime.TryParse(leaveTV.Text, out DateTime leave))
+                    return;
                 // The year comes from evt.Date. It is part of the presence key.
                 RoadbookPresence p = new RoadbookPresence(evt.EvtId, DateTime.Parse(evt.Date).Year, evtPoint.IdPt, evtPoint.RaceId, arrive, leave);
                 DroidServiceProvider.Instance.Database.UpdatePointPresence(p, false);
@@ -754,6 +754,16 @@ namespace SeldeTor.Droid
             // are requested for every favourite of the event.
             favs = updatedFavs.Where(f => f.RaceId == evtPoint.RaceId).ToList();
             estimates = DroidServiceProvider.Instance.Database.GetRunnerEstimates(evt.evtId, evtPoint.RaceId, evtPoint.IdPt);
+
+            // As in LoadFavs, a list of another size rebuilds the filter with every runner shown.
+            if (filteredBibs == null || filteredBibs.Count != favs.Count)
+            {
+                filteredBibs = new Dictionary<int, bool>();
+                foreach (Runner r in favs)
+                {
+                    filteredBibs.Add(r.Doss, true);
+                }
+            }
 
             RunOnUiThread(UpdateUI);
             return true;

@@ -363,6 +363,7 @@ namespace SeldeTor.Droid
             }
             else
             {
+                this.count = 1;
                 this.InitResultsView();
             }
 
@@ -405,10 +406,17 @@ namespace SeldeTor.Droid
 					// saved only when Init returns one, so a failed or empty refresh keeps the
 					// previous stamp. Offline, no refresh is attempted.
 					string lastUpdateDate = prefs.GetString(activity.Evt.EvtId + "_plan_transport_last_update", null);
-					string newLastUpdateDate = await transportManager.Init(lastUpdateDate);
-					if (newLastUpdateDate != null)
+					try
 					{
-						prefs.Edit().PutString(activity.Evt.EvtId + "_plan_transport_last_update", newLastUpdateDate).Apply();
+						string newLastUpdateDate = await transportManager.Init(lastUpdateDate);
+						if (newLastUpdateDate != null)
+						{
+							prefs.Edit().PutString(activity.Evt.EvtId + "_plan_transport_last_update", newLastUpdateDate).Apply();
+						}
+					}
+					catch (Exception ex)
+					{
+						Console.WriteLine(ex);
 					}
 				}
             });
@@ -426,7 +434,7 @@ namespace SeldeTor.Droid
 		{
 			// With count at 3 the list already shows 15 itineraries, the cap, so a further "load
 			// more" is ignored; count only grows through this call with more set, from 1 to at
-			// most 3.
+			// most 3, and each new search starts again at 1.
 			if (count * 5 == 15)
 			{
 				return;

@@ -171,10 +171,13 @@ namespace SeldeTor.Tests
                 new Runner("dup", null, 12, "Long", "r", "Dupont", "Jo", "SE", "", "FR"),
                 new Runner("dup", null, 21, "Long", "r", "Dupuis", "Al", "SE", "", "FR") }, evt);
             Db.InsertRunner(new Runner("trail", 30));
+            // Another event's runner with the same bib is kept beside it.
+            Db.UpdateRunners(new List<Runner> { new Runner("dur", null, 12, "Ultra", "u", "Durand", "Tom", "SE", "", "FR") }, Evt("ultra", "2024-07-01"));
 
             Assert.Equal(new[] { 12, 21 }, Db.GetRunnersByQuery("trail", "dup").Select(r => r.Doss).OrderBy(d => d));
             Assert.Equal(new[] { 21, 30 }, Db.GetRunnersFromDoss(new List<int> { 21, 30, 99 }, "trail").Select(r => r.Doss).OrderBy(d => d));
             Assert.Equal("Dupont", Db.GetRunner(12, "trail").LastName);
+            Assert.Equal("Durand", Db.GetRunner(12, "ultra").LastName);
         }
 
         [Fact]

@@ -152,6 +152,22 @@ namespace SeldeTor.Tests
             Assert.Empty(transport.itineraires);
         }
 
+        // Changing vehicle needs 5 minutes: a bus leaving as the first one arrives is missed, one 5 minutes later is not.
+        [Fact]
+        public async Task AChangeOfVehicleLeavesFiveMinutes()
+        {
+            DateTime day = new DateTime(2026, 6, 1);
+            Db.InsertSegments("p_2026", new List<Segment> {
+                new Segment("p_2026", "L1", "T1", "A", "B", "Ay", "Bee", day.AddHours(9), day.AddHours(10), "ULTRA", 0),
+                new Segment("p_2026", "L2", "T2", "B", "C", "Bee", "Cee", day.AddHours(10), day.AddHours(10.5), "ULTRA", 0),
+                new Segment("p_2026", "L2", "T3", "B", "C", "Bee", "Cee", day.AddHours(10).AddMinutes(5), day.AddHours(10.75), "ULTRA", 0) });
+            TransportManager transport = new TransportManager("p_2026", null);
+
+            await transport.GetItisInInterval("Ay", "Cee", day, day.AddDays(1));
+
+            Assert.Equal(new[] { "T1, T3" }, transport.itineraires.Select(i => string.Join(", ", i.Select(s => s.IdTrajet))));
+        }
+
         [Fact]
         public async Task RaceLeadersAreReadFromTheEventPage()
         {
@@ -364,6 +380,17 @@ namespace SeldeTor.Tests
             // Before any passage, minutes per leg at the planned 9 min/km add up from the start: 62 km in 9 h 18.
             Assert.Equal(start.AddMinutes(558), DateTime.Parse(atSaintRoc.Single(e => e.Bib == "108").Time));
             Assert.True(DateTime.Parse(atSaintRoc.Single(e => e.Bib == "105").Time) > start.AddHours(5.5));
+            // A request that fails on the network skips its runner.
+            System.Net.IWebProxy proxy = System.Net.Http.HttpClient.DefaultProxy;
+            System.Net.Http.HttpClient.DefaultProxy = new System.Net.WebProxy("http://127.0.0.1:1");
+            try
+            {
+                Assert.True(await new RunnerPrevisionManager().GetRunnerEstimate(live, runners, new List<Race> { new Race { id = "ULTRA", startTime = start } }));
+            }
+            finally
+            {
+                System.Net.Http.HttpClient.DefaultProxy = proxy;
+            }
         }
     }
 }

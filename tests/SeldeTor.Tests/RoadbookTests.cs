@@ -210,6 +210,44 @@ namespace SeldeTor.Tests
             Assert.StartsWith("opened android.intent.action.VIEW geo:45.874,6.951", Device.Screen());
         }
 
+        // A favourite of the race added since the point was opened is listed by the refresh.
+        [Fact]
+        public void RefreshingAPointListsAFavouriteAddedSince()
+        {
+            OpenLive(null, 105);
+            OpenRoadbook();
+            OpenPoint("Ultra 110 km", "Saint-Roc");
+            TestStore.Database.InsertFav(new Favorite(null, Live.Id, Live.Year, 108));
+
+            Device.Tap("roadbook_point_favs_update_BTN");
+
+            Assert.DoesNotContain("crash ", Device.Screen());
+            Assert.Equal(new[] { "105 - Jonas Weber", "108 - Hugo Martin" }, Texts("favTV").OrderBy(t => t));
+        }
+
+        // With no estimate of a favourite still on course the window shows the empty legend: a presence is saved once
+        // both times are picked.
+        [Fact]
+        public void APresenceWithoutEstimatesIsSavedOnceItsTimesArePicked()
+        {
+            DateTime arrive = DayAfterStart(18), leave = DayAfterStart(19);
+            OpenLive(null, 106);
+            OpenRoadbook();
+            OpenPoint("Ultra 110 km", "Saint-Roc");
+            Device.Tap("presence_SW");
+            Assert.Equal(("--:--", "--:--"), (Text("arrive_TV"), Text("leave_TV")));
+
+            Device.Tap("presence_save_BTN");
+
+            Assert.DoesNotContain("crash ", Device.Screen());
+            Assert.Null(TestStore.Database.GetRoadbookPresence("alpitrail_ULTRA_4_" + Live.Year));
+            Pick("setArriveTime_BTN", arrive);
+            Pick("setLeaveTime_BTN", leave);
+            Device.Tap("presence_save_BTN");
+            RoadbookPresence presence = TestStore.Database.GetRoadbookPresence("alpitrail_ULTRA_4_" + Live.Year);
+            Assert.Equal((arrive, leave), (presence.ArrivalTime, presence.DepartureTime));
+        }
+
         // Presence marked at a point is kept and shown again; a premium user's own roadbook then lists it with the
         // favourites of its race, and opens the point.
         [Theory]
