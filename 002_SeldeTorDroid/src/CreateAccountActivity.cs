@@ -205,7 +205,18 @@ namespace SeldeTor.Droid
                 birthdateLayout.ErrorEnabled = false;
             }
 
-            if (firstNameEditText.Text == "" || lastNameEditText.Text == "" || birthdateEditText.Text == "")
+            var weakPassword = !new Regex(@"[0-9]").IsMatch(passwordEditText.Text) || passwordEditText.Text.Length < 4;
+            if (weakPassword)
+            {
+                passwordLayout.Error = Resources.GetString(Resource.String.invalid_password);
+            }
+
+            if (passwordEditText.Text != passwordConfirmEditText.Text)
+            {
+                passwordConfirmLayout.Error = Resources.GetString(Resource.String.passwords_dont_match);
+            }
+
+            if (firstNameEditText.Text == "" || lastNameEditText.Text == "" || birthdateEditText.Text == "" || weakPassword || passwordEditText.Text != passwordConfirmEditText.Text)
             {
                 FindViewById(Resource.Id.btn_createaccount).Visibility = ViewStates.Visible;
                 FindViewById(Resource.Id.loading_progress_bar).Visibility = ViewStates.Gone;

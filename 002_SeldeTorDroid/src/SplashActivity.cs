@@ -49,11 +49,14 @@ namespace SeldeTor.Droid
                 {
                     LoginManager _loginManager = new LoginManager();
                     string email = prefs.GetString("login", "null"), password = prefs.GetString("password", "null");
+                    // Only a login the server answered may drop the saved one; off line or on a failed request it stays.
+                    bool answered = false;
                     try
                     {
                         Console.WriteLine("user login splash");
                         var token = await FirebaseInstanceId.Instance.GetInstanceId().AsAsync<IInstanceIdResult>();
                         user = await _loginManager.Login(email, password, token.Token, "Android", Build.Manufacturer + " " + Build.Product);
+                        answered = true;
                     }
                     catch (Exception userLoginException)
                     {
@@ -69,7 +72,7 @@ namespace SeldeTor.Droid
                         edit.PutString("password", password);
                         edit.Commit();
                     }
-                    else
+                    else if (answered)
                     {
                         ISharedPreferencesEditor edit = prefs.Edit();
                         Console.WriteLine("usernull");

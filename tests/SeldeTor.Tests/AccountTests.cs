@@ -142,6 +142,16 @@ namespace SeldeTor.Tests
             Device.Dialog("positive");
             Device.Dialog("neutral");
             Assert.Equal("", Text("textinput_birthdate"));
+            // A password without a digit, or a confirmation that differs, is refused on the form.
+            FillForm("secret");
+            Device.Tap("btn_createaccount");
+            Assert.Equal(Str(Resource.String.invalid_password), ((TextInputLayout)Device.Find("textinputlayout_password")).Error);
+            Device.Type("textinput_password", "Secret-1");
+            Device.Tap("btn_createaccount");
+            Assert.Equal(Str(Resource.String.passwords_dont_match), ((TextInputLayout)Device.Find("textinputlayout_passwordconfirm")).Error);
+            Assert.IsType<CreateAccountActivity>(Device.Current);
+            Assert.NotNull(Device.Find("btn_createaccount"));
+            Assert.Null(Account(mail));
             FillForm("Secret-1");
             Assert.Equal(("Zoe", "RAY", new DateTime(1990, 5, 6).ToShortDateString()), (Text("textinput_first_name"), Text("textinput_last_name"), Text("textinput_birthdate")));
 

@@ -44,14 +44,23 @@ namespace SeldeTor.Tests
             }
         }
 
-        [Fact]
-        public async Task StartLogsTheSavedUserInAgainAndReopensTheRememberedEvent()
+        // Off line the login cannot be checked: the one saved at the last start is kept.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task StartLogsTheSavedUserInAgainAndReopensTheRememberedEvent(bool online)
         {
             string mail = await Registered("Secret-1");
             app.Start();
             Device.Item("rvEvts", 0);
             Device.Stop();
             SaveLogin(mail, "Secret-1");
+            if (!online)
+            {
+                app.Start();
+                Device.Stop();
+                Device.Online = false;
+            }
 
             app.Start();
 
