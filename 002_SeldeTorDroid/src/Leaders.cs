@@ -113,12 +113,13 @@ namespace SeldeTor.Droid
             new Thread(new ThreadStart(() => SetupCountrySpinner("full"))).Start();
            
             FindViewById<Button>(Resource.Id.btnSubmit).Click += (s, a) => {
+                // The filter item can show the button before the lists it reads have loaded.
+                if (!isRacesLoaded || !isCatsLoaded || !isCountriesLoaded)
+                    return;
                 // Null arguments make DisplayLeaders use the current spinner selections instead of
                 // explicit ids.
                 new Thread(new ThreadStart(() => DisplayLeaders(null, null, null))).Start();
-                // The subtitle is read from the spinner positions on the UI thread. It assumes
-                // races and cats were loaded, because both lists are null until their loader
-                // finishes.
+                // The subtitle is read from the spinner positions on the UI thread.
                 SupportActionBar.Subtitle = races[raceSpinner.SelectedItemPosition].Title + " - " + cats[catSpinner.SelectedItemPosition].Name;
             };   
         }
@@ -712,6 +713,7 @@ namespace SeldeTor.Droid
                 if (String.IsNullOrEmpty(mLeaders[position].TeamName))
                 {
                     vh.RunnerNameTextView.Text = $"{mLeaders[position].FirstName} {mLeaders[position].LastName} - {mLeaders[position].Doss}";
+                    vh.TeammatesLL.RemoveAllViews();
 
                 }
                 else

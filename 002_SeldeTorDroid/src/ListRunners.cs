@@ -89,6 +89,9 @@ namespace SeldeTor.Droid
 
             FindViewById<Button>(Resource.Id.btnListRunners).Click += (a, b) =>
             {
+                // The filter item can show the button before the lists it reads have loaded.
+                if (!isRacesLoaded || !isCatsLoaded || !isCountriesLoaded)
+                    return;
                 // The list loads on a worker thread. The subtitle is set right away from the
                 // current selections.
                 new Thread(DisplayListRunners).Start();
@@ -201,7 +204,7 @@ namespace SeldeTor.Droid
             if(cats.Any())
             {
                 List<string> list = new List<string>();
-                foreach (Cat cat in cats)
+                foreach (Cat cat in cats.ToList())
                 {
                     // The server's scratch ids are renamed to the ids the list request expects,
                     // and their names are replaced with localised labels. The cats list is changed
@@ -223,7 +226,9 @@ namespace SeldeTor.Droid
                     }
                     else if (cat.IdCat.Equals("scratchMx"))
                     {
-                        // The mixed entry stays in cats but gets no spinner label.
+                        // The mixed entry is not offered. It leaves cats too, so that spinner
+                        // position i keeps matching cats[i].
+                        cats.Remove(cat);
                         continue;
                     }
 
@@ -311,6 +316,14 @@ namespace SeldeTor.Droid
                 RunOnUiThread(() => {
                     FindViewById<LinearLayout>(Resource.Id.llCountrySpinner).Visibility = ViewStates.Gone;
                 });
+
+                if (isRacesLoaded && isCatsLoaded && isCountriesLoaded)
+                {
+                    RunOnUiThread(() => {
+                        llFilters.Visibility = ViewStates.Visible;
+                        progressBarListRunners.Visibility = ViewStates.Gone;
+                    });
+                }
             }
             
         }

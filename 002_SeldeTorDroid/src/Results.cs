@@ -117,10 +117,11 @@ namespace SeldeTor.Droid
 
             buttonUpdateResults.Click += (object sender, EventArgs e) =>
             {
+                // The filter action can show the button before the lists it reads have loaded.
+                if (!isRacesLoaded || !isCatsLoaded || !isCountriesLoaded)
+                    return;
                 Thread t = new Thread(() => DisplayResults());
                 t.Start();
-                // Reads races and cats at the selected positions, so this throws if the button is
-                // tapped before both lists have loaded.
                 SupportActionBar.Subtitle = races[raceSpinner.SelectedItemPosition].Title + " - " + cats[catSpinner.SelectedItemPosition].Name;
             };
         }
@@ -369,6 +370,15 @@ namespace SeldeTor.Droid
                 noCountries = true;
                 isCountriesLoaded = true;
                 RunOnUiThread(() => FindViewById<LinearLayout>(Resource.Id.ll_filters_country).Visibility = ViewStates.Gone);
+
+                if (isRacesLoaded && isCatsLoaded && isCountriesLoaded)
+                {
+                    RunOnUiThread(() =>
+                    {
+                        llFilters.Visibility = shouldHideFilters ? ViewStates.Gone : ViewStates.Visible;
+                        progressBarResults.Visibility = ViewStates.Gone;
+                    });
+                }
             }
         }
 

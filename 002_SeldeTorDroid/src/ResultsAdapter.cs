@@ -67,14 +67,12 @@ namespace SeldeTor.Droid
 
             if (mResults[position].CltCat == 0)
             {
-                // Views are recycled, but only this branch changes the category rank's visibility.
-                // A row hidden here stays hidden when a holder is reused for a row that has a
-                // category rank.
                 vh.CatRankingTextView.Visibility = ViewStates.Gone;
             }
             else
             {
                 vh.CatRankingTextView.Text = mResults[position].CltCat.ToString() + "° " + mResults[position].Cat;
+                vh.CatRankingTextView.Visibility = ViewStates.Visible;
             }
 
             vh.CountryTextView.Text = mResults[position].Country;
@@ -120,6 +118,7 @@ namespace SeldeTor.Droid
             {
                 vh.RunnerNameTextView.Text = String.Format("{0} {1} - {2}", mResults[position].FirstName, mResults[position].LastName, mResults[position].Doss);
                 vh.RunningTimeTextView.Text = mResults[position].Tps;
+                vh.teammatesLinearLayout.RemoveAllViews();
             }
         }
 

@@ -68,6 +68,13 @@ namespace SeldeTor.Droid
             this.activity = act;
         }
 
+        /// <summary>
+        /// Used when the system recreates the fragment; the activity is then taken from the host.
+        /// </summary>
+        public ResultsFragment()
+        {
+        }
+
         public override Android.Views.View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
             return inflater.Inflate(Resource.Layout.Results, container, false);
@@ -76,6 +83,7 @@ namespace SeldeTor.Droid
         public override void OnViewCreated(Android.Views.View view, Bundle savedInstanceState)
         {
             base.OnViewCreated(view, savedInstanceState);
+            activity = activity ?? (MainEvtActivity)Activity;
 
             rvResults = view.FindViewById<RecyclerView>(Resource.Id.rvResults);
             progressBarResults = view.FindViewById<ProgressBar>(Resource.Id.progressBarResults);
@@ -308,6 +316,12 @@ namespace SeldeTor.Droid
                     LinearLayout llCountryFilter = View.FindViewById<LinearLayout>(Resource.Id.llCountryFilter);
                     llCountryFilter.Visibility = ViewStates.Gone;
                 });
+                if(isRacesLoaded && isCatsLoaded && isCountriesLoaded) {
+                    activity.RunOnUiThread(() => {
+                        llFilters.Visibility=shouldHideFilters?ViewStates.Gone:ViewStates.Visible;
+                        progressBarResults.Visibility = ViewStates.Gone;
+                    });
+                }
 
             }
         }

@@ -129,6 +129,44 @@ namespace SeldeTor.Tests
             Assert.Equal(women[0].Bib, Device.Current.Intent.GetIntExtra("doss", 0));
         }
 
+        // Without countries the filters show once every list has loaded, the country list last.
+        [Fact]
+        public void WithoutCountriesTheParticipantsFiltersShowWhenTheCountriesComeLast()
+        {
+            List<Named> countries = Live.Countries.ToList();
+            lock (app.Server.Data.Lock)
+                Live.Countries.Clear();
+            app.Server.Log = line => { if (line.Contains("mode=LTFFGetCountries")) System.Threading.Thread.Sleep(1000); };
+            try
+            {
+                OpenDrawer("nav_participants");
+
+                Assert.NotNull(Device.Find("llFilters"));
+                Assert.Null(Device.Find("progressBarListRunners"));
+            }
+            finally
+            {
+                app.Server.Log = null;
+                lock (app.Server.Data.Lock)
+                    Live.Countries.AddRange(countries);
+            }
+        }
+
+        // Off line with no category stored the filters cannot load; their button, shown through the menu, does nothing.
+        [Fact]
+        public void OffLineParticipantsFiltersThatCouldNotLoadLeaveTheScreenAsItIs()
+        {
+            OpenDrawer();
+            Device.Online = false;
+            Device.Menu("nav_participants");
+
+            Device.Menu("buttonFilter");
+            Device.Tap("btnListRunners");
+
+            Assert.DoesNotMatch("(?m)^crash ", Device.Screen());
+            Assert.NotNull(Device.Find("llLoadingError"));
+        }
+
         [Fact]
         public void APrivateListOfParticipantsIsShownAsSuch()
         {
@@ -138,9 +176,11 @@ namespace SeldeTor.Tests
             Device.Dialog("positive");
             Device.Menu("Main");
             Device.Menu("nav_participants");
+            Device.Item("catSpinner", 3); // after the mixed scratch the list does not offer
 
             Device.Tap("btnListRunners");
 
+            Assert.Equal("Scratch Senior Hommes", ((ListRunners)Device.Current).SupportActionBar.Subtitle);
             Assert.NotNull(Device.Find("llPrivateList"));
             Assert.Null(Device.Find("llListRunners"));
             Assert.Null(Device.Find("llFilters"));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Android.Host;
 using Android.Widget;
 using SeldeTor.Droid;
@@ -105,6 +106,37 @@ namespace SeldeTor.Tests
             }
         }
 
+        // Without countries the results' filters show once every list has loaded, the country list last.
+        [Theory]
+        [InlineData(false, "ll_filters")]
+        [InlineData(true, "llFilters")]
+        public void WithoutCountriesTheResultsFiltersShowWhenTheCountriesComeLast(bool fragment, string filters)
+        {
+            List<Named> countries = Live.Countries.ToList();
+            lock (app.Server.Data.Lock)
+                Live.Countries.Clear();
+            app.Server.Log = line => { if (line.Contains("mode=LTFFGetCountries")) Thread.Sleep(1000); };
+            try
+            {
+                app.Start();
+                Device.Item("rvEvts", 0);
+                Device.Stop();
+                app.Start(); // the menu offers results once a stored race has a finisher
+                Device.Menu(fragment ? "Results" : "Main");
+                if (!fragment)
+                    Device.Menu("nav_results");
+
+                Assert.NotNull(Device.Find(filters));
+                Assert.Null(Device.Find("progressBarResults"));
+            }
+            finally
+            {
+                app.Server.Log = null;
+                lock (app.Server.Data.Lock)
+                    Live.Countries.AddRange(countries);
+            }
+        }
+
         [Fact]
         public void ResultsOfARaceByCategoryAndCountryOpenTheRunner()
         {
@@ -148,6 +180,27 @@ namespace SeldeTor.Tests
             Device.Tap("backToResultsLL");
             Assert.Null(Device.Find("llResults"));
             Assert.NotNull(Device.Find("buttonSearchResults"));
+        }
+
+        // Off line with no category stored the filters cannot load; their button, shown through the menu, does nothing.
+        [Theory]
+        [InlineData(false, "filtre", "btnSubmit", "llLoadingError")]
+        [InlineData(true, "action_filters_results", "button_update_results", "ll_loading_failed")]
+        public void OffLineFiltersThatCouldNotLoadLeaveTheScreenAsItIs(bool past, string menu, string button, string error)
+        {
+            app.Start();
+            if (past)
+                OpenPastEdition();
+            else
+                Device.Item("rvEvts", 0);
+            Device.Online = false;
+            Device.Tap("rankButton");
+
+            Device.Menu(menu);
+            Device.Tap(button);
+
+            Assert.DoesNotMatch("(?m)^crash ", Device.Screen());
+            Assert.NotNull(Device.Find(error));
         }
 
         // A race tile opens the leaders of a running race or the results of a finished one; off line it shows the last
