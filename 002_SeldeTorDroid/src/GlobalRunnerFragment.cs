@@ -271,13 +271,13 @@ namespace SeldeTor.Droid
 
                         if (runner.state == "c" || runner.state == "r")
                         {
-                            // The race start is used only for its calendar date; the clock time
-                            // comes from the start point's pass time. A start after midnight
-                            // relative to the race date is therefore placed on the race date.
+                            // The race start is used only for its calendar date and offset; the
+                            // clock time comes from the start point's pass time. A start after
+                            // midnight relative to the race date is therefore placed on the race date.
                             DateTimeOffset raceStart = new DateTimeOffset(race.StartTime, TimeSpan.FromHours(race.TimeZone));
                             DateTimeOffset firstPointTime = DateTimeOffset.Parse(firstPointC.pass);
-                            DateTimeOffset time = new DateTime(raceStart.Year, raceStart.Month, raceStart.Day,
-                                    firstPointTime.Hour, firstPointTime.Minute, firstPointTime.Second);
+                            DateTimeOffset time = new DateTimeOffset(raceStart.Year, raceStart.Month, raceStart.Day,
+                                    firstPointTime.Hour, firstPointTime.Minute, firstPointTime.Second, raceStart.Offset);
 
                             var duration = DateTime.UtcNow - time.UtcDateTime;
                             // Hours past one day are folded into the hour field, so 1 day 3 h 5

@@ -46,6 +46,10 @@ namespace SeldeTor.Droid
         /// </summary>
         private bool meetPointsOnly = true;
 
+        public PointsListFragment()
+        {
+        }
+
         public PointsListFragment(MainEvtActivity act)
         {
             this.activity = act;
@@ -61,6 +65,8 @@ namespace SeldeTor.Droid
         public override void OnViewCreated(View view, Bundle savedInstanceState)
         {
             base.OnViewCreated(view, savedInstanceState);
+            // A fragment the system recreated takes its host from the activity it is attached to.
+            activity = activity ?? (MainEvtActivity)Activity;
 
             recyclerView = view.FindViewById<RecyclerView>(Resource.Id.recyclerview);
             filterIB = view.FindViewById<ImageView>(Resource.Id.filterIB);
@@ -280,13 +286,20 @@ namespace SeldeTor.Droid
             loadingLL.Visibility = ViewStates.Visible;
 
             // The Task wraps an async lambda, so Start returns at once; the loader is hidden on
-            // the UI thread once the load finishes.
+            // the UI thread once the load finishes or fails.
             new Task(async () =>
             {
-                await LoadFavs();
-                if (CrossConnectivity.Current.IsConnected)
+                try
                 {
-                    await GetEstimationForFavs();
+                    await LoadFavs();
+                    if (CrossConnectivity.Current.IsConnected)
+                    {
+                        await GetEstimationForFavs();
+                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e);
                 }
 
                 activity.RunOnUiThread(() => { loadingLL.Visibility = ViewStates.Gone; });

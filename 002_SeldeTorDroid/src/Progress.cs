@@ -301,7 +301,9 @@ namespace SeldeTor.Droid
                 //Display table heather
                 int itemNb = 0;
                 // Column labels come from the first runner's points, which assumes every line has
-                // the same checkpoints in the same order.
+                // the same checkpoints in the same order. The labels of an earlier show are removed
+                // first.
+                RunOnUiThread(() => { llPtsLabel.RemoveAllViews(); });
                 foreach (ProgressLinePt point in lines[0].PtList)
                 {
                     TextView textView = new TextView(this);
@@ -352,8 +354,8 @@ namespace SeldeTor.Droid
                     itemNb++;
                     RunOnUiThread(() => { llPtsLabel.AddView(textView); });
                 }
-                // itemVisible is always "lines" here, so the "noResults" branch below is never
-                // reached. An empty result leaves the progress bar showing.
+                // An empty result takes the else branch below, so itemVisible is always "lines"
+                // here.
                 string itemVisible = "lines";
                 progressAdapter = new ProgressAdapter(lines, this, hsvPtsLabel);
                 progressAdapter.ItemClick += OnClickRunner;
@@ -416,6 +418,22 @@ namespace SeldeTor.Droid
                             }
                         }
                     }
+                });
+            }
+            else
+            {
+                RunOnUiThread(() =>
+                {
+                    progressBar.Visibility = Android.Views.ViewStates.Gone;
+                    if (isOnline)
+                    {
+                        llErrorNoProgress.Visibility = Android.Views.ViewStates.Visible;
+                    }
+                    else
+                    {
+                        llLoadingError.Visibility = Android.Views.ViewStates.Visible;
+                    }
+                    llProgress.Visibility = Android.Views.ViewStates.Gone;
                 });
             }
         }
@@ -556,12 +574,13 @@ namespace SeldeTor.Droid
             {
                 pts = DroidServiceProvider.Instance.Database.GetProgressLinePt(evt, race, doss);
                 // The bool is returned as the task result, but OnPostExecute does not use it. On
-                // failure pts stays null and the foreach there would throw.
+                // failure pts is left empty, so the row shows no cells.
                 return true;
             }
             catch(Exception e)
             {
                 Console.WriteLine(e);
+                pts = new ProgressLinePt[0];
                 return false;
             }
         }
@@ -617,11 +636,11 @@ namespace SeldeTor.Droid
             vh.scrollView.Visibility = Android.Views.ViewStates.Visible;
             vh.scrollView.ScrollX = mainHsv.ScrollX;
             // Assigning ScrollX can be clamped when the freshly added point views have not been
-            // laid out yet, so the row may not match the header. In that case the row is rebound,
-            // which starts a fresh task and another attempt to align it.
+            // laid out yet, so the row may not match the header. In that case the offset is set
+            // again once the row has been laid out.
             if(mainHsv.ScrollX != vh.scrollView.ScrollX)
             {
-                adapter.NotifyItemChanged(position);
+                vh.scrollView.Post(() => vh.scrollView.ScrollX = mainHsv.ScrollX);
             }
 
             progressBar.Visibility = Android.Views.ViewStates.Gone;
@@ -660,9 +679,9 @@ namespace SeldeTor.Droid
             }
             else
             {
-                // This handler does nothing. On older devices a swipe on a row moves only that
-                // row.
-                scrollView.Touch += (sender, e) => { };
+                // This handler leaves the touch to the scroll view. On older devices a swipe on a
+                // row moves only that row.
+                scrollView.Touch += (sender, e) => { e.Handled = false; };
             }
         }
     }

@@ -114,10 +114,11 @@ namespace SeldeTor.Droid
                     vh.kmh.Visibility = ViewStates.Gone;
                 }
 
-                // A "-" ranking leaves the previous text in this recycled holder. The degree mark
-                // is added only when speed is a number.
+                // A "-" ranking shows blank. The degree mark is added only when speed is a number.
                 if (mPoints[position].Clt != "-")
                     vh.clt.Text = mPoints[position].Clt + (Double.IsNaN(speed) ? "" : "°");
+                else
+                    vh.clt.Text = "";
 
                 // Day is 1-based with Monday = 1, so it indexes week as Day - 1; a Day outside
                 // 1..7 throws.

@@ -193,9 +193,10 @@ namespace SeldeTor.Droid
 
                     DateTimeOffset raceStartTimeOffset = new DateTimeOffset(race.StartTime, TimeSpan.FromHours(race.TimeZone));
                     DateTimeOffset pass = DateTimeOffset.Parse(start.pass);
-					// The date comes from the race start and the clock time from the start pass.
-					// Hours greater than 24 are folded in below, for example 1 d 2 h gives "26".
-					DateTimeOffset startDateTime = new DateTime(raceStartTimeOffset.Year, raceStartTimeOffset.Month, raceStartTimeOffset.Day, pass.Hour, pass.Minute, pass.Second);
+					// The date comes from the race start and the clock time from the start pass, both
+					// at the race's offset. Hours greater than 24 are folded in below, for example
+					// 1 d 2 h gives "26".
+					DateTimeOffset startDateTime = new DateTimeOffset(raceStartTimeOffset.Year, raceStartTimeOffset.Month, raceStartTimeOffset.Day, pass.Hour, pass.Minute, pass.Second, raceStartTimeOffset.Offset);
                     TimeSpan inRace = DateTime.UtcNow - startDateTime.UtcDateTime;
                     runningTimeInfoWithTitleView.Info = (inRace.Days > 0 ? DateUtil.FormatTime(inRace.Days * 24 + inRace.Hours) : DateUtil.FormatTime(inRace.Hours)) + ":" + DateUtil.FormatTime(inRace.Minutes) + ":" + DateUtil.FormatTime(inRace.Seconds);
                 }

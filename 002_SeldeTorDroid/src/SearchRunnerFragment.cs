@@ -37,6 +37,10 @@ namespace SeldeTor.Droid
         private readonly string libraryPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
         private LinearLayout searchHintLL;
 
+        public SearchRunnerFragment()
+        {
+        }
+
         public SearchRunnerFragment(MainEvtActivity act, string pQuery = null)
         {
             this.activity = act;
@@ -52,6 +56,8 @@ namespace SeldeTor.Droid
         public override void OnViewCreated(View view, Bundle savedInstanceState)
         {
             base.OnViewCreated(view, savedInstanceState);
+            // A fragment the system recreated takes its host from the activity it is attached to.
+            activity = activity ?? (MainEvtActivity)Activity;
             activity.InitTopBar();
             view.FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar).Visibility = ViewStates.Gone;
             view.FindViewById(Resource.Id.toolbar_white).Visibility = ViewStates.Visible;

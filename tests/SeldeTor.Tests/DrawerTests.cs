@@ -202,9 +202,22 @@ namespace SeldeTor.Tests
             Assert.Equal(runners.Select(r => string.Join(" | ", Ultra.Pts.Select(p => Cell(r, p)))),
                 Enumerable.Range(0, rows.ChildCount).Select(i => (ViewGroup)rows.GetChildAt(i).FindViewById(Resource.Id.llPts))
                     .Select(cells => string.Join(" | ", Enumerable.Range(0, cells.ChildCount).Select(c => ((TextView)cells.GetChildAt(c)).Text))));
+            // Shown again from the filters, the header keeps one label per point.
+            Device.Menu("filtersToggle");
+            Device.Tap("btnShowProgress");
+            Assert.Equal(Ultra.Pts.Count, ((ViewGroup)Device.Find("llPtsLabel")).ChildCount);
             Device.Tap("tvCLT");
             Assert.IsType<RunnerInfos>(Device.Current);
             Assert.Equal(runners[0].Bib, Device.Current.Intent.GetIntExtra("doss", 0));
+
+            // A range without runners says so: no such progress on line, the loading error off line.
+            Device.Back();
+            Device.Menu("filtersToggle");
+            Device.Type("tvFrom", "9000");
+            Device.Type("tvTo", "9001");
+            Device.Tap("btnShowProgress");
+            Assert.NotNull(Device.Find(online ? "llErrorNoProgress" : "llLoadingError"));
+            Assert.Null(Device.Find("pbrProgress"));
         }
     }
 }

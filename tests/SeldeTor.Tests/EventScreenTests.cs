@@ -129,6 +129,9 @@ namespace SeldeTor.Tests
                 Assert.Contains("rankingCategoryTextView TextView \"Women\"\n        rankingContentLinearLayout LinearLayout\n          - TextView \"1°\"\n          - TextView \"Emma Laurent - 103\"", screen);
                 Assert.Contains("runnerNameTextView TextView \"Emma Laurent\"", screen);
                 Assert.Contains("lastPointTextView TextView \"Saint-Roc\"", screen);
+                // On course, her running time is counted from the start up to now, on the event's clock.
+                int[] shown = ((InfoWithTitleView)Device.Find("runningTimeInfoWithTitleView")).Info.Split(':').Select(int.Parse).ToArray();
+                Assert.InRange((new TimeSpan(shown[0], shown[1], shown[2]) - (Live.Now - Live.Runner(103).RaceData.StartTime)).TotalSeconds, -60, 60);
                 Assert.Equal(3, Regex.Matches(screen, "raceStartTextView").Count);
                 Assert.Null(Device.Find("show_all_race_btn"));
             });

@@ -85,10 +85,10 @@ namespace SeldeTor.Tests
             Assert.Contains("toolbar Toolbar \"" + r.First + " " + r.Last + "\"", Device.Screen());
             Assert.Equal("Racing", Text("runnerStatusTextView"));
             Assert.Equal(r.Rank() + "°", Info("rankingInfoWithTitleView"));
-            // A runner on course: the running time is counted from the start up to the phone's clock, taken to be in
-            // the event's time zone.
+            // A runner on course: the running time is counted from the start up to now, on the event's clock whatever
+            // the phone's time zone.
             int[] shown = Info("runningTimeInfoWithTitleView").Split(':').Select(int.Parse).ToArray();
-            Assert.InRange((new TimeSpan(shown[0], shown[1], shown[2]) - (DateTime.Now - r.RaceData.StartTime)).TotalSeconds, -60, 60);
+            Assert.InRange((new TimeSpan(shown[0], shown[1], shown[2]) - (Live.Now - r.RaceData.StartTime)).TotalSeconds, -60, 60);
             // The race shows paces: the last point's km over the time there (85.3 km in 9:20:12, about 6'34"/km).
             string[] pace = Info("speedInfoWithTitleView").Split('\'', '"');
             Assert.InRange(int.Parse(pace[0]) * 60 + int.Parse(pace[1]) - r.Elapsed(last).Value.TotalSeconds / last.Km, -2, 2);

@@ -265,6 +265,13 @@ namespace Android.Views
         {
         }
 
+        // Queues the action behind the work already posted, even from the UI thread.
+        public bool Post(Action action)
+        {
+            MainThread.Later(action);
+            return true;
+        }
+
         public void SetOnTouchListener(IOnTouchListener l)
         {
             touchListener = l;
