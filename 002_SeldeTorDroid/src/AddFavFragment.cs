@@ -60,12 +60,14 @@ namespace SeldeTor.Droid
         public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
         {
             vh = holder as FavsViewHolderSimple;
-            // A runner with a null City is skipped without binding. A recycled holder then keeps
-            // whatever the previous runner put in it.
+            // A runner with a null City has no details stored (only its bib), so its tile is hidden
+            // rather than bound; a recycled holder is shown again for the next runner.
             if (mRunners[position].City == null)
             {
+                vh.ItemView.Visibility = ViewStates.Gone;
                 return;
             }
+            vh.ItemView.Visibility = ViewStates.Visible;
 
             vh.doss.Text = mRunners[position].Doss.ToString();
             vh.cat.Text = mRunners[position].Cat;
@@ -94,9 +96,10 @@ namespace SeldeTor.Droid
             }
 
             // A runner with a TeamName is shown as a team. FirstName and LastName hold
-            // comma-separated member names, matched by index. Up to four members are listed, each
-            // row shown only when there are more split parts than that row's index plus one. For
-            // example, "A,B,C" yields rows 1 and 2 only.
+            // comma-separated member names, matched by index, each name followed by a comma
+            // ("A,B,"), so the split has one empty part after the last member. Up to four members
+            // are listed, each row shown only when there are more split parts than that row's
+            // index plus one. For example, "A,B," yields rows 1 and 2.
             if (mRunners[position].TeamName != null)
             {
                 char c = ',';
@@ -104,7 +107,7 @@ namespace SeldeTor.Droid
                 var lastNames = mRunners[position].LastName.Split(c);
                 vh.firstName.Text = mRunners[position].TeamName;
                 // The team branch hides the club even if the club check above made it visible. The
-                // single-runner branch shows it again, whatever its value.
+                // single-runner branch keeps what the club check decided.
                 vh.lastName.Visibility = ViewStates.Gone;
                 vh.club.Visibility = ViewStates.Gone;
 
@@ -150,7 +153,6 @@ namespace SeldeTor.Droid
                 vh.firstName.Text = mRunners[position].FirstName;
                 vh.lastName.Text = mRunners[position].LastName;
                 vh.lastName.Visibility = ViewStates.Visible;
-                vh.club.Visibility = ViewStates.Visible;
                 vh.firstName1.Visibility = ViewStates.Gone;
                 vh.lastName1.Visibility = ViewStates.Gone;
                 vh.firstName2.Visibility = ViewStates.Gone;
@@ -397,7 +399,7 @@ namespace SeldeTor.Droid
         }
         /// <summary>
         /// Runs on a plain thread started from OnActivityCreated. favs stays null until
-        /// GetMyFavorites returns, so AddFav must not run before this finishes.
+        /// GetMyFavorites returns; until then AddFav asks the user to wait.
         /// </summary>
         private async void InitFavs()
         {
@@ -429,7 +431,8 @@ namespace SeldeTor.Droid
         private void SearchRunners()
         {
             var queryDt = DateTime.Now;
-            queriesDt.Add(queryDt);
+            lock (queriesDt)
+                queriesDt.Add(queryDt);
             progressBar.Visibility = ViewStates.Visible;
             searchResultsLinearLayout.Visibility = ViewStates.Gone;
             searchErrorView.Visibility = ViewStates.Gone;
@@ -457,10 +460,14 @@ namespace SeldeTor.Droid
                 // Several searches can run at once, one thread per keystroke. Only the thread
                 // whose start time is the latest in queriesDt goes on to show results, so a slow
                 // reply to an older query cannot overwrite the results of a newer one. queriesDt
-                // is never cleared and grows by one entry per keystroke.
-                if (queriesDt.Any() && queryDt != queriesDt.Max())
+                // is never cleared and grows by one entry per keystroke; it is read and added to
+                // under a lock, as the UI thread adds to it while the workers read it.
+                lock (queriesDt)
                 {
-                    return;
+                    if (queriesDt.Any() && queryDt != queriesDt.Max())
+                    {
+                        return;
+                    }
                 }
                 if (runners.Count > 0)
                 {
@@ -494,6 +501,15 @@ namespace SeldeTor.Droid
         
         private void AddFav(object sender, Runner runner)
         {
+            // favs is null until InitFavs has loaded the favourites.
+            if (favs == null)
+            {
+                Snackbar.Make(mainView,
+                    GetString(Resource.String.pls_wait),
+                    Snackbar.LengthShort).Show();
+                return;
+            }
+
             #region virality restrictions (for free users)
             // The limits are checked against the in-memory favs list before any network call.
             // Signed-in free users and signed-out users stop at 10 favourites, premium users at
@@ -572,11 +588,11 @@ namespace SeldeTor.Droid
                         if (await new RunnersManager().AddFav(activity.User.IdUser, activity.Evt, runner.Doss.ToString()))
                         {
 
-                            // The list is changed on the worker thread and the adapter is notified
-                            // afterwards on the UI thread, using the index of the new last item.
-                            favs.Add(runner);
+                            // The list is changed on the UI thread, together with the adapter's
+                            // notification, using the index of the new last item.
                             Activity.RunOnUiThread(() =>
                             {
+                                favs.Add(runner);
                                 favsAdapter.NotifyItemInserted(favs.Count() - 1);
                                 followedFavsRecyclerView.SmoothScrollToPosition(favs.Count() - 1);
                             });
@@ -594,10 +610,9 @@ namespace SeldeTor.Droid
                     {
                         // Signed-out users get no online sync. The favourite only goes into the
                         // in-memory list and the local database.
-                        favs.Add(runner);
-
                         Activity.RunOnUiThread(() =>
                         {
+                            favs.Add(runner);
                             favsAdapter.NotifyItemInserted(favs.Count() - 1);
                             followedFavsRecyclerView.SmoothScrollToPosition(favs.Count() - 1);
                         });

@@ -72,7 +72,7 @@ namespace SeldeTor.Droid
             evt = DroidServiceProvider.Instance.Database.GetEvt(evtId, evtDate);
             evtYear = evt.Date.Split('-')[0];
             // Favourites load on a background thread, so favs and favsList stay null until
-            // InitFavs has set them.
+            // InitFavs has set them; AddFav asks the user to wait until then.
             new System.Threading.Thread(new System.Threading.ThreadStart(InitFavs)).Start();
         }
 
@@ -146,7 +146,8 @@ namespace SeldeTor.Droid
         void SearchRunners()
         {
             DateTime queryDt = DateTime.Now;
-            queriesDt.Add(queryDt);
+            lock (queriesDt)
+                queriesDt.Add(queryDt);
             progressBar.Visibility = ViewStates.Visible;
             searchResultsLinearLayout.Visibility = ViewStates.Gone;
             searchErrorView.Visibility = ViewStates.Gone;
@@ -167,9 +168,10 @@ namespace SeldeTor.Droid
                     Console.WriteLine(e);
                 }
                 // Only the newest query gets through, so an older reply that arrives late cannot
-                // overwrite newer results.
-                if (queriesDt.Any() && queryDt != queriesDt.Max())
-                    return;
+                // overwrite newer results. The UI thread adds to queriesDt meanwhile, hence the lock.
+                lock (queriesDt)
+                    if (queriesDt.Any() && queryDt != queriesDt.Max())
+                        return;
                 // A failed request leaves runners empty and so shows the no-results view.
                 if (runners.Count > 0)
                 {
@@ -211,6 +213,13 @@ namespace SeldeTor.Droid
         /// </summary>
         void AddFav(object sender, Runner runner)
         {
+            // favs and favsList are null until InitFavs has loaded them.
+            if (favs == null || favsList == null)
+            {
+                Snackbar.Make(mainView, GetString(Resource.String.please_wait), Snackbar.LengthShort).Show();
+                return;
+            }
+
             if (prefs.GetBoolean("isLogged", false))
             {
                 if (user.IsPremium())
@@ -266,11 +275,11 @@ namespace SeldeTor.Droid
                         RunnersManager _runnersManager = new RunnersManager();
                         if (await _runnersManager.AddFav(user.IdUser, evt, runner.Doss.ToString()))
                         {
-                            // favs is changed on the worker thread, before the UI thread is told
-                            // about the insert.
-                            favs.Add(runner);
+                            // favs is changed on the UI thread, as the UI thread is told about the
+                            // insert.
                             RunOnUiThread(() =>
                          {
+                             favs.Add(runner);
                              favsAdapter.NotifyItemInserted(favs.Count() - 1);
                              followedFavsRecyclerView.SmoothScrollToPosition(favs.Count() - 1);
                          });
@@ -290,10 +299,10 @@ namespace SeldeTor.Droid
                     else
                     {
                         // When logged out, the favourite is kept only in the local database.
-                        favs.Add(runner);
                         favsList.Add(newFav);
                         RunOnUiThread(() =>
                         {
+                            favs.Add(runner);
                             favsAdapter.NotifyItemInserted(favs.Count() - 1);
                             followedFavsRecyclerView.SmoothScrollToPosition(favs.Count() - 1);
                         });

@@ -22,8 +22,9 @@ namespace SeldeTor.Droid
                 if (e.Event.Action == MotionEventActions.Up) // check if touch event was a release on the 'X'
                 {
                     // Index 2 is the right-hand compound drawable, so only a release within its
-                    // width from the chip's right edge counts as a tap on the cross.
-                    if (e.Event.GetX() >= runnerChip.Right - runnerChip.GetCompoundDrawables()[2].Bounds.Width()) // check that release location is within the 'X'
+                    // width from the chip's right edge counts as a tap on the cross. GetX is
+                    // relative to the chip, so the edge is its width, not its Right in the parent.
+                    if (e.Event.GetX() >= runnerChip.Width - runnerChip.GetCompoundDrawables()[2].Bounds.Width()) // check that release location is within the 'X'
                         listener(this.AdapterPosition);
                 }
                 // Every touch is consumed, so the chip gets no other click handling.

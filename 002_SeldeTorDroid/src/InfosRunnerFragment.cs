@@ -71,9 +71,8 @@ namespace SeldeTor.Droid
                 var teamMember = view.FindViewById<LinearLayout>(Resource.Id.teamMembersLinearLayout);
                 teamMember.RemoveAllViews();
 
-                // Stops one entry short of the first-name count, so the last comma-separated entry
-                // is never shown; with a single name nothing is listed. lastNames must have at
-                // least as many entries.
+                // Each name is followed by a comma ("A,B,"), so the split ends with an empty entry
+                // that the loop stops short of. lastNames must have at least as many entries.
                 for (int i = firstNames.Length - 1, j = 0; j < i; j++)
                 {
                     TextView textViewTeam = new TextView(this.activity);

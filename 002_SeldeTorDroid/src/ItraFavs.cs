@@ -73,9 +73,11 @@ namespace SeldeTor.Droid
             var btnConfirmation = FindViewById<Button>(Resource.Id.btnConfirmation);
             btnConfirmation.Click += (a, b) =>
             {
+                // Reads races and cats by spinner position, so nothing happens until both lists
+                // are loaded (the filters can be shown from the menu before, or after a failed load).
+                if (!isRacesLoaded || !isCatsLoaded)
+                    return;
                 new System.Threading.Thread(new System.Threading.ThreadStart(DisplayItraFavs)).Start();
-                // Reads races and cats by spinner position, so both lists must be loaded before
-                // the button is pressed.
                 SupportActionBar.Subtitle = races[raceSpinner.SelectedItemPosition].Title + " - " + cats[catSpinner.SelectedItemPosition].Name;
             };
         }
@@ -299,6 +301,7 @@ namespace SeldeTor.Droid
                     {
                         llLoadingError.Visibility = ViewStates.Visible;
                     }
+                    llItraFavs.Visibility = ViewStates.Gone;
                 }
                 else
                 {

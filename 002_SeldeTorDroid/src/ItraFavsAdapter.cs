@@ -45,8 +45,8 @@ namespace SeldeTor.Droid
             vh.CatTextView.Text = mItraFavs[position].Cat;
             vh.RunningTimeTextView.Text = mItraFavs[position].Tps;
 
-            // Only these five State codes set the status text. Any other value leaves the recycled
-            // row's previous text and running-time visibility in place.
+            // These five State codes have a status text; any other code shows none, so a recycled
+            // row keeps neither the previous text nor its running-time visibility.
             switch (mItraFavs[position].State)
             {
                 case "a":
@@ -67,8 +67,8 @@ namespace SeldeTor.Droid
                     vh.RunningTimeLinearLayout.Visibility = ViewStates.Visible;
                     break;
                 }
-                // Running time is hidden for this state, so every other case must set it Visible
-                // again for recycled rows.
+                // Running time is hidden for this state, so every other case, default included,
+                // must set it Visible again for recycled rows.
                 case "np":
                 {
                     vh.LastPointTextView.Text = context.GetString(Resource.String.NoStart) ?? "";
@@ -78,6 +78,12 @@ namespace SeldeTor.Droid
                 case "r":
                 {
                     vh.LastPointTextView.Text = context.GetString(Resource.String.Abandonned) + " - " + mItraFavs[position].LastPt;
+                    vh.RunningTimeLinearLayout.Visibility = ViewStates.Visible;
+                    break;
+                }
+                default:
+                {
+                    vh.LastPointTextView.Text = "";
                     vh.RunningTimeLinearLayout.Visibility = ViewStates.Visible;
                     break;
                 }

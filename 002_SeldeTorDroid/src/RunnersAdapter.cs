@@ -67,21 +67,23 @@ namespace SeldeTor.Droid
             }
 
             // For a team, FirstName and LastName hold comma-separated member lists that are
-            // matched by index.
+            // matched by index, each name followed by a comma ("A,B,"), so the split has one empty
+            // part after the last member.
             if (mRunners[position].TeamName != null)
             {
                 var separators = new char[] { ',' };
                 var firstnames = mRunners[position].FirstName.Split(separators);
                 var lastnames = mRunners[position].LastName.Split(separators);
                 vh.RunnerNameTextView.Text = mRunners[position].TeamName;
+                vh.TeamLinearLayout.Visibility = ViewStates.Visible;
                 vh.Runner1TextView.Text = firstnames[0] + " " + lastnames[0];
                 vh.Runner1TextView.Visibility = ViewStates.Visible;
                 vh.Runner2TextView.Visibility = ViewStates.Gone;
                 vh.Runner3TextView.Visibility = ViewStates.Gone;
                 vh.Runner4TextView.Visibility = ViewStates.Gone;
 
-                // The extra member rows need one more name than their index, so a team of two
-                // shows only its first member and at most four members appear.
+                // The extra member rows need one more part than their index (the empty part after
+                // the last comma), so a team of two shows both members and at most four appear.
                 if(firstnames.Length > 2)
                 {
                     vh.Runner2TextView.Text = firstnames[1] + " " + lastnames[1];
@@ -104,8 +106,8 @@ namespace SeldeTor.Droid
             else
             {
                 vh.RunnerNameTextView.Text = string.Format("{0} {1} - {2}", mRunners[position].FirstName, mRunners[position].LastName, mRunners[position].Doss);
-                // Only the team branch hides this layout, never shows it, so a recycled card
-                // depends on the layout's default visibility.
+                // A single runner has no member rows; the team branch shows them again when the
+                // card is recycled for a team.
                 vh.TeamLinearLayout.Visibility = ViewStates.Gone;
             }
 

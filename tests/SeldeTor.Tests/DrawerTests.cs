@@ -163,6 +163,23 @@ namespace SeldeTor.Tests
             Assert.Equal(women[0].Bib, Device.Current.Intent.GetIntExtra("doss", 0));
         }
 
+        // A race without rated runners, chosen after one with, says so and no longer lists the first one's.
+        [Fact]
+        public void TheItraRankingOfARaceWithoutRatedRunnersHidesThePreviousList()
+        {
+            OpenDrawer("nav_ranking");
+            Device.Item("raceSpinner", Live.Races.IndexOf(Ultra));
+            Device.Tap("btnConfirmation");
+            Assert.NotEmpty(Column("runnerNameTextView"));
+
+            Device.Menu("tbSetFilters");
+            Device.Item("raceSpinner", Live.Races.FindIndex(r => r.Id == "TRAIL"));
+            Device.Tap("btnConfirmation");
+
+            Assert.NotNull(Device.Find("llErrorNoResults"));
+            Assert.Empty(Column("runnerNameTextView"));
+        }
+
         // Each point's passage as the table shows it: day and time, or "-".
         static string Cell(Server.Runner runner, Pt pt)
         {

@@ -62,6 +62,20 @@ namespace SeldeTor.Tests
         }
 
         [Fact]
+        public void AFavouriteWithoutAClubShowsNoClubLine()
+        {
+            Assert.Equal("", Live.Runner(106).Club);
+            Stored(106);
+            app.Start();
+            Device.Item("rvEvts", 0);
+
+            Device.Menu("Favs");
+
+            Assert.Equal("106", Rows().Single().Item1);
+            Assert.Null(Device.Find("runner_tile_ville"));
+        }
+
+        [Fact]
         public void WithoutFavouritesTheScreenSaysSo()
         {
             app.Start();
