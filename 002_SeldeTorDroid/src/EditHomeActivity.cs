@@ -192,14 +192,22 @@ namespace SeldeTor.Droid
                 try
                 {
                     // If the call with the detected connectivity throws, it is retried once with
-                    // available = false. An exception from that second call is not caught here.
+                    // available = false. If that second call throws too, no race is listed.
                     races = await Rest.RetrieveRaces(available, evt);
                 }
                 catch (System.Exception e1)
                 {
                     Console.WriteLine(e1);
                     available = false;
-                    races = await Rest.RetrieveRaces(available, evt);
+                    try
+                    {
+                        races = await Rest.RetrieveRaces(available, evt);
+                    }
+                    catch (System.Exception e3)
+                    {
+                        Console.WriteLine(e3);
+                        races = new List<Race>();
+                    }
                 }
                 List<Runner> favs = new List<Runner>();
                 // Favourites are only fetched for premium users. A failure leaves the list empty,

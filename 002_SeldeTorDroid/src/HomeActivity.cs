@@ -399,9 +399,9 @@ namespace SeldeTor.Droid
 
                 RunOnUiThread(() =>
                 {
-                    // The rebuild gets the fetched lists; any that stayed null make CreateTiles
-                    // fall back to local data for that part.
-                    CreateTiles(races, favs, results);
+                    // The rebuild gets the fetched lists; any that stayed null, and leaders of which
+                    // none could be fetched, make CreateTiles fall back to local data for that part.
+                    CreateTiles(races, favs, results.Count > 0 ? results : null);
                     updateProgressBar.Visibility = ViewStates.Gone;
                 });
 
@@ -442,9 +442,9 @@ namespace SeldeTor.Droid
                 case "ranking":
                     var rankingTile = JsonConvert.DeserializeObject<RankingTile>(tileJson);
 
-                    // Races with finishers open the final results; otherwise the live leaders
-                    // screen is opened for the same race.
-                    if (races.FirstOrDefault(r => r.id == rankingTile.Race).hasFinisher)
+                    // Races with finishers open the final results; otherwise, or when the race is
+                    // not in the list, the live leaders screen is opened for the same race.
+                    if (races.FirstOrDefault(r => r.id == rankingTile.Race)?.hasFinisher == true)
                     {
                         intent = new Intent(this, typeof(Results));
                     }
@@ -461,7 +461,7 @@ namespace SeldeTor.Droid
                 case "race":
                     var raceTile = JsonConvert.DeserializeObject<RaceTile>(tileJson);
 
-                    if (races.FirstOrDefault(r => r.id == raceTile.RaceId).hasFinisher)
+                    if (races.FirstOrDefault(r => r.id == raceTile.RaceId)?.hasFinisher == true)
                     {
                         intent = new Intent(this, typeof(Results));
                     }

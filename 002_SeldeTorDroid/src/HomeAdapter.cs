@@ -115,6 +115,9 @@ namespace SeldeTor.Droid
                 vh.SearchBarLinearLayout.Visibility = ViewStates.Visible;
                 vh.RaceTileView.Visibility = ViewStates.Gone;
                 vh.RunnerTileView.Visibility = ViewStates.Gone;
+                vh.FavsOverviewCardView.Visibility = ViewStates.Gone;
+                vh.RankingCardView.Visibility = ViewStates.Gone;
+                vh.AboutPremiumCardView.Visibility = ViewStates.Gone;
                 vh.PartenLinearLayout.Visibility = ViewStates.Gone;
 
             }
@@ -125,6 +128,9 @@ namespace SeldeTor.Droid
                 vh.SearchBarLinearLayout.Visibility = ViewStates.Gone;
                 vh.RaceTileView.Visibility = ViewStates.Gone;
                 vh.RunnerTileView.Visibility = ViewStates.Gone;
+                vh.FavsOverviewCardView.Visibility = ViewStates.Gone;
+                vh.RankingCardView.Visibility = ViewStates.Gone;
+                vh.AboutPremiumCardView.Visibility = ViewStates.Gone;
 
                 // Tries a png first. PartenImageLoadingListener retries once with a jpg from the
                 // same host if the png fails.
@@ -135,10 +141,9 @@ namespace SeldeTor.Droid
             {
                 vh.RaceTileView.Visibility = ViewStates.Gone;
                 vh.RunnerTileView.Visibility = ViewStates.Gone;
-                // The ad card is not reset here, so once InitAdTile makes it visible, it stays
-                // visible when the row is rebound to another kind of tile.
                 vh.FavsOverviewCardView.Visibility = ViewStates.Gone;
                 vh.RankingCardView.Visibility = ViewStates.Gone;
+                vh.AboutPremiumCardView.Visibility = ViewStates.Gone;
                 vh.SearchBarLinearLayout.Visibility = ViewStates.Gone;
                 vh.PartenLinearLayout.Visibility = ViewStates.Gone;
 
@@ -357,16 +362,16 @@ namespace SeldeTor.Droid
             LinearLayout.LayoutParams layoutParams = new LinearLayout.LayoutParams(-1, -2);
             LinearLayout.LayoutParams layoutParamsWrap = new LinearLayout.LayoutParams(-2, -2);
 
+            // race is null when no race has the tile's id; the title then shows only the suffix.
             var race = races.FirstOrDefault(r => r.id == rankingTile.Race);
-            // race is dereferenced here, before the null check below.
-            if (race.hasFinisher)
+            if (race != null && race.hasFinisher)
             {
                 vh.RankingTitleTextView.Text = race.Title;
                 vh.MoreRankingButton.Text = activity.GetString(Resource.String.home_more_result);
             }
             else
             {
-                vh.RankingTitleTextView.Text = race.Title + " " + activity.GetString(Resource.String.home_more_tmp_result);
+                vh.RankingTitleTextView.Text = race?.Title + " " + activity.GetString(Resource.String.home_more_tmp_result);
             }
 
             // Any category other than "scratch" gets the same generic label.
@@ -401,8 +406,8 @@ namespace SeldeTor.Droid
                 }
             }
             // The result set is filtered on race, category and a country of "all". If nothing
-            // matches, FirstOrDefault returns null and .Results throws.
-            List<Leader> more = JsonConvert.DeserializeObject<List<Leader>>(results.FirstOrDefault(r => r.Race == rankingTile.Race && r.Category == rankingTile.Category && r.Country == "all").Results);
+            // matches, the list is empty and the no-result message is shown.
+            List<Leader> more = JsonConvert.DeserializeObject<List<Leader>>(results.FirstOrDefault(r => r.Race == rankingTile.Race && r.Category == rankingTile.Category && r.Country == "all")?.Results ?? "[]");
 
             // After the empty message, the loop below has nothing to iterate over, so the method
             // ends.

@@ -369,9 +369,9 @@ namespace SeldeTor.Droid
                 activity.RunOnUiThread(() =>
                 {
                     // CreateTiles is handed the fresh data so it skips the database and favourites
-                    // lookups; a null argument (a failed or skipped fetch) makes it fall back to
-                    // the local copy.
-                    CreateTiles(races, favs, results);
+                    // lookups; a null argument (a failed or skipped fetch, or no leaders fetched)
+                    // makes it fall back to the local copy.
+                    CreateTiles(races, favs, results.Count > 0 ? results : null);
                     updateProgressBar.Visibility = ViewStates.Gone;
                 });
             }).Start();
@@ -409,10 +409,9 @@ namespace SeldeTor.Droid
             {
                 case "ranking":
                     var ranking = JsonConvert.DeserializeObject<RankingTile>(tileJson);
-                    // hasFinisher picks the results screen over the live leaders screen;
-                    // FirstOrDefault gives null, and this line throws, if the race is not among
-                    // the loaded races.
-                    if (races.FirstOrDefault(r => r.id == ranking.Race).hasFinisher) intent = new Intent(activity, typeof(Results));
+                    // hasFinisher picks the results screen over the live leaders screen; a race
+                    // that is not among the loaded races opens the live leaders screen.
+                    if (races.FirstOrDefault(r => r.id == ranking.Race)?.hasFinisher == true) intent = new Intent(activity, typeof(Results));
                     else intent = new Intent(activity, typeof(Leaders));
                     intent.PutExtra("race", ranking.Race);
                     intent.PutExtra("country", "all");
@@ -420,7 +419,7 @@ namespace SeldeTor.Droid
                     break;
                 case "race":
                     var raceTile = JsonConvert.DeserializeObject<RaceTile>(tileJson);
-                    if (races.FirstOrDefault(r => r.id == raceTile.RaceId).hasFinisher) intent = new Intent(activity, typeof(Results));
+                    if (races.FirstOrDefault(r => r.id == raceTile.RaceId)?.hasFinisher == true) intent = new Intent(activity, typeof(Results));
                     else intent = new Intent(activity, typeof(Leaders));
                     intent.PutExtra("race", raceTile.RaceId);
                     intent.PutExtra("country", "all");

@@ -150,7 +150,9 @@ namespace SeldeTor.Droid
 
             // Runs off the UI thread; every view change below goes through RunOnUiThread. Given
             // lists are used as they are, and null ones are read from the local store instead.
-            createTilesThread = new Thread(async () =>
+            // The thread waits for the favourites itself, so it stays alive until the build is
+            // done and RefreshTilesData can wait for it.
+            createTilesThread = new Thread(() =>
             {
                 races = new List<Race>();
                 races = refreshedRaces ?? DroidServiceProvider.Instance.Database.GetRaces(activity.Evt.EvtId);
@@ -167,7 +169,7 @@ namespace SeldeTor.Droid
                     }
                     else
                     {
-                        favs = await FavoritesHelper.GetMyFavorites(activity.Evt, activity.User, activity, true);
+                        favs = FavoritesHelper.GetMyFavorites(activity.Evt, activity.User, activity, true).GetAwaiter().GetResult();
                     }
                 }
 
@@ -371,10 +373,10 @@ namespace SeldeTor.Droid
                 }
 
                 // CreateTiles is called with non-null races here, so it does not start the spinner
-                // again.
+                // again. When no leaders could be fetched, it reads them from the store instead.
                 activity.RunOnUiThread(() =>
                 {
-                    CreateTiles(races, favs, results);
+                    CreateTiles(races, favs, results.Count > 0 ? results : null);
                 });
             }).Start();
         }

@@ -95,6 +95,9 @@ namespace SeldeTor.Droid
                 vh.SearchBarLinearLayout.Visibility = ViewStates.Visible;
                 vh.RaceTileView.Visibility = ViewStates.Gone;
                 vh.RunnerTileView.Visibility = ViewStates.Gone;
+                vh.FavsOverviewCardView.Visibility = ViewStates.Gone;
+                vh.RankingCardView.Visibility = ViewStates.Gone;
+                vh.AboutPremiumCardView.Visibility = ViewStates.Gone;
                 vh.PartenLinearLayout.Visibility = ViewStates.Gone;
             }
             else if (position == ItemCount - 1)
@@ -103,6 +106,9 @@ namespace SeldeTor.Droid
                 vh.SearchBarLinearLayout.Visibility = ViewStates.Gone;
                 vh.RaceTileView.Visibility = ViewStates.Gone;
                 vh.RunnerTileView.Visibility = ViewStates.Gone;
+                vh.FavsOverviewCardView.Visibility = ViewStates.Gone;
+                vh.RankingCardView.Visibility = ViewStates.Gone;
+                vh.AboutPremiumCardView.Visibility = ViewStates.Gone;
 
                 // The banner URL is built from the event host, so a null Evt.Url produces a
                 // malformed URL and no exception is thrown here.
@@ -116,6 +122,7 @@ namespace SeldeTor.Droid
                 vh.RunnerTileView.Visibility = ViewStates.Gone;
                 vh.FavsOverviewCardView.Visibility = ViewStates.Gone;
                 vh.RankingCardView.Visibility = ViewStates.Gone;
+                vh.AboutPremiumCardView.Visibility = ViewStates.Gone;
                 vh.SearchBarLinearLayout.Visibility = ViewStates.Gone;
                 vh.PartenLinearLayout.Visibility = ViewStates.Gone;
 
@@ -152,8 +159,6 @@ namespace SeldeTor.Droid
 
         private void InitAdTile(AdTile adTile)
         {
-            // AboutPremiumCardView is never hidden during binding, so once it is shown it stays
-            // visible on recycled rows.
             if (adTile.AdType == "AboutPremium")
                 vh.AboutPremiumCardView.Visibility = ViewStates.Visible;
         }
@@ -314,17 +319,17 @@ namespace SeldeTor.Droid
             LinearLayout.LayoutParams MATCH_PARENT_LINEAR_LAYOUT_PARAMS = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, LinearLayout.LayoutParams.WrapContent);
             LinearLayout.LayoutParams WRAP_CONTENT_LINEAR_LAYOUT_PARAMS = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.WrapContent, LinearLayout.LayoutParams.WrapContent);
 
-            // Race is dereferenced straight away, so a tile whose race is absent from races throws
-            // here.
+            // race is null when the tile's race is absent from races; the title then shows only the
+            // suffix.
             Race race = races.FirstOrDefault(r => r.id == rankingTile.Race);
-            if (race.hasFinisher)
+            if (race != null && race.hasFinisher)
             {
                 vh.RankingTitleTextView.Text = race.Title;
                 vh.MoreRankingButton.Text = activity.GetString(Resource.String.show_more);
             }
             else
             {
-                vh.RankingTitleTextView.Text = race.Title + " " + activity.GetString(Resource.String.finish_expect);
+                vh.RankingTitleTextView.Text = race?.Title + " " + activity.GetString(Resource.String.finish_expect);
             }
 
             vh.RankingCategoryTextView.Text = (rankingTile.Category == "scratch" ? "SCRATCH" : activity.GetString(Resource.String.category));
@@ -354,8 +359,8 @@ namespace SeldeTor.Droid
             else
             {
                 // Uses the unfiltered ("all" country) result for this race and category. If none
-                // matches, FirstOrDefault returns null and .Results throws.
-                List<Leader> leaders = JsonConvert.DeserializeObject<List<Leader>>(results.FirstOrDefault(r => r.Race == rankingTile.Race && r.Category == rankingTile.Category && r.Country == "all").Results);
+                // matches, the list is empty and the "not started" message is shown.
+                List<Leader> leaders = JsonConvert.DeserializeObject<List<Leader>>(results.FirstOrDefault(r => r.Race == rankingTile.Race && r.Category == rankingTile.Category && r.Country == "all")?.Results ?? "[]");
                 if (leaders.Count == 0)
                 {
                     TextView raceStart = new TextView(activity)

@@ -81,8 +81,8 @@ namespace SeldeTor.Droid
 
             InitView();
 
-            //Set title
-            if (race.hasFinisher)
+            //Set title; race is null when the tile's race is not in the race list
+            if (race != null && race.hasFinisher)
             {
                 rankingTitleTextView.Text = race.Title;
 
@@ -90,7 +90,7 @@ namespace SeldeTor.Droid
             }
             else
             {
-                rankingTitleTextView.Text = race.Title + " " + activity.GetString(Resource.String.arrivals_label);
+                rankingTitleTextView.Text = race?.Title + " " + activity.GetString(Resource.String.arrivals_label);
             }
 
             // Any category other than "scratch" is labelled as women's.
@@ -130,9 +130,9 @@ namespace SeldeTor.Droid
                 }
             }
 
-            // Throws if no entry matches this race, category and "all", because FirstOrDefault
-            // then returns null.
-            List<Leader> leaders = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Leader>>(results.FirstOrDefault(r => r.Race == race.Id && r.Category == category && r.Country == "all").Results);
+            // With no entry for this race, category and "all", the list is empty and the notice is
+            // shown.
+            List<Leader> leaders = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Leader>>(results.FirstOrDefault(r => r.Race == race?.Id && r.Category == category && r.Country == "all")?.Results ?? "[]");
 
             // This path does not return, but with no leaders the loop below adds nothing, so only
             // the notice is shown.
@@ -228,8 +228,8 @@ namespace SeldeTor.Droid
         {
             Intent intent = null;
             // Finished races open Results and races still running open Leaders, both for the whole
-            // field under country "all".
-            if (race.hasFinisher)
+            // field under country "all"; with no known race, Leaders opens on its filters.
+            if (race != null && race.hasFinisher)
             {
                 intent = new Intent(activity, typeof(Results));
             }
@@ -238,7 +238,7 @@ namespace SeldeTor.Droid
                 intent = new Intent(activity, typeof(Leaders));
             }
 
-            intent.PutExtra("race", race.Id);
+            intent.PutExtra("race", race?.Id);
             intent.PutExtra("country", "all");
             intent.PutExtra("category", category);
 

@@ -143,6 +143,42 @@ namespace SeldeTor.Tests
             Assert.IsType<AccountManagementActivity>(Device.Current);
         }
 
+        // A saved layout may keep a ranking tile of a race the event no longer has: that tile has no leaders, and its
+        // button opens the leaders on their filters.
+        [Fact]
+        public async Task ARankingTileOfARaceTheEventNoLongerHasShowsNoLeadersAndOpensTheLeadersFilters()
+        {
+            Account account = await SignedIn(true);
+            app.Prefs.Edit().PutString(account.Id + "_alpitrail_" + Live.Year + "_homeScreenLayout",
+                "[{\"Type\":\"ranking\",\"Race\":\"ULTRA\",\"Category\":\"scratchF\",\"Position\":0},{\"Type\":\"ranking\",\"Race\":\"GONE\",\"Category\":\"scratch\",\"Position\":1}]").Commit();
+
+            app.Start();
+            string screen = Device.Screen();
+
+            Assert.DoesNotContain("crash ", screen);
+            Assert.Contains("rankingCategoryTextView TextView \"Women\"\n        rankingContentLinearLayout LinearLayout\n          - TextView \"1°\"\n          - TextView \"Emma Laurent - 103\"", screen);
+            Assert.Contains("rankingCategoryTextView TextView \"SCRATCH\"\n        rankingContentLinearLayout LinearLayout\n          - TextView \"Started\"\n          - TextView \"Live\"", screen);
+            Device.Item("home_fragment_tile_container", 2, "moreRankingButton");
+            Assert.IsType<Leaders>(Device.Current);
+            Assert.Null(Device.Current.Intent.GetStringExtra("race"));
+        }
+
+        // A refresh on a network that is up but reaches no server gets no leaders: the ranking tile keeps the stored ones.
+        [Fact]
+        public async Task ARefreshThatGetsNoLeadersShowsTheStoredRanking()
+        {
+            Account account = await SignedIn(true);
+            app.Prefs.Edit().PutString(account.Id + "_alpitrail_" + Live.Year + "_homeScreenLayout",
+                "[{\"Type\":\"ranking\",\"Race\":\"ULTRA\",\"Category\":\"scratchF\",\"Position\":0}]").Commit();
+            app.Start();
+            Device.Online = false;
+            Plugin.Connectivity.CrossConnectivity.Current.IsConnected = true;
+
+            Device.Pull("home_fragment_swipe_refresh");
+
+            Assert.Contains("rankingContentLinearLayout LinearLayout\n          - TextView \"1°\"\n          - TextView \"Emma Laurent - 103\"", Device.Screen());
+        }
+
         [Fact]
         public void ARaceTileOpensItsSummaryWithTheLeadersOrTheCountdownBeforeTheStart()
         {
