@@ -93,6 +93,33 @@ namespace SeldeTor.Tests
             Assert.Equal(Device.Current.GetString(Resource.String.text_card_prompt_registration_notif), Text("error_view_title"));
         }
 
+        // A saved layout may keep a ranking tile of a race the event no longer has: the drawer's home shows it with no
+        // result, and its button opens the live leaders of that race; a refresh that gets no leaders shows the stored
+        // ones.
+        [Fact]
+        public async Task TheDrawersHomeShowsARankingTileOfARaceTheEventNoLongerHas()
+        {
+            Account account = await LogIn(premium: true);
+            app.Prefs.Edit().PutString(account.Id + "_alpitrail_" + Live.Year + "_homeScreenLayout",
+                "[{\"Type\":\"ranking\",\"Race\":\"ULTRA\",\"Category\":\"scratchF\",\"Position\":0},{\"Type\":\"ranking\",\"Race\":\"GONE\",\"Category\":\"scratch\",\"Position\":1}]").Commit();
+
+            OpenDrawer();
+            string screen = Device.Screen();
+
+            Assert.DoesNotContain("crash ", screen);
+            Assert.Contains("RankingTitleTextView TextView \" provisional results\"", screen);
+            Assert.Contains("TextView \"No results available\"", screen);
+            Device.Item("homeRecyclerView", 2, "MoreRankingButton");
+            Assert.IsType<Leaders>(Device.Current);
+            Assert.Equal("GONE", Device.Current.Intent.GetStringExtra("race"));
+
+            // Back on a network that is up but reaches no server, the refresh gets no leaders: the stored ones stay.
+            Device.Online = false;
+            Plugin.Connectivity.CrossConnectivity.Current.IsConnected = true;
+            Device.Back();
+            Assert.Contains("TextView \"Emma Laurent - 103\"", Device.Screen());
+        }
+
         // The home's search bar opens the runner search, whose own field searches again; a single match opens the runner.
         [Fact]
         public void TheDrawerHomesSearchListsTheMatchingRunnersAndASingleMatchOpensIt()
