@@ -41,6 +41,7 @@ namespace SeldeTor.Droid
             {
                 if (buttonClick != null)
                 {
+                    actionButton.Click -= buttonClick;
                     // Subtracting the delegate from itself clears every handler it holds.
                     buttonClick -= buttonClick;
                 }
@@ -48,6 +49,7 @@ namespace SeldeTor.Droid
             }
             remove
             {
+                actionButton.Click -= value;
                 buttonClick -= value;
             }
         }
@@ -126,8 +128,8 @@ namespace SeldeTor.Droid
                 actionButton.Visibility = ViewStates.Visible;
                 // Falls back to the retry label when no button title is set.
                 actionButton.Text = ButtonTitle ?? Context.GetString(Resource.String.retry_button);
-                // Each Update with a handler subscribes it to the button again, so calling Update
-                // several times makes one click run it several times.
+                // Unsubscribed first, so calling Update several times keeps one subscription.
+                actionButton.Click -= buttonClick;
                 actionButton.Click += buttonClick;
             }
             else

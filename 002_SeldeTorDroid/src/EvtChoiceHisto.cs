@@ -61,6 +61,9 @@ namespace SeldeTor.Droid
             searchView.QueryTextChange += (object sender, SearchView.QueryTextChangeEventArgs e) =>
             {
                 List<List<Evt>> evtsTmp = null;
+                // Nothing to filter until the events have loaded.
+                if (evtsHistoSortedList == null)
+                    return;
                 if (e.NewText == "")
                 {
                     rvEvts.SetAdapter(evtsAdapter);

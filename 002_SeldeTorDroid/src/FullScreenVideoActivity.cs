@@ -62,7 +62,9 @@ namespace SeldeTor.Droid
             string data = "<html><head><title></title></head><body bgcolor=\"#000000\" ><iframe id=\"video\" frameborder=\"0\" width=\"100%\" height=\"100%\" src=\"" + EncodeAttribute(url) + "\" ></iframe></body></html>";
             webview.Settings.JavaScriptEnabled = true;
             webview.SetWebViewClient(new SeldeTor.Droid.WebcamClient(pgbar));
-            webview.LoadData(data, "text/html", null);
+            // With a base URL the data is not read as a data: URL, so the '#' of the colour and
+            // the '%' of the sizes are kept.
+            webview.LoadDataWithBaseURL(null, data, "text/html", "utf-8", null);
         }
 
         private static string EncodeAttribute(string value)

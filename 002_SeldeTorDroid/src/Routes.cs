@@ -171,10 +171,12 @@ namespace SeldeTor.Droid
                 if (!String.IsNullOrEmpty(raceToSelect))
                 {
                     // If no race has this id, IndexOf returns -1 and GetTabAt(-1) returns null, so
-                    // the Select call that follows throws.
+                    // the first tab stays selected.
                     var index = json.IndexOf(json.Where(j => j.id == raceToSelect).FirstOrDefault());
-                    tabLayout.GetTabAt(index).Select();
+                    tabLayout.GetTabAt(index)?.Select();
                 }
+                // The page has loaded, so its setCurrentLocation can take the fixes from now on.
+                TryGetLocationAsync();
             });
         }
 
@@ -383,6 +385,9 @@ namespace SeldeTor.Droid
 
         public override void OnReceivedError(WebView view, IWebResourceRequest request, WebResourceError error)
         {
+            // A failed image or script of the page leaves the map shown.
+            if (request != null && !request.IsForMainFrame)
+                return;
             // Error code -1 is excluded, so it does not switch the screen to the error view.
             if ((int)error.ErrorCode != -1)
             {

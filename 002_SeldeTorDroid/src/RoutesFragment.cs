@@ -74,6 +74,10 @@ namespace SeldeTor.Droid
         public TabLayout TabLayout { get { return tabLayout; } }
         private string raceToSelect;
 
+        public RoutesFragment()
+        {
+        }
+
         public RoutesFragment(MainEvtActivity act, string pPt = null, string pRace = null, int pRunnerPredictedPosition = -1)
         {
             activity = act;
@@ -85,6 +89,8 @@ namespace SeldeTor.Droid
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
+            // A fragment the system recreates has only its host, which is always the event screen.
+            activity = activity ?? (MainEvtActivity)Activity;
             _locationManager = (LocationManager)Context.GetSystemService(Context.LocationService);
             ImageLoader.Instance.Init(ImageLoaderConfiguration.CreateDefault(activity));
             prefs = PreferenceManager.GetDefaultSharedPreferences(activity);
@@ -205,9 +211,9 @@ namespace SeldeTor.Droid
                 if (!String.IsNullOrEmpty(raceToSelect))
                 {
                     // FirstOrDefault gives null when no race id matches. IndexOf then returns -1
-                    // and GetTabAt(-1) gives null.
+                    // and GetTabAt(-1) gives null, which leaves the first tab selected.
                     var index = json.IndexOf(json.Where(j => j.id == raceToSelect).FirstOrDefault());
-                    tabLayout.GetTabAt(index).Select();
+                    tabLayout.GetTabAt(index)?.Select();
                 }            
             }
             );            

@@ -100,13 +100,21 @@ namespace SeldeTor.Droid
         {
             progressBar.Visibility = ViewStates.Visible;
 
-            // The connection is checked only here, and a failing or null video request is not
-            // handled in this method.
+            // The connection is checked only here; a failing video request shows the error view.
             if (CrossConnectivity.Current.IsConnected)
             {
-                var vids = await new RunnersManager().GetRunnerVideos(evt, runner.Doss.ToString(), runner.raceId);
-                videos = vids;
-                InitVideos();
+                try
+                {
+                    var vids = await new RunnersManager().GetRunnerVideos(evt, runner.Doss.ToString(), runner.raceId);
+                    videos = vids;
+                    InitVideos();
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e);
+                    errorView.Visibility = ViewStates.Visible;
+                    progressBar.Visibility = ViewStates.Gone;
+                }
             }
             else
             {
@@ -121,6 +129,7 @@ namespace SeldeTor.Droid
                 {
                     LoadData();
                 };
+                errorView.Update();
                 progressBar.Visibility = ViewStates.Gone;
             }
         }
@@ -204,6 +213,7 @@ namespace SeldeTor.Droid
                         videosLL.AddView(videoLayout);
                     }
                 }
+                videosSV.Visibility = ViewStates.Visible;
                 errorView.Visibility = ViewStates.Gone;
                 noVideosErrorView.Visibility = ViewStates.Gone;
             }

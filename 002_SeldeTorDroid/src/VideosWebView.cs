@@ -43,7 +43,10 @@ namespace SeldeTor.Droid
 
         public override void OnReceivedError(WebView view, IWebResourceRequest request, WebResourceError error)
         {
-            // Never reset, so after one error this client never shows the page again.
+            // A failed image or script of the page leaves the page shown.
+            if (request != null && !request.IsForMainFrame)
+                return;
+            // Cleared when the next page starts, so a reload can show the page.
             mError = true;
             Console.WriteLine("Erreur chargement page");
             view.Visibility = ViewStates.Gone;
@@ -54,6 +57,7 @@ namespace SeldeTor.Droid
         public override void OnPageStarted(WebView view, string url, Bitmap favicon)
         {
             loadingFinished = false;
+            mError = false;
 
             progressBar.Visibility = ViewStates.Visible;
             view.Visibility = ViewStates.Gone;

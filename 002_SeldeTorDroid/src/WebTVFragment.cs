@@ -36,6 +36,10 @@ namespace SeldeTor.Droid
         private string selectedLg;
         private Dictionary<string, string> urls;
 
+        public WebTVFragment()
+        {
+        }
+
         public WebTVFragment(MainEvtActivity pAct)
         {
             this.activity = pAct;
@@ -50,6 +54,8 @@ namespace SeldeTor.Droid
         public override void OnViewCreated(View view, Bundle savedInstanceState)
         {
             base.OnViewCreated(view, savedInstanceState);
+            // A fragment the system recreates has only its host, which is always the event screen.
+            activity = activity ?? (MainEvtActivity)Activity;
 
             languageHintTV = view.FindViewById<TextView>(Resource.Id.languageHintTV);
             selectedLanguageTV = view.FindViewById<TextView>(Resource.Id.selectedLanguageTV);
@@ -89,7 +95,18 @@ namespace SeldeTor.Droid
                 if (urls == null)
                 {
                     EvtManager manager = new EvtManager();
-                    urls = await manager.GetWebTVURL(activity.Evt);
+                    try
+                    {
+                        urls = await manager.GetWebTVURL(activity.Evt);
+                    }
+                    catch (Exception e)
+                    {
+                        // A failed request shows the no-connection layout; the next resume tries again.
+                        Console.WriteLine(e);
+                        noInternetLL.Visibility = ViewStates.Visible;
+                        webTVRL.Visibility = ViewStates.Gone;
+                        return;
+                    }
                 }
 
                 // Set UI
@@ -106,6 +123,9 @@ namespace SeldeTor.Droid
 
         private void EditLanguageBtn_Click(object sender, EventArgs e)
         {
+            // Nothing to pick from until the streams have loaded and one was chosen.
+            if (urls == null || selectedLg == null)
+                return;
             int selectedLanguage = 0;
             List<string> languages = urls.Keys.ToList();
             // A language missing from the list gives IndexOf -1. That is clamped to 0 here, but

@@ -110,6 +110,24 @@ namespace SeldeTor.Tests
             Assert.StartsWith("opened android.intent.action.SEND \"Follow this runner live: https://" + Live.Url + "/coureur.php?rech=101\"\n", Device.Screen());
         }
 
+        // Off line the videos tab asks to try again; back on line the retry lists the videos.
+        [Fact]
+        public void TheVideosTabOpenedOffLineListsTheVideosOnRetry()
+        {
+            Server.Runner r = Live.Runner(101);
+            Search(r.Last);
+            Device.Online = false;
+
+            Device.Item("tabLayout", 4);
+            Assert.NotNull(Device.Find("errorView"));
+            Assert.Null(Device.Find("videosSV"));
+            Device.Online = true;
+            Device.Tap("error_view_button_action");
+
+            Assert.Null(Device.Find("errorView"));
+            Assert.Equal(r.Videos.Select(id => r.RaceData.Pt(id).N), Device.Screen().Split('\n').Where(l => l.Contains("title_textview")).Select(l => l.Split('"')[1]));
+        }
+
         [Fact]
         public void ARelaySheetNamesTheTeamAndListsItsMembersAndTheirItraRecords()
         {

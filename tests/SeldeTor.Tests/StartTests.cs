@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Android.Host;
 using SeldeTor.Droid;
@@ -142,9 +143,20 @@ namespace SeldeTor.Tests
                 Assert.NotNull(Device.Find("evtChoiceHistoButton"));
             });
             Device.Online = true;
+            int loads = 0;
+            app.Server.Log = line => { if (line.Contains("mode=LTFFGetEvts")) Interlocked.Increment(ref loads); };
 
-            Device.Tap("error_view_button_action");
+            try
+            {
+                Device.Tap("error_view_button_action");
+            }
+            finally
+            {
+                app.Server.Log = null;
+            }
 
+            // One tap loads the list once.
+            Assert.Equal(1, loads);
             Assert.Null(Device.Find("errorViewEvtChoice"));
             Assert.Equal(Live.Name, ((Android.Widget.TextView)Device.Find("evtsListLogo")).Text);
         }
@@ -169,6 +181,22 @@ namespace SeldeTor.Tests
             Assert.IsType<MainEvtActivity>(Device.Current);
             Assert.Equal(("alpitrail", past.Year + "-00-00", false), (app.Prefs.GetString("evt", ""), app.Prefs.GetString("evtDate", ""), app.Prefs.GetBoolean("rememberEvt", true)));
             Assert.Equal(past.Name, ((Android.Widget.TextView)Device.Find("evt_name_tv")).Text);
+        }
+
+        // Off line with nothing stored the past events cannot load; a search then has nothing to filter.
+        [Fact]
+        public void SearchingPastEventsThatCouldNotLoadKeepsTheLoadingError()
+        {
+            Device.Online = false;
+            app.Start();
+            Device.Tap("evtChoiceHistoButton");
+            Assert.NotNull(Device.Find("llLoadingError"));
+
+            Device.Menu("action_search");
+            Device.Type("action_search", "Ultra");
+
+            Assert.DoesNotContain("crash ", Device.Screen());
+            Assert.NotNull(Device.Find("llLoadingError"));
         }
 
         // A newer major, or a newer minor of the same major, than the manifest's 4.0 asks for an update.

@@ -19,6 +19,8 @@ namespace Android.Webkit
     public interface IWebResourceRequest : Android.Runtime.IJavaObject
     {
         Android.Net.Uri Url { get; }
+
+        bool IsForMainFrame { get; }
     }
 
     public class WebResourceError : Java.Lang.Object
@@ -178,6 +180,13 @@ namespace Android.Webkit
         {
             Data = data;
             Url = "data:" + mimeType + "," + data;
+            Load(Url);
+        }
+
+        public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl)
+        {
+            Data = data;
+            Url = baseUrl ?? "about:blank";
             Load(Url);
         }
 
