@@ -30,7 +30,7 @@ namespace SeldeTor.Droid
         public override void OnReceivedError(WebView view, IWebResourceRequest request, WebResourceError error)
         {
             // A failed image or script of the page leaves the page shown.
-            if (request != null && !request.IsForMainFrame)
+            if (!request.IsForMainFrame)
                 return;
             // The flag stops OnPageFinished, which still fires after an error, from showing the
             // page again.

@@ -386,7 +386,7 @@ namespace SeldeTor.Droid
         public override void OnReceivedError(WebView view, IWebResourceRequest request, WebResourceError error)
         {
             // A failed image or script of the page leaves the map shown.
-            if (request != null && !request.IsForMainFrame)
+            if (!request.IsForMainFrame)
                 return;
             // Error code -1 is excluded, so it does not switch the screen to the error view.
             if ((int)error.ErrorCode != -1)

@@ -44,7 +44,7 @@ namespace SeldeTor.Droid
         public override void OnReceivedError(WebView view, IWebResourceRequest request, WebResourceError error)
         {
             // A failed image or script of the page leaves the page shown.
-            if (request != null && !request.IsForMainFrame)
+            if (!request.IsForMainFrame)
                 return;
             // Cleared when the next page starts, so a reload can show the page.
             mError = true;

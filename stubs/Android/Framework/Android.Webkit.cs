@@ -23,6 +23,19 @@ namespace Android.Webkit
         bool IsForMainFrame { get; }
     }
 
+    // The request of the page itself, as a failed load reports it.
+    class MainFrameRequest : Java.Lang.Object, IWebResourceRequest
+    {
+        internal MainFrameRequest(string url)
+        {
+            Url = Android.Net.Uri.Parse(url);
+        }
+
+        public Android.Net.Uri Url { get; }
+
+        public bool IsForMainFrame => true;
+    }
+
     public class WebResourceError : Java.Lang.Object
     {
         internal WebResourceError(ClientError errorCode, string description)
@@ -212,7 +225,7 @@ namespace Android.Webkit
                             return;
                         client.OnPageStarted(this, url, null);
                         if (page == null)
-                            client.OnReceivedError(this, null, new WebResourceError(ClientError.HostLookup, "net::ERR_NAME_NOT_RESOLVED"));
+                            client.OnReceivedError(this, new MainFrameRequest(url), new WebResourceError(ClientError.HostLookup, "net::ERR_NAME_NOT_RESOLVED"));
                         else
                             chromeClient.OnProgressChanged(this, 100);
                         client.OnPageFinished(this, url);
