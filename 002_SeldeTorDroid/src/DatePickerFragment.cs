@@ -29,6 +29,18 @@ namespace SeldeTor.Droid
             presentedDate = pPresentedDate;
         }
 
+        public DatePickerFragment()
+        {
+        }
+
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            // Recreated by the system, the fragment has lost its handler, so it closes.
+            if (activity == null)
+                Dismiss();
+        }
+
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
         {                      
             // DatePickerDialog months are 0-based while DateTime months are 1-based, so June (6)

@@ -150,17 +150,24 @@ namespace SeldeTor.Droid
                         // download.
                         var MenuLastUpdate = string.IsNullOrEmpty(lastUpdate) ? DateTime.MinValue.AddYears(1) : DateTime.Parse(lastUpdate);
 
-                        var evtManager = new EvtManager();
-                        var updateAvailable = await evtManager.DoUpdateMenu(evt);
-
-                        if (updateAvailable > MenuLastUpdate)
+                        try
                         {
-                            var customMenu = await evtManager.GetCustomEvtMenuJSON(evt, menuId);
+                            var evtManager = new EvtManager();
+                            var updateAvailable = await evtManager.DoUpdateMenu(evt);
 
-                            DroidServiceProvider.Instance.Database.InsertMenu(customMenu);
-                            // The saved time is the server's update time, not the local clock, so
-                            // the next comparison is made against the same source.
-                            prefs.Edit().PutString($"{menu.MenuId}_menu_last_update", updateAvailable.ToString()).Apply();
+                            if (updateAvailable > MenuLastUpdate)
+                            {
+                                var customMenu = await evtManager.GetCustomEvtMenuJSON(evt, menuId);
+
+                                DroidServiceProvider.Instance.Database.InsertMenu(customMenu);
+                                // The saved time is the server's update time, not the local clock, so
+                                // the next comparison is made against the same source.
+                                prefs.Edit().PutString($"{menu.MenuId}_menu_last_update", updateAvailable.ToString()).Apply();
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            Console.WriteLine(e);
                         }
 
                         RunOnUiThread(() => GetMenuTiles(true));

@@ -22,13 +22,27 @@ namespace SeldeTor.Droid
         private string title;
         private string body;
         /// <summary>
-        /// Title and body live only in fields, so they are lost if the system recreates the
-        /// fragment from its parameterless path.
+        /// Title and body live only in fields; when the system recreates the fragment from its
+        /// parameterless path, they are read again from the host's intent.
         /// </summary>
         public GeneralNotifBootomSheetDialogFragment(string pTitle, string pBody)
         {
             this.title = pTitle;
             this.body = pBody;
+        }
+
+        public GeneralNotifBootomSheetDialogFragment()
+        {
+        }
+
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            if (title == null)
+            {
+                title = Activity.Intent.GetStringExtra("NOTIF_TITLE");
+                body = Activity.Intent.GetStringExtra("NOTIF_BODY");
+            }
         }
 
         public override void SetupDialog(Dialog dialog, int style)

@@ -139,15 +139,22 @@ namespace SeldeTor.Droid
                         // and the first check always downloads.
                         DateTime pref_lastUpdate = String.IsNullOrEmpty(lastupdate) ? DateTime.MinValue.AddYears(1) : DateTime.Parse(lastupdate);
 
-                        var evtManager = new EvtManager();
-                        DateTime evtDate = await evtManager.DoUpdateMenu(this.evt);
-                        if (evtDate > pref_lastUpdate)
+                        try
                         {
-                            Menu m = await evtManager.GetCustomEvtMenuJSON(evt, menuId);
-                            DroidServiceProvider.Instance.Database.InsertMenu(m);
-                            // The stamp is written only after the new menu is stored, so a failed
-                            // insert is retried on the next launch.
-                            prefs.Edit().PutString(this.menu.MenuId + "_menu_last_update", evtDate.ToString()).Apply();
+                            var evtManager = new EvtManager();
+                            DateTime evtDate = await evtManager.DoUpdateMenu(this.evt);
+                            if (evtDate > pref_lastUpdate)
+                            {
+                                Menu m = await evtManager.GetCustomEvtMenuJSON(evt, menuId);
+                                DroidServiceProvider.Instance.Database.InsertMenu(m);
+                                // The stamp is written only after the new menu is stored, so a failed
+                                // insert is retried on the next launch.
+                                prefs.Edit().PutString(this.menu.MenuId + "_menu_last_update", evtDate.ToString()).Apply();
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            Console.WriteLine(e);
                         }
                         // Redraws even when nothing changed, since the stored menu is re-read
                         // either way.

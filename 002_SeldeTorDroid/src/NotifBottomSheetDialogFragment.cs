@@ -10,7 +10,7 @@ namespace SeldeTor.Droid
 {
     /// <summary>
     /// Detail sheet for one notification. It gets its data through the constructor rather than
-    /// arguments.
+    /// arguments, so a sheet the system recreates closes itself.
     /// </summary>
     public class NotifBottomSheetDialogFragment : Android.Support.Design.Widget.BottomSheetDialogFragment
     {
@@ -23,6 +23,18 @@ namespace SeldeTor.Droid
         {
             evtId = pEvtId;
             notif = pNotif;
+        }
+
+        public NotifBottomSheetDialogFragment()
+        {
+        }
+
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            // Recreated by the system, the sheet has lost its notification, so it closes.
+            if (notif == null)
+                Dismiss();
         }
 
         public override void SetupDialog(Dialog dialog, int style)

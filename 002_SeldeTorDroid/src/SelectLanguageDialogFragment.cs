@@ -26,6 +26,18 @@ namespace SeldeTor.Droid
             this.selectedLg = pSelectedLg;
         }
 
+        public SelectLanguageDialogFragment()
+        {
+        }
+
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            // Recreated by the system, the dialog has lost its languages and handler, so it closes.
+            if (languages == null)
+                Dismiss();
+        }
+
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
             View view = inflater.Inflate(Resource.Layout.dialog_selectlanguage, null, false);
@@ -54,7 +66,9 @@ namespace SeldeTor.Droid
 
             btn.Click += (object sender, EventArgs e) =>
              {
-                 // With nothing checked, CheckedRadioButtonId is -1 and this indexing throws.
+                 // With nothing checked, CheckedRadioButtonId is -1: the dialog stays open.
+                 if (rg.CheckedRadioButtonId < 0)
+                     return;
                  var selecedLg = languages[rg.CheckedRadioButtonId];
                  this.ItemClick(sender, selecedLg);
                  this.Dismiss();

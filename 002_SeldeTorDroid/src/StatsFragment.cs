@@ -61,9 +61,14 @@ namespace SeldeTor.Droid
             activity = act;
         }
 
+        public StatsFragment()
+        {
+        }
+
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
+            activity = (MainEvtActivity)Activity;
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)

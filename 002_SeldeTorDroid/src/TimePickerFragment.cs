@@ -29,6 +29,18 @@ namespace SeldeTor.Droid
             date = pDate;
         }
 
+        public TimePickerFragment()
+        {
+        }
+
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            // Recreated by the system, the fragment has lost its date and handler, so it closes.
+            if (activity == null)
+                Dismiss();
+        }
+
         public void OnTimeSet(TimePicker view, int hourOfDay, int minute)
         {
             // Seconds are always 0, and the DateTime kind is Unspecified.

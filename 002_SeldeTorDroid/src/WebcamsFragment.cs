@@ -36,9 +36,14 @@ namespace SeldeTor.Droid
             activity = act;
         }
 
+        public WebcamsFragment()
+        {
+        }
+
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
+            activity = (MainEvtActivity)Activity;
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
@@ -63,10 +68,10 @@ namespace SeldeTor.Droid
 
             try
             {
-                // Event points supply the webcam titles. When the cache returns null, they are
-                // fetched in the background and not assigned here.
+                // Event points supply the webcam titles. When the cache has none, they are
+                // fetched in the background and assigned when they arrive.
                 points = DroidServiceProvider.Instance.Database.GetEvtPoints(activity.Evt.EvtId, DateTime.Parse(activity.Evt.Date).Year);
-                if (points == null)
+                if (points == null || points.Count == 0)
                 {
                     try
                     {
@@ -110,7 +115,14 @@ namespace SeldeTor.Droid
 
         private async void LoadEvtPoints()
         {
-            await new EvtManager().GetEvtPoints(activity.Evt);
+            try
+            {
+                points = await new EvtManager().GetEvtPoints(activity.Evt);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e);
+            }
 
         }
 

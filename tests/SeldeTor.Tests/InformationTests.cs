@@ -68,6 +68,32 @@ namespace SeldeTor.Tests
             }
         }
 
+        // An event without the device's language (English): the dialog opens with none checked and waits for one.
+        [Fact]
+        public void WithNoLanguageCheckedTheDialogWaitsForOne()
+        {
+            lock (Data.Lock)
+                Live.Languages.Remove("en");
+            try
+            {
+                OpenLive();
+                Device.Menu("Informations");
+
+                Device.Tap("general_infos_language_BTN");
+                Device.Tap("selectLanguageBtn");
+                Assert.DoesNotContain("crash ", Device.Screen());
+                Device.Item("rg", 1);
+                Device.Tap("selectLanguageBtn");
+
+                Assert.Equal("DE", Text("general_infos_language_TV"));
+            }
+            finally
+            {
+                lock (Data.Lock)
+                    Live.Languages.Insert(1, "en");
+            }
+        }
+
         [Fact]
         public void InformationOffLineShowsNoConnectionAndRetryLoadsIt()
         {

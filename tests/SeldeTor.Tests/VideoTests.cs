@@ -73,6 +73,36 @@ namespace SeldeTor.Tests
             Assert.IsType<WebcamsFragment>(Assert.IsType<MainEvtActivity>(Device.Current).presentedFragment);
         }
 
+        // An event opened before its points were published has none stored: the webcams fetch them for their titles.
+        [Fact]
+        public void TheWebcamsOfAnEventOpenedBeforeItsPointsWerePublishedFetchThemForTheirTitles()
+        {
+            List<Server.Live> shown = Live.Webcams.Where(w => w.OnAir).GroupBy(w => w.Id).Select(g => g.First()).ToList();
+            List<List<Pt>> pts;
+            lock (Data.Lock)
+            {
+                pts = Live.Races.Select(r => r.Pts).ToList();
+                Live.Races.ForEach(r => r.Pts = new List<Pt>());
+            }
+            try
+            {
+                app.Start();
+                Device.Item("rvEvts", 0);
+            }
+            finally
+            {
+                lock (Data.Lock)
+                    for (int i = 0; i < pts.Count; i++)
+                        Live.Races[i].Pts = pts[i];
+            }
+
+            Device.Menu("Webcams");
+
+            ViewGroup webcams = (ViewGroup)Device.Find("webcamsLL");
+            Assert.Equal(shown.Select(w => Live.Races.SelectMany(r => r.Pts).First(p => p.Id == w.Pt).N),
+                Enumerable.Range(0, webcams.ChildCount).Select(i => webcams.GetChildAt(i).FindViewById<TextView>(Resource.Id.tv_title).Text));
+        }
+
         // Off line the screen asks to try again; with no stream on air it says so.
         [Theory]
         [InlineData(false, "noConnectionLL")]
