@@ -133,7 +133,19 @@ namespace SeldeTor.Droid
                 noConnectionLL.Visibility = ViewStates.Gone;
                 scrollView.Visibility = ViewStates.Visible;
                 // The stream map is keyed by point id as a string, with the video id as the value.
-                streams = await new EvtManager().GetLiveVideos(activity.Evt);
+                try
+                {
+                    streams = await new EvtManager().GetLiveVideos(activity.Evt);
+                }
+                catch (Exception e)
+                {
+                    // The service out of reach gets the same try-again panel as off line.
+                    Console.WriteLine(e);
+                    noConnectionLL.Visibility = ViewStates.Visible;
+                    scrollView.Visibility = ViewStates.Gone;
+                    offlineStreamsLL.Visibility = ViewStates.Gone;
+                    return;
+                }
                 if (streams.Count > 0)
                 {
                     offlineStreamsLL.Visibility = ViewStates.Gone;
