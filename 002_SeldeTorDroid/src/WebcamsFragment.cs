@@ -36,9 +36,14 @@ namespace SeldeTor.Droid
             activity = act;
         }
 
+        public WebcamsFragment()
+        {
+        }
+
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
+            activity = (MainEvtActivity)Activity;
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
@@ -63,10 +68,10 @@ namespace SeldeTor.Droid
 
             try
             {
-                // Event points supply the webcam titles. When the cache returns null, they are
-                // fetched in the background and not assigned here.
+                // Event points supply the webcam titles. When the cache has none, they are
+                // fetched in the background and assigned when they arrive.
                 points = DroidServiceProvider.Instance.Database.GetEvtPoints(activity.Evt.EvtId, DateTime.Parse(activity.Evt.Date).Year);
-                if (points == null)
+                if (points == null || points.Count == 0)
                 {
                     try
                     {
@@ -110,7 +115,14 @@ namespace SeldeTor.Droid
 
         private async void LoadEvtPoints()
         {
-            await new EvtManager().GetEvtPoints(activity.Evt);
+            try
+            {
+                points = await new EvtManager().GetEvtPoints(activity.Evt);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e);
+            }
 
         }
 
@@ -121,7 +133,19 @@ namespace SeldeTor.Droid
                 noConnectionLL.Visibility = ViewStates.Gone;
                 scrollView.Visibility = ViewStates.Visible;
                 // The stream map is keyed by point id as a string, with the video id as the value.
-                streams = await new EvtManager().GetLiveVideos(activity.Evt);
+                try
+                {
+                    streams = await new EvtManager().GetLiveVideos(activity.Evt);
+                }
+                catch (Exception e)
+                {
+                    // The service out of reach gets the same try-again panel as off line.
+                    Console.WriteLine(e);
+                    noConnectionLL.Visibility = ViewStates.Visible;
+                    scrollView.Visibility = ViewStates.Gone;
+                    offlineStreamsLL.Visibility = ViewStates.Gone;
+                    return;
+                }
                 if (streams.Count > 0)
                 {
                     offlineStreamsLL.Visibility = ViewStates.Gone;
