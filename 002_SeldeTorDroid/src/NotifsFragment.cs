@@ -104,8 +104,7 @@ namespace SeldeTor.Droid
                         errorView.Title = GetString(Resource.String.text_card_prompt_registration_notif);
                         errorView.Subtitle = "";
                         errorView.ButtonTitle = GetString(Resource.String.text_card_action_registration_notif);
-                        // Handlers are added with += on every resume and never removed, so each
-                        // resume adds one more handler to the button.
+                        // ErrorView keeps one handler, so the one added at each resume replaces the last.
                         errorView.ButtonClick += (sender, e) => {
                             Activity.StartActivity(typeof(PremiumSubscriptionActivity));
                             Activity.OverridePendingTransition(Resource.Animation.enter, Resource.Animation.leave);

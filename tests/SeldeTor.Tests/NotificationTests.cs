@@ -129,6 +129,21 @@ namespace SeldeTor.Tests
             Assert.StartsWith(opens, Device.Screen());
         }
 
+        // Back on the screen, its prompt keeps one handler: a tap opens the subscription once.
+        [Fact]
+        public async Task BackOnTheScreenItsPromptOpensTheSubscriptionOnce()
+        {
+            await SignedIn(false);
+            Device.Menu("Notifs");
+            Device.Tap("error_view_button_action");
+            Device.Back();
+
+            Device.Tap("error_view_button_action");
+            Device.Back();
+
+            Assert.StartsWith("MainEvtActivity\n", Device.Screen());
+        }
+
         [Fact]
         public async Task ARunnerPushIsStoredCountedPostedRefreshesTheOpenListAndOpensItFilteredOnItsBib()
         {
