@@ -175,10 +175,13 @@ namespace SeldeTor.Droid
         void InitRaceTile(RaceTile raceTile)
         {
             vh.RaceTileView.Visibility = ViewStates.Visible;
-            // If no race has this id, race is null when it is passed to Init.
+            // If no race has this id, the row stays empty, as for a tile of an unknown type.
             var race = races.FirstOrDefault(r => r.Id == raceTile.RaceId);
 
-            vh.RaceTileView.Init(race);
+            if (race == null)
+                vh.RaceTileView.Visibility = ViewStates.Gone;
+            else
+                vh.RaceTileView.Init(race);
         }
 
         void InitAdTile(AdTile adTile)

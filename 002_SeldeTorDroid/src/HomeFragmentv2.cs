@@ -457,8 +457,10 @@ namespace SeldeTor.Droid
 
         void BuildRaceTile(RaceTile racetile)
         {
-            // Throws if the tile's race id is not in the current race list.
-            var race = races.First(rc => rc.Id == racetile.RaceId);
+            // A tile whose race id is not in the current race list is left out.
+            var race = races.FirstOrDefault(rc => rc.Id == racetile.RaceId);
+            if (race == null)
+                return;
 
             activity.RunOnUiThread(() =>
             {

@@ -152,9 +152,12 @@ namespace SeldeTor.Droid
         private void InitRaceTile(RaceTile raceTile)
         {
             vh.RaceTileView.Visibility = ViewStates.Visible;
-            // When no race matches the id, Init receives null.
+            // When no race matches the id, the row stays empty, as for a tile of another type.
             Race race = races.FirstOrDefault(r => r.Id == raceTile.RaceId);
-            vh.RaceTileView.Init(race);
+            if (race == null)
+                vh.RaceTileView.Visibility = ViewStates.Gone;
+            else
+                vh.RaceTileView.Init(race);
         }
 
         private void InitAdTile(AdTile adTile)

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
@@ -135,6 +137,37 @@ namespace SeldeTor.Tests
         {
             lock (Data.Lock)
                 return Data.AccountByMail(mail);
+        }
+
+        // A ranking tile of the live event's women, then a ranking tile and a race tile of a race the event no longer
+        // has.
+        protected const string TilesOfARaceGone = "[{\"Type\":\"ranking\",\"Race\":\"ULTRA\",\"Category\":\"scratchF\",\"Position\":0},{\"Type\":\"ranking\",\"Race\":\"GONE\",\"Category\":\"scratch\",\"Position\":1},{\"Type\":\"race\",\"RaceId\":\"GONE\",\"Position\":2}]";
+
+        // The home layout the app keeps for that account on the live event.
+        protected void SaveHomeLayout(Account account, string tiles)
+        {
+            app.Prefs.Edit().PutString(account.Id + "_alpitrail_" + Live.Year + "_homeScreenLayout", tiles).Commit();
+        }
+
+        // Runs the steps with the live event offering no country; with last, its empty country list comes a second
+        // after the event's other lists.
+        protected void WithoutCountries(Action steps, bool last = false)
+        {
+            List<Named> countries = Live.Countries.ToList();
+            lock (Data.Lock)
+                Live.Countries.Clear();
+            if (last)
+                app.Server.Log = line => { if (line.Contains("mode=LTFFGetCountries")) Thread.Sleep(1000); };
+            try
+            {
+                steps();
+            }
+            finally
+            {
+                app.Server.Log = null;
+                lock (Data.Lock)
+                    Live.Countries.AddRange(countries);
+            }
         }
     }
 }

@@ -93,20 +93,20 @@ namespace SeldeTor.Tests
             Assert.Equal(Device.Current.GetString(Resource.String.text_card_prompt_registration_notif), Text("error_view_title"));
         }
 
-        // A saved layout may keep a ranking tile of a race the event no longer has: the drawer's home shows it with no
-        // result, and its button opens the live leaders of that race; a refresh that gets no leaders shows the stored
-        // ones.
+        // A saved layout may keep tiles of a race the event no longer has: the drawer's home shows its ranking tile with
+        // no result, and that tile's button opens the live leaders of that race; its race tile is left out. A refresh
+        // that gets no leaders shows the stored ones.
         [Fact]
         public async Task TheDrawersHomeShowsARankingTileOfARaceTheEventNoLongerHas()
         {
             Account account = await LogIn(premium: true);
-            app.Prefs.Edit().PutString(account.Id + "_alpitrail_" + Live.Year + "_homeScreenLayout",
-                "[{\"Type\":\"ranking\",\"Race\":\"ULTRA\",\"Category\":\"scratchF\",\"Position\":0},{\"Type\":\"ranking\",\"Race\":\"GONE\",\"Category\":\"scratch\",\"Position\":1}]").Commit();
+            SaveHomeLayout(account, TilesOfARaceGone);
 
             OpenDrawer();
             string screen = Device.Screen();
 
             Assert.DoesNotContain("crash ", screen);
+            Assert.DoesNotContain("raceTextView", screen);
             Assert.Contains("RankingTitleTextView TextView \" provisional results\"", screen);
             Assert.Contains("TextView \"No results available\"", screen);
             Device.Item("homeRecyclerView", 2, "MoreRankingButton");
@@ -160,23 +160,13 @@ namespace SeldeTor.Tests
         [Fact]
         public void WithoutCountriesTheParticipantsFiltersShowWhenTheCountriesComeLast()
         {
-            List<Named> countries = Live.Countries.ToList();
-            lock (app.Server.Data.Lock)
-                Live.Countries.Clear();
-            app.Server.Log = line => { if (line.Contains("mode=LTFFGetCountries")) System.Threading.Thread.Sleep(1000); };
-            try
+            WithoutCountries(() =>
             {
                 OpenDrawer("nav_participants");
 
                 Assert.NotNull(Device.Find("llFilters"));
                 Assert.Null(Device.Find("progressBarListRunners"));
-            }
-            finally
-            {
-                app.Server.Log = null;
-                lock (app.Server.Data.Lock)
-                    Live.Countries.AddRange(countries);
-            }
+            }, last: true);
         }
 
         // Off line with no category stored the filters cannot load; their button, shown through the menu, does nothing.

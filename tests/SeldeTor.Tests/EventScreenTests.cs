@@ -118,8 +118,7 @@ namespace SeldeTor.Tests
         {
             Account account = await SignedIn(true);
             account.FavsOf(Live).Add(103);
-            app.Prefs.Edit().PutString(account.Id + "_alpitrail_" + Live.Year + "_homeScreenLayout",
-                "[{\"Type\":\"ranking\",\"Race\":\"ULTRA\",\"Category\":\"scratchF\",\"Position\":0},{\"Type\":\"fav\",\"Bib\":\"103\",\"Position\":1},{\"Type\":\"race\",\"RaceId\":\"all\",\"Position\":2}]").Commit();
+            SaveHomeLayout(account, "[{\"Type\":\"ranking\",\"Race\":\"ULTRA\",\"Category\":\"scratchF\",\"Position\":0},{\"Type\":\"fav\",\"Bib\":\"103\",\"Position\":1},{\"Type\":\"race\",\"RaceId\":\"all\",\"Position\":2}]");
 
             WithRaceStartingLater(() =>
             {
@@ -146,19 +145,19 @@ namespace SeldeTor.Tests
             Assert.IsType<AccountManagementActivity>(Device.Current);
         }
 
-        // A saved layout may keep a ranking tile of a race the event no longer has: that tile has no leaders, and its
-        // button opens the leaders on their filters.
+        // A saved layout may keep tiles of a race the event no longer has: its ranking tile has no leaders, and that
+        // tile's button opens the leaders on their filters; its race tile is left out.
         [Fact]
         public async Task ARankingTileOfARaceTheEventNoLongerHasShowsNoLeadersAndOpensTheLeadersFilters()
         {
             Account account = await SignedIn(true);
-            app.Prefs.Edit().PutString(account.Id + "_alpitrail_" + Live.Year + "_homeScreenLayout",
-                "[{\"Type\":\"ranking\",\"Race\":\"ULTRA\",\"Category\":\"scratchF\",\"Position\":0},{\"Type\":\"ranking\",\"Race\":\"GONE\",\"Category\":\"scratch\",\"Position\":1}]").Commit();
+            SaveHomeLayout(account, TilesOfARaceGone);
 
             app.Start();
             string screen = Device.Screen();
 
             Assert.DoesNotContain("crash ", screen);
+            Assert.DoesNotContain("raceTextView", screen);
             Assert.Contains("rankingCategoryTextView TextView \"Women\"\n        rankingContentLinearLayout LinearLayout\n          - TextView \"1°\"\n          - TextView \"Emma Laurent - 103\"", screen);
             Assert.Contains("rankingCategoryTextView TextView \"SCRATCH\"\n        rankingContentLinearLayout LinearLayout\n          - TextView \"Started\"\n          - TextView \"Live\"", screen);
             Device.Item("home_fragment_tile_container", 2, "moreRankingButton");
@@ -171,8 +170,7 @@ namespace SeldeTor.Tests
         public async Task ARefreshThatGetsNoLeadersShowsTheStoredRanking()
         {
             Account account = await SignedIn(true);
-            app.Prefs.Edit().PutString(account.Id + "_alpitrail_" + Live.Year + "_homeScreenLayout",
-                "[{\"Type\":\"ranking\",\"Race\":\"ULTRA\",\"Category\":\"scratchF\",\"Position\":0}]").Commit();
+            SaveHomeLayout(account, "[{\"Type\":\"ranking\",\"Race\":\"ULTRA\",\"Category\":\"scratchF\",\"Position\":0}]");
             app.Start();
             Device.Online = false;
             Plugin.Connectivity.CrossConnectivity.Current.IsConnected = true;

@@ -84,10 +84,7 @@ namespace SeldeTor.Tests
         [Fact]
         public void WithoutCountriesLeadersAreFilteredByCategoryOnly()
         {
-            List<Named> countries = Live.Countries.ToList();
-            lock (app.Server.Data.Lock)
-                Live.Countries.Clear();
-            try
+            WithoutCountries(() =>
             {
                 app.Start();
                 Device.Item("rvEvts", 0);
@@ -98,12 +95,7 @@ namespace SeldeTor.Tests
                 Choose("CatsSpinner", "Scratch women");
                 Device.Tap("btnSubmit");
                 Assert.Equal(Names(Live.Races[0].Ranking(r => r.Sex == "F")), Shown("nameRun"));
-            }
-            finally
-            {
-                lock (app.Server.Data.Lock)
-                    Live.Countries.AddRange(countries);
-            }
+            });
         }
 
         // Without countries the results' filters show once every list has loaded, the country list last.
@@ -112,11 +104,7 @@ namespace SeldeTor.Tests
         [InlineData(true, "llFilters")]
         public void WithoutCountriesTheResultsFiltersShowWhenTheCountriesComeLast(bool fragment, string filters)
         {
-            List<Named> countries = Live.Countries.ToList();
-            lock (app.Server.Data.Lock)
-                Live.Countries.Clear();
-            app.Server.Log = line => { if (line.Contains("mode=LTFFGetCountries")) Thread.Sleep(1000); };
-            try
+            WithoutCountries(() =>
             {
                 app.Start();
                 Device.Item("rvEvts", 0);
@@ -128,13 +116,7 @@ namespace SeldeTor.Tests
 
                 Assert.NotNull(Device.Find(filters));
                 Assert.Null(Device.Find("progressBarResults"));
-            }
-            finally
-            {
-                app.Server.Log = null;
-                lock (app.Server.Data.Lock)
-                    Live.Countries.AddRange(countries);
-            }
+            }, last: true);
         }
 
         [Fact]
