@@ -58,6 +58,16 @@ namespace SeldeTor.Tests
             Device.Dialog("positive");
         }
 
+        // Starts the app on the past edition or on the live one.
+        void StartOn(bool past)
+        {
+            app.Start();
+            if (past)
+                OpenPastEdition();
+            else
+                Device.Item("rvEvts", 0);
+        }
+
         [Fact]
         public void LeadersOfARaceByCategoryAndCountryOpenTheRunner()
         {
@@ -170,11 +180,7 @@ namespace SeldeTor.Tests
         [InlineData(true, "action_filters_results", "button_update_results", "ll_loading_failed")]
         public void OffLineFiltersThatCouldNotLoadLeaveTheScreenAsItIs(bool past, string menu, string button, string error)
         {
-            app.Start();
-            if (past)
-                OpenPastEdition();
-            else
-                Device.Item("rvEvts", 0);
+            StartOn(past);
             Device.Online = false;
             Device.Tap("rankButton");
 
@@ -192,11 +198,7 @@ namespace SeldeTor.Tests
         [InlineData(true, "tvRunnerNameResultsListItem", "tv_last_update_results", "lastUpdateResultsscratchULTRAallalpitrail")]
         public void OffLineARaceTileShowsTheLastStoredRankingWithItsTime(bool past, string names, string banner, string key)
         {
-            app.Start();
-            if (past)
-                OpenPastEdition();
-            else
-                Device.Item("rvEvts", 0);
+            StartOn(past);
             Device.Tap("rankButton");
             List<string> online = Shown(names);
             Assert.Null(Device.Find(banner));
