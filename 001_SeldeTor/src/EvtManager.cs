@@ -39,8 +39,6 @@ namespace SeldeTor
                     return res;
                 }
 
-                var apiClient = new HttpClient();
-                apiClient.BaseAddress = new Uri("https://api.dailymotion.com/");
                 res = jsonObj["values"].HasValues;
             }
             catch (Exception)
@@ -245,11 +243,11 @@ namespace SeldeTor
 
 			if (res == null)
 			{
-				var client2 = new HttpClient() { BaseAddress = new Uri("https://" + evt.Url + "/data/") };
-				var result2 = await client2.GetAsync("custom_evt_menu.json");
-				if (result2.IsSuccessStatusCode)
+				var dataClient = new HttpClient() { BaseAddress = new Uri("https://" + evt.Url + "/data/") };
+				var dataResult = await dataClient.GetAsync("custom_evt_menu.json");
+				if (dataResult.IsSuccessStatusCode)
 				{
-					String json = result2.Content.ReadAsStringAsync().Result;
+					String json = dataResult.Content.ReadAsStringAsync().Result;
 					if (!string.IsNullOrEmpty(json))
 					{
 						res = new Menu(menuId, json);
@@ -407,7 +405,7 @@ namespace SeldeTor
 		public async Task<List<Leader>> GetRaceLeaders(Evt evt, Race race)
 		{
 
-			List<Leader> mi = new List<Leader>();
+			List<Leader> leaders = new List<Leader>();
 
 			try
 			{
@@ -417,23 +415,23 @@ namespace SeldeTor
 				{
 					XDocument xmlDoc = XDocument.Parse(await result.Content.ReadAsStringAsync());
 
-					foreach (var ft in xmlDoc.Descendants("e"))
+					foreach (var raceElement in xmlDoc.Descendants("e"))
 					{
-						bool hasInfo = ft.Descendants("info").Any();
+						bool hasInfo = raceElement.Descendants("info").Any();
 
-						if (hasInfo && ft.Attribute("id") != null && ft.Attribute("id").Value == race.Id)
+						if (hasInfo && raceElement.Attribute("id") != null && raceElement.Attribute("id").Value == race.Id)
 						{
 
-							foreach (var h in ft.Descendants("identite"))
+							foreach (var identity in raceElement.Descendants("identite"))
 							{
-								Leader leader = new Leader(race.Id, evt.EvtId, int.Parse(h.Attribute("doss").Value), int.Parse(h.Attribute("rk").Value), h.Attribute("nom").Value, h.Attribute("prenom").Value, "ALL");
-								mi.Add(leader);
+								Leader leader = new Leader(race.Id, evt.EvtId, int.Parse(identity.Attribute("doss").Value), int.Parse(identity.Attribute("rk").Value), identity.Attribute("nom").Value, identity.Attribute("prenom").Value, "ALL");
+								leaders.Add(leader);
 							}
 
-							foreach (var h in ft.Descendants("identitef"))
+							foreach (var identity in raceElement.Descendants("identitef"))
 							{
-								Leader leader = new Leader(race.Id, evt.EvtId, int.Parse(h.Attribute("doss").Value), int.Parse(h.Attribute("rk").Value), h.Attribute("nom").Value, h.Attribute("prenom").Value, "F");
-								mi.Add(leader);
+								Leader leader = new Leader(race.Id, evt.EvtId, int.Parse(identity.Attribute("doss").Value), int.Parse(identity.Attribute("rk").Value), identity.Attribute("nom").Value, identity.Attribute("prenom").Value, "F");
+								leaders.Add(leader);
 							}
 						}
 
@@ -446,9 +444,9 @@ namespace SeldeTor
 			catch (Exception)
 			{
 				// Any malformed leader discards all leaders, not just that one.
-				mi = new List<Leader>();
+				leaders = new List<Leader>();
 			}
-			return mi;
+			return leaders;
 
 		}
 	}

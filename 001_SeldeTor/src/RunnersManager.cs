@@ -53,7 +53,7 @@ namespace SeldeTor
 
                 // This bib comes from the response, not from the doss passed in, and is the one
                 // stored with points and results.
-                int tempDoss = int.Parse(xDoc.Descendants("fiche").First().Attribute("doss").Value);
+                int responseDoss = int.Parse(xDoc.Descendants("fiche").First().Attribute("doss").Value);
 
                 XElement fiche = xDoc.Descendants("fiche").First();
                 string raceId = fiche.Attribute("c").Value;
@@ -126,7 +126,7 @@ namespace SeldeTor
 
                     string mIdPt = pt.Attribute("idpt").Value;
                     string mEvtId = evt.EvtId;
-                    int mBib = tempDoss;
+                    int mBib = responseDoss;
                     string mPtName = pt.Attribute("n").Value;
                     string mCoords = pt.Attribute("x").Value + "|" + pt.Attribute("y").Value;
                     // Distances use invariant culture so "12.5" parses as 12.5 whatever the device
@@ -213,21 +213,21 @@ namespace SeldeTor
                 List<Palmares> palmares = new List<Palmares>();
                 // Every palm block in the document is read, including those nested under relay
                 // members.
-                foreach (XElement cStuff in xDoc.Descendants("palm"))
+                foreach (XElement palm in xDoc.Descendants("palm"))
                 {
                     // Only the first result of each palm block carries the rating and runner name,
                     // so the UI can group results by runner.
-                    bool isFirstStuff = true;
-                    foreach (XElement stuff in cStuff.Descendants("e"))
+                    bool isFirstEntry = true;
+                    foreach (XElement entry in palm.Descendants("e"))
                     {
                         // "race" is expected as "name - country"; each part gets its first letter
                         // upper-cased.
-                        string[] raceInfos = Regex.Split(stuff.Attribute("race").Value, " - ");
+                        string[] raceInfos = Regex.Split(entry.Attribute("race").Value, " - ");
                         // An empty position is stored as 0.
-                        int position = stuff.Attribute("pos").Value == "" ? 0 : int.Parse(stuff.Attribute("pos").Value);
-                        int sexPosition = stuff.Attribute("cltsx") != null ? int.Parse(stuff.Attribute("cltsx").Value) : 0;
-                        string time = stuff.Attribute("tps").Value;
-                        string cote = cStuff.Attribute("cote") != null ? cStuff.Attribute("cote").Value : "";
+                        int position = entry.Attribute("pos").Value == "" ? 0 : int.Parse(entry.Attribute("pos").Value);
+                        int sexPosition = entry.Attribute("cltsx") != null ? int.Parse(entry.Attribute("cltsx").Value) : 0;
+                        string time = entry.Attribute("tps").Value;
+                        string cote = palm.Attribute("cote") != null ? palm.Attribute("cote").Value : "";
 
                         char[] raceArray = null;
                         string palmRaceName = null;
@@ -259,7 +259,7 @@ namespace SeldeTor
                         // failing the lookup.
                         try
                         {
-                            raceYear = int.Parse(stuff.Attribute("year").Value);
+                            raceYear = int.Parse(entry.Attribute("year").Value);
                         }
                         catch (Exception)
                         {
@@ -268,7 +268,7 @@ namespace SeldeTor
 
                         try
                         {
-                            raceKm = int.Parse(stuff.Attribute("dist").Value);
+                            raceKm = int.Parse(entry.Attribute("dist").Value);
                         }
                         catch (Exception)
                         {
@@ -276,19 +276,19 @@ namespace SeldeTor
                             raceKm = 0;
                         }
 
-                        if (isFirstStuff)
+                        if (isFirstEntry)
                         {
-                            isFirstStuff = false;
+                            isFirstEntry = false;
 
                             String runnerFirstName;
                             String runnerName;
                             // A palm block inside a relay member element "c" takes that member's
                             // name; otherwise the main identity's.
-                            if (cStuff.Parent.Name == "c")
+                            if (palm.Parent.Name == "c")
                             {
 
-                                runnerFirstName = cStuff.Parent.Attribute("prenom").Value;
-                                runnerName = cStuff.Parent.Attribute("nom").Value;
+                                runnerFirstName = palm.Parent.Attribute("prenom").Value;
+                                runnerName = palm.Parent.Attribute("nom").Value;
 
                             }
                             else
@@ -298,11 +298,11 @@ namespace SeldeTor
 
                             }
 
-                            palmares.Add(new Palmares(evt.EvtId, tempDoss, palmRaceName, position, sexPosition, time, raceCountry, raceYear, raceKm, cote, runnerFirstName, runnerName));
+                            palmares.Add(new Palmares(evt.EvtId, responseDoss, palmRaceName, position, sexPosition, time, raceCountry, raceYear, raceKm, cote, runnerFirstName, runnerName));
                         }
                         else
                         {
-                            palmares.Add(new Palmares(evt.EvtId, tempDoss, palmRaceName, position, sexPosition, time, raceCountry, raceYear, raceKm));
+                            palmares.Add(new Palmares(evt.EvtId, responseDoss, palmRaceName, position, sexPosition, time, raceCountry, raceYear, raceKm));
 
                         }
                     }
@@ -333,7 +333,7 @@ namespace SeldeTor
                     result = new Runner(
                         doss.ToString(),
                         evt.EvtId,
-                        tempDoss,
+                        responseDoss,
                         raceName,
                         raceId,
                         athName,
@@ -356,7 +356,7 @@ namespace SeldeTor
                     result = new Runner(
                         doss.ToString(),
                         evt.EvtId,
-                        tempDoss,
+                        responseDoss,
                         raceName,
                         raceId,
                         athName,
@@ -385,8 +385,7 @@ namespace SeldeTor
             }
             catch (Exception e)
             {
-                Runner emptyRunner = new Runner();
-                return emptyRunner;
+                return new Runner();
             }
 
         }
@@ -452,8 +451,7 @@ namespace SeldeTor
             {
                 HttpResponseMessage response = await client.PostAsync("ws_api.php?mode=LTFFAddFav", content);
                 String result = response.Content.ReadAsStringAsync().Result;
-                var data = (bool)JObject.Parse(result)["ok"];
-                return data;
+                return (bool)JObject.Parse(result)["ok"];
             }
             catch (Exception e)
             {
@@ -494,8 +492,7 @@ namespace SeldeTor
 			String result = response.Content.ReadAsStringAsync ().Result;
 
 			try {
-				var data = (bool)JObject.Parse (result) ["ok"];
-				return data;
+				return (bool)JObject.Parse (result) ["ok"];
 			} catch (Exception e) {
 				return false;
 			}
@@ -534,8 +531,7 @@ namespace SeldeTor
 		public async Task<bool> RemoveFav(string idUser, Evt evt, string bib)
 		{
 			HttpClient client = new HttpClient();           
-			Uri mainURL = new Uri("https://seldetor.example/");
-			client.BaseAddress = mainURL;
+			client.BaseAddress = new Uri("https://seldetor.example/");
 			var values = new[] {            
 				new KeyValuePair<string,string>("idUser",idUser),
 				new KeyValuePair<string,string>("evt",evt.EvtId),
@@ -550,8 +546,7 @@ namespace SeldeTor
 			string result = response.Content.ReadAsStringAsync ().Result;
 
 			try{
-				var res = (bool)JObject.Parse(result)["ok"];
-				return res;
+				return (bool)JObject.Parse(result)["ok"];
 			}catch(Exception e){
 				return false;
 			}
@@ -589,8 +584,7 @@ namespace SeldeTor
                     var json = value["json"] as JArray;
                     foreach (var item in json)
                     {
-                        Dictionary<string, string> video = new Dictionary<string, string>();
-                        video = JsonConvert.DeserializeObject<Dictionary<string, string>>(item.ToString());
+                        Dictionary<string, string> video = JsonConvert.DeserializeObject<Dictionary<string, string>>(item.ToString());
                         videos.Add(video);
                     }
                 }

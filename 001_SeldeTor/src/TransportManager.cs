@@ -88,7 +88,7 @@ namespace SeldeTor
 		public async Task<bool> GetItisInInterval(String dep, String arr, DateTime from, DateTime to, String raceId = null)
 		{
 			itineraires = new List<List<Segment>>();
-			List<Segment> mi = new List<Segment>();
+			List<Segment> itinerary = new List<Segment>();
 			segments = ServiceProvider.Instance.Database.GetSegmentsInInterval(this.planId, from, to);
 			if (raceId != null)
 			{
@@ -96,7 +96,7 @@ namespace SeldeTor
 				// Throws if a stored segment has a null Courses value.
 				segments = segments.Where(s => s.Courses.ToUpper().Contains(raceId)).ToList();
 			}
-			this.GetItisInIntervalRec(dep, arr, from, to, mi);
+			this.GetItisInIntervalRec(dep, arr, from, to, itinerary);
 
 			return true;
 		}
