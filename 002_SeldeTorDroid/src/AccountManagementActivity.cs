@@ -184,7 +184,7 @@ namespace SeldeTor.Droid
                  lastNameEditText.ClearFocus();
                  InputMethodManager imm = (InputMethodManager)GetSystemService(
                      Context.InputMethodService);
-                 imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, 0);
+                 imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, HideSoftInputFlags.None);
              };
 
              birthdateEditText.Click += delegate (object sender, EventArgs e)
@@ -214,7 +214,7 @@ namespace SeldeTor.Droid
             {
                 InputMethodManager imm = (InputMethodManager)GetSystemService(
                     Context.InputMethodService);
-                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, 0);
+                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, HideSoftInputFlags.None);
                 isEditing = false;
                 editModeLinearLayout.Visibility = ViewStates.Gone;
                 editPasswordModeLinearLayout.Visibility = ViewStates.Gone;
@@ -228,7 +228,7 @@ namespace SeldeTor.Droid
                 FormatLastName();
                 InputMethodManager imm = (InputMethodManager)GetSystemService(
                     Context.InputMethodService);
-                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, 0);
+                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, HideSoftInputFlags.None);
                 FindViewById<ProgressBar>(Resource.Id.editInfosProgressBar).Visibility = ViewStates.Visible;
                 FindViewById(Resource.Id.editModeCancel).Visibility = ViewStates.Gone;
                 FindViewById(Resource.Id.editModeAction).Visibility = ViewStates.Gone;
@@ -350,7 +350,7 @@ namespace SeldeTor.Droid
             {
                 InputMethodManager imm = (InputMethodManager)GetSystemService(
                     Context.InputMethodService);
-                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, 0);
+                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, HideSoftInputFlags.None);
                 isEditing = false;
                 editModeLinearLayout.Visibility = ViewStates.Gone;
                 editPasswordModeLinearLayout.Visibility = ViewStates.Gone;
@@ -362,7 +362,7 @@ namespace SeldeTor.Droid
             {
                 InputMethodManager imm = (InputMethodManager)GetSystemService(
                     Context.InputMethodService);
-                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, 0);
+                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, HideSoftInputFlags.None);
                 FindViewById<ProgressBar>(Resource.Id.editPasswordProgressBar).Visibility = ViewStates.Visible;
                 FindViewById(Resource.Id.editPasswordModeAction).Visibility = ViewStates.Gone;
                 FindViewById(Resource.Id.editPasswordModeCancel).Visibility = ViewStates.Gone;
@@ -445,7 +445,7 @@ namespace SeldeTor.Droid
                             else if ((string) responseJson["error"] == "password")
                             {
                                 Snackbar.Make(FindViewById(Resource.Id.account_coordinator_layout),
-                                        Resource.String.error_bad_oldpassword, 0).Show();
+                                        Resource.String.error_bad_oldpassword, Snackbar.LengthLong).Show();
                                 oldPasswordEditText.Text = "";
                             }
                             else

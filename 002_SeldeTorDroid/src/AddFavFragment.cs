@@ -234,16 +234,15 @@ namespace SeldeTor.Droid
     }
 
     /// <summary>
-    /// These are the chips for followed runners. The event is named AddRunnerClick, but the
-    /// fragment uses it to remove the tapped favourite, and it passes the position instead of the
-    /// runner.
+    /// These are the chips for followed runners. The fragment uses RemoveRunnerClick to remove the
+    /// tapped favourite; it passes the position instead of the runner.
     /// </summary>
     public class FavsChipAdapter : RecyclerView.Adapter
     {
         private List<Runner> mRunners;
 
         private FavsChipViewHolder vh;
-        public event EventHandler<int> AddRunnerClick;
+        public event EventHandler<int> RemoveRunnerClick;
 
         public FavsChipAdapter(List<Runner> pRunners)
         {
@@ -282,7 +281,7 @@ namespace SeldeTor.Droid
 
         void OnClickAddRunner(int position)
         {
-            AddRunnerClick?.Invoke(this, position);
+            RemoveRunnerClick?.Invoke(this, position);
         }
     }
 
@@ -337,7 +336,7 @@ namespace SeldeTor.Droid
 
             // The circular reveal needs API 21 or later. Older devices show the screen with no
             // animation.
-            if ((int)Build.VERSION.SdkInt >= 21)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 EventHandler<View.LayoutChangeEventArgs> layoutChange = null;
                 layoutChange = (sender, e) =>
@@ -394,7 +393,7 @@ namespace SeldeTor.Droid
             searchEditText.EditorAction += (sender, e) =>
             {
                 InputMethodManager imm = (InputMethodManager)Context.GetSystemService(Context.InputMethodService);
-                imm.HideSoftInputFromWindow(Activity.CurrentFocus.WindowToken, 0);
+                imm.HideSoftInputFromWindow(Activity.CurrentFocus.WindowToken, HideSoftInputFlags.None);
             };
         }
         /// <summary>
@@ -422,7 +421,7 @@ namespace SeldeTor.Droid
                 // reach the chips through the Notify calls alone.
                 followedFavsRecyclerView.HasFixedSize = true;
                 favsAdapter = new FavsChipAdapter(favs);
-                favsAdapter.AddRunnerClick += RemoveFriend;
+                favsAdapter.RemoveRunnerClick += RemoveFriend;
                 followedFavsRecyclerView.SetLayoutManager(new LinearLayoutManager(Context, LinearLayoutManager.Horizontal, false));
                 followedFavsRecyclerView.SetAdapter(favsAdapter);
             });

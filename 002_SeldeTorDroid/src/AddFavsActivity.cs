@@ -105,7 +105,7 @@ namespace SeldeTor.Droid
             searchEditText.EditorAction += (sender, e) => {
                 InputMethodManager imm = (InputMethodManager)this.GetSystemService(Context.InputMethodService);
                 // CurrentFocus can be null, in which case this line throws.
-                imm.HideSoftInputFromWindow(this.CurrentFocus.WindowToken, 0);
+                imm.HideSoftInputFromWindow(this.CurrentFocus.WindowToken, HideSoftInputFlags.None);
 
             };
 
@@ -136,7 +136,7 @@ namespace SeldeTor.Droid
                 }
                 followedFavsRecyclerView.HasFixedSize = true;
                 favsAdapter = new FavsChipAdapter(favs);
-                favsAdapter.AddRunnerClick += RemoveFriend;
+                favsAdapter.RemoveRunnerClick += RemoveFriend;
                 followedFavsRecyclerView.SetLayoutManager(new LinearLayoutManager(this, LinearLayoutManager.Horizontal, false));
                 followedFavsRecyclerView.SetAdapter(favsAdapter);
             });
@@ -272,8 +272,7 @@ namespace SeldeTor.Droid
                     // accepts it.
                     if (prefs.GetBoolean("isLogged", false))
                     {
-                        RunnersManager _runnersManager = new RunnersManager();
-                        if (await _runnersManager.AddFav(user.IdUser, evt, runner.Doss.ToString()))
+                        if (await new RunnersManager().AddFav(user.IdUser, evt, runner.Doss.ToString()))
                         {
                             // favs is changed on the UI thread, as the UI thread is told about the
                             // insert.
@@ -351,11 +350,9 @@ namespace SeldeTor.Droid
 
                 if (prefs.GetBoolean("isLogged", false))
                 {
-                    RunnersManager _runnersManager = new RunnersManager();
-
                     // When logged in, nothing is removed locally unless the server reports
                     // success.
-                    if (await _runnersManager.RemoveFav(user.IdUser, evt, favs[position].Doss.ToString()))
+                    if (await new RunnersManager().RemoveFav(user.IdUser, evt, favs[position].Doss.ToString()))
                     {
                         // Deletion uses favs[position] before it is removed, since the index then
                         // points at a different runner.

@@ -18,7 +18,7 @@ namespace SeldeTor.Droid
 			SetContentView(Resource.Layout.App_NeedUpdate);
 
 			TextView appNameTextView = FindViewById<TextView>(Resource.Id.appNameTextView);
-			FindViewById<LTButton>(Resource.Id.updateButton).Click += (object a, System.EventArgs b) => {
+			FindViewById<LTButton>(Resource.Id.updateButton).Click += (object sender, System.EventArgs e) => {
 				doUpdate();
 			};
 		}

@@ -421,7 +421,7 @@ namespace SeldeTor.Droid
                         .SetMessage(Resource.String.permission_phonestate_request)
                         .SetIcon(Resource.Mipmap.ic_app_logo_foreground)
                         .SetPositiveButton("Ok", (senderAlert, args) => {
-                            ActivityCompat.RequestPermissions(this, Permissions, 1);
+                            ActivityCompat.RequestPermissions(this, Permissions, RequestPhoneStateId);
                         })
                         .Create();
 
@@ -429,7 +429,7 @@ namespace SeldeTor.Droid
                 }
                 else // ask permissions
                 {
-                    ActivityCompat.RequestPermissions(this, Permissions, 1);
+                    ActivityCompat.RequestPermissions(this, Permissions, RequestPhoneStateId);
                 }
             }
         }
@@ -450,29 +450,28 @@ namespace SeldeTor.Droid
                 }
             } else
             {
-                var zipCode = GetCountryZipCode();
-                telNumEditText.Text = '+' + zipCode;
+                telNumEditText.Text = '+' + GetCountryCallingCode();
             }
         }
 
-        private string GetCountryZipCode()
+        private string GetCountryCallingCode()
         {
-            var CountryID = "";
-            var CountryZipCode = "";
+            var countryIso = "";
+            var callingCode = "";
             var telephonyManager = (TelephonyManager)GetSystemService(Context.TelephonyService);
 
-            CountryID = telephonyManager.SimCountryIso.ToUpper();
+            countryIso = telephonyManager.SimCountryIso.ToUpper();
 
             foreach (var countryCode in Resources.GetStringArray(Resource.Array.countriesCodes)) {
 
-                var g = countryCode.Split(',');
+                var parts = countryCode.Split(',');
 
-                if (g[1].Trim().Equals(CountryID.Trim())){
-                    CountryZipCode = g[0];
+                if (parts[1].Trim().Equals(countryIso.Trim())){
+                    callingCode = parts[0];
                     break;
                 }
             }
-            return CountryZipCode;
+            return callingCode;
         }
 
         #region Util

@@ -34,9 +34,7 @@ namespace SeldeTor.Droid
 
         public static DetailsRunnerFragment NewInstance()
         {
-            var grI = new DetailsRunnerFragment();
-
-            return grI;
+            return new DetailsRunnerFragment();
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)

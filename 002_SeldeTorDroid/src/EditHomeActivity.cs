@@ -264,19 +264,19 @@ namespace SeldeTor.Droid
                 // each race's three tiles get that race's index, so the disabled list sorts with
                 // favourites first, then by race.
                 List<HomeTile> allTilesAvailable = new List<HomeTile>();
-                int racesEnabled = 0;
+                int position = 0;
                 foreach (Runner f in favs)
                 {
-                    allTilesAvailable.Add(new FavTile(f.Doss.ToString(), racesEnabled));
+                    allTilesAvailable.Add(new FavTile(f.Doss.ToString(), position));
                 }
 
-                racesEnabled = 0;
+                position = 0;
                 foreach (Race r in races)
                 {
-                    allTilesAvailable.Add(new RaceTile(r.Id, racesEnabled));
-                    allTilesAvailable.Add(new RankingTile(r.Id, "scratch", racesEnabled));
-                    allTilesAvailable.Add(new RankingTile(r.Id, "scratchF", racesEnabled));
-                    racesEnabled++;
+                    allTilesAvailable.Add(new RaceTile(r.Id, position));
+                    allTilesAvailable.Add(new RankingTile(r.Id, "scratch", position));
+                    allTilesAvailable.Add(new RankingTile(r.Id, "scratchF", position));
+                    position++;
                 }
 
                 // A candidate goes to the disabled list only if no enabled tile matches it. Races

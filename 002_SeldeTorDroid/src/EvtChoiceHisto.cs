@@ -71,11 +71,11 @@ namespace SeldeTor.Droid
                 }
                 if (e.NewText.Length < 4) // search in beginning of name
                 {
-                    evtsTmp = evtsHistoSortedList.Where(evt => evt[0].evtName.StartsWith(e.NewText, StringComparison.CurrentCultureIgnoreCase)).ToList();
+                    evtsTmp = evtsHistoSortedList.Where(editions => editions[0].evtName.StartsWith(e.NewText, StringComparison.CurrentCultureIgnoreCase)).ToList();
                 }
                 else // search in whole name
                 {
-                    evtsTmp = evtsHistoSortedList.Where(evt => evt[0].evtName.IndexOf(e.NewText, StringComparison.CurrentCultureIgnoreCase) >= 0).ToList();
+                    evtsTmp = evtsHistoSortedList.Where(editions => editions[0].evtName.IndexOf(e.NewText, StringComparison.CurrentCultureIgnoreCase) >= 0).ToList();
                 }
                 var evtsAdapterTmp = new EvtsHistoAdapter(this, evtsTmp); // Copy data for the adapter
                 evtsAdapterTmp.ItemClick += OnItemClick;
@@ -85,7 +85,7 @@ namespace SeldeTor.Droid
             searchView.QueryTextSubmit += (object sender, SearchView.QueryTextSubmitEventArgs e) =>
             {
                 InputMethodManager imm = (InputMethodManager)GetSystemService(Context.InputMethodService);
-                imm.HideSoftInputFromWindow(this.CurrentFocus.WindowToken, 0);
+                imm.HideSoftInputFromWindow(this.CurrentFocus.WindowToken, HideSoftInputFlags.None);
 
             };
 

@@ -124,8 +124,7 @@ namespace SeldeTor.Droid
                         try 
                         {
                             var evtManager = new EvtManager();
-                            var menuResult = await evtManager.GetCustomEvtMenuJSON(evt, menuId);
-                            menu = menuResult;
+                            menu = await evtManager.GetCustomEvtMenuJSON(evt, menuId);
                         }
                         catch(Exception e)
                         {
@@ -153,16 +152,16 @@ namespace SeldeTor.Droid
                         try
                         {
                             var evtManager = new EvtManager();
-                            var updateAvailable = await evtManager.DoUpdateMenu(evt);
+                            var serverLastUpdate = await evtManager.DoUpdateMenu(evt);
 
-                            if (updateAvailable > MenuLastUpdate)
+                            if (serverLastUpdate > MenuLastUpdate)
                             {
                                 var customMenu = await evtManager.GetCustomEvtMenuJSON(evt, menuId);
 
                                 DroidServiceProvider.Instance.Database.InsertMenu(customMenu);
                                 // The saved time is the server's update time, not the local clock, so
                                 // the next comparison is made against the same source.
-                                prefs.Edit().PutString($"{menu.MenuId}_menu_last_update", updateAvailable.ToString()).Apply();
+                                prefs.Edit().PutString($"{menu.MenuId}_menu_last_update", serverLastUpdate.ToString()).Apply();
                             }
                         }
                         catch (Exception e)
@@ -212,8 +211,8 @@ namespace SeldeTor.Droid
 
                 if(!skip)
                 {
-                    var item1 = new MenuItem(item["TitleKey"].ToString(), item["IconName"].ToString(), item["Destination"].ToString());
-                    tiles.Add(item1);
+                    var tile = new MenuItem(item["TitleKey"].ToString(), item["IconName"].ToString(), item["Destination"].ToString());
+                    tiles.Add(tile);
                 }
             }
 
@@ -244,20 +243,20 @@ namespace SeldeTor.Droid
             // The roadbook is hidden when every race is finished, which includes the case of no
             // races at all.
             var skip = races.Count(r => r.Finished) == races.Count;
-            var areMeetpoints = false;
-            var areDistances = false;
+            var noMeetpoints = false;
+            var noDistances = false;
             var roadbookPoints = DroidServiceProvider.Instance.Database.GetEvtPoints(evt.EvtId, DateTime.Parse(evt.Date).Year);
 
             if(roadbookPoints != null && roadbookPoints.Count > 0)
             {
-                // Despite their names, these flags are true when no point is a meet point, or when
+                // These flags are true when no point is a meet point, or when
                 // no point has a positive total distance; either one hides the roadbook. An empty
                 // or null point list hides nothing here.
-                areMeetpoints = !roadbookPoints.Any(pt => pt.MeetPoint == 1);
-                areDistances = roadbookPoints.All(pt => pt.DistTot <= 0);
+                noMeetpoints = !roadbookPoints.Any(pt => pt.MeetPoint == 1);
+                noDistances = roadbookPoints.All(pt => pt.DistTot <= 0);
             }
 
-            return skip || areMeetpoints || areDistances;
+            return skip || noMeetpoints || noDistances;
         }
         private bool SkipMyRoadbook()
         {
@@ -310,11 +309,11 @@ namespace SeldeTor.Droid
             translate.FillAfter = true;
             v.StartAnimation(translate);
 
-            var animation2 = new TranslateAnimation(5, 0, 5, 0);
-            animation2.Duration = 100;
-            animation2.FillAfter = true;
-            animation2.SetAnimationListener(this);
-            v.StartAnimation(animation2);
+            var translateBack = new TranslateAnimation(5, 0, 5, 0);
+            translateBack.Duration = 100;
+            translateBack.FillAfter = true;
+            translateBack.SetAnimationListener(this);
+            v.StartAnimation(translateBack);
         }
 
         private void InitMenuItemHorizontalLayout(MenuItem leftItem, MenuItem rightItem, int width)
