@@ -94,23 +94,23 @@ namespace SeldeTor.Droid
                     };
                     // Both columns use width 0 with weights, so the row is split 85/15 between the
                     // name and passage text on the left and the rank on the right.
-                    LinearLayout.LayoutParams EightWeightLinearLayoutParameters = new LinearLayout.LayoutParams(0, LayoutParams.WrapContent)
+                    LinearLayout.LayoutParams LeftColumnLayoutParameters = new LinearLayout.LayoutParams(0, LayoutParams.WrapContent)
                     {
                         Weight = .85f
                     };
                     LinearLayout LeftLinearLayout = new LinearLayout(activity)
                     {
-                        LayoutParameters = EightWeightLinearLayoutParameters,
+                        LayoutParameters = LeftColumnLayoutParameters,
                         Orientation = Orientation.Vertical
                     };
 
-                    LinearLayout.LayoutParams TwoWeightLinearLayoutParameters = new LinearLayout.LayoutParams(0, LayoutParams.WrapContent)
+                    LinearLayout.LayoutParams RightColumnLayoutParameters = new LinearLayout.LayoutParams(0, LayoutParams.WrapContent)
                     {
                         Weight = .15f
                     };
                     LinearLayout RightLinearLayout = new LinearLayout(activity)
                     {
-                        LayoutParameters = TwoWeightLinearLayoutParameters,
+                        LayoutParameters = RightColumnLayoutParameters,
                         Orientation = Orientation.Vertical
                     };
 

@@ -123,7 +123,7 @@ namespace SeldeTor.Droid
                 return el.km == 0;
             });
 
-            ((Activity)activity).RunOnUiThread(() =>
+            activity.RunOnUiThread(() =>
             {
                 //set live data !!! >>
 
@@ -131,7 +131,7 @@ namespace SeldeTor.Droid
                 {
                     // The handler is only attached when a passed checkpoint exists, because the
                     // routes screen is opened centred on that checkpoint's id.
-                    routesButton.Click += (a, b) =>
+                    routesButton.Click += (sender, e) =>
                     {
                         var intent = new Intent(this.Activity, typeof(MainEvtActivity));
                         intent.PutExtra("SHOW_FRAGMENT", "ROUTES");
@@ -331,12 +331,12 @@ namespace SeldeTor.Droid
 
                 // The first forecast point with a time is the next checkpoint; only hours and
                 // minutes of its time are shown.
-                Point nextPoints = points.FirstOrDefault(el => el.isPrev && el.Tps != null);
-                if (nextPoints != null && nextPoints.Tps != null)
+                Point nextPoint = points.FirstOrDefault(el => el.isPrev && el.Tps != null);
+                if (nextPoint != null && nextPoint.Tps != null)
                 {
-                    string[] tmp = nextPoints.Tps.Split(':');
-                    nextPointTextView.Text = nextPoints.Name;
-                    nextTimeTextView.Text = dayNames[nextPoints.Day - 1] + " " + tmp[0] + ":" + tmp[1];
+                    string[] timeParts = nextPoint.Tps.Split(':');
+                    nextPointTextView.Text = nextPoint.Name;
+                    nextTimeTextView.Text = dayNames[nextPoint.Day - 1] + " " + timeParts[0] + ":" + timeParts[1];
                 }
                 else
                 {
@@ -513,8 +513,7 @@ namespace SeldeTor.Droid
                 try
                 {
                     var manager = new RunnersManager();
-                    var resp = await manager.GetGPSPredictionDistance(selectedEvt, runner.Doss);
-                    int predict = resp;
+                    int predict = await manager.GetGPSPredictionDistance(selectedEvt, runner.Doss);
                     // Stored even when zero or negative, so the routes screen receives whatever
                     // the service returned.
                     fragment.predictedPositionIndex = predict;
@@ -527,11 +526,11 @@ namespace SeldeTor.Droid
 
                         var response = await client.GetAsync("/data/kmData_" + runner.RaceId + ".json");
                         var content = await response.Content.ReadAsStringAsync();
-                        var medal = JObject.Parse(content);
+                        var kmData = JObject.Parse(content);
                         // The kmData file is keyed by kilometre as a string; when the predicted
                         // kilometre is absent the next one is tried. When both are absent the
                         // indexing below throws and is caught.
-                        var predictedDistance = medal[predict.ToString()] ?? medal[(predict + 1).ToString()];
+                        var predictedDistance = kmData[predict.ToString()] ?? kmData[(predict + 1).ToString()];
 
                         float predictedPointX = predictedDistance["x"].Value<float>();
                         float predictedPointY = predictedDistance["y"].Value<float>();

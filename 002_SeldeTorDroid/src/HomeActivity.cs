@@ -167,7 +167,7 @@ namespace SeldeTor.Droid
 
                 List<HomeTile> tiles = new List<HomeTile>();
 
-                HomeTile _position0Tile;
+                HomeTile _expandedRaceTile;
 
                 int _raceTiles = 0;
                 // Ad tiles are inserted only for users who are not premium; a null user counts as
@@ -187,9 +187,9 @@ namespace SeldeTor.Droid
                             {
                                 foreach (var race in races)
                                 {
-                                    _position0Tile = new RaceTile(race.Id, raceTile.Position);
+                                    _expandedRaceTile = new RaceTile(race.Id, raceTile.Position);
 
-                                    tiles.Add(_position0Tile);
+                                    tiles.Add(_expandedRaceTile);
                                     _raceTiles++;
                                     // After every third race tile a premium ad is inserted at the
                                     // same Position; the counter resets so ads repeat every three
@@ -221,16 +221,16 @@ namespace SeldeTor.Droid
 
                                 // The layout is copied before removing the tile so the array being
                                 // iterated by the foreach is not modified during the loop.
-                                var tmpJson = JsonConvert.DeserializeObject(homeScreenLayout.ToString()) as Newtonsoft.Json.Linq.JArray;
-                                tmpJson.Remove(tile);
+                                var trimmedLayout = JsonConvert.DeserializeObject(homeScreenLayout.ToString()) as Newtonsoft.Json.Linq.JArray;
+                                trimmedLayout.Remove(tile);
 
-                                Console.WriteLine("SUPPRESSION de tile fav " + favTile.Bib + " ceci est la nouvelle string homeScreen " + tmpJson);
+                                Console.WriteLine("SUPPRESSION de tile fav " + favTile.Bib + " ceci est la nouvelle string homeScreen " + trimmedLayout);
 
                                 ISharedPreferencesEditor prefsEditor = prefs.Edit();
                                 // The trimmed layout overwrites the saved one under the same
                                 // per-user, per-event, per-year key, so the removed favourite tile
                                 // does not come back next time.
-                                prefsEditor.PutString(string.Concat(user.IdUser, "_", evt.EvtId, "_", yearOfEvent, "_homeScreenLayout"), tmpJson.ToString());
+                                prefsEditor.PutString(string.Concat(user.IdUser, "_", evt.EvtId, "_", yearOfEvent, "_homeScreenLayout"), trimmedLayout.ToString());
                                 prefsEditor.Commit();
 
                             }
@@ -264,13 +264,13 @@ namespace SeldeTor.Droid
                         foreach (var tile in tiles.Where(t => t.Type == "ranking").ToList())
                         {
                             var rankingTile = tile as RankingTile;
-                            List<Leader> leadersOnServer = DroidServiceProvider.Instance.Database.GetLeaders(rankingTile.Category, rankingTile.Race, "all", evt.EvtId).ToList();
+                            List<Leader> storedLeaders = DroidServiceProvider.Instance.Database.GetLeaders(rankingTile.Category, rankingTile.Race, "all", evt.EvtId).ToList();
                             ResultJson result = new ResultJson()
                             {
                                 Race = rankingTile.Race,
                                 Category = rankingTile.Category,
                                 Country = "all",
-                                Results = JsonConvert.SerializeObject(leadersOnServer)
+                                Results = JsonConvert.SerializeObject(storedLeaders)
                             };
 
                             results.Add(result);
@@ -291,8 +291,7 @@ namespace SeldeTor.Droid
                     //Set layout
                     homeRecyclerView.SetAdapter(homeAdapter);
                     // A new layout manager is set on every rebuild along with the new adapter.
-                    LinearLayoutManager layoutManager = new LinearLayoutManager(this);
-                    homeRecyclerView.SetLayoutManager(layoutManager);
+                    homeRecyclerView.SetLayoutManager(new LinearLayoutManager(this));
 
                     homeRecyclerView.Visibility = ViewStates.Visible;
                     progressBar.Visibility = ViewStates.Gone;
@@ -357,9 +356,8 @@ namespace SeldeTor.Droid
                         List<Leader> result = null;
                         try
                         {
-                            var leader = await Rest.RetrieveLeaders(isOnline, rankingTile.Category, rankingTile.Race, "all", evt);
-                            result = leader.ToList();
-                            ResultJson tmp = new ResultJson()
+                            result = (await Rest.RetrieveLeaders(isOnline, rankingTile.Category, rankingTile.Race, "all", evt)).ToList();
+                            ResultJson rankingResult = new ResultJson()
                             {                                
                                 Race = rankingTile.Race,
                                 Category = rankingTile.Category,
@@ -367,7 +365,7 @@ namespace SeldeTor.Droid
                                 Results = JsonConvert.SerializeObject(result)
                             };
 
-                            results.Add(tmp);
+                            results.Add(rankingResult);
                         }
                         catch (Exception e)
                         {

@@ -91,7 +91,7 @@ namespace SeldeTor.Droid
                 if (!e.HasFocus)
                 {
                     var imm = (InputMethodManager)activity.GetSystemService(Context.InputMethodService);
-                    imm.HideSoftInputFromWindow(itemView.WindowToken, 0);
+                    imm.HideSoftInputFromWindow(itemView.WindowToken, HideSoftInputFlags.None);
                 }
             };
 
@@ -203,9 +203,7 @@ namespace SeldeTor.Droid
             // in code.
             vh.FavsInfosOverviewLinearLayout.RemoveAllViews();
 
-            // The values -1 and -2 are MATCH_PARENT and WRAP_CONTENT, so this is full width and
-            // wrap height.
-            LinearLayout.LayoutParams layoutParams = new LinearLayout.LayoutParams(-1, -2);
+            LinearLayout.LayoutParams layoutParams = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, LinearLayout.LayoutParams.WrapContent);
 
             // A bib of "all" marks the summary tile. Any other value is the bib number of one
             // favourite.
@@ -253,7 +251,7 @@ namespace SeldeTor.Droid
 
                         // Splits the row 85/15 between name and position, using a width of 0 so
                         // the weights set the size.
-                        LinearLayout.LayoutParams nameAndInfoLayoutParams = new LinearLayout.LayoutParams(0, -2)
+                        LinearLayout.LayoutParams nameAndInfoLayoutParams = new LinearLayout.LayoutParams(0, LinearLayout.LayoutParams.WrapContent)
                         {
                             Weight = 0.85f
                         };
@@ -264,7 +262,7 @@ namespace SeldeTor.Droid
                             Orientation = Orientation.Vertical
                         };
 
-                        LinearLayout.LayoutParams classementLayoutParams = new LinearLayout.LayoutParams(0, -2)
+                        LinearLayout.LayoutParams classementLayoutParams = new LinearLayout.LayoutParams(0, LinearLayout.LayoutParams.WrapContent)
                         {
                             Weight = 0.15f
                         };
@@ -362,8 +360,8 @@ namespace SeldeTor.Droid
             vh.RankingCardView.Visibility = ViewStates.Visible;
             vh.RankingContentLinearLayout.RemoveAllViews();
 
-            LinearLayout.LayoutParams layoutParams = new LinearLayout.LayoutParams(-1, -2);
-            LinearLayout.LayoutParams layoutParamsWrap = new LinearLayout.LayoutParams(-2, -2);
+            LinearLayout.LayoutParams layoutParams = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, LinearLayout.LayoutParams.WrapContent);
+            LinearLayout.LayoutParams layoutParamsWrap = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.WrapContent, LinearLayout.LayoutParams.WrapContent);
 
             // race is null when no race has the tile's id; the title then shows only the suffix.
             var race = races.FirstOrDefault(r => r.id == rankingTile.Race);
@@ -410,11 +408,11 @@ namespace SeldeTor.Droid
             }
             // The result set is filtered on race, category and a country of "all". If nothing
             // matches, the list is empty and the no-result message is shown.
-            List<Leader> more = JsonConvert.DeserializeObject<List<Leader>>(results.FirstOrDefault(r => r.Race == rankingTile.Race && r.Category == rankingTile.Category && r.Country == "all")?.Results ?? "[]");
+            List<Leader> leaders = JsonConvert.DeserializeObject<List<Leader>>(results.FirstOrDefault(r => r.Race == rankingTile.Race && r.Category == rankingTile.Category && r.Country == "all")?.Results ?? "[]");
 
             // After the empty message, the loop below has nothing to iterate over, so the method
             // ends.
-            if (more.Count == 0)
+            if (leaders.Count == 0)
             {
 
                 TextView noResultTextView = new TextView(activity) {
@@ -436,7 +434,7 @@ namespace SeldeTor.Droid
             }
 
             int cpt = 0;
-            foreach (Leader result in more)
+            foreach (Leader leader in leaders)
             {
                 // Shows at most five leaders, for cpt values 0 through 4.
                 if (cpt > 4)
@@ -444,16 +442,16 @@ namespace SeldeTor.Droid
                     return;
                 }
 
-                LinearLayout favResultLayout = new LinearLayout(activity) {
+                LinearLayout leaderLayout = new LinearLayout(activity) {
                     LayoutParameters = layoutParams,
                     Orientation = Orientation.Horizontal
                 };
 
-                ((LinearLayout.LayoutParams)favResultLayout.LayoutParameters).SetMargins(0, 0, 0, 15);
+                ((LinearLayout.LayoutParams)leaderLayout.LayoutParameters).SetMargins(0, 0, 0, 15);
 
                 TextView classementTextView = new TextView(activity) {
                     LayoutParameters = layoutParamsWrap,
-                    Text = String.Format("{0}°", result.Clt)
+                    Text = String.Format("{0}°", leader.Clt)
                 };
 
                 classementTextView.SetTextColor(Color.Black);
@@ -464,8 +462,8 @@ namespace SeldeTor.Droid
                 };
 
                 // Team entries show the team name, and solo entries show the runner's name.
-                nameTextView.Text = !string.IsNullOrEmpty(result.TeamName) ? string.Format("{0} - {1}", result.TeamName, result.Doss)
-                                                                                            : string.Format("{0} {1} - {2}", result.FirstName, result.LastName, result.Doss);
+                nameTextView.Text = !string.IsNullOrEmpty(leader.TeamName) ? string.Format("{0} - {1}", leader.TeamName, leader.Doss)
+                                                                                            : string.Format("{0} {1} - {2}", leader.FirstName, leader.LastName, leader.Doss);
 
                 // The leader in first place is shown larger and in bold. Both styles are set on
                 // every row because the views are new each time.
@@ -484,10 +482,10 @@ namespace SeldeTor.Droid
                     nameTextView.TextSize = 16;
                 }
 
-                favResultLayout.AddView(classementTextView);
-                favResultLayout.AddView(nameTextView);
+                leaderLayout.AddView(classementTextView);
+                leaderLayout.AddView(nameTextView);
 
-                vh.RankingContentLinearLayout.AddView(favResultLayout);
+                vh.RankingContentLinearLayout.AddView(leaderLayout);
                 cpt++;
             }
         }

@@ -35,8 +35,7 @@ namespace SeldeTor.Droid
 
         public static HomeFragment NewInstance()
         {
-            var frag = new HomeFragment();
-            return frag;
+            return new HomeFragment();
         }
 
         public override Android.Views.View OnCreateView(Android.Views.LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
@@ -139,21 +138,19 @@ namespace SeldeTor.Droid
                 
                 foreach (JToken tile in homeScreenJson)
                 {
-                    string type = (string)tile["Type"];
-
-                    switch (type)
+                    switch ((string)tile["Type"])
                     {
                         case "race":
-                            RaceTile race = JsonConvert.DeserializeObject<RaceTile>(tile.ToString());
+                            RaceTile raceTile = JsonConvert.DeserializeObject<RaceTile>(tile.ToString());
 
                             // A race tile with RaceId "all" expands into one tile per race, all
                             // sharing the template's Position so the later sort keeps them
                             // together.
-                            if (race.RaceId == "all")
+                            if (raceTile.RaceId == "all")
                             {
                                 foreach (Race r in races)
                                 {
-                                    homeTiles.Add(new RaceTile(r.Id, race.Position));
+                                    homeTiles.Add(new RaceTile(r.Id, raceTile.Position));
                                 
                                     i++;
                                     // For non-premium users an upgrade tile is inserted after
@@ -162,14 +159,14 @@ namespace SeldeTor.Droid
                                     // over between them.
                                     if (i == 3 && !isPremium)
                                     {
-                                        homeTiles.Add(new AdTile("AboutPremium", race.Position));
+                                        homeTiles.Add(new AdTile("AboutPremium", raceTile.Position));
                                         i = 0;
                                     }
                                 }
                             }
                             else
                             {
-                                homeTiles.Add(race);
+                                homeTiles.Add(raceTile);
                             }
                             break;
                         case "fav":
@@ -260,8 +257,7 @@ namespace SeldeTor.Droid
                 activity.RunOnUiThread(() =>
                 {
                     homeRecyclerView.SetAdapter(adapter);
-                    LinearLayoutManager llm = new LinearLayoutManager(activity);
-                    homeRecyclerView.SetLayoutManager(llm);
+                    homeRecyclerView.SetLayoutManager(new LinearLayoutManager(activity));
                     homeRecyclerView.Visibility = ViewStates.Visible;
                     progressBar.Visibility = ViewStates.Gone;
                 });
@@ -289,8 +285,7 @@ namespace SeldeTor.Droid
                 // ranking) and the remaining data is still shown.
                 try
                 {
-                    var r = await Rest.RetrieveRaces(isOnline, activity.Evt);
-                    races = r;
+                    races = await Rest.RetrieveRaces(isOnline, activity.Evt);
                 }
                 catch (Exception ex)
                 {
@@ -303,8 +298,7 @@ namespace SeldeTor.Droid
                 {
                     try
                     {
-                        var f = await FavoritesHelper.GetMyFavorites(activity.Evt, activity.User, activity, false);
-                        favs = f;
+                        favs = await FavoritesHelper.GetMyFavorites(activity.Evt, activity.User, activity, false);
                     }
                     catch (Exception ex)
                     {
@@ -316,18 +310,17 @@ namespace SeldeTor.Droid
 
                 if (homeScreenJson.Where(tile => (string) tile["Type"] == "ranking").Any())
                 {
-                    var rankingJToken = homeScreenJson
+                    var rankingTilesJson = homeScreenJson
                         .Where(tile => (string) tile["Type"] == "ranking").ToList();
 
-                    foreach (var rt in rankingJToken)
+                    foreach (var rt in rankingTilesJson)
                     {
                         RankingTile rankingTile = JsonConvert.DeserializeObject<RankingTile>(rt.ToString());
                         List<Leader> result = null;
 
                         try
                         {
-                            var l = await Rest.RetrieveLeaders(isOnline, rankingTile.Category, rankingTile.Race, "all",activity.Evt);
-                            result = l.ToList();
+                            result = (await Rest.RetrieveLeaders(isOnline, rankingTile.Category, rankingTile.Race, "all",activity.Evt)).ToList();
                             ResultJson res = new ResultJson
                             {
                                 Race = rankingTile.Race,

@@ -45,8 +45,7 @@ namespace SeldeTor.Droid
 
         public static HomeFragmentv2 NewInstance()
         {
-            var homeFragment = new HomeFragmentv2();
-            return homeFragment;
+            return new HomeFragmentv2();
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
@@ -428,16 +427,16 @@ namespace SeldeTor.Droid
         {
             activity.RunOnUiThread(() =>
             {
-                View tmp = LayoutInflater.Inflate(Resource.Layout.search_runner_custom_layout, null, false);
-                EditText searchEditText = tmp.FindViewById<EditText>(Resource.Id.search_runner_editText);
+                View searchBar = LayoutInflater.Inflate(Resource.Layout.search_runner_custom_layout, null, false);
+                EditText searchEditText = searchBar.FindViewById<EditText>(Resource.Id.search_runner_editText);
 
                 searchEditText.EditorAction += (sender, e) =>
                 {
                     Search(searchEditText.Text);
                 };
 
-                tmp.SetBackgroundColor(Android.Graphics.Color.Transparent);
-                mainLL.AddView(tmp);
+                searchBar.SetBackgroundColor(Android.Graphics.Color.Transparent);
+                mainLL.AddView(searchBar);
             });
         }
 
@@ -445,13 +444,13 @@ namespace SeldeTor.Droid
         {
             activity.RunOnUiThread(() =>
             {
-                LinearLayout tmp = LayoutInflater.Inflate(Resource.Layout.layout_banner_get_premium, null, false) as LinearLayout;
-                var btn = tmp.FindViewById<Button>(Resource.Id.show_all_race_btn);
+                LinearLayout banner = LayoutInflater.Inflate(Resource.Layout.layout_banner_get_premium, null, false) as LinearLayout;
+                var btn = banner.FindViewById<Button>(Resource.Id.show_all_race_btn);
                 // Removing the handler before adding it keeps a single click subscription.
                 btn.Click -= MoreAdAction;
 
                 btn.Click += MoreAdAction;
-                mainLL.AddView(tmp);
+                mainLL.AddView(banner);
             });
         }
 
@@ -533,9 +532,9 @@ namespace SeldeTor.Droid
         void Search(string query)
         {
             FragmentTransaction fragmentTransaction = activity.SupportFragmentManager.BeginTransaction();
-            var tmp = new SearchRunnerFragment(activity, query);
-            activity.presentedFragment = tmp;
-            fragmentTransaction.Replace(Resource.Id.main_fl, tmp).AddToBackStack("Home").Commit();
+            var searchFragment = new SearchRunnerFragment(activity, query);
+            activity.presentedFragment = searchFragment;
+            fragmentTransaction.Replace(Resource.Id.main_fl, searchFragment).AddToBackStack("Home").Commit();
         }
 
         void MoreAdAction(object sender, object e)

@@ -66,7 +66,7 @@ namespace SeldeTor.Droid
                 if (!e.HasFocus)
                 {
                     InputMethodManager imm = (InputMethodManager)activity.GetSystemService(Context.InputMethodService);
-                    imm.HideSoftInputFromWindow(itemView.WindowToken, 0);
+                    imm.HideSoftInputFromWindow(itemView.WindowToken, HideSoftInputFlags.None);
                 }
             };
 
@@ -272,7 +272,7 @@ namespace SeldeTor.Droid
                             generalInfosLLM.AddView(favLastControllerTextView);
                         }
 
-                        TextView favLastTmpTextView = new TextView(activity)
+                        TextView favRankTextView = new TextView(activity)
                         {
                             LayoutParameters = CONTROLLER_INFOS_LINEAR_LAYOUT_PARAMS
                         };
@@ -283,19 +283,19 @@ namespace SeldeTor.Droid
                         {
                             if (lastPoint != null && lastPoint.Clt != null)
                             {
-                                favLastTmpTextView.Text = lastPoint.Clt == "-" ? "-" : lastPoint.Clt + "°";
+                                favRankTextView.Text = lastPoint.Clt == "-" ? "-" : lastPoint.Clt + "°";
                             }
                             else
                             {
-                                favLastTmpTextView.Text = "-";
+                                favRankTextView.Text = "-";
                             }
                         }
                         else
                         {
-                            favLastTmpTextView.Text = mRunner.Clt.ToString() + "°";
+                            favRankTextView.Text = mRunner.Clt.ToString() + "°";
                         }
 
-                        specificInfosLLM.AddView(favLastTmpTextView);
+                        specificInfosLLM.AddView(favRankTextView);
 
                         vh.FavsInfosOverviewLinearLayout.AddView(controllerInfosLLM);
                         nbFavsInView++;

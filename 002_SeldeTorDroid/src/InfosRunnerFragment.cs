@@ -68,8 +68,8 @@ namespace SeldeTor.Droid
 
                 view.FindViewById<RelativeLayout>(Resource.Id.teamRelativeLayout).Visibility = ViewStates.Visible;
 
-                var teamMember = view.FindViewById<LinearLayout>(Resource.Id.teamMembersLinearLayout);
-                teamMember.RemoveAllViews();
+                var teamMembersLayout = view.FindViewById<LinearLayout>(Resource.Id.teamMembersLinearLayout);
+                teamMembersLayout.RemoveAllViews();
 
                 // Each name is followed by a comma ("A,B,"), so the split ends with an empty entry
                 // that the loop stops short of. lastNames must have at least as many entries.
@@ -77,7 +77,7 @@ namespace SeldeTor.Droid
                 {
                     TextView textViewTeam = new TextView(this.activity);
                     textViewTeam.Text = firstNames[j] + " " + lastNames[j];
-                    teamMember.AddView(textViewTeam);
+                    teamMembersLayout.AddView(textViewTeam);
                 }
             }
         }

@@ -71,7 +71,7 @@ namespace SeldeTor.Droid
             new System.Threading.Thread(new System.Threading.ThreadStart(() => { SetupCatSpinner("full"); })).Start();
 
             var btnConfirmation = FindViewById<Button>(Resource.Id.btnConfirmation);
-            btnConfirmation.Click += (a, b) =>
+            btnConfirmation.Click += (sender, e) =>
             {
                 // Reads races and cats by spinner position, so nothing happens until both lists
                 // are loaded (the filters can be shown from the menu before, or after a failed load).
@@ -319,12 +319,12 @@ namespace SeldeTor.Droid
             }
         }
 
-        private void OnClickRunner(object sender, string mDoss)
+        private void OnClickRunner(object sender, string doss)
         {
             Intent intent = new Intent(this, typeof(RunnerInfos));
             // Doss was turned into a string by the adapter and is parsed back; a non-numeric value
             // throws.
-            intent.PutExtra("doss", Int32.Parse(mDoss));
+            intent.PutExtra("doss", Int32.Parse(doss));
             StartActivity(intent);
         }
     }
