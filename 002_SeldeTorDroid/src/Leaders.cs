@@ -323,8 +323,7 @@ namespace SeldeTor.Droid
                 string[] countriesName = CountryListName.ToArray();
 
                 RunOnUiThread(() => {
-                    ArrayAdapter arrayAdapter = new ArrayAdapter(this, Android.Resource.Layout.SimpleListItem1, countriesName);
-                    countrySpinner.Adapter = arrayAdapter;
+                    countrySpinner.Adapter = new ArrayAdapter(this, Android.Resource.Layout.SimpleListItem1, countriesName);
                 });
 
                 isCountriesLoaded = true;
@@ -420,8 +419,7 @@ namespace SeldeTor.Droid
                     // A fresh adapter and layout manager are created on every load. The new list
                     // is built from leaders using the current pagination value.
                     rvLeaders.HasFixedSize = true;
-                    var mLeaders = PrepareData(leaders);
-                    leadersAdapter = new LeadersAdapter(mLeaders, this);
+                    leadersAdapter = new LeadersAdapter(PrepareData(leaders), this);
                     leadersAdapter.ItemClick += OnClickRunner;
 
                     rvLeaders.SetAdapter(leadersAdapter);
@@ -430,7 +428,7 @@ namespace SeldeTor.Droid
 
                     // View.ScrollChange exists only from API 21. On older devices the list stays
                     // at its first page.
-                    if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+                    if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
                     {
                         // The handler is detached before it is attached. Each successful load runs
                         // this block again, and repeated subscriptions would advance pagination
@@ -556,8 +554,7 @@ namespace SeldeTor.Droid
                 // Each trigger widens the slice by 15. PrepareData rebuilds the whole list from
                 // the full leaders array rather than appending, so the headers stay correct.
                 pagination++;
-                var leadersData = PrepareData(leaders);
-                leadersAdapter.mLeaders = leadersData;
+                leadersAdapter.mLeaders = PrepareData(leaders);
                 leadersAdapter.NotifyDataSetChanged();
             }
         }
@@ -565,7 +562,7 @@ namespace SeldeTor.Droid
         //prepare leader list for recyclerview
         private Leader[] PrepareData(Leader[] pLeaders)
         {
-            List<Leader> Leaders = new List<Leader>();
+            List<Leader> rows = new List<Leader>();
 
             // Only the first pagination * 15 leaders are shown. For example, after two
             // scroll-to-bottom events pagination is 3, so up to 45 runners are grouped, plus one
@@ -576,26 +573,26 @@ namespace SeldeTor.Droid
             // follow the order of the incoming data rather than a fixed finisher-first order.
             var groupByFinisher = leaderslist.GroupBy(l => l.Finish);
 
-            foreach (var item in groupByFinisher)
+            foreach (var finishGroup in groupByFinisher)
             {
                 // Each group gets a synthetic row whose Type is "header". Its label is carried in
                 // the FirstName slot, which the adapter reads back as the header text.
-                Leader mLeader = new Leader("header", item.First().Finish == FINISHER ? this.Resources.GetString(Resource.String.LabelFinisher) : this.Resources.GetString(Resource.String.LabelStillRacing));
-                Leaders.Add(mLeader);
-                foreach (Leader itemLeader in item)
+                Leader header = new Leader("header", finishGroup.First().Finish == FINISHER ? this.Resources.GetString(Resource.String.LabelFinisher) : this.Resources.GetString(Resource.String.LabelStillRacing));
+                rows.Add(header);
+                foreach (Leader leader in finishGroup)
                 {
-                    Leaders.Add(itemLeader);
+                    rows.Add(leader);
                 }
             }
-            return Leaders.ToArray();
+            return rows.ToArray();
         }
 
-        private void OnClickRunner(object sender, string mDoss)
+        private void OnClickRunner(object sender, string doss)
         {
             Intent openRunnerInfos = new Intent(this, typeof(RunnerInfos));
             // The bib value travels as text and is parsed back to an int. A non-numeric value
             // throws a FormatException here.
-            openRunnerInfos.PutExtra("doss", Int32.Parse(mDoss));
+            openRunnerInfos.PutExtra("doss", Int32.Parse(doss));
 
 
             this.StartActivity(openRunnerInfos);
@@ -733,11 +730,11 @@ namespace SeldeTor.Droid
                     // The loop indexes lastNameSplitted with the same positions as
                     // firstNameSplitted, so both lists must have at least as many entries as the
                     // loop visits.
-                    for(int i = firstNameSplitted.Length-1, length = 0; length< i; length++)
+                    for(int lastIndex = firstNameSplitted.Length-1, i = 0; i< lastIndex; i++)
                     {
                         TextView tv = new TextView(context);
                         tv.Gravity = GravityFlags.Center;
-                        tv.Text = firstNameSplitted[length] + " " + lastNameSplitted[length];
+                        tv.Text = firstNameSplitted[i] + " " + lastNameSplitted[i];
                         vh.TeammatesLL.AddView(tv);
                     }
                 }

@@ -291,8 +291,7 @@ namespace SeldeTor.Droid
                 }
                 string[] countriesName = list.ToArray();
                 RunOnUiThread(() => {
-                    ArrayAdapter adapter = new ArrayAdapter(this, Android.Resource.Layout.SimpleSpinnerItem, countriesName);
-                    countrySpinner.Adapter = adapter;
+                    countrySpinner.Adapter = new ArrayAdapter(this, Android.Resource.Layout.SimpleSpinnerItem, countriesName);
                 });
                 isCountriesLoaded = true;
                 if (isRacesLoaded && isCatsLoaded && isCountriesLoaded)
@@ -503,13 +502,13 @@ namespace SeldeTor.Droid
     public class ListRunnersScrollListener : RecyclerView.OnScrollListener
     {
         private Activity activity;
-        private LinearLayoutManager lmRaces;
+        private LinearLayoutManager lmListRunners;
         TextView nbRunners;
         
-        public ListRunnersScrollListener(Activity pActivity, LinearLayoutManager pLmRaces, TextView pNbRunners)
+        public ListRunnersScrollListener(Activity pActivity, LinearLayoutManager pLmListRunners, TextView pNbRunners)
         {
             activity = pActivity;
-            lmRaces = pLmRaces;
+            lmListRunners = pLmListRunners;
             nbRunners = pNbRunners;
         }
 
@@ -519,7 +518,7 @@ namespace SeldeTor.Droid
             Task.Factory.StartNew(() =>
             {
                 // This runs off the UI thread, and visibility changes are posted back to it.
-                if(lmRaces.FindFirstCompletelyVisibleItemPosition() == 0)
+                if(lmListRunners.FindFirstCompletelyVisibleItemPosition() == 0)
                 {
                     // The short pause lets the scroll settle before the count reappears.
                     Thread.Sleep(100);

@@ -34,7 +34,7 @@ namespace SeldeTor.Droid
 
         protected override Bitmap RunInBackground(params string[] @params)
         {
-            Bitmap x;
+            Bitmap bitmap;
 
             // The PNG form of the address is tried first; any failure falls back to the JPG form,
             // and if that also fails the result is null.
@@ -43,22 +43,22 @@ namespace SeldeTor.Droid
             {
                 // DecodeStream can also return null without throwing, and in that case the JPG
                 // form is not tried.
-                x = BitmapFactory.DecodeStream(url.OpenConnection().InputStream);
+                bitmap = BitmapFactory.DecodeStream(url.OpenConnection().InputStream);
             }
             catch
             {
                 try
                 {
                     url = new URL(mUrl + ".jpg");
-                    x = BitmapFactory.DecodeStream(url.OpenConnection().InputStream);
+                    bitmap = BitmapFactory.DecodeStream(url.OpenConnection().InputStream);
                 }
                 catch
                 {
-                    x = null;
+                    bitmap = null;
                 }
             }
 
-            return x;
+            return bitmap;
         }
 
         /// <summary>

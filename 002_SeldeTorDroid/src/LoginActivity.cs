@@ -84,7 +84,7 @@ namespace SeldeTor.Droid
             signInButton.Click += delegate
             {
                 InputMethodManager imm = (InputMethodManager)GetSystemService(Context.InputMethodService);
-                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, 0);
+                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, HideSoftInputFlags.None);
                 Login();
             };
 
@@ -96,7 +96,7 @@ namespace SeldeTor.Droid
             passwordEditText.EditorAction += (sender, e) =>
             {
                 InputMethodManager imm = (InputMethodManager)GetSystemService(Context.InputMethodService);
-                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, 0);
+                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, HideSoftInputFlags.None);
 
                 Login();
             };
@@ -105,7 +105,7 @@ namespace SeldeTor.Droid
             createAccountButton.Click += delegate
             {
                 InputMethodManager imm = (InputMethodManager)GetSystemService(Context.InputMethodService);
-                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, 0);
+                imm.HideSoftInputFromWindow(CurrentFocus.WindowToken, HideSoftInputFlags.None);
 
                 if (VerifyEmail())
                 {
@@ -353,9 +353,9 @@ namespace SeldeTor.Droid
             }
 
             // Check email
-            string regex = @"^[a-zA-Z0-9#_~\-!$&'()*+,;=:.""(),:;<>@\[\]\\]+@[a-zA-Z0-9-]+(\.[a-zA-Z0-9-]+)*$";
-            Regex pattern = new Regex(regex, RegexOptions.IgnoreCase);
-            if (!pattern.IsMatch(emailCreateEditText.Text))
+            string emailPattern = @"^[a-zA-Z0-9#_~\-!$&'()*+,;=:.""(),:;<>@\[\]\\]+@[a-zA-Z0-9-]+(\.[a-zA-Z0-9-]+)*$";
+            Regex emailRegex = new Regex(emailPattern, RegexOptions.IgnoreCase);
+            if (!emailRegex.IsMatch(emailCreateEditText.Text))
             {
                 emailCreateLayout.Error = Resources.GetString(Resource.String.registration_incorrect_email);
                 emailCreateLayout.ErrorEnabled = true;

@@ -193,7 +193,7 @@ namespace SeldeTor.Droid
                 }
 
                 //afficher popup
-                AlertDialog builder = new AlertDialog.Builder(this)
+                AlertDialog reviewDialog = new AlertDialog.Builder(this)
                 .SetTitle(GetString(Resource.String.alert))
                 .SetMessage(GetString(Resource.String.review_app_message))
                 .SetIcon(Resource.Mipmap.ic_launcher)
@@ -222,7 +222,7 @@ namespace SeldeTor.Droid
                           editor.PutString("shouldNotPromptUserReviewDate", System.DateTime.Now.ToString("yyyy-MM-dd"));
                           editor.Commit();
                       }).Create();
-                builder.Show();
+                reviewDialog.Show();
             }
         }
 
@@ -458,9 +458,9 @@ namespace SeldeTor.Droid
 
         public void StartFavsFragment()
         {
-            FavFragment homeF = FavFragment.NewInstance();
-            SupportFragmentManager.BeginTransaction().Replace(Resource.Id.content_frame, homeF).Commit();
-            SelectedFragment = homeF;
+            FavFragment favsF = FavFragment.NewInstance();
+            SupportFragmentManager.BeginTransaction().Replace(Resource.Id.content_frame, favsF).Commit();
+            SelectedFragment = favsF;
         }
     }
 }

@@ -23,16 +23,16 @@ namespace SeldeTor.Droid
         async void CheckAppVersion(Activity act)
         {
             var latestVersion = await Rest.GetAppLatestVersion("DROID");
-            string[] lv = latestVersion.Split('.');
+            string[] latestParts = latestVersion.Split('.');
 
             var pInfo = PackageManager.GetPackageInfo(PackageName, 0);
 
             string currentVersion = pInfo.VersionName;
-            string[] cv = currentVersion.Split('.');
+            string[] currentParts = currentVersion.Split('.');
 
-            bool majDiff = Int32.Parse(lv[0]) > Int32.Parse(cv[0]);
-            bool sameMaj = Int32.Parse(lv[0]) == Int32.Parse(cv[0]);
-            bool minDiff = Int32.Parse(lv[1]) > Int32.Parse(cv[1]);
+            bool majDiff = Int32.Parse(latestParts[0]) > Int32.Parse(currentParts[0]);
+            bool sameMaj = Int32.Parse(latestParts[0]) == Int32.Parse(currentParts[0]);
+            bool minDiff = Int32.Parse(latestParts[1]) > Int32.Parse(currentParts[1]);
 
             if (majDiff || (sameMaj && minDiff))
             {

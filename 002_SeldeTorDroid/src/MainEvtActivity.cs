@@ -363,9 +363,9 @@ namespace SeldeTor.Droid
         private void InitMenu()
         {
             ImageView iv = FindViewById<ImageView>(Resource.Id.menu_icon_iv);
-            LinearLayout rs = FindViewById<LinearLayout>(Resource.Id.elements_ll);
+            LinearLayout menuLL = FindViewById<LinearLayout>(Resource.Id.elements_ll);
 
-            menuHelper = new MenuHelper(this, rs, iv);
+            menuHelper = new MenuHelper(this, menuLL, iv);
             menuHelper.Create();
 
             backToEvt = FindViewById<LTButton>(Resource.Id.back_to_list_btn);
@@ -394,12 +394,12 @@ namespace SeldeTor.Droid
         {
             try
             {
-                var id = menuHelper.Destination;
+                var destination = menuHelper.Destination;
 
                 // Same reset as BackToEvt_Click: clearing "evt" and "rememberEvt" before starting
                 // EvtChoice means the event choice screen is shown again instead of reopening this
                 // event.
-                if (id.Equals("BackToEvt"))
+                if (destination.Equals("BackToEvt"))
                 {
                     var editor = prefs.Edit();
                     editor.PutBoolean("rememberEvt", false);
@@ -421,7 +421,7 @@ namespace SeldeTor.Droid
                     // First() throws on an empty list, which the catch below swallows.
                     presentedFragment = SupportFragmentManager.Fragments.First();
                     mLayout.SetPanelState(PanelState.Collapsed);
-                    UpdateUI(id);
+                    UpdateUI(destination);
                 }
 
             }
@@ -444,11 +444,11 @@ namespace SeldeTor.Droid
             return;
         }
 
-        public void OnPanelStateChanged(View p0, PanelState p1, PanelState p2)
+        public void OnPanelStateChanged(View panel, PanelState previousState, PanelState newState)
         {
             // Passes the new panel state to the menu so its icon follows whether the panel is open
             // or collapsed.
-            menuHelper.EditIcon(p2);
+            menuHelper.EditIcon(newState);
         }
         #endregion
     }

@@ -142,14 +142,14 @@ namespace SeldeTor.Droid
                         try
                         {
                             var evtManager = new EvtManager();
-                            DateTime evtDate = await evtManager.DoUpdateMenu(this.evt);
-                            if (evtDate > pref_lastUpdate)
+                            DateTime serverLastUpdate = await evtManager.DoUpdateMenu(this.evt);
+                            if (serverLastUpdate > pref_lastUpdate)
                             {
-                                Menu m = await evtManager.GetCustomEvtMenuJSON(evt, menuId);
-                                DroidServiceProvider.Instance.Database.InsertMenu(m);
+                                Menu newMenu = await evtManager.GetCustomEvtMenuJSON(evt, menuId);
+                                DroidServiceProvider.Instance.Database.InsertMenu(newMenu);
                                 // The stamp is written only after the new menu is stored, so a failed
                                 // insert is retried on the next launch.
-                                prefs.Edit().PutString(this.menu.MenuId + "_menu_last_update", evtDate.ToString()).Apply();
+                                prefs.Edit().PutString(this.menu.MenuId + "_menu_last_update", serverLastUpdate.ToString()).Apply();
                             }
                         }
                         catch (Exception e)
@@ -264,7 +264,7 @@ namespace SeldeTor.Droid
 
             // Blank 100 px view at the bottom so the last row is not hidden under the sliding
             // panel.
-            View v = new View(activity) { LayoutParameters = new ViewGroup.LayoutParams(-1, 100) };
+            View v = new View(activity) { LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, 100) };
             menuLL.AddView(v);
         }
 

@@ -22,11 +22,11 @@ namespace SeldeTor.Droid
 
         private string folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
 
-        public override void OnNewToken(String p0)
+        public override void OnNewToken(String token)
         {
-            base.OnNewToken(p0);
-            Console.WriteLine("NEW_TOKEN is : ", p0);
-            SendRegistrationToServer(p0);
+            base.OnNewToken(token);
+            Console.WriteLine("NEW_TOKEN is : ", token);
+            SendRegistrationToServer(token);
         }
 
         void SendRegistrationToServer(string token)
@@ -84,7 +84,7 @@ namespace SeldeTor.Droid
             var sp = DroidServiceProvider.Instance;
 
             ISharedPreferences prefs = PreferenceManager.GetDefaultSharedPreferences(this);
-            string selectedEvtIdBis = prefs.GetString("evt", "null");
+            string selectedEvtId = prefs.GetString("evt", "null");
 
 
             // Announcements are dispatched before the counter and bib reads, so they never raise
@@ -98,7 +98,7 @@ namespace SeldeTor.Droid
 
             // The key is per event, "userBib" followed by the stored event id, and reads 0 when
             // unset.
-            int selectedUserBibNumber = prefs.GetInt("userBib" + selectedEvtIdBis, 0);
+            int selectedUserBibNumber = prefs.GetInt("userBib" + selectedEvtId, 0);
 
             // The bib is read before the branch because both runner branches parse it with
             // int.Parse; a missing or non-numeric "bib" throws there.
@@ -331,15 +331,15 @@ namespace SeldeTor.Droid
         {
             ISharedPreferences prefs = PreferenceManager.GetDefaultSharedPreferences(this);
             Evt evtToShowOnCreate = DroidServiceProvider.Instance.Database.GetLastDateEvt(evtId);
-            ISharedPreferencesEditor editor2 = prefs.Edit();
-            editor2.PutBoolean("rememberEvt", true);
+            ISharedPreferencesEditor editor = prefs.Edit();
+            editor.PutBoolean("rememberEvt", true);
             // GetLastDateEvt must find the event locally; a null result throws here, before the
             // notification is shown.
-            editor2.PutString("evt", evtToShowOnCreate.EvtId);
-            editor2.PutString("evtDate", evtToShowOnCreate.Date);
+            editor.PutString("evt", evtToShowOnCreate.EvtId);
+            editor.PutString("evtDate", evtToShowOnCreate.Date);
             // Apply writes in the background; the preferences in memory are updated at once, which
             // is enough for the activity read later.
-            editor2.Apply();
+            editor.Apply();
         }
     }
 }

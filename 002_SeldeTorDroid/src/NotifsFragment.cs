@@ -164,7 +164,7 @@ namespace SeldeTor.Droid
                     {
                         // The filtered list keeps the same newest-first order, so positions in the
                         // adapter match the list rebuilt in ExpandBottomSheetNotif.
-                        SetRecyclerViewData(selectedRunner < 0 ? notifs : notifs.Where(n => n.Doss == selectedRunner).OrderByDescending(n => n.CheckedTime).ToList());;
+                        SetRecyclerViewData(selectedRunner < 0 ? notifs : notifs.Where(n => n.Doss == selectedRunner).OrderByDescending(n => n.CheckedTime).ToList());
                     });
 
                     // Called from the worker thread. The dictionary is filled there and only the
