@@ -57,9 +57,7 @@ namespace SeldeTor.Droid
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            View view = inflater.Inflate(Resource.Layout.fragment_points_list, container, false);
-
-            return view;
+            return inflater.Inflate(Resource.Layout.fragment_points_list, container, false);
         }
 
         public override void OnViewCreated(View view, Bundle savedInstanceState)

@@ -76,11 +76,11 @@ namespace SeldeTor.Droid
 
             // Races and categories load on separate threads. The filter panel appears only once
             // both flags are set, whichever thread finishes last.
-            Thread th = new Thread(SetupRaceSpinner);
-            th.Start();
+            Thread raceThread = new Thread(SetupRaceSpinner);
+            raceThread.Start();
             // "full" is passed as the race, so the category list is not narrowed to one race.
-            Thread th2 = new Thread(() => SetupCatSpinner("full"));
-            th2.Start();
+            Thread catThread = new Thread(() => SetupCatSpinner("full"));
+            catThread.Start();
 
             FindViewById<Button>(Resource.Id.btnShowProgress).Click += delegate
             {
@@ -88,7 +88,7 @@ namespace SeldeTor.Droid
                 if (view != null)
                 {
                     Android.Views.InputMethods.InputMethodManager imm = (Android.Views.InputMethods.InputMethodManager)GetSystemService(Android.Content.Context.InputMethodService);
-                    imm.HideSoftInputFromWindow(view.WindowToken, 0);
+                    imm.HideSoftInputFromWindow(view.WindowToken, Android.Views.InputMethods.HideSoftInputFlags.None);
                 }
 
                 // Both bounds must be filled in, otherwise the button does nothing. int.Parse
@@ -108,8 +108,8 @@ namespace SeldeTor.Droid
                         .SetIcon(Resource.Drawable.warning)
                         .SetPositiveButton(Resource.String.OK, (senderAlert, args) =>
                         {
-                            Thread th3 = new Thread(DisplayProgress);
-                            th3.Start();
+                            Thread progressThread = new Thread(DisplayProgress);
+                            progressThread.Start();
                             // The subtitle reads the spinners and the loaded lists on the UI
                             // thread. It assumes both lists were loaded before the button could be
                             // pressed.
@@ -122,8 +122,8 @@ namespace SeldeTor.Droid
                     }
                     else
                     {
-                        Thread th3 = new Thread(DisplayProgress);
-                        th3.Start();
+                        Thread progressThread = new Thread(DisplayProgress);
+                        progressThread.Start();
                         SupportActionBar.Subtitle = races[raceSpinner.SelectedItemPosition].Title + " - " + cats[catSpinner.SelectedItemPosition].Name;
                     }
                 }
@@ -392,7 +392,7 @@ namespace SeldeTor.Droid
                         //Display a hint for the first time
                         if (prefs.GetString("hintProgress", "false") == "false")
                         {
-                            if ((int)Build.VERSION.SdkInt >= 23)
+                            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
                             {
                                 new Android.Support.V7.App.AlertDialog.Builder(this)
                                     .SetTitle(Resource.String.Information)
@@ -437,12 +437,12 @@ namespace SeldeTor.Droid
                 });
             }
         }
-        private void OnClickRunner(object sender, string mDoss)
+        private void OnClickRunner(object sender, string doss)
         {
             Intent intent = new Intent(this, typeof(RunnerInfos));
             // The bib arrives as a string produced from an int by the adapter, so it is parsed
             // back to the int extra "doss".
-            intent.PutExtra("doss", int.Parse(mDoss));
+            intent.PutExtra("doss", int.Parse(doss));
             StartActivity(intent);
         }
 
@@ -671,7 +671,7 @@ namespace SeldeTor.Droid
             // AdapterPosition is read when the click happens, not when the holder is built, so the
             // position stays correct after recycling.
             clt.Click += (sender, e) => clickListener(AdapterPosition);
-            if ((int)Build.VERSION.SdkInt >= 23)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 // The ScrollChange event exists only from API 23. Below that, row scrolling is not
                 // reported, so the header and the other rows do not follow a swipe made on a row.

@@ -47,8 +47,7 @@ namespace SeldeTor.Droid
         {
             View itemView = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.pointItem, parent, false);
 
-            PtViewHolder vh = new PtViewHolder(itemView);
-            return vh;
+            return new PtViewHolder(itemView);
         }
 
         public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)

@@ -174,10 +174,10 @@ namespace SeldeTor.Droid
             {
                 // The TimeSpan constructor carries a seconds value of -1 into the minutes, for
                 // example 0d 1:00:00 minus one second gives 0:59:59.
-                TimeSpan date = new TimeSpan(timer.Days, timer.Hours, timer.Minutes,  timer.Seconds - 1);
+                TimeSpan remaining = new TimeSpan(timer.Days, timer.Hours, timer.Minutes,  timer.Seconds - 1);
                 // Elapsed fires on a pool thread, so the label is set on the UI thread.
-                Activity.RunOnUiThread(() => timerTV.Text = date.Days + Resources.GetString(Resource.String.days) + " " + DateUtil.FormatTime(date.Hours) + ":" + DateUtil.FormatTime(date.Minutes) + ":" + DateUtil.FormatTime((date.Seconds)));
-                timer.Update(date);
+                Activity.RunOnUiThread(() => timerTV.Text = remaining.Days + Resources.GetString(Resource.String.days) + " " + DateUtil.FormatTime(remaining.Hours) + ":" + DateUtil.FormatTime(remaining.Minutes) + ":" + DateUtil.FormatTime((remaining.Seconds)));
+                timer.Update(remaining);
             }
             catch(Exception err)
             {

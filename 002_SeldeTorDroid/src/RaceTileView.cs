@@ -75,22 +75,22 @@ namespace SeldeTor.Droid
 				// "now" in that same local time.
 				now = now.AddHours(race.TimeZone);
 
-				TimeSpan preTimeSpan = now.Subtract(race.StartTime);
+				TimeSpan elapsedSpan = now.Subtract(race.StartTime);
 				String elapsedTime = "";
 
 				// For example, 1 day 3 h 5 min gives "1 day 3 hours  and 5 minute". A zero part is
 				// left out.
-				if (preTimeSpan.Days != 0)
-					elapsedTime += String.Format("{0} {1} ", preTimeSpan.Days, preTimeSpan.Days == 1 ? context.Resources.GetString(Resource.String.day) : context.Resources.GetString(Resource.String.days));
-				if (preTimeSpan.Hours != 0)
-					elapsedTime += String.Format("{0} {1} ", preTimeSpan.Hours, preTimeSpan.Hours == 1 ? context.Resources.GetString(Resource.String.hour) : context.Resources.GetString(Resource.String.hours));
-				if (preTimeSpan.Hours != 0 && preTimeSpan.Minutes != 0)
+				if (elapsedSpan.Days != 0)
+					elapsedTime += String.Format("{0} {1} ", elapsedSpan.Days, elapsedSpan.Days == 1 ? context.Resources.GetString(Resource.String.day) : context.Resources.GetString(Resource.String.days));
+				if (elapsedSpan.Hours != 0)
+					elapsedTime += String.Format("{0} {1} ", elapsedSpan.Hours, elapsedSpan.Hours == 1 ? context.Resources.GetString(Resource.String.hour) : context.Resources.GetString(Resource.String.hours));
+				if (elapsedSpan.Hours != 0 && elapsedSpan.Minutes != 0)
 					elapsedTime += " " + context.Resources.GetString(Resource.String.and) + " ";
-				if (preTimeSpan.Minutes != 0)
-					elapsedTime += String.Format("{0} {1}", preTimeSpan.Minutes, context.Resources.GetString(Resource.String.minute));
+				if (elapsedSpan.Minutes != 0)
+					elapsedTime += String.Format("{0} {1}", elapsedSpan.Minutes, context.Resources.GetString(Resource.String.minute));
 
 				// Under one minute, the finish text replaces the duration.
-				if (preTimeSpan.Days == 0 && preTimeSpan.Hours == 0 && preTimeSpan.Minutes == 0)
+				if (elapsedSpan.Days == 0 && elapsedSpan.Hours == 0 && elapsedSpan.Minutes == 0)
 					elapsedTime += context.Resources.GetString(Resource.String.runnersWillPassAtTheFinish);
 
 				raceStatusHeader.Text += " : " + elapsedTime;

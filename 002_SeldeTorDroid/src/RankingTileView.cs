@@ -101,11 +101,11 @@ namespace SeldeTor.Droid
            // and an empty list shows the race-started notice and returns early.
            if(results.Count == 1 || results.Count == 0 || race == null)
             {
-                List<Leader> nbrClassement = results.Any()
+                List<Leader> firstEntryLeaders = results.Any()
                     ? Newtonsoft.Json.JsonConvert.DeserializeObject<List<Leader>>(results.First().Results)
                     : new List<Leader>();
 
-                if(!nbrClassement.Any())
+                if(!firstEntryLeaders.Any())
                 {
                     TextView tvEventStarted = new TextView(activity)
                     {
@@ -116,7 +116,7 @@ namespace SeldeTor.Droid
 
                     (tvEventStarted.LayoutParameters as LinearLayout.LayoutParams).SetMargins(0, 15, 0, 3);
 
-                    TextView tvEventStarted2 = new TextView(activity)
+                    TextView tvRaceLive = new TextView(activity)
                     {
                         LayoutParameters = fullWidthLinearLayoutParameters,
                         Text = activity.GetString(Resource.String.race_live),
@@ -124,7 +124,7 @@ namespace SeldeTor.Droid
                     };
 
                     rankingContentLinearLayout.AddView(tvEventStarted);
-                    rankingContentLinearLayout.AddView(tvEventStarted2);
+                    rankingContentLinearLayout.AddView(tvRaceLive);
 
                     return;
                 }
@@ -147,7 +147,7 @@ namespace SeldeTor.Droid
 
                 (tvEventStarted.LayoutParameters as LinearLayout.LayoutParams).SetMargins(0, 15, 0, 3);
 
-                TextView tvEventStarted2 = new TextView(activity)
+                TextView tvRaceLive = new TextView(activity)
                 {
                     LayoutParameters = fullWidthLinearLayoutParameters,
                     Text = activity.GetString(Resource.String.race_live),
@@ -155,11 +155,11 @@ namespace SeldeTor.Droid
                 };
 
                 rankingContentLinearLayout.AddView(tvEventStarted);
-                rankingContentLinearLayout.AddView(tvEventStarted2);
+                rankingContentLinearLayout.AddView(tvRaceLive);
             }
           
             int i = 0;
-            foreach (var result in leaders)
+            foreach (var leader in leaders)
             { 
                 // Stops after five rows, indexes 0 to 4.
                 if (i > 4)
@@ -178,7 +178,7 @@ namespace SeldeTor.Droid
                 TextView tvPosition = new TextView(activity)
                 {
                     LayoutParameters = wrapWidthLinearLayoutParameters,
-                    Text = string.Format("{0}°", result.Clt)
+                    Text = string.Format("{0}°", leader.Clt)
                 };
 
                 tvPosition.SetTextColor(Color.Black);
@@ -193,9 +193,9 @@ namespace SeldeTor.Droid
 
                 // Team entries show the team and bib number; solo entries show the runner's name
                 // and bib number.
-                tvName.Text = !string.IsNullOrEmpty(result.TeamName)
-                    ? string.Format("{0} - {1}", result.TeamName, result.Doss)
-                    : string.Format("{0} {1} - {2}", result.FirstName, result.LastName, result.Doss);
+                tvName.Text = !string.IsNullOrEmpty(leader.TeamName)
+                    ? string.Format("{0} - {1}", leader.TeamName, leader.Doss)
+                    : string.Format("{0} {1} - {2}", leader.FirstName, leader.LastName, leader.Doss);
 
                 // The first row is bold at 21sp and the rest are normal at 16sp. This relies on
                 // leaders being in ranking order as received.

@@ -562,12 +562,12 @@ namespace SeldeTor.Droid
             }
         }
 
-        private void OnClickRunner(Object sender, String mDoss)
+        private void OnClickRunner(Object sender, String doss)
         {
             Intent intent = new Intent(this, typeof(RunnerInfos));
             // Int32.Parse throws if the bib is not an integer string; it comes from
             // Doss.ToString() in the adapter.
-            intent.PutExtra("doss", Int32.Parse(mDoss));
+            intent.PutExtra("doss", Int32.Parse(doss));
             StartActivity(intent);
         }
     }

@@ -90,7 +90,7 @@ namespace SeldeTor.Droid
 
             if (mResults[position].TeamName != null)
             {
-                char delimiter = (char)',';
+                char delimiter = ',';
                 String[] firstNameArray = mResults[position].FirstName.Split(delimiter);
                 String[] lastNameArray = mResults[position].LastName.Split(delimiter);
                 // Times[0] is the team time and times[i + 1] is the split of teammate i. For

@@ -116,7 +116,7 @@ namespace SeldeTor.Droid
             new Thread(()=> SetupCountrySpinner("full")).Start();
 
             Button buttonSearchResults = view.FindViewById<Button>(Resource.Id.buttonSearchResults);
-            buttonSearchResults.Click += (a,b) => {
+            buttonSearchResults.Click += (sender, e) => {
                 // Runs off the UI thread with no arguments, so the filters come from the current
                 // spinner positions.
                 new Thread(()=>DisplayResults()).Start();
@@ -145,14 +145,14 @@ namespace SeldeTor.Droid
             // An empty list, online or cached, shows the loading error and keeps the filters
             // hidden.
             if (races.Any()){
-                List<string> tmpRaces = new List<string>();
+                List<string> racesNameList = new List<string>();
                 foreach (var race in races)
                 {
-                    tmpRaces.Add(race.Title);
+                    racesNameList.Add(race.Title);
                 }
                 // The names are copied into an array before switching to the UI thread, so the
                 // adapter holds a snapshot; spinner position i maps to races[i].
-                string[] racesName = tmpRaces.ToArray(); ;
+                string[] racesName = racesNameList.ToArray();
                 activity.RunOnUiThread(() => {
                     ArrayAdapter<string> aaRaces = new ArrayAdapter<string>(activity, Android.Resource.Layout.SimpleSpinnerItem, racesName);
                     raceSpinner.Adapter = aaRaces;
@@ -211,7 +211,7 @@ namespace SeldeTor.Droid
             // Category ids are fixed and only the display names are replaced. DisplayResults reads
             // IdCat at the spinner position, so the list order and ids must match the spinner.
             if (cats.Any()){
-                List<string> tmpCats = new List<string>();
+                List<string> catsNameList = new List<string>();
 
                 foreach (var cat in cats)
                 {
@@ -237,10 +237,10 @@ namespace SeldeTor.Droid
                         cat.idCat = "scratchMx";
                     }
 
-                    tmpCats.Add(cat.Name);
+                    catsNameList.Add(cat.Name);
                 }
                 
-                string[] catsName = tmpCats.ToArray();
+                string[] catsName = catsNameList.ToArray();
 
                 activity.RunOnUiThread(() => {
                     ArrayAdapter<string> aaCats = new ArrayAdapter<string>(activity, Android.Resource.Layout.SimpleSpinnerItem, catsName);
@@ -282,17 +282,17 @@ namespace SeldeTor.Droid
             }
             // Every country id except "all" keeps its own name; "all" gets a localised label.
             if (countries.Any()){
-                List<string> tmpCountries = new List<string>();
+                List<string> countriesNameList = new List<string>();
 
                 foreach (var country in countries)
                 {
                     if(country.IdCountry.Equals("all")){
                         country.name = GetString(Resource.String.country_all);
                     }
-                    tmpCountries.Add(country.Name);
+                    countriesNameList.Add(country.Name);
                 }
 
-                string[] countriesName = tmpCountries.ToArray();
+                string[] countriesName = countriesNameList.ToArray();
                 activity.RunOnUiThread(() => {
                     ArrayAdapter<string> aaCountries = new ArrayAdapter<string>(activity, Android.Resource.Layout.SimpleSpinnerItem, countriesName);
                     countrySpinner.Adapter = aaCountries;
@@ -500,12 +500,12 @@ namespace SeldeTor.Droid
         /// <summary>
         /// The runner id arrives as a string; int.Parse throws if it is not numeric.
         /// </summary>
-        void OnClickRunner (object sender, string mDoss)
+        void OnClickRunner (object sender, string doss)
         {
 
-            Intent i = new Intent(activity, typeof(RunnerInfos));
-            i.PutExtra("doss", int.Parse(mDoss));
-            this.StartActivity(i);
+            Intent intent = new Intent(activity, typeof(RunnerInfos));
+            intent.PutExtra("doss", int.Parse(doss));
+            this.StartActivity(intent);
         }
     }
 }

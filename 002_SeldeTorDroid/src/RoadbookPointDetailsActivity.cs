@@ -181,17 +181,17 @@ namespace SeldeTor.Droid
                 if (!DateTime.TryParse(arriveTV.Text, out DateTime arrive) || !DateTime.TryParse(leaveTV.Text, out DateTime leave))
                     return;
                 // The year comes from evt.Date. It is part of the presence key.
-                RoadbookPresence p = new RoadbookPresence(evt.EvtId, DateTime.Parse(evt.Date).Year, evtPoint.IdPt, evtPoint.RaceId, arrive, leave);
-                DroidServiceProvider.Instance.Database.UpdatePointPresence(p, false);
+                RoadbookPresence presence = new RoadbookPresence(evt.EvtId, DateTime.Parse(evt.Date).Year, evtPoint.IdPt, evtPoint.RaceId, arrive, leave);
+                DroidServiceProvider.Instance.Database.UpdatePointPresence(presence, false);
             }
             else
             {
-                RoadbookPresence p = new RoadbookPresence
+                RoadbookPresence presence = new RoadbookPresence
                 {
                     Id = evt.EvtId + "_" + evtPoint.RaceId + "_" + evtPoint.IdPt.ToString() + "_" + DateTime.Parse(evt.Date).Year.ToString()
                 };
 
-                DroidServiceProvider.Instance.Database.UpdatePointPresence(p, true);
+                DroidServiceProvider.Instance.Database.UpdatePointPresence(presence, true);
             }
             // Saving hides the button and clears the unsaved flag, so back and transport
             // navigation no longer prompt.
@@ -399,17 +399,17 @@ namespace SeldeTor.Droid
 
         private void GoToTransportFragment()
         {
-            Intent i = new Intent();
+            Intent intent = new Intent();
 
             // Arrival time and city are passed only when presence is switched on. Otherwise the
             // caller gets an empty Ok result.
             if (presenceSwitch.Checked)
             {
-                i.PutExtra("ARRIVAL_TIME", arriveTV.Text);
+                intent.PutExtra("ARRIVAL_TIME", arriveTV.Text);
                 // Only these two event ids also pass RACE_ID.
                 if (evt.EvtId == "zenrorel" || evt.EvtId == "benchmarkutmb")
                 {
-                    i.PutExtra("RACE_ID", evtPoint.RaceId);
+                    intent.PutExtra("RACE_ID", evtPoint.RaceId);
                 }
                 var evtId_year = evt.EvtId + "_" + DateTime.Parse(evt.Date).Year.ToString();
                 // The bus stop is looked up by event id plus year and the point id as a string. A
@@ -417,12 +417,12 @@ namespace SeldeTor.Droid
                 var busStop = DroidServiceProvider.Instance.Database.GetBusStopFromPointId(evtId_year, evtPoint.IdPt.ToString());
                 if (busStop != null)
                 {
-                    i.PutExtra("ARRIVAL_CITY", busStop.City);
+                    intent.PutExtra("ARRIVAL_CITY", busStop.City);
                 }
             }
             // The result is returned to the activity that started this screen, and this screen
             // then closes.
-            SetResult(Result.Ok, i);
+            SetResult(Result.Ok, intent);
             Finish();
         }
 
@@ -572,8 +572,8 @@ namespace SeldeTor.Droid
                 {
                     // This shows the oldest UpdateTime among the estimates. With no estimates
                     // First throws, and the label is hidden instead.
-                    var test = estimates.OrderBy(e => e.UpdateTime).First();
-                    lastUpdateTV.Text = this.Resources.GetString(Resource.String.roadbook_presence_last_favs_updatetime) + " " + test.UpdateTime.ToShortDateString() + " " + test.UpdateTime.ToShortTimeString();
+                    var oldestEstimate = estimates.OrderBy(e => e.UpdateTime).First();
+                    lastUpdateTV.Text = this.Resources.GetString(Resource.String.roadbook_presence_last_favs_updatetime) + " " + oldestEstimate.UpdateTime.ToShortDateString() + " " + oldestEstimate.UpdateTime.ToShortTimeString();
                     lastUpdateTV.Visibility = ViewStates.Visible;
                 }
                 catch (Exception)
@@ -654,8 +654,7 @@ namespace SeldeTor.Droid
             var toClear = favs.Where(f => !matchList.Contains(f.state)).Select(f => f.Doss);
             // toClear is evaluated lazily against favs as it is at this moment. A Bib that is not
             // numeric makes int.Parse throw.
-            var newList = sortedList.Where(e => !toClear.Contains(int.Parse(e.Bib))).ToList();
-            return newList;
+            return sortedList.Where(e => !toClear.Contains(int.Parse(e.Bib))).ToList();
         }
 
         private View CreateFavView(Runner fav, int count)
@@ -670,7 +669,7 @@ namespace SeldeTor.Droid
                 // Only these four states look up an estimate. Any other state shows the empty
                 // legend. If no estimate matches the bib, First throws and etaTV keeps its layout
                 // text.
-                var test = fav.State switch
+                var estimate = fav.State switch
                 {
                     "r" => estimates.First(p => Int32.Parse(p.Bib) == fav.Doss),
                     "c" => estimates.First(p => Int32.Parse(p.Bib) == fav.Doss),
@@ -678,7 +677,7 @@ namespace SeldeTor.Droid
                     "fe" => estimates.First(p => Int32.Parse(p.Bib) == fav.Doss),
                     _ => null,
                 };
-                etaTV.Text = test == null ? this.Resources.GetString(Resource.String.legend_empty) : test.Time;
+                etaTV.Text = estimate == null ? this.Resources.GetString(Resource.String.legend_empty) : estimate.Time;
             }
             catch (Exception e)
             {
