@@ -52,7 +52,7 @@ namespace SeldeTor.Droid
         LinearLayout llProfils;
         LinearLayout llError;
         bool hasStopped;
-        List<RaceJson> json;
+        List<RaceJson> races;
         string raceToSelect;
 
         protected override void OnCreate(Bundle savedInstanceState)
@@ -103,7 +103,7 @@ namespace SeldeTor.Droid
             base.OnResume();
             // Location updates are restarted only after OnPause has removed them.
             if (hasStopped)
-                TryGetLocationAsync();
+                TryGetLocation();
         }
 
         protected override void OnPause()
@@ -135,29 +135,27 @@ namespace SeldeTor.Droid
         {
             var fragments = new List<Android.Support.V4.App.Fragment>();
             var titles = new List<string>();
-            // The races are kept in json so later calls from the page can look up points by race
+            // The races are kept so later calls from the page can look up points by race
             // id.
-            json = JsonConvert.DeserializeObject<List<RaceJson>>(mRaces);
-            foreach (RaceJson race in json)
+            races = JsonConvert.DeserializeObject<List<RaceJson>>(mRaces);
+            foreach (RaceJson race in races)
             {
-                var id = race.id;
-                var name = race.name;
-                fragments.Add(ProfilFragment.NewInstance(id, race.points));
-                titles.Add(name);
+                fragments.Add(ProfilFragment.NewInstance(race.id, race.points));
+                titles.Add(race.name);
             }
 
-            Java.Lang.ICharSequence[] titles2 = Android.Runtime.CharSequence.ArrayFromStringArray(titles.ToArray());
+            Java.Lang.ICharSequence[] titlesArray = Android.Runtime.CharSequence.ArrayFromStringArray(titles.ToArray());
             // SetTabs is called from JavaScript off the UI thread, so all view work is posted to
             // the UI thread.
             RunOnUiThread(() =>
             {
-                var adapter = new TabsFragmentPagerAdapter(SupportFragmentManager, fragments.ToArray(), titles2);
+                var adapter = new TabsFragmentPagerAdapter(SupportFragmentManager, fragments.ToArray(), titlesArray);
                 vpProfils.Adapter = adapter;
                 tabLayout.SetupWithViewPager(vpProfils);
                 // Each tab is tagged with its race id; DrawSelectedPt and the zoomToPoly call read
                 // the id back from the selected tab.
-                for (int i = 0; i < json.Count; i++)
-                    tabLayout.GetTabAt(i).SetTag(json[i].id);
+                for (int i = 0; i < races.Count; i++)
+                    tabLayout.GetTabAt(i).SetTag(races[i].id);
                 // A handler is added on every SetTabs call, so calling it more than once makes
                 // each tab selection fire several times.
                 tabLayout.TabSelected += (sender, e) =>
@@ -172,11 +170,11 @@ namespace SeldeTor.Droid
                 {
                     // If no race has this id, IndexOf returns -1 and GetTabAt(-1) returns null, so
                     // the first tab stays selected.
-                    var index = json.IndexOf(json.Where(j => j.id == raceToSelect).FirstOrDefault());
+                    var index = races.IndexOf(races.Where(j => j.id == raceToSelect).FirstOrDefault());
                     tabLayout.GetTabAt(index)?.Select();
                 }
                 // The page has loaded, so its setCurrentLocation can take the fixes from now on.
-                TryGetLocationAsync();
+                TryGetLocation();
             });
         }
 
@@ -193,10 +191,10 @@ namespace SeldeTor.Droid
         [JavascriptInterface]
         public void DrawSelectedPt(string lat, string lon)
         {
-            // Assumes SetTabs has already run; otherwise json is null and the tabs have no tags.
+            // Assumes SetTabs has already run; otherwise races is null and the tabs have no tags.
             var selectedRace = (string)tabLayout.GetTabAt(tabLayout.SelectedTabPosition).Tag;
             // First() throws if no race has the selected tab's id.
-            var points = json.Where(race => race.id == selectedRace).Select(race => race.points).First();
+            var points = races.Where(race => race.id == selectedRace).Select(race => race.points).First();
             // Matching is by exact string equality, so the page must send lat and lon in the same
             // text form as the JSON.
             var selectedPt = points.Where(pt => pt.lon == lon && pt.lat == lat);
@@ -223,23 +221,23 @@ namespace SeldeTor.Droid
                 });
         }
 
-        public void TryGetLocationAsync()
+        public void TryGetLocation()
         {
             // Below API 23, location permissions are granted at install time, so no runtime
             // request is needed.
-            if ((int)Build.VERSION.SdkInt < 23)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M)
             {
-                GetLocationAsync();
+                GetLocation();
                 return;
             }
-            GetLocationPermissionAsync();
+            GetLocationPermission();
         }
 
-        void GetLocationPermissionAsync()
+        void GetLocationPermission()
         {
             if (ContextCompat.CheckSelfPermission(this, Manifest.Permission.AccessFineLocation) == Android.Content.PM.Permission.Granted)
             {
-                GetLocationAsync();
+                GetLocation();
                 return;
             }
             // When the user has already refused once, the explanation dialog is shown before
@@ -271,12 +269,12 @@ namespace SeldeTor.Droid
                 // PermissionsLocation.
                 if (grantResults.Length > 0 && grantResults[0] == Permission.Granted)
                 {
-                    GetLocationAsync();
+                    GetLocation();
                 }
             }
         }
 
-        void GetLocationAsync()
+        void GetLocation()
         {
             var isGPSEnabled = _locationManager.IsProviderEnabled(LocationManager.GpsProvider);
             var isNetworkEnabled = _locationManager.IsProviderEnabled(LocationManager.NetworkProvider);
@@ -389,7 +387,7 @@ namespace SeldeTor.Droid
             if (!request.IsForMainFrame)
                 return;
             // Error code -1 is excluded, so it does not switch the screen to the error view.
-            if ((int)error.ErrorCode != -1)
+            if (error.ErrorCode != ClientError.Unknown)
             {
                 mError = true;
                 mProgressBar.Visibility = ViewStates.Gone;
@@ -420,7 +418,7 @@ namespace SeldeTor.Droid
                 mLlProfils.Visibility = ViewStates.Visible;
                 // Location is requested only once the page has loaded, because the fix is passed
                 // to the page's setCurrentLocation function.
-                mFragment.TryGetLocationAsync();
+                mFragment.TryGetLocation();
                 // An empty js string means no script runs after the load.
                 if (js != "")
                     browser.LoadUrl(js);
@@ -482,14 +480,14 @@ namespace SeldeTor.Droid
 
         public static ProfilFragment NewInstance(string pIdRace, List<PointJson> pPoints)
         {
-            var frag1 = new ProfilFragment();
+            var fragment = new ProfilFragment();
             var args = new Bundle();
             args.PutString("idRace", pIdRace);
             // The points are serialised to JSON because a Bundle cannot hold a list of these
             // objects.
             args.PutString("points", JsonConvert.SerializeObject(pPoints));
-            frag1.Arguments = args;
-            return frag1;
+            fragment.Arguments = args;
+            return fragment;
         }
 
         public override void OnCreate(Bundle savedInstanceState)

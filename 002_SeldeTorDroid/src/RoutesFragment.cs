@@ -70,7 +70,7 @@ namespace SeldeTor.Droid
         private LinearLayout llProfils;
         private LinearLayout llError;
         public ImageView IvRelative { get; private set; }
-        private List<RaceJson> json;
+        private List<RaceJson> races;
         public TabLayout TabLayout { get { return tabLayout; } }
         private string raceToSelect;
 
@@ -156,7 +156,7 @@ namespace SeldeTor.Droid
             // starts them on first display.
             if (hasStopped)
             {
-                TryGetLocationAsync();
+                TryGetLocation();
             }
 
         }
@@ -179,24 +179,22 @@ namespace SeldeTor.Droid
             var fragments = new List<Android.Support.V4.App.Fragment>();
             var titles = new List<string>();
             // The page sends a JSON array of races. Tab order follows array order, and the tab
-            // index matches the json index used when tags are set below.
-            json = JsonConvert.DeserializeObject<List<RaceJson>>(mRaces);
+            // index matches the list index used when tags are set below.
+            races = JsonConvert.DeserializeObject<List<RaceJson>>(mRaces);
 
-            foreach (var race in json)
+            foreach (var race in races)
             {
-                var id = race.id;
-                var name = race.name;
-                fragments.Add(ProfilFragment.NewInstance(id, race.points));
-                titles.Add(name);
+                fragments.Add(ProfilFragment.NewInstance(race.id, race.points));
+                titles.Add(race.name);
             }
             var titlesArray = CharSequence.ArrayFromStringArray(titles.ToArray());
 
             activity.RunOnUiThread(() => {
                 vpProfils.Adapter = new TabsFragmentPagerAdapter(activity.SupportFragmentManager, fragments.ToArray(), titlesArray);
                 tabLayout.SetupWithViewPager(vpProfils);
-                for (int i = 0; i < json.Count; i++)
+                for (int i = 0; i < races.Count; i++)
                 {
-                    tabLayout.GetTabAt(i).SetTag(json[i].id);
+                    tabLayout.GetTabAt(i).SetTag(races[i].id);
                 }
                 // A handler is added every time the page calls SetTabs, so a repeated call stacks
                 // duplicate handlers.
@@ -212,7 +210,7 @@ namespace SeldeTor.Droid
                 {
                     // FirstOrDefault gives null when no race id matches. IndexOf then returns -1
                     // and GetTabAt(-1) gives null, which leaves the first tab selected.
-                    var index = json.IndexOf(json.Where(j => j.id == raceToSelect).FirstOrDefault());
+                    var index = races.IndexOf(races.Where(j => j.id == raceToSelect).FirstOrDefault());
                     tabLayout.GetTabAt(index)?.Select();
                 }            
             }
@@ -232,9 +230,9 @@ namespace SeldeTor.Droid
         public void DrawSelectedPt(string lat, string lon)
         {
             // Reads tab state from the bridge thread. This assumes SetTabs has already filled
-            // json, and First throws if no race matches the selected tag.
+            // races, and First throws if no race matches the selected tag.
             var selectedRace = (string) tabLayout.GetTabAt(tabLayout.SelectedTabPosition).Tag;
-            var points = json.Where(race => race.id == selectedRace).Select(race => race.points).First();
+            var points = races.Where(race => race.id == selectedRace).Select(race => race.points).First();
             // Coordinates are matched as exact strings, so the page must send them in the same
             // format as the race JSON.
             var selectedPt = points.Where(pt => pt.lon == lon && pt.lat == lat);
@@ -263,27 +261,27 @@ namespace SeldeTor.Droid
             }
         }
 
-        public void TryGetLocationAsync()
+        public void TryGetLocation()
         {
             // Before API 23, permissions are granted at install, so updates can be requested
             // directly.
-            if ((int)Build.VERSION.SdkInt < 23)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M)
             {
-                GetLocationAsync();
+                GetLocation();
                 return;
             }
 
-            GetLocationPermissionAsync();   
+            GetLocationPermission();   
 
         }
 
 
-        private void GetLocationPermissionAsync()
+        private void GetLocationPermission()
         {
 
-            if (ContextCompat.CheckSelfPermission(activity, Manifest.Permission.AccessFineLocation) == (int)Permission.Granted)
+            if (ContextCompat.CheckSelfPermission(activity, Manifest.Permission.AccessFineLocation) == Permission.Granted)
             {
-                GetLocationAsync();
+                GetLocation();
                 return;
             }
 
@@ -313,11 +311,11 @@ namespace SeldeTor.Droid
             // coarse before fine.
             if (requestCode == RequestLocationId && grantResults.Length > 0 && grantResults[0] == Permission.Granted)
             {
-                GetLocationAsync();
+                GetLocation();
             }
         }
 
-        private void GetLocationAsync()
+        private void GetLocation()
         {
             bool isGpsEnabled = _locationManager.IsProviderEnabled(LocationManager.GpsProvider);
             bool isNetworkEnabled = _locationManager.IsProviderEnabled(LocationManager.NetworkProvider);

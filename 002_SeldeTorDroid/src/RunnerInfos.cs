@@ -245,18 +245,17 @@ namespace SeldeTor.Droid
                 // The videos preference key is "videos_" plus the event id, and the first date
                 // part is added only when the second part is "00". For example, id 12 with date
                 // "2019-00" gives "videos_12_2019".
-                var evtId = Evt.evtId;
-                var pathVideos = "videos_" + evtId;
+                var videosKey = "videos_" + Evt.evtId;
                 if(Evt.date.Split('-')[1] == "00")
                 {
-                    pathVideos = pathVideos + "_" + Evt.date.Split('-')[0];
+                    videosKey = videosKey + "_" + Evt.date.Split('-')[0];
                 }
 
                 // Defaults to true, so the videos tab is shown unless that flag was stored as
                 // false.
-                bool haveVideos = prefs.GetBoolean(pathVideos, true);
+                bool haveVideos = prefs.GetBoolean(videosKey, true);
 
-                Console.WriteLine(pathVideos + " ### " + haveVideos.ToString());
+                Console.WriteLine(videosKey + " ### " + haveVideos.ToString());
 
                 // The fragments and titles arrays must stay the same length and in the same order,
                 // because the pager adapter pairs them by index.

@@ -97,7 +97,7 @@ namespace SeldeTor.Droid
                 InputMethodManager imm = (InputMethodManager)activity.GetSystemService(Context.InputMethodService);
                 // Throws if nothing has focus when CurrentFocus is null, unlike the guarded call
                 // in DisplayRunners.
-                imm.HideSoftInputFromWindow(activity.CurrentFocus.WindowToken, 0);
+                imm.HideSoftInputFromWindow(activity.CurrentFocus.WindowToken, HideSoftInputFlags.None);
                 new System.Threading.Thread(DisplayRunners).Start();
             }
         }
@@ -151,7 +151,7 @@ namespace SeldeTor.Droid
             {
                 Console.WriteLine(e);
                 isOnline = false;
-                runnersTab = await Rest.RetrieveRunners(isOnline, selectedEvt, query); ;
+                runnersTab = await Rest.RetrieveRunners(isOnline, selectedEvt, query);
             }
 
             activity.RunOnUiThread(() =>
@@ -182,7 +182,7 @@ namespace SeldeTor.Droid
                         var lastUpdateSearch = prefs.GetString("lastUpdateRunners" + this.query, "");
                         if (!lastUpdateSearch.Equals(""))
                         {
-                            Snackbar.Make(rvRunners, this.GetString(Resource.String.home_last_update) + " : " + lastUpdateSearch, (int)ToastLength.Short)
+                            Snackbar.Make(rvRunners, this.GetString(Resource.String.home_last_update) + " : " + lastUpdateSearch, Snackbar.LengthLong)
                                 .SetAction(Resource.String.snackbar_refresh, (obj) =>
                                 {
                                     new System.Threading.Thread(DisplayRunners).Start();
@@ -230,7 +230,7 @@ namespace SeldeTor.Droid
                 try
                 {
                     InputMethodManager imm = (InputMethodManager)activity.GetSystemService(Context.InputMethodService);
-                    imm.HideSoftInputFromWindow(activity.CurrentFocus.WindowToken, 0);
+                    imm.HideSoftInputFromWindow(activity.CurrentFocus.WindowToken, HideSoftInputFlags.None);
                 }
                 catch (Exception e)
                 {

@@ -226,7 +226,7 @@ namespace SeldeTor.Droid
 				try
 				{
 					InputMethodManager manager = (InputMethodManager)GetSystemService(Context.InputMethodService);
-					manager.HideSoftInputFromWindow(this.CurrentFocus.WindowToken, 0);
+					manager.HideSoftInputFromWindow(this.CurrentFocus.WindowToken, HideSoftInputFlags.None);
 				}
 				catch (System.Exception e)
 				{

@@ -40,8 +40,7 @@ namespace SeldeTor.Droid
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            View view = inflater.Inflate(Resource.Layout.dialog_selectlanguage, null, false);
-            return view;
+            return inflater.Inflate(Resource.Layout.dialog_selectlanguage, null, false);
         }
 
         public override void OnViewCreated(View view, Bundle savedInstanceState)
@@ -69,8 +68,7 @@ namespace SeldeTor.Droid
                  // With nothing checked, CheckedRadioButtonId is -1: the dialog stays open.
                  if (rg.CheckedRadioButtonId < 0)
                      return;
-                 var selecedLg = languages[rg.CheckedRadioButtonId];
-                 this.ItemClick(sender, selecedLg);
+                 this.ItemClick(sender, languages[rg.CheckedRadioButtonId]);
                  this.Dismiss();
              };
         }
@@ -81,7 +79,7 @@ namespace SeldeTor.Droid
             // The dialog is set to 80% of the screen width and wraps its content in height (-2).
             // For example, a 1080 px wide screen gives 864 px.
             var width = (int)(ctx.Resources.DisplayMetrics.WidthPixels * 0.80);
-            Dialog.Window.SetLayout(width, -2);
+            Dialog.Window.SetLayout(width, ViewGroup.LayoutParams.WrapContent);
         }
 
     }

@@ -66,8 +66,7 @@ namespace SeldeTor.Droid
                 // at once.
                 new System.Threading.Thread(new System.Threading.ThreadStart(DisplayStats)).Start();
             };
-            System.Threading.Thread t = new System.Threading.Thread(new System.Threading.ThreadStart(DisplayStats));
-            t.Start();
+            new System.Threading.Thread(new System.Threading.ThreadStart(DisplayStats)).Start();
         }
 
         public override bool OnOptionsItemSelected(IMenuItem item)
@@ -118,24 +117,24 @@ namespace SeldeTor.Droid
             {
                 itemVisible = "vp";
 
-                List<Android.Support.V4.App.Fragment> lf = new List<Android.Support.V4.App.Fragment>();
-                List<string> ltitle = new List<string>();
+                List<Android.Support.V4.App.Fragment> fragmentList = new List<Android.Support.V4.App.Fragment>();
+                List<string> titleList = new List<string>();
                 foreach (Stats st in stats)
                 {
-                    lf.Add(StatsFragmentBis.NewInstance(st));
+                    fragmentList.Add(StatsFragmentBis.NewInstance(st));
                     // Race "T" is the all-races entry and gets the localised "all" title instead
                     // of a race name.
                     if (st.Race.Equals("T"))
                     {
-                        ltitle.Add(GetString(Resource.String.all));
+                        titleList.Add(GetString(Resource.String.all));
                     }
                     else
                     {
-                        ltitle.Add(st.RaceName);
+                        titleList.Add(st.RaceName);
                     }
                 }
-                fragments = lf.ToArray();
-                Java.Lang.ICharSequence[] titles = Android.Runtime.CharSequence.ArrayFromStringArray(ltitle.ToArray());
+                fragments = fragmentList.ToArray();
+                Java.Lang.ICharSequence[] titles = Android.Runtime.CharSequence.ArrayFromStringArray(titleList.ToArray());
 
                 RunOnUiThread(() =>
                 {

@@ -167,12 +167,12 @@ namespace SeldeTor.Droid
 
                 if (isOnline)
                 {
-                    var currentWs = DateTime.Now.ToLocalTime();
+                    var now = DateTime.Now.ToLocalTime();
                     var editor = prefs.Edit();
                     // The key is per event, e.g. "lastUpdateStats" + 42 gives "lastUpdateStats42".
                     // The value is DateTime's default string in the current culture and is shown
                     // verbatim later.
-                    editor.PutString("lastUpdateStats"+activity.Evt.EvtId, ""+currentWs);
+                    editor.PutString("lastUpdateStats"+activity.Evt.EvtId, ""+now);
                     editor.Commit();
                     activity.RunOnUiThread(() => {
                         var llOffline = mView.FindViewById<LinearLayout>(Resource.Id.ll_offline);

@@ -44,8 +44,8 @@ namespace SeldeTor.Droid
         public void OnTimeSet(TimePicker view, int hourOfDay, int minute)
         {
             // Seconds are always 0, and the DateTime kind is Unspecified.
-            DateTime currentTime = new DateTime(date.Year, date.Month, date.Day, hourOfDay, minute, 0);
-            _timeSelectedHandler(currentTime);
+            DateTime selectedTime = new DateTime(date.Year, date.Month, date.Day, hourOfDay, minute, 0);
+            _timeSelectedHandler(selectedTime);
         }
         
         public override Dialog OnCreateDialog(Bundle savedInstanceState)

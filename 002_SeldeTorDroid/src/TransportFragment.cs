@@ -72,9 +72,7 @@ namespace SeldeTor.Droid
 
         public override Android.Views.View OnCreateView(Android.Views.LayoutInflater inflater, Android.Views.ViewGroup container, Android.OS.Bundle savedInstanceState)
         {
-            var view = inflater.Inflate(Resource.Layout.TransportLayout, container, false);
-
-            return view;
+            return inflater.Inflate(Resource.Layout.TransportLayout, container, false);
         }
 
         public override void OnViewCreated(Android.Views.View view, Android.OS.Bundle savedInstanceState)
@@ -212,10 +210,10 @@ namespace SeldeTor.Droid
 		/// <summary>
 		/// Only the title is kept; the race is looked up again by title when searching.
 		/// </summary>
-		void SelectRaceDialog_ItemClick(object sender, string e)
+		void SelectRaceDialog_ItemClick(object sender, string title)
 		{
-			var race = races.First(r => r.Title == e);
-			this.racesET.Text = e;
+			var race = races.First(r => r.Title == title);
+			this.racesET.Text = title;
 		}
 
 		/// <summary>
@@ -262,14 +260,14 @@ namespace SeldeTor.Droid
 			    .Show();
         }
 
-        private void SelectStartDialog_ItemClick(object sender, string e)
+        private void SelectStartDialog_ItemClick(object sender, string stopName)
         {
-            startET.Text = e;
+            startET.Text = stopName;
         }
 
-        private void SelectStopDialog_ItemClick(object sender, string e)
+        private void SelectStopDialog_ItemClick(object sender, string stopName)
         {
-            stopET.Text = e;
+            stopET.Text = stopName;
         }
 
         private void SearchItis(object sender, EventArgs e)
@@ -452,12 +450,12 @@ namespace SeldeTor.Droid
 			// by departure; with count 2 the ten shortest are shown, e.g. a 40 minute trip before
 			// a 55 minute one whatever their start times.
 			var itineraries = this.transportManager.itineraires.OrderBy(s => s.Last().DateArr - s.First().DateDep).Take(count * 5);
-			foreach (var seg in itineraries)
+			foreach (var itinerary in itineraries)
 			{
 				// Each call rebuilds the whole list from the top rather than appending the next
 				// page.
 				var v = this.LayoutInflater.Inflate(Resource.Layout.TransportResultItem, null);
-				v = this.InitResultItem(v, seg);
+				v = this.InitResultItem(v, itinerary);
 				this.resDataLL.AddView(v);
 			}
 
@@ -481,16 +479,16 @@ namespace SeldeTor.Droid
 			}
 		}
 
-        private View InitResultItem(View v, List<Segment> seg)
+        private View InitResultItem(View v, List<Segment> itinerary)
         {
-			var loadMore = v.FindViewById<CardView>(Resource.Id.ResultItemCV);
+			var resultItemCV = v.FindViewById<CardView>(Resource.Id.ResultItemCV);
 			// A null itinerary builds the "load more" item: the result card is hidden and only the
 			// load more text shows.
-			if (seg == null)
+			if (itinerary == null)
 			{
-				var viewMore = v.FindViewById<TextView>(Resource.Id.LoadMoreTV);
-				viewMore.Visibility = ViewStates.Visible;
-				loadMore.Visibility = ViewStates.Gone;
+				var loadMoreTV = v.FindViewById<TextView>(Resource.Id.LoadMoreTV);
+				loadMoreTV.Visibility = ViewStates.Visible;
+				resultItemCV.Visibility = ViewStates.Gone;
 			}
 			else
 			{
@@ -499,12 +497,12 @@ namespace SeldeTor.Droid
 				var expandIV = v.FindViewById<ImageView>(Resource.Id.ExpandLess);
 				var infoLL = v.FindViewById<LinearLayout>(Resource.Id.TransportInfoLL);
 
-				this.InitTravelInfo(infoLL, seg);
+				this.InitTravelInfo(infoLL, itinerary);
 
-				startDateTV.Text = seg.First().DateDep.ToShortDateString() + " " + seg.First().DateDep.ToShortTimeString();
+				startDateTV.Text = itinerary.First().DateDep.ToShortDateString() + " " + itinerary.First().DateDep.ToShortTimeString();
 				// Whole minutes only when the times have no seconds; otherwise TotalMinutes prints
 				// a fraction.
-				travelTimeTV.Text = (seg.Last().DateArr - seg.First().DateDep).TotalMinutes.ToString() + " " + Resources.GetString(Resource.String.minutesSmall);
+				travelTimeTV.Text = (itinerary.Last().DateArr - itinerary.First().DateDep).TotalMinutes.ToString() + " " + Resources.GetString(Resource.String.minutesSmall);
 
 				expandIV.Click += (sender, e) =>
 				{
@@ -524,14 +522,14 @@ namespace SeldeTor.Droid
 			return v;             
         }
 
-		private void InitTravelInfo(LinearLayout v, List<Segment> seg)
+		private void InitTravelInfo(LinearLayout v, List<Segment> itinerary)
 		{
 			// One row per line id: the first segment on that line gives the departure stop and
 			// time, the last one gives the arrival. First throws if a stop id is missing from
 			// BusStops.
-			foreach (var id in seg.Select(s => s.IdLigne).Distinct())
+			foreach (var id in itinerary.Select(s => s.IdLigne).Distinct())
 			{
-				var corresp = seg.Where(s => s.IdLigne == id);
+				var corresp = itinerary.Where(s => s.IdLigne == id);
 				var line = this.LayoutInflater.Inflate(Resource.Layout.TransportResultTravelInfoItem, null);
 				var busIV = line.FindViewById<ImageView>(Resource.Id.TransportLine);
 				var arrIV = line.FindViewById<ImageView>(Resource.Id.TransportLineArrived);

@@ -105,8 +105,7 @@ namespace SeldeTor.Droid
             {
                 try
                 {
-                    var vids = await new RunnersManager().GetRunnerVideos(evt, runner.Doss.ToString(), runner.raceId);
-                    videos = vids;
+                    videos = await new RunnersManager().GetRunnerVideos(evt, runner.Doss.ToString(), runner.raceId);
                     InitVideos();
                 }
                 catch (Exception e)
@@ -183,7 +182,7 @@ namespace SeldeTor.Droid
                     else
                     {
                         var url = item["vid"];
-                        var pphoto = item["img"];
+                        var posterUrl = item["img"];
                         var ptname = item["ptname"];
                         // Each non-ad entry must hold "vid", "img" and "ptname", or the indexer
                         // throws KeyNotFoundException.
@@ -204,7 +203,7 @@ namespace SeldeTor.Droid
                         // The poster and source are HTML-encoded before going into the attributes,
                         // so quotes in URLs cannot break the markup.
                         var html = "<html><body scroll=\"no\" style=\"overflow: hidden\">" +
-                              "<video width=\"100%\" height=\"auto\"  poster=\"" + WebUtility.HtmlEncode(pphoto) + "\" controls >" +
+                              "<video width=\"100%\" height=\"auto\"  poster=\"" + WebUtility.HtmlEncode(posterUrl) + "\" controls >" +
                               "<source src=\"" + WebUtility.HtmlEncode(url) + "\" type=\"video/mp4\">" +
                               "</video></body></html>";
 

@@ -47,8 +47,7 @@ namespace SeldeTor.Droid
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            View view = inflater.Inflate(Resource.Layout.fragment_webtv, null, false);
-            return view;
+            return inflater.Inflate(Resource.Layout.fragment_webtv, null, false);
         }
 
         public override void OnViewCreated(View view, Bundle savedInstanceState)
@@ -126,18 +125,18 @@ namespace SeldeTor.Droid
             // Nothing to pick from until the streams have loaded and one was chosen.
             if (urls == null || selectedLg == null)
                 return;
-            int selectedLanguage = 0;
+            int selectedIndex = 0;
             List<string> languages = urls.Keys.ToList();
             // A language missing from the list gives IndexOf -1. That is clamped to 0 here, but
             // the dialog itself still starts with nothing checked.
-            selectedLanguage = Math.Max(0, languages.IndexOf(selectedLg.ToLower()));
+            selectedIndex = Math.Max(0, languages.IndexOf(selectedLg.ToLower()));
 
             new AlertDialog.Builder(activity)
                     .SetSingleChoiceItems(languages.Select(l => l.ToUpper()).ToArray(), languages.IndexOf(selectedLg.ToLower()), (s, arg) => {
-                        selectedLanguage = arg.Which;
+                        selectedIndex = arg.Which;
                     })
                     .SetPositiveButton(Resource.String.confirm_ok, (senderAlert, args) => {
-                        selectedLg = languages[selectedLanguage];
+                        selectedLg = languages[selectedIndex];
                         EditLanguage(selectedLg);
                     })
                     .SetNegativeButton(Resource.String.cancel, (senderAlert, args) => { })
@@ -172,8 +171,7 @@ namespace SeldeTor.Droid
         private void EditLanguage(string lg)
         {
             selectedLg = lg;
-            string url = urls[lg];
-            LaunchWebView(url);
+            LaunchWebView(urls[lg]);
         }
 
         private void SetWebTV()

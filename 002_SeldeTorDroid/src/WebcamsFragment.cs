@@ -196,7 +196,7 @@ namespace SeldeTor.Droid
                     progressBar.Visibility = ViewStates.Visible;
 
                     var url = "https://www.dailymotion.com/embed/video/" + stream.Value;
-                    string h1 = "<html><head><title></title></head><body><iframe id=\"video\" frameborder=\"0\" width=\"100%\" height=\"100%\" src=\""+ url + "\"  allow=\"fullscreen\"></iframe></body></html>";
+                    string html = "<html><head><title></title></head><body><iframe id=\"video\" frameborder=\"0\" width=\"100%\" height=\"100%\" src=\""+ url + "\"  allow=\"fullscreen\"></iframe></body></html>";
 
                     webView.Settings.JavaScriptEnabled = true;
                     webView.SetWebViewClient(new WebcamClient(progressBar));
@@ -206,7 +206,7 @@ namespace SeldeTor.Droid
                     webviews.Add(webView);
                     // A null encoding with LoadData means the HTML is read as plain text data, not
                     // base64.
-                    webView.LoadData(h1, "text/html", null);
+                    webView.LoadData(html, "text/html", null);
                     webcamsLL.AddView(item);
 
                 }
